@@ -1,0 +1,14 @@
+namespace TalriVia.LogServices
+{
+    /// <summary>
+    /// Members carry implicit values 0 to 4, so reordering changes stored or compared numbers.
+    /// </summary>
+    public enum LogEventType
+    {
+        Error,
+        Warning,
+        Brief,
+        Verbose,
+        Debug
+    }
+}
