@@ -209,7 +209,7 @@ namespace TalriVia
 		/// </summary>
 		public DRIVERS_CONFIG()
 		{
-			HKLM_reg_root = FAXSVC_UTILS.HKLM_reg_root;
+			HKLM_reg_root = FAXSVC_UTILS.get_HKLM_reg_root();
 			READ_CONFIG_SETTINGS_cmd_xml = CASFAX.get_TAGLIST( "READ_CONFIG_SETTINGS" );
 			WRITE_CONFIG_SETTINGS_cmd_xml = CASFAX.get_TAGLIST( "WRITE_CONFIG_SETTINGS" );
 			if( Program.setup_mode == SETUP_MODE.PortServer )

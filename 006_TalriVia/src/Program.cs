@@ -104,7 +104,7 @@ namespace TalriVia
                 if (XmlDoc.GetElementInt(fsu.cfg.fsp_node, "Interface", -1) == 0)
                     setup_mode = SETUP_MODE.NetSat;  // No Installation / No Configureation
                 else
-                    setup_mode = get_reg_str(Registry.LocalMachine, FAXSVC_UTILS.HKLM_reg_root, "ClientInstalled", "0") == "0" ? SETUP_MODE.PortServer : SETUP_MODE.IPFax;
+                    setup_mode = get_reg_str(Registry.LocalMachine, FAXSVC_UTILS.get_HKLM_reg_root(), "ClientInstalled", "0") == "0" ? SETUP_MODE.PortServer : SETUP_MODE.IPFax;
 
                 if (setup_mode != SETUP_MODE.NetSat)
                     CASFAX.cas_instance = CASFAX.Open(0, string.Empty, 0);	/* No passcoding */
@@ -400,7 +400,7 @@ namespace TalriVia
 
         public static string get_service_name()
         {
-            return get_reg_str(Registry.LocalMachine, FAXSVC_UTILS.HKLM_reg_root, "ServiceName", "");
+            return get_reg_str(Registry.LocalMachine, FAXSVC_UTILS.get_HKLM_reg_root(), "ServiceName", "");
         }
 
         static string get_reg_str(RegistryKey root_key, string key_path, string value_name, string default_value)
@@ -519,7 +519,7 @@ namespace TalriVia
             string requirements_program = Path.Combine(Application.StartupPath, "SelectService.exe");
             if (File.Exists(requirements_program))
             {
-                string service_configured = Program.get_reg_str(Registry.LocalMachine, FAXSVC_UTILS.HKLM_reg_root, "Configured", string.Empty);
+                string service_configured = Program.get_reg_str(Registry.LocalMachine, FAXSVC_UTILS.get_HKLM_reg_root(), "Configured", string.Empty);
                 if (service_configured == "false")
                 {
                     if (!is_elevation_required())
@@ -745,7 +745,7 @@ namespace TalriVia
             try
             {
                 Registry.LocalMachine.DeleteSubKeyTree(
-                    FAXSVC_UTILS.HKLM_reg_root + "\\" + path);
+                    FAXSVC_UTILS.get_HKLM_reg_root() + "\\" + path);
             }
             catch { }
         }

@@ -19,13 +19,17 @@ namespace TalriVia {
             /// </summary>
             Wow32 = (uint)UNIREGKEY.REG_RIGHTS.KEY_WOW64_32KEY,
             Wow64 = (uint)UNIREGKEY.REG_RIGHTS.KEY_WOW64_64KEY,
+            ROOT_32 = Default,
+            ROOT_64 = Wow64,
+            WOW64_32KEY = Wow32,
         }
 
         public UNIREGKEY LocalMachine;
         public UNIREGKEY CurrentUser;
 
         public UNIREG(HIVE hive) {
-            if (hive == HIVE.Default) {
+            // Mono's registry has one view, reached through Microsoft.Win32 alone.
+            if (hive == HIVE.Default || FB_PORTABLE.Mono_Runtime != null) {
                 LocalMachine = new UNIREGKEY(Registry.LocalMachine);
                 CurrentUser = new UNIREGKEY(Registry.CurrentUser);
             } else {

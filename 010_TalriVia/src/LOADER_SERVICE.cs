@@ -33,7 +33,7 @@ namespace TalriVia {
                     FB_ERROR fe = new FB_ERROR(USER_SERVICE_MSG_CLASS.INSUFFICIENT_PRIVILEGE);
                     response.set_status(fe.error_number, fe.error_message);
                 } else {
-                    foreach (XmlNode cmd_node in api.cmd_nodes) {
+                    foreach (XmlNode cmd_node in api.get_cmd_nodes()) {
                         response.BeginSection(cmd_node.Name + "Response");
                         switch (cmd_node.Name) {
                             case "GetModuleInfo":

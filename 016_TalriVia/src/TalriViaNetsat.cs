@@ -559,7 +559,7 @@ internal class HTTP_UPDATER
                 try {
                     // the follow item might fail due to network issues and it is not critical for it to be there
                     // so if it fails then we do not send it
-                    string product_key = FAXSVC_UTILS.product_key;
+                    string product_key = FAXSVC_UTILS.get_product_key();
                     tags.AddTag(@"ProductKey", product_key);
                     }
                 catch {

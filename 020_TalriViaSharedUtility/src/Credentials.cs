@@ -71,7 +71,7 @@ namespace TalriVia.SharedUtility
         public Credentials() : base()
         {
         }
-        public Credentials(TAGLIST tl) : base(tl as Dictionary<string, object>)
+        public Credentials(TAGLIST tl) : base(tl.Data)
         {
         }
         public Credentials(Dictionary<string,object> tl) : base(tl)

@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections;
 #region Names Spaces
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
 using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Tar;
 #endregion

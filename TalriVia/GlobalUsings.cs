@@ -1,0 +1,3 @@
+// The parts were once separate assemblies; their old namespace usings are supplied here once.
+global using TalriVia;
+global using TalriVia.SharedUtility;
