@@ -9,6 +9,12 @@ namespace TalriVia.LogServices
         Warning,
         Brief,
         Verbose,
-        Debug
+        Debug,
+
+        // The names the other parts use for these levels.
+        EXCEPTION = Error,
+        Information = Brief, INFORMATION = Brief, Informational = Brief, information = Brief,
+        tevInformation = Brief, tevNormal = Brief,
+        ALL = Debug
     }
 }
