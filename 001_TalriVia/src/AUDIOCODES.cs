@@ -280,7 +280,7 @@ namespace TalriVia
                     // sin_addr is in network byte order while ip_addr is host order, so it is
                     // swapped before comparing. A board stays null when no listed IP matches.
                     for (int i = 0; i < audiocodes_board_list.Count; i++)
-                        if (IPAddress.NetworkToHostOrder(unchecked((Int32)event_info_ip_addr)) ==
+                        if (unchecked((UInt32)IPAddress.NetworkToHostOrder((Int32)event_info_ip_addr)) ==
                             audiocodes_board_list[i].ip_addr)
                         {
                             board = audiocodes_board_list[i];

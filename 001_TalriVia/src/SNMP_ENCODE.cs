@@ -11,6 +11,27 @@ namespace TalriVia
     /// </summary>
     public class SNMP_ENCODE
     {
+        /// <summary>
+        /// PDU tag parts: REQUEST | GET_REQUEST gives SNMP_MESSAGE.GET (0xA0), REQUEST |
+        /// SET_REQUEST gives SNMP_MESSAGE.SET (0xA3).
+        /// </summary>
+        public enum TypeData : byte
+        {
+            REQUEST = 0xA0,
+            GET_REQUEST = 0x00,
+            SET_REQUEST = 0x03
+        }
+
+        /// <summary>
+        /// Value type bytes of a set varbind, as SNMP_INFO names them.
+        /// </summary>
+        public enum ValueTypeDataType : byte
+        {
+            TYPE_INTEGER = SNMP_INFO.ASN1_INT,
+            TYPE_OCTET_STRING = SNMP_INFO.ASN1_STRING,
+            TYPE_GAUGE32 = SNMP_INFO.ASN1_UINT
+        }
+
         public int request_id;
         public int pdu_size;
 

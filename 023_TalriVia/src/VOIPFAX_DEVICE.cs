@@ -2,17 +2,15 @@ using System;
 
 namespace TalriVia
 {
-	public class VOIPFAX_DEVICE
+	/// <summary>
+	/// A browsed device as the setup lists it; the browse record's fields (DeviceID,
+	/// Capabilities, IPAddress, Platform, Version, SerialNumber) come from AUDIOCODES_BROWSE_BOARD.
+	/// </summary>
+	public class VOIPFAX_DEVICE : AUDIOCODES_BROWSE_BOARD
 	{
 		public bool updated_info;
 		public bool bootp_flag;
 
-		public string DeviceID = String.Empty;
-		public string Capabilities = String.Empty;
-		public string IPAddress = String.Empty;
-		public string Platform = String.Empty;
-		public string Version = String.Empty;
-		public string SerialNumber = String.Empty;
 		public string Device { get { return DeviceID + " " + Platform; } }
 
 		public override string ToString()
