@@ -8,6 +8,11 @@ namespace TalriVia
         JBIG,
         JPEG,
         JPEG_CIELAB,
-        UNSUPPORTED
+        UNSUPPORTED,
+        MensorUncompressed,
+        // the names the VoIP fax test and the imaging code use
+        MensorCCITT = MH,
+        MensorCCITT2D = MR,
+        JPEG_CIELAB411 = JPEG_CIELAB
     }
 }
