@@ -315,6 +315,7 @@ namespace TalriVia
             {
                 jbig_bih_ms = new MemoryStream();
             }
+            jbig_bih = null;
         }
 
         //start a page of image data for this tiff
@@ -506,8 +507,7 @@ namespace TalriVia
                 //rewrite the page ifd with final values
                 write_ifd(page.ifd_entry_list);
 
-                // jbig_bih keeps its value from an earlier page, so this also runs for a later
-                // non-JBIG page in the same writer.
+                // jbig_bih is set only once this page's JBIG header has been seen.
                 if (jbig_bih != null)
                 {
                     // Strip data starts with the JBIG header, so it is overwritten there with the

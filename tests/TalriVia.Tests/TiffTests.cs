@@ -120,6 +120,8 @@ namespace TalriVia.Tests
 			TIFF_FILE_WRITER writer = new TIFF_FILE_WRITER();
 			writer.create(path);
 			write_page(writer, TIFF_UTIL_COMPRESSION.JBIG, bie, 0);
+			byte[] g4 = compress(Compression.CCITTFAX4);
+			write_page(writer, TIFF_UTIL_COMPRESSION.MMR, g4, HEIGHT);
 			writer.close();
 
 			TIFF_FILE_READER reader = new TIFF_FILE_READER();
@@ -128,6 +130,9 @@ namespace TalriVia.Tests
 			Assert.Equal(TIFF_UTIL_COMPRESSION.JBIG, reader.page.compression);
 			Assert.Equal(100u, reader.page.length);
 			byte[] data = read_page(reader);
+			// the next page keeps its own data
+			Assert.True(reader.next_read_page());
+			Assert.Equal(g4, read_page(reader));
 			reader.close();
 			Assert.Equal(new byte[] { 0, 0, 0, 100, 0, 0, 0, 100, 16 }, data.Skip(8).Take(9));
 			Assert.Equal(bie.Skip(20), data.Skip(20));
