@@ -458,7 +458,8 @@ namespace GatewayStandIn
 
         /// <summary>
         /// GatewayStandIn.exe [snmp_port [browse_port [syslog_port]]]: a MediaPack 114 on
-        /// 127.0.0.1 that announces itself every five seconds until it is stopped.
+        /// 127.0.0.1 that announces itself (and, once syslog is enabled, sends a syslog line) every
+        /// five seconds until it is stopped.
         /// </summary>
         public static void Main(string[] args)
         {
@@ -472,6 +473,7 @@ namespace GatewayStandIn
             for (; ; )
             {
                 gateway.announce(new IPEndPoint(IPAddress.Loopback, browse_port));
+                gateway.send_syslog(16, 6, "Gateway running");
                 Thread.Sleep(5000);
             }
         }
