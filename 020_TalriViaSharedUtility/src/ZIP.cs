@@ -276,8 +276,9 @@ namespace TalriVia.SharedUtility
 
       public static ZipArchive OpenOnFile(string path, FileMode mode, FileAccess access, FileShare share, bool streaming)
       {
-        // The internal type is found through the WindowsBase assembly that holds Package.
-        Type type = typeof(Package).Assembly.GetType("MS.Internal.IO.Zip.ZipArchive");
+        // The internal type is found through the WindowsBase assembly that holds Package; Mono's
+        // WindowsBase has none, and then the stand-in of the same name built into this library is used.
+        Type type = typeof(Package).Assembly.GetType("MS.Internal.IO.Zip.ZipArchive") ?? typeof(ZIP).Assembly.GetType("MS.Internal.IO.Zip.ZipArchive");
         MethodInfo open = type.GetMethod("OpenOnFile", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
         ZipArchive z = new ZipArchive();
         z.external = open.Invoke(null, new object[]{path, mode, access, share, streaming});
