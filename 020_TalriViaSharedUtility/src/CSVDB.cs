@@ -98,7 +98,11 @@ namespace TalriVia.SharedUtility
         {
             string rowData = Encoding.UTF8.GetString(data);
 
-            return SplitCSVRow(rowData);
+            // The row's closing carriage return, and after an in-place rewrite the pad behind it,
+            // end up in the last field; they are no part of its value.
+            string[] fields = SplitCSVRow(rowData);
+            fields[fields.Length - 1] = fields[fields.Length - 1].TrimEnd('\r', ' ');
+            return fields;
         }
 
         [Serializable]
@@ -535,8 +539,7 @@ namespace TalriVia.SharedUtility
 
         private string[] readParsedRecord(long id)
         {
-            string rowData = Encoding.UTF8.GetString(readRecord(id));
-            return SplitCSVRow(rowData);
+            return parseRecord(readRecord(id));
         }
 
         private string ReadRawRow(long recordId)
