@@ -152,9 +152,9 @@ namespace TalriVia.SharedUtility
 
 		public void UnregisterService(string serviceName)
 		{
-			if(services.ContainsKey(serviceName))
+			if(services.ContainsKey("/"+serviceName))
 			{
-				services.Remove(serviceName);
+				services.Remove("/"+serviceName);
 			}
 		}
 	}
