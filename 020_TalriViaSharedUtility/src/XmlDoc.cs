@@ -435,9 +435,10 @@ namespace TalriVia.SharedUtility
 							//Base64 to this temporary filename.
 							FileStream OutFile = new FileStream(FileName, FileMode.Create);
 							int ReadAmt;
-							// ReadBase64 leaves the reader on the node after ContentData, so
-							// Advance is turned off to keep that node from being skipped.
-							while ((ReadAmt = XmlIn.ReadBase64(Buffer,0,Buffer.Length)) > 0)						
+							// ReadElementContentAsBase64 leaves the reader on the node after ContentData
+							// (Mono's ReadBase64 skips past it), so Advance is turned off to keep that
+							// node from being skipped.
+							while ((ReadAmt = XmlIn.ReadElementContentAsBase64(Buffer,0,Buffer.Length)) > 0)						
 								OutFile.Write(Buffer, 0, ReadAmt);
 							
 

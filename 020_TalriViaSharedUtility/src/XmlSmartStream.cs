@@ -276,7 +276,7 @@ namespace TalriVia.SharedUtility
                             //Base64 to this temporary filename.
                             System.IO.FileStream OutFile = new System.IO.FileStream(FileName, System.IO.FileMode.Create);
                             int ReadAmt;
-                            while ((ReadAmt = XmlIn.ReadBase64(buffer, 0, buffer.Length)) > 0)
+                            while ((ReadAmt = XmlIn.ReadElementContentAsBase64(buffer, 0, buffer.Length)) > 0)
                                 OutFile.Write(buffer, 0, ReadAmt);
 
 
