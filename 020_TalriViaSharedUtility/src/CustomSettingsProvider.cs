@@ -60,7 +60,11 @@ namespace TalriVia.SharedUtility {
 		}
 
 
-		public override void Initialize(string name, NameValueCollection values) { }
+		/// <summary>
+		/// The settings base may leave ApplicationName unset after this call (Mono's does), and the
+		/// cache below is keyed by it, so it starts as the product name.
+		/// </summary>
+		public override void Initialize(string name, NameValueCollection values) { ApplicationName = Application.ProductName; }
 
 		/// <summary>
 		/// The whole read runs under the cache lock, so the first load for an application happens
