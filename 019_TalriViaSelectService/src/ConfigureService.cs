@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Data;
 using System.Xml;
-using FBUtils;
 
 
 namespace TalriVia.SelectService
@@ -16,13 +15,12 @@ namespace TalriVia.SelectService
 	public class ConfigureService
 	{
 		/// <summary>
-		/// Which configuration the XML files in the startup folder currently hold; None means no
-		/// recognised configuration was found.
+		/// Which configuration the XML files in the startup folder currently hold; Unknown means
+		/// no recognised configuration was found.
 		/// </summary>
-		public enum SETUP_MODE {None, NetSat, IPFax, PortServer};
-		public static SETUP_MODE setup_mode = SETUP_MODE.None;
+		public static SETUP_MODE setup_mode = SETUP_MODE.Unknown;
 		public enum INSTALLED_PRODUCT {VOIP_FAX_PLUG_IN, NET_SATISFAXTION, PORT_SERVER, FOIP, EVVITOR};
-		private SETUP_MODE InstalledService = SETUP_MODE.None;
+		private SETUP_MODE InstalledService = SETUP_MODE.Unknown;
 		private FBServiceController SController = new FBServiceController();
 		/// <summary>
 		/// All three modes swap the same three file names, so only the subfolder passed with the
@@ -44,11 +42,11 @@ namespace TalriVia.SelectService
 		/// <returns>ProductName Name</returns>
 		public static INSTALLED_PRODUCT GetInstalledProduct()
 		{
-			// Check Registry Key for "Product Key" value 
+			// Check Registry Key for "product key" value 
 			string ProductName = get_reg_str(Registry.LocalMachine, get_HKLM_reg_root(), "Product", "");
 			// Reading the key also sets the static ValidatedKey as a side effect, so callers that
 			// need it must call this method first.
-			string KeyString =get_reg_str(Registry.LocalMachine, get_HKLM_reg_root(), "Product Key", "");
+			string KeyString =get_reg_str(Registry.LocalMachine, get_HKLM_reg_root(), "product key", "");
 			ValidatedKey = GetProductKey.validate_key(KeyString);
 			switch (ProductName)
 			{
@@ -136,7 +134,7 @@ namespace TalriVia.SelectService
 			}
 			// A missing file or Interface node means no mode is installed, so
 			// PrepareForServiceChange has nothing to remove.
-			return SETUP_MODE.None;
+			return SETUP_MODE.Unknown;
 		}
 
 		//--------------------------------------------------------
@@ -223,7 +221,7 @@ namespace TalriVia.SelectService
 		/// <param name="Service">"1" is Port Server, "0" is any other product</param>
 		public void SetClientInstalled(string Service)
 		{
-			set_reg_str(Registry.LocalMachine, get_HKLM_reg_root(), "clientinstalled", Service);
+			set_reg_str(Registry.LocalMachine, get_HKLM_reg_root(), "ClientInstalled", Service);
 		}
 
 		//-------------------------------------------------------------------
@@ -558,7 +556,7 @@ namespace TalriVia.SelectService
 		//-------------------------------------------------------------------
 		public static void SaveProductKey(string ProductKeyText)
 		{
-			set_reg_str(Registry.LocalMachine, get_HKLM_reg_root(), "Product Key", ProductKeyText);
+			set_reg_str(Registry.LocalMachine, get_HKLM_reg_root(), "product key", ProductKeyText);
 		}
 	}
 }

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Text;
-using ConfigureService;
 
 namespace TalriVia.SelectService
     {
@@ -215,7 +214,7 @@ namespace TalriVia.SelectService
         /// </summary>
         public void SaveProductKey()
             {
-            ConfigureService.ConfigureService.SaveProductKey(LicenseTextBox.Text);
+            ConfigureService.SaveProductKey(LicenseTextBox.Text);
             }
  
    

@@ -62,17 +62,17 @@ namespace TalriVia.SelectService
 				cfg.SetConfigured();
 				// The flag is true only when the service already installed is the NetSat mode,
 				// letting the configure call tell a re-run from a switch.
-				cfg.ConfigureForNetSat(ConfigureService.GetInstalledService() == ConfigureService.SETUP_MODE.NetSat);
+				cfg.ConfigureForNetSat(ConfigureService.GetInstalledService() == SETUP_MODE.NetSat);
 				break;
 			case ConfigureService.INSTALLED_PRODUCT.PORT_SERVER:
 				//this is the only time the program should get configured automatically
 				cfg.SetConfigured();
-				cfg.ConfigureForPortServer(ConfigureService.GetInstalledService() == ConfigureService.SETUP_MODE.PortServer, false);
+				cfg.ConfigureForPortServer(ConfigureService.GetInstalledService() == SETUP_MODE.PortServer, false);
 				break;
 			case ConfigureService.INSTALLED_PRODUCT.FOIP:
 				//this is the only time the program should get configured automatically
 				cfg.SetConfigured();
-				cfg.ConfigureForFoIP(ConfigureService.GetInstalledService() == ConfigureService.SETUP_MODE.IPFax, false);
+				cfg.ConfigureForFoIP(ConfigureService.GetInstalledService() == SETUP_MODE.IPFax, false);
 				break;
 			case ConfigureService.INSTALLED_PRODUCT.EVVITOR:
 				Application.Run(new SelectServiceForm());

@@ -7,6 +7,7 @@ using TalriVia.LogServices;
 
 using System.IO;
 using System.Net;
+using System.Configuration;
 
 namespace TalriVia.Evvitor
 {
@@ -107,8 +108,9 @@ namespace TalriVia.Evvitor
                 SIPProxyUserName = DefaultBlank;
                 SIPTarget = DefaultBlank;
 
-                // Use the HTTPS page to query the account information
-                string SelteTraFaxSettingURL = "https://provisioning.example/audiocodes/mp202b/mp202-" + CustomerId + ".ini";
+                // Use the HTTPS page to query the account information; the program's setting
+                // SelteTraFaxSettingURL may name another server.
+                string SelteTraFaxSettingURL = (ConfigurationManager.AppSettings["SelteTraFaxSettingURL"] ?? "https://provisioning.example/audiocodes/mp202b/mp202-") + CustomerId + ".ini";
 
                 // The customer id is pasted into the URL unescaped, so characters such as '/' or
                 // '?' change the path that is requested.

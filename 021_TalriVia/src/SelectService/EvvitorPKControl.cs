@@ -49,6 +49,10 @@ namespace TalriVia.SelectService
             }
 
             ValidKey = validate_key(LicenseTextBox.Text);
+            if (EnableDisableNext != null)
+            {
+                EnableDisableNext(ValidKey);
+            }
             if (!ValidKey)
             {
                 ValidatedLabel.Visible = false;
