@@ -1,9 +1,5 @@
 namespace TalriVia
 {
-    class UNPROC_RCV_QUEUE : FBSafeList<UNPROC_RCV_MSG>
-    {
-    }
-
     /// <summary>
     /// Fax status codes. Each has the 0x20000000 base bit plus one distinct flag bit.
     /// </summary>

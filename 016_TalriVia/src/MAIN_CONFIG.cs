@@ -1,5 +1,4 @@
 using System;
-using Interop.NET_SATISFAXLib;
 using System.Xml;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,3 @@
-using Interop.NET_SATISFAXLib;
-
 namespace TalriVia
 {
     /// <summary>

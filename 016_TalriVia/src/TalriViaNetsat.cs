@@ -504,11 +504,15 @@ internal class HTTP_UPDATER
 
     /*********************************************************************/
 
-    private static Uri webservice_uri = new Uri(@"http://updates.example/VoIPUpdate/CheckForUpdate.ashx");
+    private Uri webservice_uri = new Uri(@"http://updates.example/VoIPUpdate/CheckForUpdate.ashx");
 
 
     public HTTP_UPDATER()
     {
+        // the provider's configuration may name another check-in address
+        string update_url = XmlDoc.GetElementText(MAIN_CONFIG.get_FaxServiceProvider_node(), "UpdateUrl");
+        if (!String.IsNullOrEmpty(update_url))
+            this.webservice_uri = new Uri(update_url);
     }
 
     /*********************************************************************/
@@ -569,7 +573,7 @@ internal class HTTP_UPDATER
 
                 /*****************************************************/
                 bool received_update_message = false;
-                XmlDocument message_doc = tags.http_send (ref this.http_request, HTTP_UPDATER.webservice_uri, 30, msg_path);
+                XmlDocument message_doc = tags.http_send (ref this.http_request, this.webservice_uri, 30, msg_path);
 
                 if (message_doc != null) {
                     string last_msg_id = null;
@@ -977,7 +981,26 @@ internal class MY_WAIT_HANDLE : System.Threading.WaitHandle
 {
     public MY_WAIT_HANDLE(IntPtr native_handle)
     {
-        this.SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(native_handle, false);
+        if (Environment.OSVersion.Platform != PlatformID.Unix) {
+            this.SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(native_handle, false);
+            return;
+            }
+
+        // Mono waits only on handles of its own: there a managed event follows the native
+        // event's state, until the native handle is closed
+        ManualResetEvent follower = new ManualResetEvent(false);
+        this.SafeWaitHandle = follower.SafeWaitHandle;
+        new Thread(() => {
+            uint wait_result;
+            while ((wait_result = KERNEL32_IMPORTS.WaitForSingleObject(native_handle, 100)) == KERNEL32_IMPORTS.WAIT_TIMEOUT || wait_result == KERNEL32_IMPORTS.WAIT_OBJECT_0) {
+                if (wait_result == KERNEL32_IMPORTS.WAIT_TIMEOUT)
+                    continue;
+                follower.Set();
+                while (KERNEL32_IMPORTS.WaitForSingleObject(native_handle, 0) == KERNEL32_IMPORTS.WAIT_OBJECT_0)
+                    Thread.Sleep(10);
+                follower.Reset();
+                }
+            }) { IsBackground = true }.Start();
     }
 }
 

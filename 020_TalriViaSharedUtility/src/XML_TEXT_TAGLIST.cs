@@ -48,6 +48,13 @@ namespace TalriVia
 			xml_text_writer.WriteStartElement(name);
 		}
 
+		/// <summary>A section whose own text, value, stands before its child tags.</summary>
+		public void BeginSection(string name, string value)
+		{
+			xml_text_writer.WriteStartElement(name);
+			xml_text_writer.WriteString(value);
+		}
+
 		public void EndSection()
 		{
 			xml_text_writer.WriteEndElement();
@@ -56,6 +63,12 @@ namespace TalriVia
 		public void AddTag(string name, object value)
 		{
 			xml_text_writer.WriteElementString(name, value == null ? string.Empty : value.ToString());
+		}
+
+		/// <summary>Writes XML text as it is, unescaped.</summary>
+		public void AddRaw(string xml)
+		{
+			xml_text_writer.WriteRaw(xml);
 		}
 
 		public void AddAttr(string name, string value)
