@@ -1,8 +1,8 @@
 // Start of the host example (see FSP_HOST): runs the CAS server stand-in where the provider's
 // own configuration (Global.xml / NSDesktopService.xml beside this program) points, then drives
-// the provider as the Windows fax service would: startup, device config change, a send followed
-// to its end, a send aborted while the server works on it, the receive of a fax placed on the
-// server, and shutdown. Every UpdateFaxJob call is printed.
+// the provider as the Windows fax service would: startup, device config change, a line for the
+// provider's log, a send followed to its end, a send aborted while the server works on it, the
+// receive of a fax placed on the server, and shutdown. Every UpdateFaxJob call is printed.
 //   NetSatHost.exe [fax.tif [number]]     (without a file, a one-page fax is drawn)
 using System;
 using System.Drawing;
@@ -43,6 +43,7 @@ namespace TalriVia.NetSatHost
 					return 1;
 				}
 				Console.WriteLine("Started: {0} device(s), {1}", host.device_count, host.device_name);
+				host.log_write("NetSatHost: the fax service has started the provider");
 				host.device_config_change(1, 1);
 
 				Console.WriteLine("Send " + fax + " to " + number);
