@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
-using Jalveria.aud2k.FBUtils;
 
 namespace TalriVia {
 	//

@@ -1,5 +1,4 @@
 using System.Xml;
-using FBUtils;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 

@@ -9,7 +9,9 @@ namespace TalriVia {
 		NotLoaded	= 0,
 		Loaded		= 1,
 		Loading		= 2,
-		Unloading	= 3
+		Unloading	= 3,
+		// the server is in memory but its log does not tell (yet) how far it is
+		Running		= 4
 	};
 	internal delegate void ServerOutputDelegate(LOADER_MODULE_INTERFACE lmi,
 												uint message_type,

@@ -37,6 +37,16 @@ namespace TalriVia
 		public static extern bool SetEvent(IntPtr handle);
 
 		[DllImport("kernel32.dll", SetLastError = true)]
+		public static extern bool ResetEvent(IntPtr handle);
+
+		public const uint INFINITE = 0xFFFFFFFF;
+		public const uint WAIT_OBJECT_0 = 0;
+		public const uint WAIT_TIMEOUT = 0x102;
+
+		[DllImport("kernel32.dll", SetLastError = true)]
+		public static extern uint WaitForSingleObject(IntPtr handle, uint milliseconds);
+
+		[DllImport("kernel32.dll", SetLastError = true)]
 		public static extern bool CloseHandle(IntPtr handle);
 
 		[DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "CreateMutexW")]
