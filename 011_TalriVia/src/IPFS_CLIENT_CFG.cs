@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Threading;
 using System.Xml;
-using Utils;
-using Catalyst.Enums;
 
 #endregion
 
@@ -68,7 +66,7 @@ public class IPFS_CLIENT_CFG
                 return err;
                 }
 
-        HTTP_TEXT_TAGLIST.log_http_stats = IPFS_CORE.xml_node_bool (ipfs_cfg_node, "LogHttp", false);
+        IPFS_CORE.log_http_stats = IPFS_CORE.xml_node_bool (ipfs_cfg_node, "LogHttp", false);
 
         // Blank LoginUrl entries are skipped and the rest are upper-cased, so later checks such as
         // ".ASPX" must compare in upper case.
@@ -132,8 +130,8 @@ public class IPFS_CLIENT_CFG
 
         IPFS_CORE.set_ConnectionLimit (client_node, 64);
         IPFS_CORE.set_UseNagleAlgorithm (client_node, false);
-        IPFS_CORE.TrustAllCertificates = client_node;
-        IPFS_CORE.UseLocalProxy        = client_node;
+        IPFS_CORE.set_TrustAllCertificates (client_node);
+        IPFS_CORE.set_UseLocalProxy        (client_node);
         }
 
     if (err_list.Count > 0)
@@ -220,7 +218,7 @@ internal class HOST_CONNECTION : IDisposable
             <IPFS_CLIENT_SESSION>       send_to_host_list = new PRIORITIZED_EXPORT<IPFS_CLIENT_SESSION> ();
     public readonly Dictionary
         <string, IPFS_CLIENT_SESSION>   session_list     = new Dictionary <string, IPFS_CLIENT_SESSION> (StringComparer.Ordinal);
-    public IPFS_THREAD                  thread;
+    public HTTP_THREAD                  thread;
     public readonly LinkedListNode
         <HOST_CONNECTION>               node;
     public readonly string              multi_connection_client_instance;

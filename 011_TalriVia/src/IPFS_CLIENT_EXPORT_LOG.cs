@@ -2,8 +2,6 @@
 
 using System;
 using System.Xml;
-using Utils;
-using Catalyst.Enums;
 
 #endregion
 

@@ -2,8 +2,6 @@
 
 using System;
 using System.Xml;
-using Utils;
-using Catalyst.Enums;
 
 #endregion
 
@@ -80,7 +78,7 @@ internal static IPFS_ACTIVITY_LOG open_client_log (XmlNode ipfs_cfg_node)
     string log_level = IPFS_CORE.xml_node_str (ipfs_cfg_node, "LogLevel", Utils.LogLevels.Normal.ToString());
     // This repeats the LogHttp setting that set_config also writes; whichever runs later decides
     // the value.
-    HTTP_TEXT_TAGLIST.log_http_stats = IPFS_CORE.xml_node_bool (ipfs_cfg_node, "LogHttp", false);
+    IPFS_CORE.log_http_stats = IPFS_CORE.xml_node_bool (ipfs_cfg_node, "LogHttp", false);
     return open_log_server_log (ipfs_cfg_node, log_level);
     }
 

@@ -3,8 +3,6 @@
 using System;
 using System.Threading;
 using System.Xml;
-using Utils;
-using Catalyst.Enums;
 
 #endregion
 
@@ -57,7 +55,7 @@ internal struct RECEIVE_START
     public bool delay_before_retry()
         {
         bool    reset = false;
-        int     ms = 1850 - started_to.elapsed_ticks;
+        int     ms = 1850 - started_to.get_elapsed_ticks ();
 
         if (ms <= 0)
             ms = 1;
@@ -259,7 +257,7 @@ private int get_export_priority_elapsed_ticks ()
     if (send_first_write_ack_to_remote)
         return Int32.MinValue;
 
-    int ticks = export_last_ticks.elapsed_ticks;
+    int ticks = export_last_ticks.get_elapsed_ticks ();
 
     if (acceleration_state != ACCELERATION_STATE.CruiseMode)
         {

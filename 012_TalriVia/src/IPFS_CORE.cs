@@ -141,6 +141,7 @@ public class IPFS_CORE
   
   public static readonly System.Text.Encoding utf8_without_bom = new System.Text.UTF8Encoding(false) ;
   public static readonly string NewLine = System.Environment.NewLine;
+  public static bool log_http_stats ;   // LogHttp: log the statistics of the HTTP exchanges
   public static readonly string NewLineDouble = System.Environment.NewLine + System.Environment.NewLine;
 
   static UInt16 next_id_num = 0 ;

@@ -21,6 +21,15 @@ namespace TalriVia
         ACTION_EVENT = 0x00000020,          // an async event needs to be handled
         ACCELERATION_DONE = 0x00000040,     // no more acceleration is possible
         DOWNSHIFT = 0x00000080,             // we are switching back to TCP (and it is OK to do so)
+        SYNC_XMLBC_RECV = 0x00000100,       // the receive buffer went from empty to holding data
+
+        // The names IPFS_CLIENT_SESSION.io_notification gives these notifications:
+        READ_RX_WINDOW = OUT_BUF,           // new bytes to send: the remote's window is to be read
+        WRITE_RX_WINDOW = OUT_BUF,
+        READ_RX_BUFFER = IN_BUF,            // the reader freed receive buffer space: tell the remote
+        WRITE_CONTINUE = WRITE,
+        REMOTE_CLOSE = DELAYED_CLOSE,
+        DETECTED_DOWNSHIFT = DOWNSHIFT,
     }
 
     public enum IPFS_SESSION_STATE
@@ -35,5 +44,17 @@ namespace TalriVia
         Connected,
         StartClose,
         Closed,
+
+        // The names IPFS_CLIENT_SESSION gives these states:
+        NOT_OPENED = StartOutboundConnect,  // the send request is still to go
+        RECEIPT_PENDING = StartInboundConnect, // the receive request is still to be answered
+        Closing = StartClose,
+    }
+
+    // The close status IPFS_CLIENT_SESSION.close_session sends (IPFS_SESSION.OC_STAT_*):
+    internal static class OPEN_CLOSE_STATUS
+    {
+        public const uint NONE = IPFS_SESSION.OC_STAT_NO_ERROR;
+        public const uint FLUSH_TIMEOUT = IPFS_SESSION.OC_STAT_FAST_CLOSE;  // no more waiting for the remote to read
     }
 }

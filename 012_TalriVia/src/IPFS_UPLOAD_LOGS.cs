@@ -9,5 +9,6 @@ namespace TalriVia
         Never = 0,
         AfterErrors,
         AfterAllSessions,
+        Unknown = Uninitialized,
     }
 }

@@ -77,6 +77,10 @@ public abstract class IPFS_SESSION
         Off,
         UpdateOnImport,
         UpdateOnExport,
+        // The names IPFS_CLIENT_SESSION gives these: a send session accelerates until its first
+        // stream export; after that it is in cruise mode.
+        SessionStartup = UpdateOnExport,
+        CruiseMode = Off,
     }
     internal ACCELERATION_STATE acceleration_state;
     private int downshift_counter;
@@ -333,7 +337,7 @@ public abstract class IPFS_SESSION
         return result;
     }
 
-    internal int export_xml_data_and_receive_freed(XmlTextWriter tw,IPFS_XMLBIN_SEND ipfs_xmlbs,ref IPFS_SESSION_IO after_lock_flags_ntf)
+    internal int export_xml_data_and_receive_freed(XmlTextWriter tw,XMLBIN_SEND ipfs_xmlbs,ref IPFS_SESSION_IO after_lock_flags_ntf)
     {
         if(_session_state != IPFS_SESSION_STATE.Connected
         && _session_state != IPFS_SESSION_STATE.StartClose)

@@ -14,6 +14,9 @@ namespace TalriVia.LogServices
         Xml = 02,
         Binary = 03,
         Json = 04,
-        Html = 05
+        Html = 05,
+
+        // The names the IPFS parts use:
+        none = None, text = Text, xml = Xml
     };
 }

@@ -21,6 +21,7 @@ namespace TalriVia
 		HTTP_SERVER_MSGS = 3,
 		IPFS_CLIENT_DLL = 4,
 		VOICE = 5,
+		GEN_FTD = 6,
 	}
 
 	/// <summary>
