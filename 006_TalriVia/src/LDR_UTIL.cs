@@ -25,7 +25,7 @@ namespace TalriVia
             try
             {
                 GLOBAL_LOAD_STATE global_state = new GLOBAL_LOAD_STATE(get_global_xml_dir());
-                if (global_state.set_state() == null && global_state.load_state != GLOBAL_LOAD_STATE.LOAD_STATE.Running)
+                if (global_state.set_state() == null && global_state.load_state != GLOBAL_LOAD_STATE.LOAD_STATE.Loaded)
                     return get_specific_loader_error(Program.fsu.cfg_fsp_xml_filename) != null;
             }
             catch
@@ -43,7 +43,7 @@ namespace TalriVia
                     // until a read error or Completed or Running.
                     for (int retry = max_seconds * 2; retry >= 0; retry--)
                     {
-                        if (global_state.set_state() != null || global_state.load_state == GLOBAL_LOAD_STATE.LOAD_STATE.Completed || global_state.load_state == GLOBAL_LOAD_STATE.LOAD_STATE.Running)
+                        if (global_state.set_state() != null || global_state.load_state == GLOBAL_LOAD_STATE.LOAD_STATE.PartiallyLoaded || global_state.load_state == GLOBAL_LOAD_STATE.LOAD_STATE.Loaded)
                             break;
                         Thread.Sleep( 500 );
                         Application.DoEvents();

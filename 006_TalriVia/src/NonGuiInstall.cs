@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using Setup_utils;
 using System.Threading;
 using System.Windows.Forms;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Setup_utils;
 using System.IO;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
@@ -9,7 +8,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Xml;
-using SIPUserControl;
+using static TalriVia.SIPUserControl;
 using System.Security.Principal;
 using System.Security.AccessControl;
 using System.Resources;
@@ -104,7 +103,7 @@ namespace TalriVia
                 if (XmlDoc.GetElementInt(fsu.cfg.fsp_node, "Interface", -1) == 0)
                     setup_mode = SETUP_MODE.NetSat;  // No Installation / No Configureation
                 else
-                    setup_mode = get_reg_str(Registry.LocalMachine, FAXSVC_UTILS.get_HKLM_reg_root(), "ClientInstalled", "0") == "0" ? SETUP_MODE.PortServer : SETUP_MODE.IPFax;
+                    setup_mode = get_reg_str(Registry.LocalMachine, FAXSVC_UTILS.get_HKLM_reg_root(), "ClientInstalled", "0") != "0" ? SETUP_MODE.PortServer : SETUP_MODE.IPFax;
 
                 if (setup_mode != SETUP_MODE.NetSat)
                     CASFAX.cas_instance = CASFAX.Open(0, string.Empty, 0);	/* No passcoding */

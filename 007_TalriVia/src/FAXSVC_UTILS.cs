@@ -674,7 +674,8 @@ namespace TalriVia
                 }
                 finally
                 {
-                    if (fax_server != null)
+                    // A FaxServer that is no COM object (the stand-in off Windows) has nothing to release.
+                    if (fax_server != null && Marshal.IsComObject(fax_server))
                     {
                         Marshal.ReleaseComObject(fax_server);
                     }
@@ -700,7 +701,7 @@ namespace TalriVia
                 catch (Exception fx) { Trace.WriteLine(fx.ToString()); }
                 finally
                 {
-                    if (fax_server != null)
+                    if (fax_server != null && Marshal.IsComObject(fax_server))
                     {
                         Marshal.ReleaseComObject(fax_server);
                     }
@@ -735,7 +736,7 @@ namespace TalriVia
                 }
                 finally
                 {
-                    if (fax_server != null)
+                    if (fax_server != null && Marshal.IsComObject(fax_server))
                     {
                         Marshal.ReleaseComObject(fax_server);
                     }

@@ -1,7 +1,7 @@
 // Stand-in for the NetSat CAS fax server that the NetSat fax service provider (016 NETSAT_FAX)
 // talks to over HTTP, on 127.0.0.1. A POST to an .asp path (casxml.asp) carries one CAS TAGLIST
-// function: SEND_MESSAGE, GET_Q_ENTRIES_INFO, BUILD_FAX_IMAGE_FUNCTION, DELETE_MESSAGE or
-// ABORT_MESSAGE_FUNCTION; MIMEService.api takes the multipart upload of a fax to send and answers
+// function: SEND_MESSAGE, GET_Q_ENTRIES_INFO, BUILD_FAX_IMAGE_FUNCTION, DELETE_MESSAGE,
+// ABORT_MESSAGE_FUNCTION or GET_USERS_INFO (FaxServiceConfig's account test); MIMEService.api takes the multipart upload of a fax to send and answers
 // with a redirect whose query holds the status. The server has no phone line: a fax it is sent
 // waits in <folder>/queue, is "transmitted" over the next status queries of its handle (dialing,
 // sending, completed) and then kept in <folder>/sent/<handle>.tif. A TIFF placed in
@@ -138,6 +138,9 @@ namespace TalriVia.NetSatHost
 							m.aborted = true;
 						else
 							status_num = STATUS_NOT_FOUND;
+						break;
+					case "GET_USERS_INFO":
+						add(rtl, "USER_NAME", first_text(tl, "USER_NAME"));
 						break;
 					default:
 						status_num = STATUS_BAD_REQUEST;
