@@ -574,6 +574,10 @@ namespace TalriVia
 
         private void TopTitlePanel_Resize(object sender, EventArgs e)
         {
+            // The form's scaling in InitializeComponent can resize the panel before the banner
+            // is assigned; the constructor calls this again once it is.
+            if (BannerPictureBox.Image == null)
+                return;
             var w = BannerPictureBox.Image.Width;
             // Right-aligns the banner with the same margin as BoldTopLabel.Left. For example, with
             // Right 686, width 25 and margin 19, Left is 642.
