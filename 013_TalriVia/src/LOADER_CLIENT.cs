@@ -136,7 +136,7 @@ namespace TalriVia
       {
          XmlDocument xml_doc = null;
 
-         bool isInMemory = false;
+         bool isInMemory = is_server_in_memory();
 
          // Step 1: Read the info from the log the server wrote last time it has run:
          try

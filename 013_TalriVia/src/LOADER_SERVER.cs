@@ -128,9 +128,9 @@ namespace TalriVia
                if (for_reading && !File.Exists(log_full_name))
                   return null;
 
-               fs = for_reading
-                  ? new FileStream(log_full_name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)
-                  : new FileStream(log_full_name, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
+               // Opened for writing in both cases: under Mono a lock needs it.
+               fs = new FileStream(log_full_name, for_reading ? FileMode.Open : FileMode.OpenOrCreate,
+                                   FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
                fs.Lock(0, 1);
                return fs;
             }

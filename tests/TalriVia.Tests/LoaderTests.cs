@@ -43,14 +43,19 @@ namespace TalriVia.Tests
 			XmlNode failed;
 
 			Assert.Null(client.load_server_exe(""));
-			Assert.Equal(LOADER_SERVER_STATE.Loaded, wait_for(cfg, LOADER_SERVER_STATE.Loaded, out in_memory, out failed));
-			Assert.True(in_memory);
-			Assert.Null(failed);
-			string output = client.get_server_module_info().SelectSingleNode("ModuleInfo/Module/Output").InnerText;
-			Assert.Contains("IPFS fax client", output);
-			Assert.Contains("Loaded", output);
-
-			client.signal_server_to_unload();
+			try
+			{
+				Assert.Equal(LOADER_SERVER_STATE.Loaded, wait_for(cfg, LOADER_SERVER_STATE.Loaded, out in_memory, out failed));
+				Assert.True(in_memory);
+				Assert.Null(failed);
+				string output = client.get_server_module_info().SelectSingleNode("ModuleInfo/Module/Output").InnerText;
+				Assert.Contains("IPFS fax client", output);
+				Assert.Contains("Loaded", output);
+			}
+			finally
+			{
+				client.signal_server_to_unload();
+			}
 			for (int i = 0; i < 300 && client.is_server_in_memory(); i++)
 				Thread.Sleep(100);
 			Assert.False(client.is_server_in_memory());
