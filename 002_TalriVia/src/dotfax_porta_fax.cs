@@ -17,7 +17,7 @@ namespace TalriVia
     internal bool doing_uninit;
     internal bool use_diversion_as_dnis;
     internal bool use_to_as_dnis;
-    private DOTFAX_START_RECEIVE_PORT_CALLBACK start_receive_port_callback = null;
+    internal DOTFAX_START_RECEIVE_PORT_CALLBACK start_receive_port_callback = null;
     private DOTFAX_DEBUG_CALLBACK global_debug_callback = null;
     internal DOTFAX_AUTHENTICATION_CALLBACK authentication_callback = null;
 
@@ -73,38 +73,38 @@ namespace TalriVia
 
 
     /// <summary>
-    /// Each page format is tested bit by bit on the 16-bit value; unknown bits are dropped rather
+    /// Each page format is tested bit by bit; unknown bits are dropped rather
     /// than passed through.
     /// </summary>
     internal IMAGE_TYPES fax_comm_to_porta_fax_image_types(FAX_IMAGE_TYPES image_types)
     {
       IMAGE_TYPES porta_types = 0;
 
-      if (((UInt16)image_types & (UInt16)FAX_IMAGE_TYPES.FAX_US_LETTER) != 0)
+      if ((image_types & FAX_IMAGE_TYPES.FAX_US_LETTER) != 0)
         porta_types |= IMAGE_TYPES.IMAGE_US_LETTER;
-      if (((UInt16)image_types & (UInt16)FAX_IMAGE_TYPES.FAX_US_LEGAL) != 0)
+      if ((image_types & FAX_IMAGE_TYPES.FAX_US_LEGAL) != 0)
         porta_types |= IMAGE_TYPES.IMAGE_US_LEGAL;
-      if (((UInt16)image_types & (UInt16)FAX_IMAGE_TYPES.FAX_A4) != 0)
+      if ((image_types & FAX_IMAGE_TYPES.FAX_A4) != 0)
         porta_types |= IMAGE_TYPES.IMAGE_A4;
-      if (((UInt16)image_types & (UInt16)FAX_IMAGE_TYPES.FAX_US_LETTER_VERT_RES) != 0)
+      if ((image_types & FAX_IMAGE_TYPES.FAX_US_LETTER_VERT_RES) != 0)
         porta_types |= IMAGE_TYPES.IMAGE_US_LETTER_VERT_RES;
-      if (((UInt16)image_types & (UInt16)FAX_IMAGE_TYPES.FAX_US_LEGAL_VERT_RES) != 0)
+      if ((image_types & FAX_IMAGE_TYPES.FAX_US_LEGAL_VERT_RES) != 0)
         porta_types |= IMAGE_TYPES.IMAGE_US_LEGAL_VERT_RES;
-      if (((UInt16)image_types & (UInt16)FAX_IMAGE_TYPES.FAX_A4_VERT_RES) != 0)
+      if ((image_types & FAX_IMAGE_TYPES.FAX_A4_VERT_RES) != 0)
         porta_types |= IMAGE_TYPES.IMAGE_A4_VERT_RES;
-      if (((UInt16)image_types & (UInt16)FAX_IMAGE_TYPES.FAX_US_LETTER_HI_VERT_RES) != 0)
+      if ((image_types & FAX_IMAGE_TYPES.FAX_US_LETTER_HI_VERT_RES) != 0)
         porta_types |= IMAGE_TYPES.IMAGE_US_LETTER_HI_VERT_RES;
-      if (((UInt16)image_types & (UInt16)FAX_IMAGE_TYPES.FAX_US_LEGAL_HI_VERT_RES) != 0)
+      if ((image_types & FAX_IMAGE_TYPES.FAX_US_LEGAL_HI_VERT_RES) != 0)
         porta_types |= IMAGE_TYPES.IMAGE_US_LEGAL_HI_VERT_RES;
-      if (((UInt16)image_types & (UInt16)FAX_IMAGE_TYPES.FAX_A4_HI_VERT_RES) != 0)
+      if ((image_types & FAX_IMAGE_TYPES.FAX_A4_HI_VERT_RES) != 0)
         porta_types |= IMAGE_TYPES.IMAGE_A4_HI_VERT_RES;
-      if (((UInt16)image_types & (UInt16)FAX_IMAGE_TYPES.FAX_US_LETTER_MONO) != 0)
+      if ((image_types & FAX_IMAGE_TYPES.FAX_US_LETTER_MONO) != 0)
         porta_types |= IMAGE_TYPES.IMAGE_US_LETTER_MONO;
-      if (((UInt16)image_types & (UInt16)FAX_IMAGE_TYPES.FAX_US_LEGAL_MONO) != 0)
+      if ((image_types & FAX_IMAGE_TYPES.FAX_US_LEGAL_MONO) != 0)
         porta_types |= IMAGE_TYPES.IMAGE_US_LEGAL_MONO;
-      if (((UInt16)image_types & (UInt16)FAX_IMAGE_TYPES.FAX_A4_MONO) != 0)
+      if ((image_types & FAX_IMAGE_TYPES.FAX_A4_MONO) != 0)
         porta_types |= IMAGE_TYPES.IMAGE_A4_MONO;
-      if (((UInt16)image_types & (UInt16)FAX_IMAGE_TYPES.FAX_COLOR) != 0)
+      if ((image_types & FAX_IMAGE_TYPES.FAX_COLOR) != 0)
         porta_types |= IMAGE_TYPES.IMAGE_COLOR;
       
       return porta_types;

@@ -2,8 +2,6 @@ using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using IPFSClient;
-using IPFSCore;
 
 namespace TalriVia
 {
@@ -422,7 +420,7 @@ namespace TalriVia
                         if ( amount_to_write > buffer_size )
                             amount_to_write = buffer_size;
 
-                        Marshal.Copy(receive_data, receive_data_index, new IntPtr(buffer_ptr.ToInt32() + index), amount_to_write);
+                        Marshal.Copy(receive_data, receive_data_index, IntPtr.Add(buffer_ptr, index), amount_to_write);
                         // The chunk is released once it has been fully consumed, which makes the
                         // next iteration fetch another one.
                         if ( ( receive_data_index += amount_to_write ) >= receive_data.Length )

@@ -1,9 +1,3 @@
-using fax_comm;
-using porta_fax_dotnet;
-
-using DotFax;
-using fb_enums;
-
 namespace TalriVia
 {
   //////////////////////////////////////////////////////////////////////////////

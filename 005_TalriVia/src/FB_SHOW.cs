@@ -32,6 +32,10 @@ public enum SHOW_TYPE_AND_MODE : uint
 											 	 * display is seconds since start_tick_count. */ 
 
 	SHOW_RING3_WAIT_OUTPUT_MASK		= 1 << 6,	/* Not directly supported in C#. */
+
+	/* The plug-in's names. */
+	TO_NOTHING						= SHOW_OUTPUT_TYPE_NONE,
+	TO_FILE_AND_TO_RING3			= SHOW_OUTPUT_TYPE_FILE | SHOW_RING3_WAIT_OUTPUT_MASK,
 }
 
 public class SHOW {

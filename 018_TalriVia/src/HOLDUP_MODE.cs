@@ -10,5 +10,7 @@ namespace TalriVia
         FIRST_CALL_RELEASE_HOLDUP = 2,
         FIRST_CALL_NO_T38_RELEASE_HOLDUP = 3,
         HOST_AUDIO_RELEASE_HOLDUP = 4,
+        // Answering a fax call: release it into T.38.
+        RECEIVE = T38_RELEASE_HOLDUP,
     }
 }

@@ -17,6 +17,8 @@ namespace TalriVia
         TSI = 0x42,
         NSS = 0x22,
         SUB = 0xc2,
+        // The DotFax session's name for the subaddress frame.
+        CSA = SUB,
         PWD = 0xa2,
         CTC = 0x12,
         /// <summary>
