@@ -1,0 +1,303 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Threading;
+using BitMiracle.LibTiff.Classic;
+using Xunit;
+
+namespace TalriVia.Tests
+{
+	/// <summary>
+	/// DotFax over the PortaFax engine stand-in (stubs/native/porta_fax_linux.c), set up and driven
+	/// as 023's FAX_CONNECTION_TEST does. DOTFAX_COMMUNICATOR is static, so each test inits and
+	/// uninits it.
+	/// </summary>
+	public class DotFaxTests : IDisposable
+	{
+		// The stand-in's remote fax machine, reached in the library the engine is loaded from.
+		delegate int REMOTE_START(string ip, int port, string store_dir, string csid);
+		delegate void REMOTE_STOP();
+		delegate int REMOTE_OFFER(string engine_address, string tiff_path, string to, string from);
+		delegate int REMOTE_OFFER_RESULT();
+		static readonly REMOTE_START porta_fax_remote_start = remote<REMOTE_START>("porta_fax_remote_start");
+		static readonly REMOTE_STOP porta_fax_remote_stop = remote<REMOTE_STOP>("porta_fax_remote_stop");
+		static readonly REMOTE_OFFER porta_fax_remote_offer = remote<REMOTE_OFFER>("porta_fax_remote_offer");
+		static readonly REMOTE_OFFER_RESULT porta_fax_remote_offer_result = remote<REMOTE_OFFER_RESULT>("porta_fax_remote_offer_result");
+
+		[DllImport("libdl.so.2")] static extern IntPtr dlopen(string file_name, int flags);
+		[DllImport("libdl.so.2")] static extern IntPtr dlsym(IntPtr handle, string name);
+
+		static T remote<T>(string name)
+		{
+			IntPtr library = dlopen(Path.Combine(FB_PATH.fb_utils_dir_name, "libporta_fax_linux.so"), 2);
+			return (T)(object)Marshal.GetDelegateForFunctionPointer(dlsym(library, name), typeof(T));
+		}
+
+		const string REMOTE_CSID = "5550100 REMOTE";
+		static readonly byte[] REMOTE_NSF = { 0xB5, 0x00, 0x51, (byte)'S', (byte)'T', (byte)'A', (byte)'N', (byte)'D', (byte)'-', (byte)'I', (byte)'N' };
+		static readonly byte[] REMOTE_DIS = { 0x00, 0xCE, 0xF4, 0x80, 0x80, 0x81, 0x80, 0x80 };
+
+		string dir = Path.Combine(Path.GetTempPath(), "dotfax_" + Guid.NewGuid().ToString("N"));
+		int remote_port, engine_port;
+
+		public DotFaxTests()
+		{
+			Directory.CreateDirectory(dir);
+			remote_port = porta_fax_remote_start("127.0.0.1", 0, dir, REMOTE_CSID);
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			engine_port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+		}
+
+		public void Dispose()
+		{
+			ManualResetEvent done = new ManualResetEvent(false);
+			DOTFAX_COMMUNICATOR.uninit(s => { }, e => done.Set());
+			done.WaitOne(20000);
+			porta_fax_remote_stop();
+			Directory.Delete(dir, true);
+		}
+
+		/// <summary>FAX_CONNECTION_TEST's settings, with the SIP remote at the stand-in remote.</summary>
+		void init(uint send_device_count, uint receive_device_count)
+		{
+			DOTFAX_COMMUNICATOR_SETTINGS dc_settings = new DOTFAX_COMMUNICATOR_SETTINGS();
+			dc_settings.load_and_use_direct_drivers = true;
+			dc_settings.use_porta_fax = true;
+			PORTA_FAX_CONFIG pf_config = new PORTA_FAX_CONFIG();
+			pf_config.config_unmanaged.send_device_count = send_device_count;
+			pf_config.config_unmanaged.receive_device_count = receive_device_count;
+			pf_config.config_unmanaged.audio_read_buffer_size = 0;
+			pf_config.config_unmanaged.allowed_image_types = IMAGE_TYPES.AT_1D | IMAGE_TYPES.AT_1D_2D | IMAGE_TYPES.AT_2D | IMAGE_TYPES.AT_2D_2 | IMAGE_TYPES.AT_2D_4 | IMAGE_TYPES.AT_RAW_200_100;
+			pf_config.config_unmanaged.sip_port_number = (uint)engine_port;
+			pf_config.config_unmanaged.local_ip_address_str = "127.0.0.1";
+			PORTA_FAX_SIP_REMOTE sip_remote = new PORTA_FAX_SIP_REMOTE();
+			sip_remote.ip_address_str = "127.0.0.1:" + remote_port;
+			pf_config.sip_remotes_array = new PORTA_FAX_SIP_REMOTE[] { sip_remote };
+			dc_settings.porta_fax_config = pf_config;
+			byte[] tone = new byte[160];
+			PORTA_FAX_INIT_PARAMS pf_init_params = new PORTA_FAX_INIT_PARAMS(tone, tone, tone, tone, tone, tone, tone, tone, tone);
+
+			FB_ERROR init_error = new FB_ERROR("no answer");
+			ManualResetEvent done = new ManualResetEvent(false);
+			DOTFAX_COMMUNICATOR.init(s => { }, e => { init_error = e; done.Set(); }, dc_settings, pf_init_params, s => { }, null);
+			Assert.True(done.WaitOne(20000));
+			Assert.Null(init_error);
+		}
+
+		/// <summary>A fax TIFF: 1728-pel pages in T.4 1D, each page its own pattern of lines.</summary>
+		static string make_tiff(string path, int page_count)
+		{
+			using (Tiff tiff = Tiff.Open(path, "w"))
+			{
+				for (int page = 0; page < page_count; page++)
+				{
+					const int rows = 120;
+					tiff.SetField(TiffTag.IMAGEWIDTH, 1728);
+					tiff.SetField(TiffTag.IMAGELENGTH, rows);
+					tiff.SetField(TiffTag.BITSPERSAMPLE, 1);
+					tiff.SetField(TiffTag.SAMPLESPERPIXEL, 1);
+					tiff.SetField(TiffTag.COMPRESSION, Compression.CCITTFAX3);
+					tiff.SetField(TiffTag.GROUP3OPTIONS, 0);
+					tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISWHITE);
+					tiff.SetField(TiffTag.ROWSPERSTRIP, rows);
+					tiff.SetField(TiffTag.XRESOLUTION, 204.0);
+					tiff.SetField(TiffTag.YRESOLUTION, 98.0);
+					tiff.SetField(TiffTag.RESOLUTIONUNIT, ResUnit.INCH);
+					tiff.SetField(TiffTag.SUBFILETYPE, FileType.PAGE);
+					tiff.SetField(TiffTag.PAGENUMBER, page, page_count);
+					byte[] line = new byte[1728 / 8];
+					for (int row = 0; row < rows; row++)
+					{
+						for (int i = 0; i < line.Length; i++)
+							line[i] = (byte)(((row / (4 + page)) + i / (3 + 2 * page)) % 3 == 0 ? 0xFF : 0x00);
+						tiff.WriteScanline(line, row);
+					}
+					tiff.WriteDirectory();
+				}
+			}
+			return path;
+		}
+
+		/// <summary>Each page's coded data, its strips joined.</summary>
+		static List<byte[]> read_pages(string path)
+		{
+			List<byte[]> pages = new List<byte[]>();
+			using (Tiff tiff = Tiff.Open(path, "r"))
+			{
+				do
+				{
+					MemoryStream ms = new MemoryStream();
+					for (int strip = 0; strip < tiff.NumberOfStrips(); strip++)
+					{
+						byte[] buffer = new byte[tiff.RawStripSize(strip)];
+						int n = tiff.ReadRawStrip(strip, buffer, 0, buffer.Length);
+						ms.Write(buffer, 0, n);
+					}
+					pages.Add(ms.ToArray());
+				}
+				while (tiff.ReadDirectory());
+			}
+			return pages;
+		}
+
+		/// <summary>
+		/// Sends a TIFF through DOTFAX_COMMUNICATOR as FAX_CONNECTION_TEST's SEND_FAX does: start
+		/// on the available-send-ports callback, page types from the page's compression with ISG,
+		/// page data as the file's coded bytes. Returns the port's error and DOTFAX_PORT as the
+		/// fax done callback finds them.
+		/// </summary>
+		FB_ERROR send(string tiff_path, string dial_number, out DOTFAX_PORT dotfax_port)
+		{
+			List<byte[]> pages = read_pages(tiff_path);
+			int page_index = -1, page_offset = 0;
+			DOTFAX_COMMUNICATOR_PORT send_port_used = null;
+			DOTFAX_PORT done_dotfax_port = null;
+			FB_ERROR done_fb_error = null;
+			ManualResetEvent done = new ManualResetEvent(false);
+
+			DOTFAX_COMMUNICATOR.set_send_receive_ready(null, () =>
+			{
+				if (send_port_used != null)
+					return;
+				DOTFAX_START_SEND_PORT dc_send_info = new DOTFAX_START_SEND_PORT();
+				dc_send_info.dial_number = dial_number;
+				dc_send_info.local_csid = "5551999 LOCAL";
+				dc_send_info.allowed_transfer_types = FAX_TRANSFER_TYPES.SEND_RECEIVE | FAX_TRANSFER_TYPES.USE_T30_ECM | FAX_TRANSFER_TYPES.ISG;
+				dc_send_info.allowed_image_types = FAX_IMAGE_TYPES.AT_1D | FAX_IMAGE_TYPES.AT_1D_2D | FAX_IMAGE_TYPES.AT_2D | FAX_IMAGE_TYPES.AT_RAW_200_100 | FAX_IMAGE_TYPES.ISG;
+				DOTFAX_COMMUNICATOR.start_send(null, dc_send_info,
+					(port, bits) => { },
+					port => { done_fb_error = port.fb_error; done_dotfax_port = port.dotfax_port; done.Set(); },
+					(port, str) => { },
+					(DOTFAX_COMMUNICATOR_PORT port, out FAX_IMAGE_TYPES header_image_types, out FAX_IMAGE_TYPES page_image_types) =>
+					{
+						header_image_types = 0;
+						page_image_types = FAX_IMAGE_TYPES.AT_1D | FAX_IMAGE_TYPES.ISG;
+						page_offset = 0;
+						return ++page_index < pages.Count;
+					},
+					null,
+					(port, buffer) =>
+					{
+						int n = Math.Min(buffer.Length, pages[page_index].Length - page_offset);
+						Array.Copy(pages[page_index], page_offset, buffer, 0, n);
+						page_offset += n;
+						return (uint)n;
+					},
+					out send_port_used);
+			});
+			Assert.True(done.WaitOne(30000), "the send never ended");
+			dotfax_port = done_dotfax_port;
+			return done_fb_error;
+		}
+
+		[Fact]
+		public void A_two_page_tiff_sent_comes_back_page_for_page_and_the_remote_frames_are_captured()
+		{
+			init(1, 0);
+			string sent = make_tiff(Path.Combine(dir, "sent.tif"), 2);
+
+			DOTFAX_PORT dotfax_port;
+			FB_ERROR fb_error = send(sent, "5551234", out dotfax_port);
+
+			Assert.Null(fb_error);
+			List<byte[]> sent_pages = read_pages(sent), received_pages = read_pages(Path.Combine(dir, "fax_1.tif"));
+			Assert.Equal(2, received_pages.Count);
+			Assert.Equal(sent_pages[0], received_pages[0]);
+			Assert.Equal(sent_pages[1], received_pages[1]);
+			// The remote's CSI, NSF and DIS, as the session captured them.
+			FAX_COMM fax_comm = dotfax_port.fax_comm;
+			Assert.Equal(REMOTE_CSID, fax_comm.remote_csid);
+			Assert.Equal(REMOTE_NSF, new ArraySegment<byte>(fax_comm.nsf1, 0, fax_comm.nsf1_length));
+			Assert.Equal(REMOTE_DIS, new ArraySegment<byte>(fax_comm.dis, 0, fax_comm.dis_length));
+			Assert.Equal(2, dotfax_port.fax_status.page_count);
+		}
+
+		[Fact]
+		public void A_busy_number_ends_the_send_with_the_sessions_error()
+		{
+			init(1, 0);
+			string sent = make_tiff(Path.Combine(dir, "sent.tif"), 1);
+
+			DOTFAX_PORT dotfax_port;
+			FB_ERROR fb_error = send(sent, "4865551234", out dotfax_port);
+
+			Assert.NotNull(fb_error);
+			Assert.Equal(0x01190002u, fb_error.error_number);
+			Assert.Equal(0x01190002u, dotfax_port.fax_status.error_code);
+			Assert.False(File.Exists(Path.Combine(dir, "fax_1.tif")));
+		}
+
+		[Fact]
+		public void A_fax_the_remote_offers_is_received_into_a_tiff_page_for_page()
+		{
+			init(0, 1);
+			string offered = make_tiff(Path.Combine(dir, "offered.tif"), 2);
+			List<MemoryStream> pages = new List<MemoryStream>();
+			List<FAX_IMAGE_TYPES> page_types = new List<FAX_IMAGE_TYPES>();
+			FB_ERROR done_fb_error = new FB_ERROR("no fax done");
+			DOTFAX_PORT done_dotfax_port = null;
+			ManualResetEvent done = new ManualResetEvent(false);
+			MemoryStream page = null;
+
+			DOTFAX_COMMUNICATOR.set_send_receive_ready(
+				(DOTFAX_COMMUNICATOR_PORT port, out object app_object, out DOTFAX_ACCEPT_RECEIVE accept_receive,
+				 out DOTFAX_COMMUNICATOR_STATUS_CHANGED_CALLBACK status_changed_callback, out DOTFAX_COMMUNICATOR_FAX_DONE_CALLBACK fax_done_callback,
+				 out DOTFAX_COMMUNICATOR_DEBUG_CALLBACK debug_callback, out DOTFAX_COMMUNICATOR_START_RECEIVE_PAGE_CALLBACK start_receive_page_callback,
+				 out DOTFAX_COMMUNICATOR_WRITE_RECEIVE_PAGE_IMAGE_CALLBACK write_receive_page_image_callback) =>
+				{
+					app_object = null;
+					accept_receive = new DOTFAX_ACCEPT_RECEIVE();
+					accept_receive.local_csid = "5551999 LOCAL";
+					accept_receive.allowed_transfer_types = FAX_TRANSFER_TYPES.SEND_RECEIVE;
+					accept_receive.allowed_image_types = FAX_IMAGE_TYPES.FAX_A4;
+					status_changed_callback = (p, bits) => { };
+					fax_done_callback = p => { done_fb_error = p.fb_error; done_dotfax_port = p.dotfax_port; done.Set(); };
+					debug_callback = (p, str) => { };
+					start_receive_page_callback = (p, types) => { page_types.Add(types); pages.Add(page = new MemoryStream()); };
+					write_receive_page_image_callback = (p, buffer, count, lines, bad_lines) =>
+					{
+						if (buffer != null)
+							page.Write(buffer, 0, (int)count);
+					};
+					return true;
+				},
+				null);
+
+			Assert.Equal(0, porta_fax_remote_offer("127.0.0.1:" + engine_port, offered, "5551000", "sip:5552000@127.0.0.1"));
+			Assert.True(done.WaitOne(30000), "the receive never ended");
+
+			Assert.Null(done_fb_error);
+			Assert.Equal(FAX_IMAGE_TYPES.FAX_A4, page_types[0]);
+			Assert.Equal("5552000", done_dotfax_port.fax_comm.caller_id);
+			Assert.Equal(REMOTE_CSID, done_dotfax_port.fax_comm.remote_csid);
+			// Into a TIFF, a strip a page, and read back.
+			string received = Path.Combine(dir, "received.tif");
+			using (Tiff tiff = Tiff.Open(received, "w"))
+			{
+				for (int i = 0; i < pages.Count; i++)
+				{
+					tiff.SetField(TiffTag.IMAGEWIDTH, 1728);
+					tiff.SetField(TiffTag.IMAGELENGTH, 120);
+					tiff.SetField(TiffTag.BITSPERSAMPLE, 1);
+					tiff.SetField(TiffTag.COMPRESSION, Compression.CCITTFAX3);
+					tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISWHITE);
+					tiff.SetField(TiffTag.ROWSPERSTRIP, 120);
+					tiff.WriteRawStrip(0, pages[i].ToArray(), (int)pages[i].Length);
+					tiff.WriteDirectory();
+				}
+			}
+			List<byte[]> offered_pages = read_pages(offered), received_pages = read_pages(received);
+			Assert.Equal(2, received_pages.Count);
+			Assert.Equal(offered_pages[0], received_pages[0]);
+			Assert.Equal(offered_pages[1], received_pages[1]);
+			for (int i = 0; i < 100 && porta_fax_remote_offer_result() < 0; i++)
+				Thread.Sleep(50);
+			Assert.Equal(0, porta_fax_remote_offer_result());
+		}
+	}
+}
