@@ -490,6 +490,7 @@ static void *receive_thread(void *arg)
 			session_signal(s, HAVE_RECEIVE_IMAGE_DATA);
 		} else if (type == 'E') {
 			more = len > 0 && data[0];
+			engine_debug(s, "end of page %u", s->status.page_number);
 			pthread_mutex_lock(&s->lock);
 			queue_put(&s->rx, NULL, 0, 1, 0);
 			s->eol_zeros = 0;
@@ -674,11 +675,12 @@ void reject_holdup_with_sip_error(SESSION *s, uint32_t extended_error_code, uint
 int read_audio_data(SESSION *s, void *buffer, int size) { return 0; }
 int write_audio_data(SESSION *s, void *buffer, int count) { return count; }
 
-/* Page data as it came; -1 once at the end of each page, with its scan line count. */
+/* Page data as it came; -1 once at the end of each page, with its scan line count. While more
+ * is waiting, HAVE_RECEIVE_IMAGE_DATA is signalled again. */
 int read_image_data(SESSION *s, unsigned char *buffer, int size, uint32_t *lines, uint32_t *bad_lines)
 {
 	ITEM *it;
-	int n = 0;
+	int n = 0, more;
 	pthread_mutex_lock(&s->lock);
 	*lines = *bad_lines = 0;
 	if ((it = s->rx.head) != NULL) {
@@ -699,7 +701,10 @@ int read_image_data(SESSION *s, unsigned char *buffer, int size, uint32_t *lines
 		}
 		pthread_cond_broadcast(&s->cond);
 	}
+	more = s->rx.head != NULL;
 	pthread_mutex_unlock(&s->lock);
+	if (more)
+		session_signal(s, HAVE_RECEIVE_IMAGE_DATA);
 	return n;
 }
 
