@@ -147,14 +147,13 @@ namespace TalriVia.Tests
 
 		/// <summary>
 		/// Sends a TIFF through DOTFAX_COMMUNICATOR as FAX_CONNECTION_TEST's SEND_FAX does: start
-		/// on the available-send-ports callback, page types from the page's compression with ISG,
-		/// page data as the file's coded bytes. Returns the port's error and DOTFAX_PORT as the
-		/// fax done callback finds them.
+		/// on the available-send-ports callback, pages read with TIFF_FILE_READER, page types from
+		/// the page's compression with ISG. Returns the port's error and DOTFAX_PORT as the fax
+		/// done callback finds them.
 		/// </summary>
 		FB_ERROR send(string tiff_path, string dial_number, out DOTFAX_PORT dotfax_port)
 		{
-			List<byte[]> pages = read_pages(tiff_path);
-			int page_index = -1, page_offset = 0;
+			TIFF_FILE_READER tiff_file_reader = null;
 			DOTFAX_COMMUNICATOR_PORT send_port_used = null;
 			DOTFAX_PORT done_dotfax_port = null;
 			FB_ERROR done_fb_error = null;
@@ -175,19 +174,29 @@ namespace TalriVia.Tests
 					(port, str) => { },
 					(DOTFAX_COMMUNICATOR_PORT port, out FAX_IMAGE_TYPES header_image_types, out FAX_IMAGE_TYPES page_image_types) =>
 					{
-						header_image_types = 0;
-						page_image_types = FAX_IMAGE_TYPES.AT_1D | FAX_IMAGE_TYPES.ISG;
-						page_offset = 0;
-						return ++page_index < pages.Count;
+						page_image_types = header_image_types = (FAX_IMAGE_TYPES)0;
+						if (tiff_file_reader == null)
+						{
+							tiff_file_reader = new TIFF_FILE_READER();
+							tiff_file_reader.open(new MemoryStream(File.ReadAllBytes(tiff_path)));
+						}
+						if (tiff_file_reader.next_read_page())
+						{
+							switch (tiff_file_reader.page.compression)
+							{
+								case TIFF_UTIL_COMPRESSION.MensorCCITT: page_image_types = FAX_IMAGE_TYPES.AT_1D; break;
+								case TIFF_UTIL_COMPRESSION.MensorCCITT2D: page_image_types = FAX_IMAGE_TYPES.AT_2D; break;
+								case TIFF_UTIL_COMPRESSION.MensorUncompressed: page_image_types = FAX_IMAGE_TYPES.AT_RAW_200_100; break;
+							}
+							page_image_types |= FAX_IMAGE_TYPES.ISG;
+							return true;
+						}
+						tiff_file_reader.close();
+						tiff_file_reader = null;
+						return false;
 					},
 					null,
-					(port, buffer) =>
-					{
-						int n = Math.Min(buffer.Length, pages[page_index].Length - page_offset);
-						Array.Copy(pages[page_index], page_offset, buffer, 0, n);
-						page_offset += n;
-						return (uint)n;
-					},
+					(port, buffer) => unchecked((uint)tiff_file_reader.read_image_data(buffer, 0, buffer.Length)),
 					out send_port_used);
 			});
 			Assert.True(done.WaitOne(30000), "the send never ended");
@@ -237,12 +246,14 @@ namespace TalriVia.Tests
 		{
 			init(0, 1);
 			string offered = make_tiff(Path.Combine(dir, "offered.tif"), 2);
-			List<MemoryStream> pages = new List<MemoryStream>();
+			string received = Path.Combine(dir, "received.tif");
+			TIFF_FILE_WRITER writer = new TIFF_FILE_WRITER();
+			writer.create(received);
 			List<FAX_IMAGE_TYPES> page_types = new List<FAX_IMAGE_TYPES>();
+			List<uint> page_lines = new List<uint>();
 			FB_ERROR done_fb_error = new FB_ERROR("no fax done");
 			DOTFAX_PORT done_dotfax_port = null;
 			ManualResetEvent done = new ManualResetEvent(false);
-			MemoryStream page = null;
 
 			DOTFAX_COMMUNICATOR.set_send_receive_ready(
 				(DOTFAX_COMMUNICATOR_PORT port, out object app_object, out DOTFAX_ACCEPT_RECEIVE accept_receive,
@@ -258,11 +269,21 @@ namespace TalriVia.Tests
 					status_changed_callback = (p, bits) => { };
 					fax_done_callback = p => { done_fb_error = p.fb_error; done_dotfax_port = p.dotfax_port; done.Set(); };
 					debug_callback = (p, str) => { };
-					start_receive_page_callback = (p, types) => { page_types.Add(types); pages.Add(page = new MemoryStream()); };
+					start_receive_page_callback = (p, types) =>
+					{
+						page_types.Add(types);
+						writer.start_write_page(new TIFF_PAGE(TIFF_UTIL_COMPRESSION.MH, 1728, 1, 204, 98, "TalriVia", null));
+					};
+					// A null buffer ends the page, with its scan line count.
 					write_receive_page_image_callback = (p, buffer, count, lines, bad_lines) =>
 					{
 						if (buffer != null)
-							page.Write(buffer, 0, (int)count);
+							writer.write_image_data(buffer, 0, (int)count);
+						else
+						{
+							page_lines.Add(lines);
+							writer.end_write_page(lines);
+						}
 					};
 					return true;
 				},
@@ -275,22 +296,9 @@ namespace TalriVia.Tests
 			Assert.Equal(FAX_IMAGE_TYPES.FAX_A4, page_types[0]);
 			Assert.Equal("5552000", done_dotfax_port.fax_comm.caller_id);
 			Assert.Equal(REMOTE_CSID, done_dotfax_port.fax_comm.remote_csid);
-			// Into a TIFF, a strip a page, and read back.
-			string received = Path.Combine(dir, "received.tif");
-			using (Tiff tiff = Tiff.Open(received, "w"))
-			{
-				for (int i = 0; i < pages.Count; i++)
-				{
-					tiff.SetField(TiffTag.IMAGEWIDTH, 1728);
-					tiff.SetField(TiffTag.IMAGELENGTH, 120);
-					tiff.SetField(TiffTag.BITSPERSAMPLE, 1);
-					tiff.SetField(TiffTag.COMPRESSION, Compression.CCITTFAX3);
-					tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISWHITE);
-					tiff.SetField(TiffTag.ROWSPERSTRIP, 120);
-					tiff.WriteRawStrip(0, pages[i].ToArray(), (int)pages[i].Length);
-					tiff.WriteDirectory();
-				}
-			}
+			writer.update_page_counts();
+			writer.close();
+			Assert.Equal(new uint[] { 120, 120 }, page_lines);
 			List<byte[]> offered_pages = read_pages(offered), received_pages = read_pages(received);
 			Assert.Equal(2, received_pages.Count);
 			Assert.Equal(offered_pages[0], received_pages[0]);
