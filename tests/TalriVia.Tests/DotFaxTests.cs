@@ -90,7 +90,7 @@ namespace TalriVia.Tests
 		}
 
 		/// <summary>A fax TIFF: 1728-pel pages in T.4 1D, each page its own pattern of lines.</summary>
-		static string make_tiff(string path, int page_count)
+		static string make_tiff(string path, int page_count, Compression compression = Compression.CCITTFAX3)
 		{
 			using (Tiff tiff = Tiff.Open(path, "w"))
 			{
@@ -101,8 +101,9 @@ namespace TalriVia.Tests
 					tiff.SetField(TiffTag.IMAGELENGTH, rows);
 					tiff.SetField(TiffTag.BITSPERSAMPLE, 1);
 					tiff.SetField(TiffTag.SAMPLESPERPIXEL, 1);
-					tiff.SetField(TiffTag.COMPRESSION, Compression.CCITTFAX3);
-					tiff.SetField(TiffTag.GROUP3OPTIONS, 0);
+					tiff.SetField(TiffTag.COMPRESSION, compression);
+					if (compression == Compression.CCITTFAX3)
+						tiff.SetField(TiffTag.GROUP3OPTIONS, 0);
 					tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISWHITE);
 					tiff.SetField(TiffTag.ROWSPERSTRIP, rows);
 					tiff.SetField(TiffTag.XRESOLUTION, 204.0);
@@ -238,6 +239,23 @@ namespace TalriVia.Tests
 			Assert.NotNull(fb_error);
 			Assert.Equal(0x01190002u, fb_error.error_number);
 			Assert.Equal(0x01190002u, dotfax_port.fax_status.error_code);
+			Assert.False(File.Exists(Path.Combine(dir, "fax_1.tif")));
+		}
+
+		[Fact]
+		public void A_raw_page_the_engine_cannot_take_ends_the_call_with_the_page_error()
+		{
+			init(1, 0);
+			string sent = make_tiff(Path.Combine(dir, "raw.tif"), 1, Compression.NONE);
+
+			DOTFAX_PORT dotfax_port;
+			FB_ERROR fb_error = send(sent, "5551234", out dotfax_port);
+
+			// A raw 200 x 100 page has a resolution the engine's coded A4 pages do not, and there
+			// is no converter: the page is refused and the call dropped.
+			Assert.NotNull(fb_error);
+			Assert.Equal(((uint)FB_MSG_CLASSES.DOT << 16) | (uint)DOTFAX_MSG_CLASS.DOTFAX_IMAGE_WIDTH_NOT_ALLOWED, fb_error.error_number);
+			Assert.Equal(FAX_STATUS_MODE.FAX_ALL_DONE_MASK, dotfax_port.fax_status.mode & FAX_STATUS_MODE.FAX_ALL_DONE_MASK);
 			Assert.False(File.Exists(Path.Combine(dir, "fax_1.tif")));
 		}
 
