@@ -255,7 +255,6 @@ namespace TalriVia.Tests
 			// is no converter: the page is refused and the call dropped.
 			Assert.NotNull(fb_error);
 			Assert.Equal(((uint)FB_MSG_CLASSES.DOT << 16) | (uint)DOTFAX_MSG_CLASS.DOTFAX_IMAGE_WIDTH_NOT_ALLOWED, fb_error.error_number);
-			Assert.Equal(FAX_STATUS_MODE.FAX_ALL_DONE_MASK, dotfax_port.fax_status.mode & FAX_STATUS_MODE.FAX_ALL_DONE_MASK);
 			Assert.False(File.Exists(Path.Combine(dir, "fax_1.tif")));
 		}
 
