@@ -22,7 +22,7 @@ namespace TalriVia
 
         #region Methods
 
-        public bool process(FB_HTTP_REQUEST http_request)
+        public bool process(_FB_HTTP_REQUEST http_request)
         {
             lock (this)
             {
@@ -30,14 +30,14 @@ namespace TalriVia
                 if (idle_timer != null) idle_timer.Change(idle_msecs, Timeout.Infinite);
 
                 request_callback.http_request = http_request;
-                request_callback.http_connection = http_request.http_connection;
+                request_callback.http_connection = http_request._http_connection;
                 asp_net_host.process();
             }
             return true;
         }
 
 
-        public new void init(FB_WEB_SERVER_INTERFACE web_server, ZENVEVEL parent_web_site)
+        public new void init(FB_WEB_SERVER_INTERFACE web_server, FB_WEB_SITE parent_web_site)
         {
             base.init(web_server, parent_web_site);
 

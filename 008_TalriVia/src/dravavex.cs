@@ -24,6 +24,7 @@ using System.Security.Authentication;
 
 namespace TalriVia
 {
+#if HTTP_008_GENERATION // the older FB_ASYNC_SOCKET and FB_HTTP_CONNECTION: 010's _FB_* classes over new bases replace them (README)
    /*
     * This throw away SocketAsyncEventArgs derived class holder is used to support
     * IOCP based socket communication. It has a one to one relationship to an active
@@ -1007,6 +1008,7 @@ namespace TalriVia
    }
 
 
+#endif
    /*
     * Read timeout tracking for reads that make no progress.
     */
@@ -1036,6 +1038,8 @@ namespace TalriVia
          return false;
       }
 
+
+      static public readonly Exception read_timeout_exception = get_read_timeout_exception();
 
       static public Exception get_read_timeout_exception()
       {
@@ -1132,6 +1136,7 @@ namespace TalriVia
       }
    }
 
+#if HTTP_008_GENERATION // repeats of 010's FB_WEBSITE_STATS.cs and HTTP_THREAD.cs (README)
    /// <summary>
    /// All fields are read and written under lock_object.
    /// </summary>
@@ -1374,4 +1379,5 @@ namespace TalriVia
          return the_threads;
       }
    }
+#endif
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 namespace TalriVia {
+#if HTTP_008_GENERATION // repeats of 010's SECURITY_IMPORTS.cs (README)
     internal struct MANAGED_SECURITY_BUFFER {
         public uint cbBuffer;
         public SECURITY_BUFFER_TYPE BufferType;
@@ -46,6 +47,7 @@ namespace TalriVia {
         [DllImport("advapi32.dll", EntryPoint="LookupAccountSid", CharSet=CharSet.Auto)]
         public static extern bool LookupAccountSid(IntPtr lpSystemName, IntPtr lpSid, IntPtr lpName, ref uint cchName, IntPtr lpReferencedDomainName, ref uint cchReferencedDomainName, out uint peUse);
     }
+#endif
     /// <summary>
     /// Owns one credential handle, one security context and one token. The _open flags record which
     /// of them SSPI actually created, because the handle memory is allocated before the call that
@@ -370,8 +372,8 @@ namespace TalriVia {
         }
     }
     public class FB_ASP_NET_HOST_REQUEST_CALLBACK : FB_MARSHAL_BY_REF_OBJECT {
-        public FB_HTTP_REQUEST http_request;
-        public FB_HTTP_CONNECTION http_connection;
+        public _FB_HTTP_REQUEST http_request;
+        public _FB_HTTP_CONNECTION http_connection;
         
         public IntPtr GetUserToken() {
 			// Zero unless get_user_info has opened a token. The handle stays owned by the
@@ -517,6 +519,7 @@ namespace TalriVia {
 			this.http_request.flush_response();
 		}
     }
+#if HTTP_008_GENERATION // the older copy of 010's FB_VIRTUAL_FOLDER.cs (README)
     public class FB_VIRTUAL_FOLDER {
         public String virtual_path = "/";
         public String physical_path = String.Empty;
@@ -722,4 +725,5 @@ namespace TalriVia {
             }
         }
     }
+#endif
 }

@@ -19,6 +19,7 @@ namespace TalriVia
 		private int m_max_file_size;
 		private int m_max_file_count;
 		private LogQuery m_query;
+#if LOGSERVICES // the UniversalLogWriter mirror: 015 LogServices (README)
 		private TalriVia.LogServices.UniversalLogWriter ulw;
 		
 		internal ACTIVITY_LOG_FILE(string log_path, string name, int max_file_size, int max_file_count, TalriVia.LogServices.UniversalLogWriter ulw)
@@ -26,6 +27,7 @@ namespace TalriVia
 		{
 			this.ulw = ulw;
 		}
+#endif
 		
 		byte [] eol = { 13, 10 };
 		byte [] utf8_preamble = Encoding.UTF8.GetPreamble();
@@ -151,6 +153,7 @@ namespace TalriVia
 			}
 			catch {}
 			
+#if LOGSERVICES // the UniversalLogWriter mirror: 015 LogServices (README)
 			if (ulw != null)
 			{
 				try
@@ -166,6 +169,7 @@ namespace TalriVia
 				}
 				catch {}
 			}
+#endif
 			
 			// Always reports success. Failures in the file write and in ulw are ignored, so
 			// logging never breaks the caller.
@@ -183,6 +187,9 @@ namespace TalriVia
 				
 				lock(this)
 				{
+					// The query reads the files, so events still in the writer's buffer go out first
+					if (m_fs != null)
+						m_fs.Flush();
 					FileStream fs = null;
 					try
 					{

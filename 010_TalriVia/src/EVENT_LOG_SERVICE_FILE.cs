@@ -21,7 +21,9 @@ namespace TalriVia
         // static list of the open log files
         static Dictionary<string, ACTIVITY_LOG_FILE> m_log_files = new Dictionary<string, ACTIVITY_LOG_FILE>();
 
+#if LOGSERVICES // the UniversalLogWriter mirror: 015 LogServices (README)
         UniversalLogWriter ulw;
+#endif
 
         public override FB_ERROR install(string ConfigName, Boolean DestroyAnyExistingData)
         {
@@ -48,7 +50,9 @@ namespace TalriVia
                 // code that parses URIs treats Localhost as a special host, and translates this three-slash usage properly.
 
                 string ulLoguri = Utils.GetElementText(cfg_xml_doc.DocumentElement, "EventLogService/LogURI");
+#if LOGSERVICES // the UniversalLogWriter mirror: 015 LogServices (README)
                 if (!string.IsNullOrEmpty(ulLoguri)) ulw = new UniversalLogWriter(ulLoguri, LogEventType.Debug);
+#endif
 
                 m_log_path = Utils.GetElementText(cfg_xml_doc.DocumentElement, "EventLogService/LogPath");
 
@@ -440,6 +444,7 @@ namespace TalriVia
             }
             m_log_files.Clear();
 
+#if LOGSERVICES // the UniversalLogWriter mirror: 015 LogServices (README)
             // close the service log file
             try
             {
@@ -448,6 +453,7 @@ namespace TalriVia
             catch
             {
             }
+#endif
         }
 
         public override void flush(string log_base_name)
@@ -471,8 +477,10 @@ namespace TalriVia
                 {
                     fh.flush();
                 }
+#if LOGSERVICES // the UniversalLogWriter mirror: 015 LogServices (README)
                 // flush the service log file
                 ulw.Flush();
+#endif
             }
             catch
             {
@@ -785,7 +793,11 @@ namespace TalriVia
                 ACTIVITY_LOG_FILE FileWriteTo;
                 if (!(m_log_files.TryGetValue(log_base_name, out FileWriteTo)))
                 {
+#if LOGSERVICES // the UniversalLogWriter mirror: 015 LogServices (README)
                     FileWriteTo = new ACTIVITY_LOG_FILE(m_log_path, log_base_name, m_default_max_file_size, m_default_max_file_count, ulw);
+#else
+                    FileWriteTo = new ACTIVITY_LOG_FILE(m_log_path, log_base_name, m_default_max_file_size, m_default_max_file_count);
+#endif
                     m_log_files.Add(log_base_name, FileWriteTo);
                 }
                 return FileWriteTo;

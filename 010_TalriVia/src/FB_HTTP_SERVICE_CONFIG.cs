@@ -37,11 +37,15 @@ namespace TalriVia
       public string url;
     };
 
+    public static Utils.LogLevels default_log_level = Utils.LogLevels.Brief;
+
     public FB_WEB_SITE web_site = new FB_WEB_SITE();
 
     public string   server_name = string.Empty;
 
     public string   server_hdr_value = string.Empty;
+
+    public string   server_address = string.Empty;   // the address to listen on; empty for all
 
     public int      server_port = 88;
     public int      server_ssl_port;

@@ -13,6 +13,7 @@ namespace TalriVia
 		}
 
 		public readonly Socket socket;
+		public FB_HTTP_CONNECTION http_con;
 		public bool take_over_session;		// if true, system will leave the socket open when all operations are complete; otherwise the socket will be put into wait mode and the session ended
 		public bool empty_response;
 
@@ -29,6 +30,13 @@ namespace TalriVia
 			xmlbin_send = null;
 		}
 
+		internal HTTP_DISPATCH_API( FB_HTTP_CONNECTION http_con, Socket s ) : this( s )
+		{
+			this.http_con = http_con;
+		}
+
+		public abstract void manage_response( int identity );
+
 		/// <summary>
 		/// Creates a responses XML document and writes the top level element header.
 		/// </summary>
@@ -41,6 +49,7 @@ namespace TalriVia
 		/// <param name="document_element"></param>
 		/// <returns>The resulting XmlTextWriter, or null if unable to create the response file.</returns>
 		public abstract XmlTextWriter start_response( string document_element );
+		public abstract XmlTextWriter start_response( string document_element, int assumed_content_length );
 
 		/// <summary>
 		/// Send an XML response document to a client.
@@ -54,6 +63,7 @@ namespace TalriVia
 		/// This MUST be the last function called in service_user programs
 		/// </summary>
 		public abstract void close();
+		public abstract void close( bool keep_alive_allowed );
 	}
 	
 }

@@ -125,7 +125,16 @@ namespace TalriVia
 
     internal FB_ERROR start(XmlDocument cfg_xml_doc)
     {
-      return web_server.Start(cfg_xml_doc);
+      FB_ERROR fb_error = web_server.Start(cfg_xml_doc);
+      if (fb_error == null)
+      {
+        server_url = get_server_url();
+        server_ssl_url = get_server_ssl_url();
+        server_host_address = get_server_host_address();
+        server_port_number = get_server_port_number();
+        server_ssl_port_number = get_server_ssl_port_number();
+      }
+      return fb_error;
     }
 
     internal void stop()

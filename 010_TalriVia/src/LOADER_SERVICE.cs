@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Xml;
 using System.Web;
-using MMIWEB;
 using System.Net.Sockets;
-using FBServices;
 using System.Runtime.CompilerServices;
 
 namespace TalriVia {

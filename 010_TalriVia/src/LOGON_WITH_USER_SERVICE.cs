@@ -4,7 +4,6 @@ namespace TalriVia {
     using System.Threading;
     using System.Reflection.Emit;
 
-    using Utils;
 
     internal class LOGON_WITH_USER_SERVICE: USER_LIST_PROVIDER {
         static object api_lock_obj = new object();

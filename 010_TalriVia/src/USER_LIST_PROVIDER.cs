@@ -4,7 +4,6 @@ namespace TalriVia {
     using System.Text;
     using System.Reflection.Emit;
 
-    using Utils;
 
     internal abstract class USER_LIST_PROVIDER: IDisposable {
         /// <summary>

@@ -13,5 +13,8 @@ namespace TalriVia
         CONNECTOR       = 0x21,
         FAX_CONNECTOR   = 0x41,
         CONVERTER       = 0x81,
+
+        Service         = 0x100,
+        Db              = 0x200,
 	}
 }

@@ -21,6 +21,7 @@ namespace TalriVia
 		HTTP_SERVER_MSGS = 3,
 		IPFS_CLIENT_DLL = 4,
 		VOICE = 5,
+		USER_SERVICE_MSGS = 0x010E,	// the class the loader protocol answers an invalid password with (0x010E002A)
 	}
 
 	/// <summary>

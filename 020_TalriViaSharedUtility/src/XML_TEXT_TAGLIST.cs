@@ -63,6 +63,12 @@ namespace TalriVia
 			xml_text_writer.WriteAttributeString(name, value);
 		}
 
+		/// <summary>Writes the text as it stands, as markup already made.</summary>
+		public void AddRaw(string raw)
+		{
+			xml_text_writer.WriteRaw(raw);
+		}
+
 		/// <summary>Writes what has been written so far to a stream.</summary>
 		public void WriteTo(Stream stream)
 		{

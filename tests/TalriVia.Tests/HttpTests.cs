@@ -1,0 +1,136 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Xml;
+using Xunit;
+
+namespace TalriVia.Tests
+{
+	// The loader loads the HTTP overlay from a config like the one shipped with the Loader, with
+	// the server on 127.0.0.1 and a port of the system's choosing.
+	public class HttpServerFixture : IDisposable
+	{
+		public readonly string dir = Path.Combine(Path.GetTempPath(), "talrivia-http-" + Guid.NewGuid().ToString("N"));
+		public readonly LOADER_SERVER loader = new LOADER_SERVER();
+		public readonly string base_url;
+
+		public HttpServerFixture()
+		{
+			string www = Path.Combine(dir, "www");
+			Directory.CreateDirectory(Path.Combine(www, "bin"));
+			Directory.CreateDirectory(Path.Combine(www, "private"));
+			File.WriteAllText(Path.Combine(www, "index.html"), "<html><body>TalriVia web root</body></html>");
+			File.WriteAllText(Path.Combine(www, "private", "secret.html"), "secret");
+			File.WriteAllText(Path.Combine(www, "hello.aspx"), "<%@ Page Language=\"C#\" %><html><body>Sum <%= 2 + 3 %></body></html>");
+			string dll = typeof(WEB_SERVER).Assembly.Location;
+			File.Copy(dll, Path.Combine(www, "bin", Path.GetFileName(dll)));
+
+			string cfg = Path.Combine(dir, "Loader.xml");
+			File.WriteAllText(cfg,
+				"<Loader><Loader><Module><FileName>" + dll + "</FileName><Overlay>TalriVia.HTTP_INIT_OVERLAY</Overlay></Module></Loader>" +
+				"<EventLogService><LogPath>" + Path.Combine(dir, "logs") + "</LogPath></EventLogService>" +
+				"<HttpService><server_name>TalriVia</server_name><server_address>127.0.0.1</server_address><server_port>0</server_port>" +
+				"<temp_in_memory>1</temp_in_memory><no_user_lookup>1</no_user_lookup>" +
+				"<web_site><physical_path>" + www + "</physical_path><default_documents>index.html</default_documents>" +
+				"<asp_net_extensions>.aspx</asp_net_extensions><additional_virtual_folders><FB_VIRTUAL_FOLDER>" +
+				"<virtual_path>/private</virtual_path><physical_path>" + Path.Combine(www, "private") + "</physical_path>" +
+				"<ip_filter><deny_addresses><string>127.0.0.1</string></deny_addresses></ip_filter>" +
+				"</FB_VIRTUAL_FOLDER></additional_virtual_folders></web_site></HttpService></Loader>");
+
+			loader.load_loader_config(cfg, "");
+			loader.load_all_modules();
+			base_url = "http://127.0.0.1:" + HTTP_INIT_OVERLAY.http_svc.server_port_number + "/";
+		}
+
+		public void Dispose()
+		{
+			loader.unload_all_modules();
+			try { Directory.Delete(dir, true); }
+			catch { }
+		}
+	}
+
+	public class HttpTests : IClassFixture<HttpServerFixture>
+	{
+		readonly HttpServerFixture server;
+
+		public HttpTests(HttpServerFixture server)
+		{
+			this.server = server;
+		}
+
+		XmlDocument post(string path, string packet)
+		{
+			using (WebClient wc = new WebClient())
+			{
+				wc.Headers[HttpRequestHeader.ContentType] = "text/xml";
+				XmlDocument reply = new XmlDocument();
+				reply.LoadXml(wc.UploadString(server.base_url + path, packet));
+				return reply;
+			}
+		}
+
+		static HttpStatusCode status_of(Action request)
+		{
+			WebException e = Assert.Throws<WebException>(request);
+			return ((HttpWebResponse)e.Response).StatusCode;
+		}
+
+		[Fact]
+		public void Static_page_is_served_as_the_default_document()
+		{
+			using (WebClient wc = new WebClient())
+				Assert.Contains("TalriVia web root", wc.DownloadString(server.base_url));
+		}
+
+		[Fact]
+		public void Asp_net_page_is_run_by_its_web_app()
+		{
+			using (WebClient wc = new WebClient())
+				Assert.Contains("Sum 5", wc.DownloadString(server.base_url + "hello.aspx"));
+		}
+
+		[Fact]
+		public void Events_are_written_and_queried_through_EventLogService()
+		{
+			XmlDocument written = post("HttpService.api",
+				"<HttpService><EventLogService><WriteEvent><LogFile>TestLog</LogFile><Process>Tests</Process>" +
+				"<Message>first event</Message></WriteEvent></EventLogService></HttpService>");
+			Assert.Equal("0", written.SelectSingleNode("/HttpService/StatusNum").InnerText);
+
+			XmlDocument queried = post("?_t=HttpService",
+				"<HttpService><EventLogService><QueryEvents><LogFile>TestLog</LogFile><Count>10</Count>" +
+				"</QueryEvents></EventLogService></HttpService>");
+			Assert.Contains("first event", queried.SelectSingleNode("//QueryEventsResponse").InnerXml);
+		}
+
+		[Fact]
+		public void Module_info_comes_from_LoaderService()
+		{
+			XmlDocument reply = post("HttpService.api", "<HttpService><LoaderService><GetModuleInfo/></LoaderService></HttpService>");
+			XmlNode info = reply.SelectSingleNode("//GetModuleInfoResponse");
+			Assert.Equal("0", info.SelectSingleNode("StatusNum").InnerText);
+			Assert.Equal("Loaded", info.SelectSingleNode("Module/State").InnerText);
+		}
+
+		[Fact]
+		public void Folder_refuses_a_filtered_address()
+		{
+			using (WebClient wc = new WebClient())
+				Assert.Equal(HttpStatusCode.Forbidden, status_of(() => wc.DownloadString(server.base_url + "private/secret.html")));
+		}
+
+		[Fact]
+		public void Wrong_packet_gets_the_error_status()
+		{
+			XmlDocument unknown = post("HttpService.api", "<HttpService><NoSuchService/></HttpService>");
+			Assert.Equal(new FB_ERROR(HTTP_SERVICE_MSG_CLASS.UNKNOWN_SERVICE).error_number.ToString(),
+				unknown.SelectSingleNode("/HttpService/StatusNum").InnerText);
+
+			XmlDocument broken = post("HttpService.api", "not a packet");
+			Assert.Equal(new FB_ERROR(HTTP_SERVICE_MSG_CLASS.INVALID_REQUEST).error_number.ToString(),
+				broken.SelectSingleNode("/HttpService/StatusNum").InnerText);
+		}
+	}
+}
