@@ -412,6 +412,8 @@ namespace TalriVia
                 if (!string.IsNullOrEmpty(redirect_url))
                 {
                     http_con.write_entire_response_from_string(302, "Location: " + redirect_url + "\r\n", null);
+                    if (http_con.check_connected())
+                        http_con.output_stream.Flush();
                 }
                 else if (!di.dont_write_response)
                 {
