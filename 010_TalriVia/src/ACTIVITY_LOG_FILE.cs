@@ -528,7 +528,9 @@ namespace TalriVia
 						}
 						if (state != 0)
 						{
-							events.Add(Encoding.UTF8.GetString(ev_array, 0, ev_index));
+							// The end of the file after the last newline is no event
+							if (state > 0 || ev_index > 0)
+								events.Add(Encoding.UTF8.GetString(ev_array, 0, ev_index));
 							if (events.Count >= max_line_count || state < 0)
 								break;
 							

@@ -58,6 +58,7 @@ namespace TalriVia
                     return fb_err;
                 }
 
+                m_log_path = Path.Combine(FB_PATH.fb_utils_dir_name, m_log_path);   // a relative path from the program's folder
                 DirectoryInfo dir_info = new DirectoryInfo(m_log_path);
                 if (!dir_info.Exists)
                     dir_info.Create();

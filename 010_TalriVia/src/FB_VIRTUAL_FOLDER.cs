@@ -106,6 +106,9 @@ namespace TalriVia
             }
             else
             {
+                // A relative path is taken from the program's folder
+                physical_path = Path.Combine(FB_PATH.fb_utils_dir_name, physical_path);
+
                 // Add trailing separator if not there
                 if (!physical_path.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {

@@ -80,7 +80,10 @@ namespace TalriVia
                 Log.LogLevel = (Utils.LogLevels)config.log_level;
                 Log.Open();
 
-                string temp_path = string.IsNullOrEmpty(config.temp_path) ? Path.Combine(Path.GetTempPath(), "HttpService") : config.temp_path;
+                // Relative paths of the config are taken from the program's folder
+                string temp_path = string.IsNullOrEmpty(config.temp_path)
+                    ? Path.Combine(Path.GetTempPath(), "HttpService")
+                    : Path.Combine(FB_PATH.fb_utils_dir_name, config.temp_path);
                 if (!config.temp_in_memory)
                     Directory.CreateDirectory(temp_path);
                 tfq = new TEMP_FILE_QUEUE(temp_path, config.temp_in_memory);
@@ -224,7 +227,7 @@ namespace TalriVia
             try
             {
                 if (!string.IsNullOrEmpty(config.ssl_cert_filename))
-                    return new X509Certificate2(config.ssl_cert_filename, config.ssl_cert_password);
+                    return new X509Certificate2(Path.Combine(FB_PATH.fb_utils_dir_name, config.ssl_cert_filename), config.ssl_cert_password);
 
                 X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                 store.Open(OpenFlags.ReadOnly);

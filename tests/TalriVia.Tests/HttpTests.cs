@@ -1,53 +1,65 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Text;
+using System.Net.Sockets;
+using System.Threading;
 using System.Xml;
 using Xunit;
 
 namespace TalriVia.Tests
 {
-	// The loader loads the HTTP overlay from a config like the one shipped with the Loader, with
-	// the server on 127.0.0.1 and a port of the system's choosing.
+	// The Loader program, in a process of its own, loads the HTTP overlay from a config like the
+	// one shipped with it, with the server on 127.0.0.1 and a free port.
 	public class HttpServerFixture : IDisposable
 	{
-		public readonly string dir = Path.Combine(Path.GetTempPath(), "talrivia-http-" + Guid.NewGuid().ToString("N"));
-		public readonly LOADER_SERVER loader = new LOADER_SERVER();
+		static readonly string dir = AppDomain.CurrentDomain.BaseDirectory;
+		readonly string www = Path.Combine(dir, "HttpTestRun.www");
+		readonly LOADER_CLIENT loader;
 		public readonly string base_url;
 
 		public HttpServerFixture()
 		{
-			string www = Path.Combine(dir, "www");
 			Directory.CreateDirectory(Path.Combine(www, "bin"));
 			Directory.CreateDirectory(Path.Combine(www, "private"));
 			File.WriteAllText(Path.Combine(www, "index.html"), "<html><body>TalriVia web root</body></html>");
 			File.WriteAllText(Path.Combine(www, "private", "secret.html"), "secret");
 			File.WriteAllText(Path.Combine(www, "hello.aspx"), "<%@ Page Language=\"C#\" %><html><body>Sum <%= 2 + 3 %></body></html>");
-			string dll = typeof(WEB_SERVER).Assembly.Location;
-			File.Copy(dll, Path.Combine(www, "bin", Path.GetFileName(dll)));
+			File.Copy(Path.Combine(dir, "TalriVia.dll"), Path.Combine(www, "bin", "TalriVia.dll"), true);
 
-			string cfg = Path.Combine(dir, "Loader.xml");
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			int port = ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+
+			string cfg = Path.Combine(dir, "HttpTestRun.xml");
 			File.WriteAllText(cfg,
-				"<Loader><Loader><Module><FileName>" + dll + "</FileName><Overlay>TalriVia.HTTP_INIT_OVERLAY</Overlay></Module></Loader>" +
-				"<EventLogService><LogPath>" + Path.Combine(dir, "logs") + "</LogPath></EventLogService>" +
-				"<HttpService><server_name>TalriVia</server_name><server_address>127.0.0.1</server_address><server_port>0</server_port>" +
+				"<Configuration><Loader><Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.HTTP_INIT_OVERLAY</Overlay></Module></Loader>" +
+				"<EventLogService><LogPath>" + Path.Combine(dir, "HttpTestRun.logs") + "</LogPath></EventLogService>" +
+				"<HttpService><server_name>TalriVia</server_name><server_address>127.0.0.1</server_address><server_port>" + port + "</server_port>" +
 				"<temp_in_memory>1</temp_in_memory><no_user_lookup>1</no_user_lookup>" +
 				"<web_site><physical_path>" + www + "</physical_path><default_documents>index.html</default_documents>" +
 				"<asp_net_extensions>.aspx</asp_net_extensions><additional_virtual_folders><FB_VIRTUAL_FOLDER>" +
 				"<virtual_path>/private</virtual_path><physical_path>" + Path.Combine(www, "private") + "</physical_path>" +
 				"<ip_filter><deny_addresses><string>127.0.0.1</string></deny_addresses></ip_filter>" +
-				"</FB_VIRTUAL_FOLDER></additional_virtual_folders></web_site></HttpService></Loader>");
+				"</FB_VIRTUAL_FOLDER></additional_virtual_folders></web_site></HttpService></Configuration>");
+			File.Copy(Path.Combine(dir, "Loader.exe"), Path.ChangeExtension(cfg, ".exe"), true);
+			File.Delete(LOADER_SERVER.cvt_loader_cfg_name_to_log_name(cfg));
 
-			loader.load_loader_config(cfg, "");
-			loader.load_all_modules();
-			base_url = "http://127.0.0.1:" + HTTP_INIT_OVERLAY.http_svc.server_port_number + "/";
+			loader = new LOADER_CLIENT(cfg);
+			Assert.Null(loader.load_server_exe(""));
+			bool in_memory;
+			XmlNode failed = null;
+			for (int i = 0; i < 300 && LOADER_CLIENT.get_load_state(cfg, out in_memory, out failed) != LOADER_SERVER_STATE.Loaded; i++)
+				Thread.Sleep(100);
+			Assert.Null(failed);
+			base_url = "http://127.0.0.1:" + port + "/";
 		}
 
 		public void Dispose()
 		{
-			loader.unload_all_modules();
-			try { Directory.Delete(dir, true); }
-			catch { }
+			loader.signal_server_to_unload();
+			for (int i = 0; i < 300 && loader.is_server_in_memory(); i++)
+				Thread.Sleep(100);
 		}
 	}
 
