@@ -19,7 +19,8 @@ namespace TalriVia
 
         public void write_log(String process, String message, string debug)
         {
-            FB_WEB_UTILS.write_log(web_server, process, message, debug);
+            // The log takes debug text as XML: the SOAP messages go in as text
+            FB_WEB_UTILS.write_log(web_server, process, message, FB_WEB_UTILS.str_to_dbg_xml(debug));
         }
     }
 }
