@@ -22,6 +22,7 @@ namespace TalriVia
 		IPFS_CLIENT_DLL = 4,
 		VOICE = 5,
 		GEN_FTD = 6,
+		USER_SERVICE_MSGS = 0x010E,	// the class the loader protocol answers an invalid password with (0x010E002A)
 	}
 
 	/// <summary>
