@@ -348,8 +348,7 @@ namespace TalriVia
                     if ( c == 0 )
                         break;
 
-                    // Pointer arithmetic goes through ToInt32, which assumes a 32-bit process.
-                    uint c2 = ( uint ) ( image_buffer_end_ptr.ToInt32() - image_buffer_in_ptr.ToInt32() );
+                    uint c2 = ( uint ) ( image_buffer_end_ptr.ToInt64() - image_buffer_in_ptr.ToInt64() );
 
                     if ( c1 > c2 )
                         c1 = c2;
@@ -364,9 +363,9 @@ namespace TalriVia
                     }
 
                     image_buffer_count += ( ushort ) c1;
-                    image_buffer_in_ptr = ( IntPtr ) ( ( uint ) image_buffer_in_ptr.ToInt32() + c1 );
+                    image_buffer_in_ptr = ( IntPtr ) ( image_buffer_in_ptr.ToInt64() + c1 );
 
-                    if ( ( uint ) image_buffer_in_ptr.ToInt32() >= ( uint ) image_buffer_end_ptr.ToInt32() )
+                    if ( image_buffer_in_ptr.ToInt64() >= image_buffer_end_ptr.ToInt64() )
                         image_buffer_in_ptr = image_buffer_start_ptr;
 
                     set_status_transfer_size_and_free_kbytes();
@@ -413,7 +412,7 @@ namespace TalriVia
                     FB_EXCEPTION.throw_fb_exception( ( Enum ) PLUGIN_FAX_MSG_CLASS.UNABLE_TO_ALLOCATE_IO_BUFFERS );
                 }
 
-                image_buffer_end_ptr = ( IntPtr ) ( uint ) ( image_buffer_start_ptr.ToInt32() + io_buffer_size );
+                image_buffer_end_ptr = ( IntPtr ) ( image_buffer_start_ptr.ToInt64() + io_buffer_size );
 
                 PLUGIN_FAX_W32_IMPORTS.assign_fax_comm_fax_device_ptr( fax_comm_ptr, fax_device_ptr );
                 PLUGIN_FAX_W32_IMPORTS.assign_fax_device_active_fax_comm_ptr( fax_device_ptr, fax_comm_ptr );
@@ -700,7 +699,7 @@ namespace TalriVia
             {
                 PLUGIN_FAX_W32_IMPORTS.assign_fax_comm_transfer_image_ptr( fax_comm_ptr, image_buffer_out_ptr );
 
-                uint count_until_end = ( uint ) ( image_buffer_end_ptr.ToInt32() - image_buffer_out_ptr.ToInt32() );
+                uint count_until_end = ( uint ) ( image_buffer_end_ptr.ToInt64() - image_buffer_out_ptr.ToInt64() );
 
                 count = fax_status.max_image_transfer_size;
 
@@ -717,9 +716,9 @@ namespace TalriVia
         /// </summary>
         public void _fax_comm_put_read_image_ptr( uint count_to_put )
         {
-            image_buffer_out_ptr = ( IntPtr ) ( ( uint ) image_buffer_out_ptr.ToInt32() + count_to_put );
+            image_buffer_out_ptr = ( IntPtr ) ( image_buffer_out_ptr.ToInt64() + count_to_put );
 
-            if ( ( uint ) image_buffer_out_ptr.ToInt32() >= ( uint ) image_buffer_end_ptr.ToInt32() )
+            if ( image_buffer_out_ptr.ToInt64() >= image_buffer_end_ptr.ToInt64() )
                 image_buffer_out_ptr = image_buffer_start_ptr;
 
             image_buffer_count -= ( ushort ) count_to_put;
@@ -739,7 +738,7 @@ namespace TalriVia
             {
                 PLUGIN_FAX_W32_IMPORTS.assign_fax_comm_transfer_image_ptr( fax_comm_ptr, image_buffer_in_ptr );
 
-                uint count_until_end = ( uint ) ( image_buffer_end_ptr.ToInt32() - image_buffer_in_ptr.ToInt32() );
+                uint count_until_end = ( uint ) ( image_buffer_end_ptr.ToInt64() - image_buffer_in_ptr.ToInt64() );
 
                 count = fax_status.max_image_transfer_size;
 
@@ -752,9 +751,9 @@ namespace TalriVia
 
         public void _fax_comm_put_write_image_ptr( uint count_to_put )
         {
-            image_buffer_in_ptr = ( IntPtr ) ( ( uint ) image_buffer_in_ptr.ToInt32() + count_to_put );
+            image_buffer_in_ptr = ( IntPtr ) ( image_buffer_in_ptr.ToInt64() + count_to_put );
 
-            if ( ( uint ) image_buffer_in_ptr.ToInt32() >= ( uint ) image_buffer_end_ptr.ToInt32() )
+            if ( image_buffer_in_ptr.ToInt64() >= image_buffer_end_ptr.ToInt64() )
                 image_buffer_in_ptr = image_buffer_start_ptr;
 
             image_buffer_count += ( ushort ) count_to_put;
@@ -791,6 +790,7 @@ namespace TalriVia
             this.page_line_count = page_line_count;
 
             mode |= PLUGIN_FAX_MODE.DO_END_SEND_PAGE_WHEN_BUFFER_EMPTY_MASK;
+            set_status_transfer_size_and_free_kbytes();
 
             if ( more_pages_to_follow )
                 mode |= PLUGIN_FAX_MODE.MORE_PAGES_TO_FOLLOW_MASK;
@@ -844,7 +844,7 @@ namespace TalriVia
         {
             lock ( this )
             {
-                uint c1 = ( uint ) ( audio_buffer_end_ptr.ToInt32() - audio_buffer_out_ptr.ToInt32() );
+                uint c1 = ( uint ) ( audio_buffer_end_ptr.ToInt64() - audio_buffer_out_ptr.ToInt64() );
 
                 if ( ( count_ptr = audio_buffer_count ) > c1 )
                     count_ptr = c1;
@@ -861,7 +861,7 @@ namespace TalriVia
             {
                 show.line_write( "put_read_audio_ptr = {0}", count_to_put );
 
-                if ( ( uint ) ( audio_buffer_out_ptr = ( IntPtr ) ( ( uint ) audio_buffer_out_ptr.ToInt32() + count_to_put ) ).ToInt32() >= ( uint ) audio_buffer_end_ptr.ToInt32() )
+                if ( ( audio_buffer_out_ptr = ( IntPtr ) ( audio_buffer_out_ptr.ToInt64() + count_to_put ) ).ToInt64() >= audio_buffer_end_ptr.ToInt64() )
                     audio_buffer_out_ptr = audio_buffer_start_ptr;
 
                 // When the buffer empties, both pointers go back to the start, so later writes
@@ -904,7 +904,7 @@ namespace TalriVia
                     if ( ( uint ) c1 > audio_data.Length )
                         c1 = ( uint ) audio_data.Length;
 
-                    c2 = ( uint ) ( audio_buffer_end_ptr.ToInt32() - audio_buffer_in_ptr.ToInt32() );
+                    c2 = ( uint ) ( audio_buffer_end_ptr.ToInt64() - audio_buffer_in_ptr.ToInt64() );
 
                     if ( c1 >= c2 )
                     {
@@ -917,7 +917,7 @@ namespace TalriVia
                     }
 
                     Marshal.Copy( audio_data, ( int ) sof, audio_buffer_in_ptr, ( int ) c1 );
-                    audio_buffer_in_ptr = ( IntPtr ) ( ( uint ) audio_buffer_in_ptr.ToInt32() + c1 );
+                    audio_buffer_in_ptr = ( IntPtr ) ( audio_buffer_in_ptr.ToInt64() + c1 );
 
                     audio_buffer_count += c1;
 

@@ -22,6 +22,7 @@ namespace TalriVia
 		IPFS_CLIENT_DLL = 4,
 		VOICE = 5,
 		GEN_FTD = 6,
+		PLUGIN_FAX = 7,
 	}
 
 	/// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -56,6 +57,40 @@ namespace TalriVia
 		{
 			object value = reg_key.GetValue(name);
 			return value == null ? default_value : Convert.ToUInt32(value);
+		}
+
+		/// <summary>
+		/// A number, or one of the names of named_values; an unknown name keeps the default.
+		/// </summary>
+		public static uint read_registry_named_value(RegistryKey reg_key, string name, uint default_value, IDictionary<string, uint> named_values)
+		{
+			object value = reg_key.GetValue(name);
+			if (!(value is string))
+				return value == null ? default_value : Convert.ToUInt32(value);
+			uint result;
+			return named_value((string)value, named_values, out result) ? result : default_value;
+		}
+
+		/// <summary>
+		/// A number, or names of named_masks separated by commas, spaces or '|', ORed together; an
+		/// unknown name adds nothing.
+		/// </summary>
+		public static uint read_registry_named_masks(RegistryKey reg_key, string name, uint default_value, IDictionary<string, uint> named_masks)
+		{
+			object value = reg_key.GetValue(name);
+			if (!(value is string))
+				return value == null ? default_value : Convert.ToUInt32(value);
+			uint masks = 0, mask;
+			foreach (string mask_name in ((string)value).Split(new char[] { ',', ' ', '|' }, StringSplitOptions.RemoveEmptyEntries))
+				if (named_value(mask_name, named_masks, out mask))
+					masks |= mask;
+			return masks;
+		}
+
+		static bool named_value(string text, IDictionary<string, uint> named_values, out uint value)
+		{
+			text = text.Trim();
+			return named_values.TryGetValue(text, out value) || uint.TryParse(text, out value);
 		}
 
 		/// <summary>
