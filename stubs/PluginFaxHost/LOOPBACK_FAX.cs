@@ -31,29 +31,34 @@ namespace TalriVia.PluginFaxHost
         }
 
         /// <summary>
-        /// Runs a call from the server under the line's lock; an exception ends the call as the
-        /// plug-in ends it. Then both ends' status changes are signalled, still under the lock, so
-        /// that no other change to a device's mode bits comes between.
+        /// Runs a call from the server under the line's lock, and under both ends' own locks, the
+        /// ones their status is read under; an exception ends the call as the plug-in ends it.
+        /// Then both ends' status changes are signalled, still under the line's lock, so that no
+        /// other change to a device's mode bits comes between.
         /// </summary>
         void run( Action action )
         {
             lock ( line )
             {
-                LOOPBACK_FAX other = remote;
+                LOOPBACK_FAX other = remote ?? this;
 
-                try
-                {
-                    action();
-                }
+                lock ( this )
+                    lock ( other )
+                    {
+                        try
+                        {
+                            action();
+                        }
 
-                catch ( Exception e )
-                {
-                    set_exception_error_and_all_done( e );
-                }
+                        catch ( Exception e )
+                        {
+                            set_exception_error_and_all_done( e );
+                        }
+                    }
 
                 signal();
 
-                if ( ( other = remote ?? other ) != null )
+                if ( ( other = remote ?? other ) != this )
                     other.signal();
             }
         }
