@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Resources;
 using System.Threading;
 using System.Xml;
 using TalriVia.NetSatHost;
@@ -48,12 +49,16 @@ namespace TalriVia.Tests
 			FB_PATH.fb_utils_dir_name = saved_utils_dir;
 		}
 
+		static void configure(string provider_settings)
+		{
+			File.WriteAllText(Path.Combine(utils_dir, "NSDesktopService.xml"), "<NSDesktopService><FaxServiceProvider>" + provider_settings + "</FaxServiceProvider></NSDesktopService>");
+		}
+
 		/// <summary>The provider's configuration, with the CAS server at cas_port, then startup.</summary>
 		void start(int cas_port, string server_settings)
 		{
-			File.WriteAllText(Path.Combine(utils_dir, "NSDesktopService.xml"),
-				"<NSDesktopService><FaxServiceProvider><Interface>0</Interface><InboundPollSeconds>5</InboundPollSeconds><NetSat><UserName>fax</UserName><Password>pw</Password>" +
-				"<Server><CasServerUrl>http://127.0.0.1:" + cas_port + "/casxml.asp</CasServerUrl>" + server_settings + "</Server></NetSat></FaxServiceProvider></NSDesktopService>");
+			configure("<Interface>0</Interface><InboundPollSeconds>5</InboundPollSeconds><NetSat><UserName>fax</UserName><Password>pw</Password>" +
+				"<Server><CasServerUrl>http://127.0.0.1:" + cas_port + "/casxml.asp</CasServerUrl>" + server_settings + "</Server></NetSat>");
 			Assert.True(host.startup());
 			host.device_config_change(1, 1);
 		}
@@ -65,6 +70,15 @@ namespace TalriVia.Tests
 			using (FileStream fs = new FileStream(Path.Combine(utils_dir, "Logs", "NSFaxServiceProvider-0.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 				doc.LoadXml("<Log>" + new StreamReader(fs).ReadToEnd().TrimStart('\uFEFF') + "</Log>");
 			return doc.DocumentElement.ChildNodes.OfType<XmlElement>().ToList();
+		}
+
+		[Fact]
+		public void The_FaxSDK_interface_does_not_start_without_a_valid_product_key()
+		{
+			configure("<Interface>2</Interface>");
+			Assert.False(host.startup());
+			string refused = FB_MSG.read_and_deserialize_msg(new ResourceManager(typeof(FaxServiceConfig_Strings).Name, typeof(FaxServiceConfig_Strings).Assembly), "R_O_ID_INVALID_REG_KEY").brief_str;
+			Assert.Equal(refused, log_events().Last(e => e.GetAttribute("Type") == "7" && !e.GetAttribute("Message").Contains("Exception")).GetAttribute("Message"));
 		}
 
 		[Fact]
