@@ -979,6 +979,8 @@ internal class THREAD_INFO
 
 internal class MY_WAIT_HANDLE : System.Threading.WaitHandle
 {
+    private readonly IntPtr native_handle;
+
     public MY_WAIT_HANDLE(IntPtr native_handle)
     {
         if (Environment.OSVersion.Platform != PlatformID.Unix) {
@@ -986,9 +988,10 @@ internal class MY_WAIT_HANDLE : System.Threading.WaitHandle
             return;
             }
 
-        // Mono waits only on handles of its own: there a managed event follows the native
-        // event's state, until the native handle is closed
-        ManualResetEvent follower = new ManualResetEvent(false);
+        // Mono waits only on handles of its own: there WaitAny wakes on a managed event that is
+        // set whenever the native event becomes signalled, and WaitOne asks the native event
+        this.native_handle = native_handle;
+        AutoResetEvent follower = new AutoResetEvent(false);
         this.SafeWaitHandle = follower.SafeWaitHandle;
         new Thread(() => {
             uint wait_result;
@@ -998,9 +1001,15 @@ internal class MY_WAIT_HANDLE : System.Threading.WaitHandle
                 follower.Set();
                 while (KERNEL32_IMPORTS.WaitForSingleObject(native_handle, 0) == KERNEL32_IMPORTS.WAIT_OBJECT_0)
                     Thread.Sleep(10);
-                follower.Reset();
                 }
             }) { IsBackground = true }.Start();
+    }
+
+    public override bool WaitOne(int milliseconds_timeout, bool exit_context)
+    {
+        if (this.native_handle == IntPtr.Zero)
+            return base.WaitOne(milliseconds_timeout, exit_context);
+        return KERNEL32_IMPORTS.WaitForSingleObject(this.native_handle, (uint)milliseconds_timeout) == KERNEL32_IMPORTS.WAIT_OBJECT_0;
     }
 }
 

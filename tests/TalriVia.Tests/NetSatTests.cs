@@ -12,15 +12,11 @@ using Xunit;
 
 namespace TalriVia.Tests
 {
-	[CollectionDefinition("NetSat", DisableParallelization = true)]
-	public class NetSatCollection { }
-
 	/// <summary>
 	/// The NetSat fax service provider (016) driven through the host example as the Windows fax
 	/// service drives it, against the CAS server stand-in on a free port. Its configuration and
-	/// log are in a folder of these tests (FB_PATH), so they run alone.
+	/// log are in a folder of these tests (FB_PATH).
 	/// </summary>
-	[Collection("NetSat")]
 	public class NetSatTests : IDisposable
 	{
 		static readonly string utils_dir = Path.Combine(Path.GetTempPath(), "NetSatTests-" + Guid.NewGuid().ToString("N"));
@@ -130,6 +126,21 @@ namespace TalriVia.Tests
 			Assert.Equal(FAX_DEV.FS_USER_ABORT, host.updates_of(job).Last().status_id);
 			Assert.Empty(Directory.GetFiles(cas.sent_path));
 			Assert.Empty(Directory.GetFiles(cas.queue_path));
+		}
+
+		[Fact]
+		public void Its_named_event_makes_the_running_provider_load_its_configuration_once_again()
+		{
+			start(port, "");
+			int loads = log_events().Count(e => e.GetAttribute("Message") == "Load Config");
+			IntPtr update_event = KERNEL32_IMPORTS.OpenEvent(ACCESS_TYPES.EVENT_ALL_ACCESS, false, "TALRIVIA_NSFSP_ACTION_EVENT");
+			KERNEL32_IMPORTS.SetEvent(update_event);
+			KERNEL32_IMPORTS.CloseHandle(update_event);
+
+			for (int i = 0; i < 50 && log_events().Count(e => e.GetAttribute("Message") == "Load Config") == loads; i++)
+				Thread.Sleep(100);
+			Thread.Sleep(500);
+			Assert.Equal(loads + 1, log_events().Count(e => e.GetAttribute("Message") == "Load Config"));
 		}
 
 		[Fact]
