@@ -183,6 +183,9 @@ namespace TalriVia
 				
 				lock(this)
 				{
+					// The query reads the files, so events still in the writer's buffer go out first
+					if (m_fs != null)
+						m_fs.Flush();
 					FileStream fs = null;
 					try
 					{
@@ -525,7 +528,9 @@ namespace TalriVia
 						}
 						if (state != 0)
 						{
-							events.Add(Encoding.UTF8.GetString(ev_array, 0, ev_index));
+							// The end of the file after the last newline is no event
+							if (state > 0 || ev_index > 0)
+								events.Add(Encoding.UTF8.GetString(ev_array, 0, ev_index));
 							if (events.Count >= max_line_count || state < 0)
 								break;
 							
