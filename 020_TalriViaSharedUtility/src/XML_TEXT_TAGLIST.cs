@@ -65,12 +65,6 @@ namespace TalriVia
 			xml_text_writer.WriteElementString(name, value == null ? string.Empty : value.ToString());
 		}
 
-		/// <summary>Writes XML text as it is, unescaped.</summary>
-		public void AddRaw(string xml)
-		{
-			xml_text_writer.WriteRaw(xml);
-		}
-
 		public void AddAttr(string name, string value)
 		{
 			xml_text_writer.WriteAttributeString(name, value);
