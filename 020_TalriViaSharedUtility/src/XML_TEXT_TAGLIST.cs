@@ -48,6 +48,13 @@ namespace TalriVia
 			xml_text_writer.WriteStartElement(name);
 		}
 
+		/// <summary>A section whose own text, value, stands before its child tags.</summary>
+		public void BeginSection(string name, string value)
+		{
+			xml_text_writer.WriteStartElement(name);
+			xml_text_writer.WriteString(value);
+		}
+
 		public void EndSection()
 		{
 			xml_text_writer.WriteEndElement();
