@@ -7,8 +7,9 @@
  * on: byte 0 is its state ('1' set, '0' reset), byte 1 its kind ('M' manual reset, 'A' auto
  * reset). The event exists while some process holds a handle, as on Windows: a file nobody holds
  * is left over from a process that died and counts as gone. A name that is an absolute path is
- * the file itself; any other name ("Global\X", "Local\X", "X") is a file in
- * $TMPDIR/kernel32_events. An unnamed event lives in this process only.
+ * the file itself; any other name is a file in $TMPDIR/kernel32_events. This machine has one
+ * namespace of names, so "Global\X" and "Local\X" are the event "X", as a service's "X" is
+ * "Global\X" on Windows. An unnamed event lives in this process only.
  * Handles are small numbers of this library's table; errors go to errno, which Mono hands to
  * Marshal.GetLastWin32Error, with Win32 error numbers.
  */
@@ -83,14 +84,19 @@ static void event_path(const uint16_t *name, char *path)
 		snprintf(path, PATH_MAX, "%s", utf8);
 		return;
 	}
+	char *base = utf8;
+	if (!strncmp(base, "Global\\", 7))
+		base += 7;
+	else if (!strncmp(base, "Local\\", 6))
+		base += 6;
 	const char *tmp = getenv("TMPDIR");
 	char dir[PATH_MAX];
 	snprintf(dir, sizeof dir, "%s/kernel32_events", tmp && *tmp ? tmp : "/tmp");
 	mkdir(dir, 01777);
-	for (char *p = utf8; *p; p++)
+	for (char *p = base; *p; p++)
 		if (*p == '\\' || *p == '/')
 			*p = '_';
-	snprintf(path, PATH_MAX, "%s/%s", dir, utf8);
+	snprintf(path, PATH_MAX, "%s/%s", dir, base);
 }
 
 static void *new_handle(int fd, int manual, int state, const char *path)
