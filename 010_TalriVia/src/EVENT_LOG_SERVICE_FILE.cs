@@ -48,7 +48,7 @@ namespace TalriVia
                 // code that parses URIs treats Localhost as a special host, and translates this three-slash usage properly.
 
                 string ulLoguri = Utils.GetElementText(cfg_xml_doc.DocumentElement, "EventLogService/LogURI");
-                if (!string.IsNullOrEmpty(ulLoguri)) ulw = new UniversalLogWriter(ulLoguri, LogEventType.Debug);
+                if (!string.IsNullOrEmpty(ulLoguri)) ulw = new UniversalLogWriter(ulLoguri, LogEventType.Debug, null, null);
 
                 m_log_path = Utils.GetElementText(cfg_xml_doc.DocumentElement, "EventLogService/LogPath");
 

@@ -109,7 +109,7 @@ namespace TalriVia.LogServices
 
             // This is the first log opened, so it gets ID 0. Write with no LogId and the special
             // cases in Close depend on that.
-            Open(config.GetProperty<string>("DefaultLogName"), FileAccess.ReadWrite, true);
+            Open(config.GetProperty<string>("LogService_FileLogName"), FileAccess.ReadWrite, true);
         }
 
         /// <summary>

@@ -32,13 +32,23 @@ namespace TalriVia.LogServices
             {
             try
                 {
-                PipeSecurity ps = new PipeSecurity();
-                SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-                ps.AddAccessRule(new PipeAccessRule(sid, PipeAccessRights.ReadWrite | PipeAccessRights.Synchronize, AccessControlType.Allow));
-                ps.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
-                NamedPipeServerStream npss = new NamedPipeServerStream(pipeName,
-                    PipeDirection.InOut, 5, PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous, 32768, 32768, ps);
+                NamedPipeServerStream npss;
+                if(FB_PORTABLE.Mono_Runtime != null)
+                    // Mono has no pipe security and no Windows identity: the pipe gets the file
+                    // permissions of the process.
+                    npss = new NamedPipeServerStream(pipeName,
+                        PipeDirection.InOut, 5, PipeTransmissionMode.Byte,
+                        PipeOptions.Asynchronous, 32768, 32768);
+                else
+                    {
+                    PipeSecurity ps = new PipeSecurity();
+                    SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                    ps.AddAccessRule(new PipeAccessRule(sid, PipeAccessRights.ReadWrite | PipeAccessRights.Synchronize, AccessControlType.Allow));
+                    ps.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
+                    npss = new NamedPipeServerStream(pipeName,
+                        PipeDirection.InOut, 5, PipeTransmissionMode.Byte,
+                        PipeOptions.Asynchronous, 32768, 32768, ps);
+                    }
                 npss.BeginWaitForConnection(processConnection, npss);
                 }
             catch(Exception e)

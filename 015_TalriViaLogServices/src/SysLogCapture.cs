@@ -211,10 +211,10 @@ namespace TalriVia.LogServices
 
         public void Start(SharedUtility.TAGLIST config)
         {
-            int port = config.GetProperty<int>("SysLogPort");
+            int port = config.GetProperty<int>("SysLog_Port");
             if (port == 0)
                 port = 514;
-            this.destination_log_name = config.GetProperty<string>("SysLogName");
+            this.destination_log_name = config.GetProperty<string>("SysLog_LogTo");
             this.udpClient = new UdpClient(port);
             endPoint = new IPEndPoint(IPAddress.Any, 0);
             this.cThread = new Thread(this.captureThread, 150000);

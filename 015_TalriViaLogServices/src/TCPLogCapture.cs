@@ -343,10 +343,10 @@ namespace TalriVia.LogServices
 		public void Start(SharedUtility.TAGLIST config)
 		{
             this.openConnections = new List<TcpClient>();
-            this.destination_log_name = config.GetProperty<string>("TCPLogName");
+            this.destination_log_name = config.GetProperty<string>("TCPLog_LogTo");
 			this.unload = new ManualResetEvent(false);
 			this.server = new TcpListener(IPAddress.Any, 
-                config.GetProperty<int>("TCPLogPort"));
+                config.GetProperty<int>("TCPLog_Port"));
 			this.server.Start();
 			this.managementThread = new Thread(this.connectionManagementThread,
                 150000);

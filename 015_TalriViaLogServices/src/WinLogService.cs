@@ -47,7 +47,7 @@ namespace TalriVia.LogServices
             this.openLogs = new Dictionary<int, ILog>();
 
             TAGLIST req = new TAGLIST();
-            req.Add("LogName", doNameReplacements(config.GetProperty<string>("DefaultLogName")));
+            req.Add("LogName", doNameReplacements(config.GetProperty<string>("LogService_EventLogName")));
             Open(req);
         }
 

@@ -227,7 +227,7 @@ namespace TalriVia.Evvitor
                     // The bracketed suffix is passed through in the path string as options for
                     // UniversalLogWriter.
                     LogFile = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "Logs\\SelteTraConfiguration.log [?maxsize=5&maxcount=1]");
-                    LOG = new UniversalLogWriter("csv://" + LogFile);
+                    LOG = new UniversalLogWriter("csv://" + LogFile, LogEventType.Debug, null, null);
                 }
                 catch
                 {
