@@ -224,9 +224,9 @@ namespace TalriVia.Evvitor
             {
                 try
                 {
-                    // The bracketed suffix is passed through in the path string as options for
+                    // The suffix from "?" on is passed through in the path string as options for
                     // UniversalLogWriter.
-                    LogFile = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "Logs\\SelteTraConfiguration.log [?maxsize=5&maxcount=1]");
+                    LogFile = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "Logs\\SelteTraConfiguration.log?maxsize=5&maxcount=1");
                     LOG = new UniversalLogWriter("csv://" + LogFile, LogEventType.Debug, null, null);
                 }
                 catch
