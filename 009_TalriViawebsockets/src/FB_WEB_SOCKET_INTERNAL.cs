@@ -16,6 +16,18 @@ namespace TalriVia.web_sockets
 	/// </summary>
 	public class FB_WEB_SOCKET_PACKET
 	{
+		/// <summary>
+		/// Positions in a request resource: payload_type/response_payload_type/client_id/service/function.
+		/// </summary>
+		public enum RESOURCE_PART
+		{
+			payload_type,
+			response_payload_type,
+			client_id,
+			service,
+			function
+		}
+
 		public FB_WEB_SOCKET web_socket;
 		public string[] resource_parts;
 		public NameValueCollection query_collection;
@@ -257,7 +269,8 @@ namespace TalriVia.web_sockets
 			{
 				response.Headers.Add(HttpResponseHeader.Server, this.server.server_name + " " + this.server.version_string);
 
-				if (request.IsWebSocketRequest)
+				// Mono's IsWebSocketRequest is always false; there the Upgrade header tells.
+				if (request.IsWebSocketRequest || ((FB_PORTABLE.Mono_Runtime != null) && "websocket".Equals(request.Headers["Upgrade"], StringComparison.OrdinalIgnoreCase)))
 				{
 					// server.process is async void, so this returns at its first await. From then
 					// on the response belongs to that path and must not be closed here.

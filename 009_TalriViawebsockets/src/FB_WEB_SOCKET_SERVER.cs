@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Web;
 
+using System.Net;
 using System.Net.WebSockets;
 
 using TalriVia.portal_db;
@@ -88,11 +93,11 @@ namespace TalriVia.web_sockets
 			// A web socket request is being processed
 
 			DRAVAVEX_WEB_SOCKET current_web_socket = null;
-			WebSocketContext web_socket_context;
+			WebSocket web_socket;
 
 			try
 			{
-				web_socket_context = await http_context.http_listener_context.AcceptWebSocketAsync(null);
+				web_socket = (FB_PORTABLE.Mono_Runtime != null) ? accept_web_socket_on_mono(http_context.http_listener_context) : (await http_context.http_listener_context.AcceptWebSocketAsync(null)).WebSocket;
 			}
 			catch (Exception exception)
 			{
@@ -114,7 +119,7 @@ namespace TalriVia.web_sockets
 
 			// Blocks until the socket ends. Removal from the list comes after that, which is what
 			// lets close() know every socket has finished.
-			current_web_socket.process(this.logging, this, web_socket_context.WebSocket);
+			current_web_socket.process(this.logging, this, web_socket);
 
 			lock (opened_web_sockets_list)
 			{
@@ -124,6 +129,23 @@ namespace TalriVia.web_sockets
 			current_web_socket.close(WebSocketCloseStatus.NormalClosure, "Server web socket process done");
 		}
 		
+
+		/// <summary>
+		/// Mono's HttpListenerContext.AcceptWebSocketAsync throws NotImplementedException, so there the
+		/// upgrade is answered on the listener's own connection stream and the WebSocket made over it.
+		/// </summary>
+		private static WebSocket accept_web_socket_on_mono(HttpListenerContext context)
+		{
+			object connection = typeof(HttpListenerContext).GetProperty("Connection", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(context);
+			Stream stream = (Stream)connection.GetType().GetField("stream", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(connection);
+
+			string accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes(context.Request.Headers["Sec-WebSocket-Key"] + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+			byte[] response = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
+			stream.Write(response, 0, response.Length);
+
+			return WebSocketProtocol.CreateFromStream(stream, true, null, WebSocket.DefaultKeepAliveInterval);
+		}
+
 
 		private System.Collections.Generic.List<FB_WEB_SOCKET> opened_web_sockets_list = new List<FB_WEB_SOCKET>();
 

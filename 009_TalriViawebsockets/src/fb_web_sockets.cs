@@ -374,7 +374,7 @@ namespace TalriVia.web_sockets
     } // build_request_resource
 
 
-    public static string build_response_resource(FB_WEB_SOCKET_PAYLOAD_TYPE response_payload_type, string client_id, string service, string function, uint status_num, string status, string extra)
+    public static string build_response_resource(FB_WEB_SOCKET_PAYLOAD_TYPE response_payload_type, string client_id, string service, string function, uint status_num, string status, string extra = null)
     {
       StringBuilder request_resource = new StringBuilder();
       request_resource.AppendFormat("{0}/{1}/{2}/{3}/{4}/{5}",

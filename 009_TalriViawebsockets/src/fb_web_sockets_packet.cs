@@ -55,6 +55,11 @@ namespace TalriVia.web_sockets
     JSON,
     XML,
     BIN,
-    EMPTY
+    EMPTY,
+    JSON_TO_JSON,
+
+    // The names the callers use: BINARY for BIN, and JSON_TO_XML for a JSON payload the service reads as XML (014).
+    BINARY = BIN,
+    JSON_TO_XML = JSON
   }
 }

@@ -4,6 +4,9 @@ namespace TalriVia
 {
 	public abstract class HTTP_SERVICE_API
 	{
+		public static HTTP_SERVICE_API http_service;	// the HTTP service loaded in this process
+		public string server_url;
+
 		public abstract void dispatch( XmlTextReader xml_input, XmlTextWriter xml_output );
 
 		public abstract string get_server_name();
