@@ -149,7 +149,7 @@ namespace TalriVia.LoggingLoader
                     response_tl.StatusNum = 0;
                 }
 
-                TAGLIST.Serialize(respWtr, response_tl);
+                TAGLIST.Serialize(respWtr, response_tl, null, true);
                 respWtr.WriteEndElement();
             }
             catch (Exception e)
@@ -186,7 +186,7 @@ namespace TalriVia.LoggingLoader
                 else
                     response_tl = LOGGING_SERVER.Dispatch(TAGLIST.Deserialize(pktRdr));
 
-                TAGLIST.Serialize(respWtr, response_tl);
+                TAGLIST.Serialize(respWtr, response_tl, null, true);
                 respWtr.WriteEndElement();
             }
             catch (Exception e)
@@ -240,7 +240,7 @@ namespace TalriVia.LoggingLoader
             if (resp_payload_type == FB_WEB_SOCKET_PAYLOAD_TYPE.JSON_TO_JSON ||
                 resp_payload_type == FB_WEB_SOCKET_PAYLOAD_TYPE.NONE)          // Defer judgement
             {
-                if (!String.IsNullOrEmpty(response.GetProperty("StatusExt")))  // Threw an exception
+                if (!String.IsNullOrEmpty(response.GetProperty<string>("StatusExt")))  // Threw an exception
                     payload_type = FB_WEB_SOCKET_PAYLOAD_TYPE.JSON_TO_XML;
             }
 
@@ -251,7 +251,7 @@ namespace TalriVia.LoggingLoader
                 StringBuilder sb = new StringBuilder();
                 XmlTextWriter xml_wtr = new XmlTextWriter(new StringWriter(sb));
                 xml_wtr.WriteStartElement("root");
-                TAGLIST.Serialize(xml_wtr, response);
+                TAGLIST.Serialize(xml_wtr, response, null, true);
                 xml_wtr.WriteEndElement();
                 xml_wtr.Close();
 
@@ -420,7 +420,8 @@ namespace TalriVia.LoggingLoader
 
                     received_pkt_event = new AutoResetEvent(false);
                     received_pkt_queue = new ConcurrentQueue<FB_WEB_SOCKET_PACKET>();
-                    client_web_socket = FB_CLIENT_WEB_SOCKET.open_verify_login(null, cfg.GetProperty<string>("portal_db_server_web_socket_url"), cfg.GetProperty<string>("portal_db_server_url"));
+                    // cfg is null when the loader config has no LoggingLoaderService section.
+                    client_web_socket = FB_CLIENT_WEB_SOCKET.open_verify_login(null, (cfg != null) ? cfg.GetProperty<string>("portal_db_server_web_socket_url") : null, (cfg != null) ? cfg.GetProperty<string>("portal_db_server_url") : null);
 
                     log_writer_thread = new Thread(new ThreadStart(log_writer_thread_proc));
                     log_writer_thread.Start();

@@ -88,7 +88,8 @@ namespace TalriVia.LogServices
                     sw.WriteLine(TAGLIST.Serialize(result_tags, "TAGLIST").OuterXml);
                     sw.WriteLine(END_PIPE_COMM);
                     sw.Flush();
-                    npss.WaitForPipeDrain();
+                    if(FB_PORTABLE.Mono_Runtime == null)   // Mono has no WaitForPipeDrain; the reply is in the socket once flushed
+                        npss.WaitForPipeDrain();
                     }
                 finally
                     {

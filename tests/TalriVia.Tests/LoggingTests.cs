@@ -4,12 +4,177 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
 using TalriVia.LogServices;
 using TalriVia.SharedUtility;
+using TalriVia.web_sockets;
 using Xunit;
 
 namespace TalriVia.Tests
 {
+	// A module of the logging test's loader config: it gives the HTTP service an account, as a
+	// UserService module would, so that a request can sign on as a user.
+	public class LOG_READER_OVERLAY : LOADER_INTERFACE
+	{
+		public static FB_ERROR init_overlay(object loader_callback_ptr, string cmd_line)
+		{
+			if (cmd_line.IndexOf("/U", StringComparison.OrdinalIgnoreCase) < 0)
+				HTTP_INIT_OVERLAY.http_svc.register_service_user("LogReader", "secret");
+			return new FB_ERROR(FB_MSG_CLASSES.FBCORE, GENERIC_MSG_CLASS.OK);
+		}
+	}
+
+	// The Loader program, in a process of its own, loads the HTTP server (with accounts, not
+	// no_user_lookup), the account module, the web socket server and the logging overlay, whose
+	// syslog and TCP captures listen on free ports.
+	public class LoggingServerFixture : IDisposable
+	{
+		static readonly string dir = AppDomain.CurrentDomain.BaseDirectory;
+		readonly LOADER_CLIENT loader;
+		public readonly string url;
+		public readonly int ws_port = free_port(), syslog_port = free_port(), tcp_port = free_port();
+
+		static int free_port()
+		{
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			int port = ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			return port;
+		}
+
+		public LoggingServerFixture()
+		{
+			int http_port = free_port();
+			string logs = Path.Combine(dir, "LogTestRun.logs");
+			if (Directory.Exists(logs))
+				Directory.Delete(logs, true);
+
+			string cfg = Path.Combine(dir, "LogTestRun.xml");
+			File.WriteAllText(cfg, "<Configuration><Loader>" +
+				"<Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.HTTP_INIT_OVERLAY</Overlay></Module>" +
+				"<Module><FileName>TalriVia.Tests.dll</FileName><Overlay>TalriVia.Tests.LOG_READER_OVERLAY</Overlay></Module>" +
+				"<Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.web_sockets.FB_WEB_SOCKETS_INIT_OVERLAY</Overlay></Module>" +
+				"<Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.LoggingLoader.LoggingLoader_INIT_OVERLAY</Overlay></Module>" +
+				"</Loader><EventLogService><LogPath>" + logs + "</LogPath></EventLogService>" +
+				"<HttpService><server_name>TalriVia</server_name><server_address>127.0.0.1</server_address><server_port>" + http_port + "</server_port>" +
+				"<temp_in_memory>1</temp_in_memory><web_site><physical_path>" + dir + "</physical_path></web_site></HttpService>" +
+				"<FB_WEB_SOCKETS><host_name>127.0.0.1</host_name><port_number>" + ws_port + "</port_number></FB_WEB_SOCKETS>" +
+				"<LoggingLoaderService><LogPath>" + logs + "</LogPath><SysLog_Capture>1</SysLog_Capture><SysLog_Port>" + syslog_port + "</SysLog_Port>" +
+				"<TCPLog_Capture>1</TCPLog_Capture><TCPLog_Port>" + tcp_port + "</TCPLog_Port></LoggingLoaderService></Configuration>");
+			File.Copy(Path.Combine(dir, "Loader.exe"), Path.ChangeExtension(cfg, ".exe"), true);
+			File.Delete(LOADER_SERVER.cvt_loader_cfg_name_to_log_name(cfg));
+
+			loader = new LOADER_CLIENT(cfg);
+			Assert.Null(loader.load_server_exe(""));
+			bool in_memory;
+			XmlNode failed = null;
+			LOADER_SERVER_STATE state = LOADER_SERVER_STATE.NotLoaded;
+			for (int i = 0; i < 300 && (state = LOADER_CLIENT.get_load_state(cfg, out in_memory, out failed)) != LOADER_SERVER_STATE.Loaded; i++)
+				Thread.Sleep(100);
+			Assert.Equal(LOADER_SERVER_STATE.Loaded, state);
+			Assert.Null(failed);
+			url = "http://127.0.0.1:" + http_port + "/HttpService.api";
+		}
+
+		public void Dispose()
+		{
+			loader.signal_server_to_unload();
+			for (int i = 0; i < 300 && loader.is_server_in_memory(); i++)
+				Thread.Sleep(100);
+		}
+	}
+
+	public class LoggingTests : IClassFixture<LoggingServerFixture>
+	{
+		readonly LoggingServerFixture server;
+
+		public LoggingTests(LoggingServerFixture server)
+		{
+			this.server = server;
+		}
+
+		// The LoggingService reply to a TAGLIST request to the service, sent as the given user
+		// (none: null).
+		XmlNode logging_service(string request, string user, string service = "LoggingService")
+		{
+			using (WebClient wc = new WebClient())
+			{
+				XmlDocument reply = new XmlDocument();
+				reply.LoadXml(wc.UploadString(server.url, "<HttpService>" + (user == null ? "" : "<UserName>" + user + "</UserName><Password>secret</Password>") +
+					"<" + service + ">" + request + "</" + service + "></HttpService>"));
+				return reply.SelectSingleNode("/HttpService/LoggingService");
+			}
+		}
+
+		// The messages of the default log, once it holds the one looked for (the captures write as
+		// their packets come).
+		string[] log_messages_with(string message)
+		{
+			string[] messages = null;
+			for (int i = 0; i < 100 && (messages == null || !messages.Contains(message)); i++)
+			{
+				if (messages != null)
+					Thread.Sleep(100);
+				XmlNode read = logging_service("<ReadLog function=\"true\"/><LogId>0</LogId><StartIndex>0</StartIndex><ReadCount>1000</ReadCount>", "LogReader");
+				messages = read.SelectSingleNode("LogEntries").InnerText.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
+					.Select(row => new LogEvent(row.TrimEnd('\r')).Message).ToArray();
+			}
+			return messages;
+		}
+
+		[Fact]
+		public void Syslog_message_and_tcp_line_land_in_the_file_log()
+		{
+			using (UdpClient udp = new UdpClient())
+			{
+				byte[] packet = Encoding.ASCII.GetBytes("<11>Dec 14 07:30:00 gateway1 fax: line down");
+				udp.Send(packet, packet.Length, "127.0.0.1", server.syslog_port);
+			}
+			Assert.Contains("<11>Dec 14 07:30:00 gateway1 fax: line down", log_messages_with("<11>Dec 14 07:30:00 gateway1 fax: line down"));
+
+			using (TcpClient tcp = new TcpClient("127.0.0.1", server.tcp_port))
+			using (StreamWriter sw = new StreamWriter(tcp.GetStream()))
+				sw.WriteLine(new LogEvent(LogEventType.Brief, "FaxPort", "Port1", "page sent"));
+			Assert.Contains("page sent", log_messages_with("page sent"));
+		}
+
+		[Fact]
+		public void WriteLog_over_http_and_over_the_web_socket_adds_entries_ReadLog_returns()
+		{
+			XmlNode written = logging_service("<WriteLog function=\"true\"/><LogEntry>" + new LogEvent(LogEventType.Brief, "Tests", "Http", "written over http") + "</LogEntry>", null);
+			Assert.Equal("0", written.SelectSingleNode("STATUS_NUM").InnerText);
+			Assert.Contains("written over http", log_messages_with("written over http"));
+
+			// The client reads on in the background (an async void), which xunit would wait for
+			// until the server lets the socket go; run off its context, the test need not.
+			System.Threading.Tasks.Task.Run(() =>
+			{
+				FB_CLIENT_WEB_SOCKET client = new FB_CLIENT_WEB_SOCKET();
+				client.open(null, new Uri("ws://127.0.0.1:" + server.ws_port + "/"));
+				int id = client.open_instance();
+				client.send(FB_WEB_SOCKET.build_request_resource(FB_WEB_SOCKET_PAYLOAD_TYPE.JSON_TO_XML, FB_WEB_SOCKET_PAYLOAD_TYPE.JSON_TO_XML, id.ToString(), "LoggingService", "WriteLog", null),
+					"{\"root\":{\"LogEntry\":\"" + new LogEvent(LogEventType.Brief, "Tests", "WebSocket", "written over the web socket") + "\"}}");
+				Assert.Equal("0", client.read(id, 10000).resource_parts[4]);
+				client.close(System.Net.WebSockets.WebSocketCloseStatus.NormalClosure, "done");
+			}).Wait();
+			Assert.Contains("written over the web socket", log_messages_with("written over the web socket"));
+		}
+
+		[Fact]
+		public void Request_without_a_user_gets_401_for_a_function_that_needs_one()
+		{
+			Assert.Equal("401", logging_service("<ReadLog function=\"true\"/><LogId>0</LogId>", null).SelectSingleNode("STATUS_NUM").InnerText);
+			Assert.Equal("0", logging_service("<FlushLog function=\"true\"/><LogId>0</LogId>", null).SelectSingleNode("STATUS_NUM").InnerText);
+			// WebLog wants a user for every function.
+			Assert.Equal("401", logging_service("<FlushLog function=\"true\"/><LogId>0</LogId>", null, "WebLog").SelectSingleNode("STATUS_NUM").InnerText);
+			Assert.NotNull(logging_service("<FlushLog function=\"true\"/><LogId>0</LogId>", "LogReader", "WebLog").SelectSingleNode("FlushLogResponse"));
+		}
+	}
+
 	public class LogServicesTests
 	{
 		static readonly string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LogServicesTestRun");
@@ -117,6 +282,27 @@ namespace TalriVia.Tests
 
 			write("event://TalriViaTests", "to the event log");
 			Assert.Contains(new EventLog("TalriViaTests").Entries.Cast<EventLogEntry>(), e => e.Message.Contains("to the event log"));
+		}
+
+		[Fact]
+		public void LogServiceSetup_saves_a_log_path_that_exists_and_refuses_one_that_does_not()
+		{
+			string path = Path.Combine(dir, "setup");
+			Directory.CreateDirectory(path);
+			using (LogServiceSetup form = new LogServiceSetup())
+			{
+				form.Show();
+				TextBox log_path = (TextBox)form.Controls.Find("LOG_PATH", true)[0];
+				Button ok = (Button)form.Controls.Find("BUTTON_OK", true)[0];
+				log_path.Text = Path.Combine(dir, "no such folder");
+				Assert.False(ok.Enabled);
+				log_path.Text = path;
+				Assert.True(ok.Enabled);
+				ok.PerformClick();
+				Assert.Equal(DialogResult.OK, form.DialogResult);
+			}
+			TalriVia.LogServices.Properties.Settings.Default.Reload();
+			Assert.Equal(path, TalriVia.LogServices.Properties.Settings.Default.LogPath);
 		}
 
 		[Fact]
