@@ -4,16 +4,13 @@ using System.Drawing;
 using System.Threading;
 using System.Linq;
 using System.Text;
-using FBUtils;
 using W = System.Windows.Forms;
 using FB = TalriVia;
-using FBEnums = fb_enums.fb_enums;
-using AccuFax;
 
 namespace TalriVia {
     public class ACUserControl : UserControl {
 
-        public enum GetGatewayInfo { Normal, NonAudioCodesFailedResolve, NonAudioCodesAdvance };
+        public enum GetGatewayInfo { Normal, NonAudioCodesFailedResolve, NonAudioCodesAdvance, Cancel };
         internal delegate void PROGRESS_VALUE(int value);
 
         /// <summary>

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using FBUtils;
 
 using Debug = System.Diagnostics.Debug;
-using siu_flag = TalriVia.VoIPFaxSetupLib.SetIfUnset.siu_flag;
-using STEP = TalriVia.SETUP_T38_STEP;
 
 namespace TalriVia {
 public class BrowseT38Gateway : Form {

@@ -5,10 +5,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
-using AudioCodes;
-using FBUtils;
-using DotFax;
-using tiff_util;
 
 namespace TalriVia
 {
@@ -27,6 +23,7 @@ namespace TalriVia
         public enum Strings
         {
             AssignAddrToGateway,
+            Running_this_could_affect_processed_jobs,
         }
 
         /// <param name="str_enum">A VoIPFaxSetupLib.Strings enumeration</param>

@@ -13,6 +13,7 @@ namespace TalriVia.Tests
 	/// The AudioCodes gateway tools (001) against the gateway stand-in on 127.0.0.1. One class:
 	/// AUDIOCODES is a process-wide singleton.
 	/// </summary>
+	[Collection("AUDIOCODES")]
 	public class AudioCodesTests : IDisposable
 	{
 		GATEWAY_STAND_IN gateway = new GATEWAY_STAND_IN(0);

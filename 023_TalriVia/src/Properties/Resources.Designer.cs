@@ -1,0 +1,47 @@
+namespace TalriVia.Properties {
+    using System;
+    
+    
+    /// <summary>
+    ///   A strongly-typed resource class of VoIPFaxSetupLib, for looking up the resources of
+    ///   Resources.resx beside it.
+    /// </summary>
+    internal class Resources {
+        
+        private static global::System.Resources.ResourceManager resourceMan;
+        
+        private static global::System.Globalization.CultureInfo resourceCulture;
+        
+        internal Resources() {
+        }
+        
+        internal static global::System.Resources.ResourceManager ResourceManager {
+            get {
+                if (object.ReferenceEquals(resourceMan, null)) {
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("TalriVia.Properties.Resources", typeof(Resources).Assembly);
+                    resourceMan = temp;
+                }
+                return resourceMan;
+            }
+        }
+        
+        internal static global::System.Globalization.CultureInfo Culture {
+            get {
+                return resourceCulture;
+            }
+            set {
+                resourceCulture = value;
+            }
+        }
+        
+        /// <summary>
+        ///   The one-page fax the VoIP fax connection test sends.
+        /// </summary>
+        internal static byte[] TestFax_tif {
+            get {
+                object obj = ResourceManager.GetObject("TestFax_tif", resourceCulture);
+                return ((byte[])(obj));
+            }
+        }
+    }
+}
