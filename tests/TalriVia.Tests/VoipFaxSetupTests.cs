@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -349,6 +350,82 @@ namespace TalriVia.Tests
 				Assert.Contains("Connection refused", Assert.Single(message_boxes));
 			}
 			Directory.Delete(vfs.dir, true);
+		}
+	}
+
+	/// <summary>
+	/// The fax connection test (FAX_CONNECTION_TEST) calls the remote fax machine of the PortaFax
+	/// engine stand-in on 127.0.0.1 through DotFax and sends it its test page.
+	/// </summary>
+	[Collection("DOTFAX")]
+	public class FaxConnectionTests : IDisposable
+	{
+		[DllImport("libporta_fax_linux.so")] static extern int porta_fax_remote_start(string ip, int port, string store_dir, string csid);
+		[DllImport("libporta_fax_linux.so")] static extern void porta_fax_remote_stop();
+
+		string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "faxtest-" + Guid.NewGuid())).FullName;
+
+		public void Dispose()
+		{
+			porta_fax_remote_stop();
+			Directory.Delete(dir, true);
+		}
+
+		/// <summary>
+		/// Waits for the state, and at Disconnected also for the fax done report (the status may
+		/// come first).
+		/// </summary>
+		static FAX_CONNECTION_TEST.STATE wait_for(FAX_CONNECTION_TEST test, FAX_CONNECTION_TEST.STATE state, out FB_ERROR error)
+		{
+			FAX_CONNECTION_TEST.STATE now;
+			DateTime give_up = DateTime.Now.AddSeconds(30);
+			while (((now = test.get_state(out error)) < state || state == FAX_CONNECTION_TEST.STATE.Disconnected && test.send_final_xml == null) &&
+				DateTime.Now < give_up)
+			{
+				Application.DoEvents();
+				Thread.Sleep(50);
+			}
+			return now;
+		}
+
+		[Fact]
+		public void Connection_test_sends_its_page_and_reports_success()
+		{
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			FAX_CONNECTION_TEST.PARAMS parms = new FAX_CONNECTION_TEST.PARAMS();
+			parms.sip_port_number = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			parms.local_ip_address = "127.0.0.1";
+			parms.sip_remote_ip_address = "127.0.0.1:" + porta_fax_remote_start("127.0.0.1", 0, dir, "5550100 REMOTE");
+			parms.dial_number = "5550100";
+			parms.local_csid = "5551999 TEST";
+			FB_ERROR error;
+
+			using (FAX_CONNECTION_TEST test = new FAX_CONNECTION_TEST(parms))
+			{
+				Assert.Equal(FAX_CONNECTION_TEST.STATE.InitializingDone, wait_for(test, FAX_CONNECTION_TEST.STATE.InitializingDone, out error));
+				test.start_send();
+				Assert.Equal(FAX_CONNECTION_TEST.STATE.Disconnected, wait_for(test, FAX_CONNECTION_TEST.STATE.Disconnected, out error));
+				Assert.Null(error);
+				Assert.Equal(1, test.send_dotfax_port.fax_status.page_count);
+				Assert.Contains("Fax driver details", test.get_log());
+			}
+
+			// The remote fax machine kept the page as it was sent.
+			TIFF_FILE_READER sent = new TIFF_FILE_READER(), received = new TIFF_FILE_READER();
+			sent.open(new MemoryStream(TalriVia.Properties.Resources.TestFax_tif));
+			received.open(new MemoryStream(File.ReadAllBytes(Path.Combine(dir, "fax_1.tif"))));
+			Assert.True(sent.next_read_page() && received.next_read_page());
+			Assert.Equal(page_data(sent), page_data(received));
+			Assert.False(received.next_read_page());
+		}
+
+		static byte[] page_data(TIFF_FILE_READER reader)
+		{
+			byte[] data = new byte[reader.page.image_byte_count];
+			Assert.Equal(data.Length, reader.read_image_data(data, 0, data.Length));
+			return data;
 		}
 	}
 }
