@@ -1,9 +1,9 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Net.WebSockets;
+using System.Threading;
+using System.Xml;
 using TalriVia;
 using TalriVia.web_sockets;
 using Xunit;
@@ -30,65 +30,51 @@ namespace TalriVia.Tests
 		}
 	}
 
-	public class WebSocketTests : IDisposable
+	public class WebSocketTests
 	{
-		readonly string dir = Path.Combine(Path.GetTempPath(), "ws-" + Guid.NewGuid().ToString("N"));
-		readonly int port;
-		readonly Process loader;
+		static readonly string dir = AppDomain.CurrentDomain.BaseDirectory;
 
-		// The Loader, run from a copy of its output, loads the web socket overlay and the echo
-		// module from its config, the server on 127.0.0.1 and a free port.
-		public WebSocketTests()
+		// A Loader of its own name beside the Loader (as LoaderTests makes them), started through
+		// LOADER_CLIENT. Its config loads the web socket overlay and the echo module; the server
+		// listens on 127.0.0.1 and a free port.
+		static LOADER_CLIENT start_loader(string name, out int port)
 		{
 			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
 			free.Start();
 			port = ((IPEndPoint)free.LocalEndpoint).Port;
 			free.Stop();
 
-			Directory.CreateDirectory(Path.Combine(dir, "Resources"));
-			foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
-				File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
-			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "messages.xml"), Path.Combine(dir, "Resources", "messages.xml"));
-			File.WriteAllText(Path.Combine(dir, "Loader.xml"),
-				"<Configuration><Loader>" +
-				"<Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.web_sockets.FB_WEB_SOCKETS_INIT_OVERLAY</Overlay></Module>" +
-				"<Module><FileName>TalriVia.Tests.dll</FileName><Overlay>TalriVia.Tests.ECHO_SERVICE_OVERLAY</Overlay></Module>" +
-				"</Loader><FB_WEB_SOCKETS><host_name>127.0.0.1</host_name><port_number>" + port + "</port_number></FB_WEB_SOCKETS></Configuration>");
+			string cfg = Path.Combine(dir, name + ".xml");
+			File.WriteAllText(cfg, "<Configuration><Loader>"
+				+ "<Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.web_sockets.FB_WEB_SOCKETS_INIT_OVERLAY</Overlay></Module>"
+				+ "<Module><FileName>TalriVia.Tests.dll</FileName><Overlay>TalriVia.Tests.ECHO_SERVICE_OVERLAY</Overlay></Module>"
+				+ "</Loader><FB_WEB_SOCKETS><host_name>127.0.0.1</host_name><port_number>" + port + "</port_number></FB_WEB_SOCKETS></Configuration>");
+			File.Copy(Path.Combine(dir, "Loader.exe"), Path.ChangeExtension(cfg, ".exe"), true);
 
-			loader = run_loader("");
-			string line;
-			while ((line = loader.StandardOutput.ReadLine()) != null && !line.StartsWith("Loader: "))
-			{
-			}
-			Assert.StartsWith("Loader: Loaded", line);
+			LOADER_CLIENT client = new LOADER_CLIENT(cfg);
+			Assert.Null(client.load_server_exe(""));
+			bool in_memory;
+			XmlNode failed = null;
+			LOADER_SERVER_STATE state = LOADER_SERVER_STATE.NotLoaded;
+			for (int i = 0; i < 300 && (state = LOADER_CLIENT.get_load_state(cfg, out in_memory, out failed)) != LOADER_SERVER_STATE.Loaded; i++)
+				Thread.Sleep(100);
+			Assert.Equal(LOADER_SERVER_STATE.Loaded, state);
+			Assert.Null(failed);
+			return client;
 		}
 
-		Process run_loader(string args)
+		static void unload(LOADER_CLIENT loader)
 		{
-			ProcessStartInfo psi = new ProcessStartInfo("mono", "Loader.exe " + args);
-			psi.WorkingDirectory = dir;
-			psi.UseShellExecute = false;
-			psi.RedirectStandardOutput = true;
-			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-			return Process.Start(psi);
-		}
-
-		void unload()
-		{
-			run_loader("/U").WaitForExit();
-			Assert.True(loader.WaitForExit(30000));
-		}
-
-		public void Dispose()
-		{
-			if (!loader.HasExited)
-				loader.Kill();
-			Directory.Delete(dir, true);
+			loader.signal_server_to_unload();
+			for (int i = 0; i < 300 && loader.is_server_in_memory(); i++)
+				Thread.Sleep(100);
 		}
 
 		[Fact]
 		public void Client_reaches_a_registered_service_and_unloading_closes_the_server()
 		{
+			int port;
+			LOADER_CLIENT loader = start_loader("WsTestEcho", out port);
 			FB_CLIENT_WEB_SOCKET client = new FB_CLIENT_WEB_SOCKET();
 			client.open(null, new Uri("ws://127.0.0.1:" + port + "/"));
 			int id = client.open_instance();
@@ -99,7 +85,7 @@ namespace TalriVia.Tests
 			Assert.Equal(new[] { "1", id.ToString(), "Echo", "say", "0", "Success" }, answer.resource_parts);
 			Assert.Equal("FAX", answer.payload_str);
 
-			unload();
+			unload(loader);
 			Assert.True(client.cancellation_token_source.Token.WaitHandle.WaitOne(10000));
 			Assert.Equal("Web Server stopped", client.close_status_description);
 			Assert.Throws<AggregateException>(() => new FB_CLIENT_WEB_SOCKET().open(null, new Uri("ws://127.0.0.1:" + port + "/")));
@@ -109,6 +95,8 @@ namespace TalriVia.Tests
 		public void Unknown_service_gets_the_servers_error_answer()
 		{
 			// verify_login asks the "portal_db" service, which no module here registers.
+			int port;
+			LOADER_CLIENT loader = start_loader("WsTestUnknown", out port);
 			FB_CLIENT_WEB_SOCKET client = new FB_CLIENT_WEB_SOCKET();
 			client.open(null, new Uri("ws://127.0.0.1:" + port + "/"));
 
@@ -119,7 +107,7 @@ namespace TalriVia.Tests
 			// A request that is no web socket upgrade is refused.
 			WebException refused = Assert.Throws<WebException>(() => WebRequest.Create("http://127.0.0.1:" + port + "/").GetResponse());
 			Assert.Equal(HttpStatusCode.MethodNotAllowed, ((HttpWebResponse)refused.Response).StatusCode);
-			unload();
+			unload(loader);
 		}
 	}
 }
