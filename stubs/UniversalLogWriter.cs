@@ -1,20 +1,33 @@
 // Stand-in, until LogServices (015) is in the build, for its UniversalLogWriter: only the members
-// the web socket server (009) calls. The writer made with an empty destination is 015's in-process
-// log, which is the logging overlay's LoggingServer (not yet built); this one writes each event at
-// or below its level through System.Diagnostics.Trace, as 015's trace:// target does. When 015's
-// own UniversalLogWriter.cs comes into the library, this file goes out of it.
+// SelteTraAccountSettings (021) and the web socket server (009) call. 015's own writer needs
+// classes the logging issue writes (CSVLog, CSVLogWriter, LogWriter, LocalLoggingClient); this one
+// writes each event at or below its level through System.Diagnostics.Trace, as 015's trace://
+// target does, whatever destination it is given. When 015's own UniversalLogWriter.cs comes into
+// the library, this file goes out of it.
 using System;
 using System.Diagnostics;
 
 namespace TalriVia.LogServices
 {
-	public class UniversalLogWriter
+	public class UniversalLogWriter : IDisposable
 	{
-		private LogEventType log_level;
+		private string log_dest;
+		private LogEventType log_level = LogEventType.Debug;
+
+		public UniversalLogWriter(string log_dest)
+		{
+			this.log_dest = log_dest;
+		}
 
 		public UniversalLogWriter(string log_dest, LogEventType log_level, string log_source, string log_class)
 		{
+			this.log_dest = log_dest;
 			this.log_level = log_level;
+		}
+
+		public void Write(LogEventType event_type, string message)
+		{
+			WriteWithData(event_type, message, null, log_dest, null, null);
 		}
 
 		public void Write(LogEventType event_type, string message, string category, string source, string class_name)
@@ -26,6 +39,10 @@ namespace TalriVia.LogServices
 		{
 			if (log_level >= event_type)
 				Trace.WriteLine(string.Format("{0:s} {1} {2} {3} {4}: {5}{6}", DateTime.Now, event_type, source, class_name, category, message, (data != null) ? "\r\n" + data : ""));
+		}
+
+		public void Dispose()
+		{
 		}
 	}
 }
