@@ -123,12 +123,7 @@ namespace TalriVia
                 }
                 else
                 {
-#if SQL_EVENT_LOG // EVENT_LOG_SERVICE_SQL over the DATABASE_UTIL family (README)
                     event_log_service = new EVENT_LOG_SERVICE_SQL();
-#else
-                    out_fb_err = new FB_ERROR(HTTP_SERVICE_MSG_CLASS.MISSING_CONFIG_ENTRY, "EventLogService/LogPath");
-                    return null;
-#endif
                 }
 
                 out_fb_err = event_log_service.set_config(cfg_xml_doc);

@@ -1,7 +1,6 @@
 namespace TalriVia {
     using System;
     using System.Xml;
-    using Utils;
     internal class SQL_SERVICE_DLL_API {
         API_CONTROLLER api_ctl = new API_CONTROLLER();
         SQL_SERVICE_MAIN ssm = new SQL_SERVICE_MAIN();

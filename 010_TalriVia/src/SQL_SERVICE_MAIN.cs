@@ -8,7 +8,6 @@ namespace TalriVia {
     using System.Collections.Generic;
     using System.Reflection;
     using System.Threading;
-    using Utils;
     internal class SQL_SERVICE_MAIN: IDisposable {
         string DefaultSqlServer = string.Empty, DefaultOdbcDsn = string.Empty;
         bool DefaultToOdbc;

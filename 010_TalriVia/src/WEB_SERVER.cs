@@ -50,6 +50,7 @@ namespace TalriVia
         EVENT_LOG_SERVICE_API log_svc;
         USER_LIST_PROVIDER user_list_provider;
         GUEST_SERVICE guest_service;
+        SQL_SERVICE_DLL_API sql_service;
         readonly List<Socket> listeners = new List<Socket>();
         bool async_sockets_started;
         volatile bool stopping;
@@ -92,6 +93,12 @@ namespace TalriVia
                     ? (USER_LIST_PROVIDER)new LOGON_WITH_NO_ACCOUNT_LOOKUP()
                     : new LOGON_WITH_USER_SERVICE();
                 guest_service = new GUEST_SERVICE(Log, user_list_provider);
+                if (config.sql_service)
+                {
+                    sql_service = new SQL_SERVICE_DLL_API();
+                    if ((fb_error = sql_service.open(Log, null)) != null)
+                        throw new FB_EXCEPTION(fb_error);
+                }
 
                 web_site.init(this);
 
@@ -152,6 +159,12 @@ namespace TalriVia
 
             if (web_site != null)
                 web_site.stop_web_apps();
+
+            if (sql_service != null)
+            {
+                sql_service.close();
+                sql_service = null;
+            }
 
             if (user_list_provider != null)
             {
@@ -610,6 +623,11 @@ namespace TalriVia
                     return null;
                 case "HttpService":
                     stats_dispatch(xml_input, xml_output);
+                    return null;
+                case "SqlService":
+                    if (sql_service == null)
+                        break;
+                    sql_service.dispatch(di, xml_input, xml_output);
                     return null;
             }
 

@@ -9,16 +9,21 @@ using Xunit;
 namespace TalriVia.Tests
 {
 	// The Loader program, in a process of its own, loads the HTTP overlay from a config like the
-	// one shipped with it, with the server on 127.0.0.1 and a free port.
+	// one shipped with it, with the server on 127.0.0.1 and a free port (and the config's further
+	// sections, for a fixture that derives from this one).
 	public class HttpServerFixture : IDisposable
 	{
 		static readonly string dir = AppDomain.CurrentDomain.BaseDirectory;
-		readonly string www = Path.Combine(dir, "HttpTestRun.www");
 		readonly LOADER_CLIENT loader;
 		public readonly string base_url;
 
-		public HttpServerFixture()
+		public HttpServerFixture() : this("HttpTestRun", "")
 		{
+		}
+
+		protected HttpServerFixture(string run_name, string more_config)
+		{
+			string www = Path.Combine(dir, run_name + ".www");
 			Directory.CreateDirectory(Path.Combine(www, "bin"));
 			Directory.CreateDirectory(Path.Combine(www, "private"));
 			File.WriteAllText(Path.Combine(www, "index.html"), "<html><body>TalriVia web root</body></html>");
@@ -31,17 +36,17 @@ namespace TalriVia.Tests
 			int port = ((IPEndPoint)free.LocalEndpoint).Port;
 			free.Stop();
 
-			string cfg = Path.Combine(dir, "HttpTestRun.xml");
+			string cfg = Path.Combine(dir, run_name + ".xml");
 			File.WriteAllText(cfg,
 				"<Configuration><Loader><Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.HTTP_INIT_OVERLAY</Overlay></Module></Loader>" +
-				"<EventLogService><LogPath>" + Path.Combine(dir, "HttpTestRun.logs") + "</LogPath></EventLogService>" +
+				"<EventLogService><LogPath>" + Path.Combine(dir, run_name + ".logs") + "</LogPath></EventLogService>" +
 				"<HttpService><server_name>TalriVia</server_name><server_address>127.0.0.1</server_address><server_port>" + port + "</server_port>" +
 				"<temp_in_memory>1</temp_in_memory><no_user_lookup>1</no_user_lookup>" +
 				"<web_site><physical_path>" + www + "</physical_path><default_documents>index.html</default_documents>" +
 				"<asp_net_extensions>.aspx</asp_net_extensions><additional_virtual_folders><FB_VIRTUAL_FOLDER>" +
 				"<virtual_path>/private</virtual_path><physical_path>" + Path.Combine(www, "private") + "</physical_path>" +
 				"<ip_filter><deny_addresses><string>127.0.0.1</string></deny_addresses></ip_filter>" +
-				"</FB_VIRTUAL_FOLDER></additional_virtual_folders></web_site></HttpService></Configuration>");
+				"</FB_VIRTUAL_FOLDER></additional_virtual_folders></web_site></HttpService>" + more_config + "</Configuration>");
 			File.Copy(Path.Combine(dir, "Loader.exe"), Path.ChangeExtension(cfg, ".exe"), true);
 			File.Delete(LOADER_SERVER.cvt_loader_cfg_name_to_log_name(cfg));
 
