@@ -82,5 +82,13 @@ namespace TalriVia.Tests
 			Assert.Equal(new FB_ERROR("").error_number, (uint)int.Parse(query["StatusNum"].InnerText));
 			Assert.Contains("sqltests_no_such_table", query["Status"].InnerText);
 		}
+
+		[Fact]
+		public void Select_with_a_second_statement_is_refused()
+		{
+			XmlNode query = sql_service("Query", "<Table>sqltests_fax</Table><Select>id = 1; DROP TABLE sqltests_fax</Select><Column><Name>id</Name></Column>");
+			Assert.Equal("Invalid 'Select'", query["Status"].InnerText);
+			Assert.Equal("1", sql_service("Query", "<Table>sqltests_fax</Table><Select>recipient = 'a;b' or id = 1</Select><Column><Name>id</Name></Column>")["Record"].InnerText);
+		}
 	}
 }
