@@ -6,7 +6,6 @@ using System.Threading ;
 using System.IO ;
 
 using TalriVia;
-using TalriViaEnums;
 
 namespace TalriVia
 {
@@ -168,7 +167,7 @@ namespace TalriVia
 
       try
       {
-        IPFS_DATA_TYPE_INFO next_read_info = null;
+        IPFS_DATA_TYPE_INFO next_read_info = default(IPFS_DATA_TYPE_INFO);
 
         while ( true )
         {

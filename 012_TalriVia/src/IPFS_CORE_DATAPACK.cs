@@ -14,6 +14,16 @@ namespace TalriVia
         /// The high bit marks an error and can be tested apart from the type bits.
         /// </summary>
         Error_BufferTooSmallForPacket = 0x80000000,
+
+        // The names the DotFax net sessions give these: XML travels as a whole packet, page data
+        // as a stream. A write goes out on the host connection's next exchange in any case, so
+        // flush asks for nothing more.
+        XML = Packet | XmlUtf8,
+        xml = XML,
+        NONE = Unknown,
+        none = Unknown,
+        fax_comm_page = Stream,
+        flush = 0,
     }
 
     public struct IPFS_DATA_TYPE_INFO

@@ -44,6 +44,10 @@ namespace TalriVia
         AccountDefault = 0,
         EnableReceive,      // overriding account
         DisableReceive,     // overriding account
+
+        // The names DOTFAX_NET_COMMUNICATOR gives these:
+        on = EnableReceive,
+        off = DisableReceive,
     }
 
     /// <summary>

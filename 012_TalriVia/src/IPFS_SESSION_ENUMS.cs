@@ -49,6 +49,10 @@ namespace TalriVia
         NOT_OPENED = StartOutboundConnect,  // the send request is still to go
         RECEIPT_PENDING = StartInboundConnect, // the receive request is still to be answered
         Closing = StartClose,
+        // and the names the DotFax net sessions give them:
+        CONNECTED = Connected,
+        ACTIVE = Connected,
+        CLOSING = StartClose,
     }
 
     // The close status IPFS_CLIENT_SESSION.close_session sends (IPFS_SESSION.OC_STAT_*):

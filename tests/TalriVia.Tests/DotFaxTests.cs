@@ -15,6 +15,7 @@ namespace TalriVia.Tests
 	/// as 023's FAX_CONNECTION_TEST does. DOTFAX_COMMUNICATOR is static, so each test inits and
 	/// uninits it.
 	/// </summary>
+	[Collection(STATICS)]
 	public class DotFaxTests : IDisposable
 	{
 		// The stand-in's remote fax machine, reached in the library the engine is loaded from.
@@ -22,6 +23,9 @@ namespace TalriVia.Tests
 		delegate void REMOTE_STOP();
 		delegate int REMOTE_OFFER(string engine_address, string tiff_path, string to, string from);
 		delegate int REMOTE_OFFER_RESULT();
+		// The tests of DOTFAX_COMMUNICATOR and of the loader's static state run one at a time.
+		internal const string STATICS = "DotFax and loader statics";
+
 		static readonly REMOTE_START porta_fax_remote_start = remote<REMOTE_START>("porta_fax_remote_start");
 		static readonly REMOTE_STOP porta_fax_remote_stop = remote<REMOTE_STOP>("porta_fax_remote_stop");
 		static readonly REMOTE_OFFER porta_fax_remote_offer = remote<REMOTE_OFFER>("porta_fax_remote_offer");
@@ -90,7 +94,7 @@ namespace TalriVia.Tests
 		}
 
 		/// <summary>A fax TIFF: 1728-pel pages in T.4 1D, each page its own pattern of lines.</summary>
-		static string make_tiff(string path, int page_count, Compression compression = Compression.CCITTFAX3)
+		internal static string make_tiff(string path, int page_count, Compression compression = Compression.CCITTFAX3)
 		{
 			using (Tiff tiff = Tiff.Open(path, "w"))
 			{
@@ -125,7 +129,7 @@ namespace TalriVia.Tests
 		}
 
 		/// <summary>Each page's coded data, its strips joined.</summary>
-		static List<byte[]> read_pages(string path)
+		internal static List<byte[]> read_pages(string path)
 		{
 			List<byte[]> pages = new List<byte[]>();
 			using (Tiff tiff = Tiff.Open(path, "r"))
@@ -150,9 +154,10 @@ namespace TalriVia.Tests
 		/// Sends a TIFF through DOTFAX_COMMUNICATOR as FAX_CONNECTION_TEST's SEND_FAX does: start
 		/// on the available-send-ports callback, pages read with TIFF_FILE_READER, page types from
 		/// the page's compression with ISG. Returns the port's error and DOTFAX_PORT as the fax
-		/// done callback finds them.
+		/// done callback finds them. Calls that the ports are offered go to start_receive_callback.
 		/// </summary>
-		FB_ERROR send(string tiff_path, string dial_number, out DOTFAX_PORT dotfax_port)
+		internal static FB_ERROR send(string tiff_path, string dial_number, out DOTFAX_PORT dotfax_port,
+			DOTFAX_COMMUNICATOR_START_RECEIVE_CALLBACK start_receive_callback = null)
 		{
 			TIFF_FILE_READER tiff_file_reader = null;
 			DOTFAX_COMMUNICATOR_PORT send_port_used = null;
@@ -160,7 +165,7 @@ namespace TalriVia.Tests
 			FB_ERROR done_fb_error = null;
 			ManualResetEvent done = new ManualResetEvent(false);
 
-			DOTFAX_COMMUNICATOR.set_send_receive_ready(null, () =>
+			DOTFAX_COMMUNICATOR.set_send_receive_ready(start_receive_callback, () =>
 			{
 				if (send_port_used != null)
 					return;

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace TalriVia.Tests
 {
+	[Collection(DotFaxTests.STATICS)]
 	public class LoaderTests
 	{
 		static readonly string dir = AppDomain.CurrentDomain.BaseDirectory;

@@ -152,7 +152,7 @@ namespace TalriVia.Tests
 			Assert.Equal("sip.example.net", props.SelectSingleNode("*/SIPRegistrarHost").InnerText);
 			Assert.Equal("acct4711", props.SelectSingleNode("*/SIPProxyUserName").InnerText);
 			Assert.Equal("pw4711", props.SelectSingleNode("*/SIPProxyUserPassword").InnerText);
-			Assert.Equal("4711", plugin.SelectSingleNode("Configuration/Client/ProductKey").InnerText);
+			Assert.Equal("4711", plugin.SelectSingleNode("Configuration/IPFS/Client/ProductKey").InnerText);
 			Assert.Equal("2", plugin.SelectSingleNode("Configuration/FaxServiceProvider/Interface").InnerText);
 			Assert.Null(reg("Configured"));
 			Assert.Empty(launches());

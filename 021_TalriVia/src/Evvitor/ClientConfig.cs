@@ -1,3 +1,4 @@
+using System.Xml;
 using System.Windows.Forms;
 using TalriVia.FaxClient;
 
@@ -85,14 +86,15 @@ namespace TalriVia.Evvitor
         public ClientConfig(string XmlFilename) : base(XmlFilename) 
         {
             // Older files lack <Client>; it is added in memory and written to disk only when Save
-            // is called.
-            if ((ConfigurationNode = ConfigurationDocument.DocumentElement.SelectSingleNode("Client")) == null)
+            // is called. It is the IPFS client's, under <IPFS>, where the client reads it.
+            if ((ConfigurationNode = ConfigurationDocument.DocumentElement.SelectSingleNode("IPFS/Client")) == null)
             {
+                XmlNode ipfs = ConfigurationDocument.DocumentElement.SelectSingleNode("IPFS")
+                    ?? ConfigurationDocument.DocumentElement.AppendChild(ConfigurationDocument.CreateElement("IPFS"));
                 // This is an older Fax Client XML FILE
                 // create the necessary XML tag so that it plays nice 
                 ConfigurationNode = ConfigurationDocument.CreateElement("Client");
-                ConfigurationDocument.DocumentElement.InsertAfter(ConfigurationNode, 
-                    ConfigurationDocument.DocumentElement.LastChild);
+                ipfs.InsertAfter(ConfigurationNode, ipfs.LastChild);
             }
 
         }
