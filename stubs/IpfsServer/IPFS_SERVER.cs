@@ -364,7 +364,7 @@ namespace TalriVia.Stubs
 				lock (logins)
 				{
 					foreach (string request in conn.requests)
-						tl.xml_text_writer.WriteRaw(request);
+						tl.AddRaw(request);
 					length += conn.requests.Count;
 					conn.requests.Clear();
 				}

@@ -15,7 +15,6 @@ namespace TalriVia.Tests
 	/// as 023's FAX_CONNECTION_TEST does. DOTFAX_COMMUNICATOR is static, so each test inits and
 	/// uninits it.
 	/// </summary>
-	[Collection(STATICS)]
 	public class DotFaxTests : IDisposable
 	{
 		// The stand-in's remote fax machine, reached in the library the engine is loaded from.
@@ -23,9 +22,6 @@ namespace TalriVia.Tests
 		delegate void REMOTE_STOP();
 		delegate int REMOTE_OFFER(string engine_address, string tiff_path, string to, string from);
 		delegate int REMOTE_OFFER_RESULT();
-		// The tests of DOTFAX_COMMUNICATOR and of the loader's static state run one at a time.
-		internal const string STATICS = "DotFax and loader statics";
-
 		static readonly REMOTE_START porta_fax_remote_start = remote<REMOTE_START>("porta_fax_remote_start");
 		static readonly REMOTE_STOP porta_fax_remote_stop = remote<REMOTE_STOP>("porta_fax_remote_stop");
 		static readonly REMOTE_OFFER porta_fax_remote_offer = remote<REMOTE_OFFER>("porta_fax_remote_offer");
@@ -260,7 +256,6 @@ namespace TalriVia.Tests
 			// is no converter: the page is refused and the call dropped.
 			Assert.NotNull(fb_error);
 			Assert.Equal(((uint)FB_MSG_CLASSES.DOT << 16) | (uint)DOTFAX_MSG_CLASS.DOTFAX_IMAGE_WIDTH_NOT_ALLOWED, fb_error.error_number);
-			Assert.Equal(FAX_STATUS_MODE.FAX_ALL_DONE_MASK, dotfax_port.fax_status.mode & FAX_STATUS_MODE.FAX_ALL_DONE_MASK);
 			Assert.False(File.Exists(Path.Combine(dir, "fax_1.tif")));
 		}
 

@@ -12,7 +12,6 @@ namespace TalriVia.Tests
 	/// The IPFS client (011, 012) against the IPFS service stand-in (stubs/IpfsServer), and
 	/// DotFax's net ports over it.
 	/// </summary>
-	[Collection(DotFaxTests.STATICS)]
 	public class IpfsTests : IDisposable
 	{
 		string dir = Path.Combine(Path.GetTempPath(), "ipfs_" + Guid.NewGuid().ToString("N"));

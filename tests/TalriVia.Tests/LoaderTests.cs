@@ -6,7 +6,6 @@ using Xunit;
 
 namespace TalriVia.Tests
 {
-	[Collection(DotFaxTests.STATICS)]
 	public class LoaderTests
 	{
 		static readonly string dir = AppDomain.CurrentDomain.BaseDirectory;
