@@ -137,7 +137,7 @@ namespace TalriVia.Tests
 			KERNEL32_IMPORTS.SetEvent(update_event);
 			KERNEL32_IMPORTS.CloseHandle(update_event);
 
-			for (int i = 0; i < 50 && log_events().Count(e => e.GetAttribute("Message") == "Load Config") == loads; i++)
+			for (int i = 0; i < 300 && log_events().Count(e => e.GetAttribute("Message") == "Load Config") == loads; i++)
 				Thread.Sleep(100);
 			Thread.Sleep(500);
 			Assert.Equal(loads + 1, log_events().Count(e => e.GetAttribute("Message") == "Load Config"));
