@@ -48,6 +48,13 @@ namespace TalriVia
 			xml_text_writer.WriteStartElement(name);
 		}
 
+		/// <summary>A section whose own text, value, stands before its child tags.</summary>
+		public void BeginSection(string name, string value)
+		{
+			xml_text_writer.WriteStartElement(name);
+			xml_text_writer.WriteString(value);
+		}
+
 		public void EndSection()
 		{
 			xml_text_writer.WriteEndElement();
@@ -61,6 +68,12 @@ namespace TalriVia
 		public void AddAttr(string name, string value)
 		{
 			xml_text_writer.WriteAttributeString(name, value);
+		}
+
+		/// <summary>Writes the text as it stands, as markup already made.</summary>
+		public void AddRaw(string raw)
+		{
+			xml_text_writer.WriteRaw(raw);
 		}
 
 		/// <summary>Writes what has been written so far to a stream.</summary>

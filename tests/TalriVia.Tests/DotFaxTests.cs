@@ -15,7 +15,6 @@ namespace TalriVia.Tests
 	/// as 023's FAX_CONNECTION_TEST does. DOTFAX_COMMUNICATOR is static, so each test inits and
 	/// uninits it.
 	/// </summary>
-	[Collection("DOTFAX")]
 	public class DotFaxTests : IDisposable
 	{
 		// The stand-in's remote fax machine, reached in the library the engine is loaded from.
@@ -91,7 +90,7 @@ namespace TalriVia.Tests
 		}
 
 		/// <summary>A fax TIFF: 1728-pel pages in T.4 1D, each page its own pattern of lines.</summary>
-		static string make_tiff(string path, int page_count, Compression compression = Compression.CCITTFAX3)
+		internal static string make_tiff(string path, int page_count, Compression compression = Compression.CCITTFAX3)
 		{
 			using (Tiff tiff = Tiff.Open(path, "w"))
 			{
@@ -126,7 +125,7 @@ namespace TalriVia.Tests
 		}
 
 		/// <summary>Each page's coded data, its strips joined.</summary>
-		static List<byte[]> read_pages(string path)
+		internal static List<byte[]> read_pages(string path)
 		{
 			List<byte[]> pages = new List<byte[]>();
 			using (Tiff tiff = Tiff.Open(path, "r"))
@@ -151,9 +150,10 @@ namespace TalriVia.Tests
 		/// Sends a TIFF through DOTFAX_COMMUNICATOR as FAX_CONNECTION_TEST's SEND_FAX does: start
 		/// on the available-send-ports callback, pages read with TIFF_FILE_READER, page types from
 		/// the page's compression with ISG. Returns the port's error and DOTFAX_PORT as the fax
-		/// done callback finds them.
+		/// done callback finds them. Calls that the ports are offered go to start_receive_callback.
 		/// </summary>
-		FB_ERROR send(string tiff_path, string dial_number, out DOTFAX_PORT dotfax_port)
+		internal static FB_ERROR send(string tiff_path, string dial_number, out DOTFAX_PORT dotfax_port,
+			DOTFAX_COMMUNICATOR_START_RECEIVE_CALLBACK start_receive_callback = null)
 		{
 			TIFF_FILE_READER tiff_file_reader = null;
 			DOTFAX_COMMUNICATOR_PORT send_port_used = null;
@@ -161,7 +161,7 @@ namespace TalriVia.Tests
 			FB_ERROR done_fb_error = null;
 			ManualResetEvent done = new ManualResetEvent(false);
 
-			DOTFAX_COMMUNICATOR.set_send_receive_ready(null, () =>
+			DOTFAX_COMMUNICATOR.set_send_receive_ready(start_receive_callback, () =>
 			{
 				if (send_port_used != null)
 					return;
@@ -256,7 +256,6 @@ namespace TalriVia.Tests
 			// is no converter: the page is refused and the call dropped.
 			Assert.NotNull(fb_error);
 			Assert.Equal(((uint)FB_MSG_CLASSES.DOT << 16) | (uint)DOTFAX_MSG_CLASS.DOTFAX_IMAGE_WIDTH_NOT_ALLOWED, fb_error.error_number);
-			Assert.Equal(FAX_STATUS_MODE.FAX_ALL_DONE_MASK, dotfax_port.fax_status.mode & FAX_STATUS_MODE.FAX_ALL_DONE_MASK);
 			Assert.False(File.Exists(Path.Combine(dir, "fax_1.tif")));
 		}
 

@@ -41,7 +41,6 @@ namespace TalriVia.Tests
 	/// stand-in and a SIP peer on loopback. Modal dialogs and message boxes are answered from a
 	/// timer on the UI thread.
 	/// </summary>
-	[Collection("AUDIOCODES")]
 	public class VoipFaxSetupTests : IDisposable
 	{
 		TEST_VFS vfs = new TEST_VFS();
@@ -357,7 +356,6 @@ namespace TalriVia.Tests
 	/// The fax connection test (FAX_CONNECTION_TEST) calls the remote fax machine of the PortaFax
 	/// engine stand-in on 127.0.0.1 through DotFax and sends it its test page.
 	/// </summary>
-	[Collection("DOTFAX")]
 	public class FaxConnectionTests : IDisposable
 	{
 		[DllImport("libporta_fax_linux.so")] static extern int porta_fax_remote_start(string ip, int port, string store_dir, string csid);

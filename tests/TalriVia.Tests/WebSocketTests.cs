@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Xml;
+using TalriVia;
+using TalriVia.web_sockets;
+using Xunit;
+
+namespace TalriVia.Tests
+{
+	// A module of the test's loader config: it registers the "Echo" service with the web socket
+	// server, as the logging overlay registers "LoggingService". Echo answers with the payload in
+	// upper case.
+	public class ECHO_SERVICE_OVERLAY : LOADER_INTERFACE, FB_WEB_SOCKET_SERVICE_INTERFACE
+	{
+		public string name { get { return "Echo"; } }
+
+		public void received_pkt(FB_WEB_SOCKET_PACKET pkt)
+		{
+			pkt.web_socket.send(FB_WEB_SOCKET.build_response_resource(FB_WEB_SOCKET_PAYLOAD_TYPE.TEXT, pkt.resource_parts[2], name, pkt.resource_parts[4], 0, null), null, pkt.payload_str.ToUpper(), null);
+		}
+
+		public static FB_ERROR init_overlay(object loader_callback_ptr, string cmd_line)
+		{
+			if (cmd_line.IndexOf("/U", StringComparison.OrdinalIgnoreCase) < 0)
+				FB_WEB_SOCKETS_INIT_OVERLAY.server.register_service(new ECHO_SERVICE_OVERLAY());
+			return new FB_ERROR(FB_MSG_CLASSES.FBCORE, GENERIC_MSG_CLASS.OK);
+		}
+	}
+
+	public class WebSocketTests
+	{
+		static readonly string dir = AppDomain.CurrentDomain.BaseDirectory;
+
+		// A Loader of its own name beside the Loader (as LoaderTests makes them), started through
+		// LOADER_CLIENT. Its config loads the web socket overlay and the echo module; the server
+		// listens on 127.0.0.1 and a free port.
+		static LOADER_CLIENT start_loader(string name, out int port)
+		{
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			port = ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+
+			string cfg = Path.Combine(dir, name + ".xml");
+			File.WriteAllText(cfg, "<Configuration><Loader>"
+				+ "<Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.web_sockets.FB_WEB_SOCKETS_INIT_OVERLAY</Overlay></Module>"
+				+ "<Module><FileName>TalriVia.Tests.dll</FileName><Overlay>TalriVia.Tests.ECHO_SERVICE_OVERLAY</Overlay></Module>"
+				+ "</Loader><FB_WEB_SOCKETS><host_name>127.0.0.1</host_name><port_number>" + port + "</port_number></FB_WEB_SOCKETS></Configuration>");
+			File.Copy(Path.Combine(dir, "Loader.exe"), Path.ChangeExtension(cfg, ".exe"), true);
+
+			LOADER_CLIENT client = new LOADER_CLIENT(cfg);
+			Assert.Null(client.load_server_exe(""));
+			bool in_memory;
+			XmlNode failed = null;
+			LOADER_SERVER_STATE state = LOADER_SERVER_STATE.NotLoaded;
+			for (int i = 0; i < 300 && (state = LOADER_CLIENT.get_load_state(cfg, out in_memory, out failed)) != LOADER_SERVER_STATE.Loaded; i++)
+				Thread.Sleep(100);
+			Assert.Equal(LOADER_SERVER_STATE.Loaded, state);
+			Assert.Null(failed);
+			return client;
+		}
+
+		static void unload(LOADER_CLIENT loader)
+		{
+			loader.signal_server_to_unload();
+			for (int i = 0; i < 300 && loader.is_server_in_memory(); i++)
+				Thread.Sleep(100);
+		}
+
+		[Fact]
+		public void Client_reaches_a_registered_service_and_unloading_closes_the_server()
+		{
+			int port;
+			LOADER_CLIENT loader = start_loader("WsTestEcho", out port);
+			FB_CLIENT_WEB_SOCKET client = new FB_CLIENT_WEB_SOCKET();
+			client.open(null, new Uri("ws://127.0.0.1:" + port + "/"));
+			int id = client.open_instance();
+
+			client.send(FB_WEB_SOCKET.build_request_resource(FB_WEB_SOCKET_PAYLOAD_TYPE.TEXT, FB_WEB_SOCKET_PAYLOAD_TYPE.TEXT, id.ToString(), "Echo", "say", null), "fax");
+			FB_WEB_SOCKET_PACKET answer = client.read(id, 10000);
+
+			Assert.Equal(new[] { "1", id.ToString(), "Echo", "say", "0", "Success" }, answer.resource_parts);
+			Assert.Equal("FAX", answer.payload_str);
+
+			unload(loader);
+			Assert.True(client.cancellation_token_source.Token.WaitHandle.WaitOne(10000));
+			Assert.Equal("Web Server stopped", client.close_status_description);
+			Assert.Throws<AggregateException>(() => new FB_CLIENT_WEB_SOCKET().open(null, new Uri("ws://127.0.0.1:" + port + "/")));
+		}
+
+		[Fact]
+		public void Unknown_service_gets_the_servers_error_answer()
+		{
+			// verify_login asks the "portal_db" service, which no module here registers.
+			int port;
+			LOADER_CLIENT loader = start_loader("WsTestUnknown", out port);
+			FB_CLIENT_WEB_SOCKET client = new FB_CLIENT_WEB_SOCKET();
+			client.open(null, new Uri("ws://127.0.0.1:" + port + "/"));
+
+			FB_EXCEPTION e = Assert.Throws<FB_EXCEPTION>(() => client.verify_login("session-1"));
+			Assert.Equal(((uint)FB_MSG_CLASSES.WE << 16) | (uint)FB_WEB_SOCKETS_MSG_CLASS.UNBOUND_SERVICE_NAME, e.fb_error.error_number);
+			Assert.Equal("No web socket service is registered under the name portal_db", e.fb_error.error_message);
+
+			// A request that is no web socket upgrade is refused.
+			WebException refused = Assert.Throws<WebException>(() => WebRequest.Create("http://127.0.0.1:" + port + "/").GetResponse());
+			Assert.Equal(HttpStatusCode.MethodNotAllowed, ((HttpWebResponse)refused.Response).StatusCode);
+			unload(loader);
+		}
+	}
+}
