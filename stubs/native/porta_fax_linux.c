@@ -1043,6 +1043,7 @@ int porta_fax_remote_start(const char *ip, int port, const char *store_dir, cons
 {
 	if (remote.listen_fd >= 0) return remote.port;
 	snprintf(remote.dir, sizeof remote.dir, "%s", store_dir);
+	remote.calls = 0;
 	snprintf(remote.csid, sizeof remote.csid, "%s", csid ? csid : "");
 	if ((remote.listen_fd = listen_on(ip, port, &remote.port)) < 0) return -1;
 	pthread_create(&remote.thread, NULL, remote_listen_thread, NULL);
