@@ -31,13 +31,8 @@ namespace TalriVia.Tests
 			File.WriteAllText(Path.Combine(www, "hello.aspx"), "<%@ Page Language=\"C#\" %><html><body>Sum <%= 2 + 3 %></body></html>");
 			File.Copy(Path.Combine(dir, "TalriVia.dll"), Path.Combine(www, "bin", "TalriVia.dll"), true);
 
-			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-			free.Start();
-			int port = ((IPEndPoint)free.LocalEndpoint).Port;
-			free.Stop();
-
-			string cfg = Path.Combine(dir, run_name + ".xml");
-			File.WriteAllText(cfg,
+			int port = LOADER_RUN.free_port();
+			loader = LOADER_RUN.start(run_name,
 				"<Configuration><Loader><Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.HTTP_INIT_OVERLAY</Overlay></Module></Loader>" +
 				"<EventLogService><LogPath>" + Path.Combine(dir, run_name + ".logs") + "</LogPath></EventLogService>" +
 				"<HttpService><server_name>TalriVia</server_name><server_address>127.0.0.1</server_address><server_port>" + port + "</server_port>" +
@@ -47,24 +42,12 @@ namespace TalriVia.Tests
 				"<virtual_path>/private</virtual_path><physical_path>" + Path.Combine(www, "private") + "</physical_path>" +
 				"<ip_filter><deny_addresses><string>127.0.0.1</string></deny_addresses></ip_filter>" +
 				"</FB_VIRTUAL_FOLDER></additional_virtual_folders></web_site></HttpService>" + more_config + "</Configuration>");
-			File.Copy(Path.Combine(dir, "Loader.exe"), Path.ChangeExtension(cfg, ".exe"), true);
-			File.Delete(LOADER_SERVER.cvt_loader_cfg_name_to_log_name(cfg));
-
-			loader = new LOADER_CLIENT(cfg);
-			Assert.Null(loader.load_server_exe(""));
-			bool in_memory;
-			XmlNode failed = null;
-			for (int i = 0; i < 300 && LOADER_CLIENT.get_load_state(cfg, out in_memory, out failed) != LOADER_SERVER_STATE.Loaded; i++)
-				Thread.Sleep(100);
-			Assert.Null(failed);
 			base_url = "http://127.0.0.1:" + port + "/";
 		}
 
 		public void Dispose()
 		{
-			loader.signal_server_to_unload();
-			for (int i = 0; i < 300 && loader.is_server_in_memory(); i++)
-				Thread.Sleep(100);
+			LOADER_RUN.unload(loader);
 		}
 	}
 

@@ -35,26 +35,16 @@ namespace TalriVia.Tests
 		static readonly string dir = AppDomain.CurrentDomain.BaseDirectory;
 		readonly LOADER_CLIENT loader;
 		public readonly string url;
-		public readonly int ws_port = free_port(), syslog_port = free_port(), tcp_port = free_port();
-
-		static int free_port()
-		{
-			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-			free.Start();
-			int port = ((IPEndPoint)free.LocalEndpoint).Port;
-			free.Stop();
-			return port;
-		}
+		public readonly int ws_port = LOADER_RUN.free_port(), syslog_port = LOADER_RUN.free_port(), tcp_port = LOADER_RUN.free_port();
 
 		public LoggingServerFixture()
 		{
-			int http_port = free_port();
+			int http_port = LOADER_RUN.free_port();
 			string logs = Path.Combine(dir, "LogTestRun.logs");
 			if (Directory.Exists(logs))
 				Directory.Delete(logs, true);
 
-			string cfg = Path.Combine(dir, "LogTestRun.xml");
-			File.WriteAllText(cfg, "<Configuration><Loader>" +
+			loader = LOADER_RUN.start("LogTestRun", "<Configuration><Loader>" +
 				"<Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.HTTP_INIT_OVERLAY</Overlay></Module>" +
 				"<Module><FileName>TalriVia.Tests.dll</FileName><Overlay>TalriVia.Tests.LOG_READER_OVERLAY</Overlay></Module>" +
 				"<Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.web_sockets.FB_WEB_SOCKETS_INIT_OVERLAY</Overlay></Module>" +
@@ -65,26 +55,12 @@ namespace TalriVia.Tests
 				"<FB_WEB_SOCKETS><host_name>127.0.0.1</host_name><port_number>" + ws_port + "</port_number></FB_WEB_SOCKETS>" +
 				"<LoggingLoaderService><LogPath>" + logs + "</LogPath><SysLog_Capture>1</SysLog_Capture><SysLog_Port>" + syslog_port + "</SysLog_Port>" +
 				"<TCPLog_Capture>1</TCPLog_Capture><TCPLog_Port>" + tcp_port + "</TCPLog_Port></LoggingLoaderService></Configuration>");
-			File.Copy(Path.Combine(dir, "Loader.exe"), Path.ChangeExtension(cfg, ".exe"), true);
-			File.Delete(LOADER_SERVER.cvt_loader_cfg_name_to_log_name(cfg));
-
-			loader = new LOADER_CLIENT(cfg);
-			Assert.Null(loader.load_server_exe(""));
-			bool in_memory;
-			XmlNode failed = null;
-			LOADER_SERVER_STATE state = LOADER_SERVER_STATE.NotLoaded;
-			for (int i = 0; i < 300 && (state = LOADER_CLIENT.get_load_state(cfg, out in_memory, out failed)) != LOADER_SERVER_STATE.Loaded; i++)
-				Thread.Sleep(100);
-			Assert.Equal(LOADER_SERVER_STATE.Loaded, state);
-			Assert.Null(failed);
 			url = "http://127.0.0.1:" + http_port + "/HttpService.api";
 		}
 
 		public void Dispose()
 		{
-			loader.signal_server_to_unload();
-			for (int i = 0; i < 300 && loader.is_server_in_memory(); i++)
-				Thread.Sleep(100);
+			LOADER_RUN.unload(loader);
 		}
 	}
 

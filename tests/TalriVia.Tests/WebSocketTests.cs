@@ -39,35 +39,11 @@ namespace TalriVia.Tests
 		// listens on 127.0.0.1 and a free port.
 		static LOADER_CLIENT start_loader(string name, out int port)
 		{
-			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-			free.Start();
-			port = ((IPEndPoint)free.LocalEndpoint).Port;
-			free.Stop();
-
-			string cfg = Path.Combine(dir, name + ".xml");
-			File.WriteAllText(cfg, "<Configuration><Loader>"
+			port = LOADER_RUN.free_port();
+			return LOADER_RUN.start(name, "<Configuration><Loader>"
 				+ "<Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.web_sockets.FB_WEB_SOCKETS_INIT_OVERLAY</Overlay></Module>"
 				+ "<Module><FileName>TalriVia.Tests.dll</FileName><Overlay>TalriVia.Tests.ECHO_SERVICE_OVERLAY</Overlay></Module>"
 				+ "</Loader><FB_WEB_SOCKETS><host_name>127.0.0.1</host_name><port_number>" + port + "</port_number></FB_WEB_SOCKETS></Configuration>");
-			File.Copy(Path.Combine(dir, "Loader.exe"), Path.ChangeExtension(cfg, ".exe"), true);
-
-			LOADER_CLIENT client = new LOADER_CLIENT(cfg);
-			Assert.Null(client.load_server_exe(""));
-			bool in_memory;
-			XmlNode failed = null;
-			LOADER_SERVER_STATE state = LOADER_SERVER_STATE.NotLoaded;
-			for (int i = 0; i < 300 && (state = LOADER_CLIENT.get_load_state(cfg, out in_memory, out failed)) != LOADER_SERVER_STATE.Loaded; i++)
-				Thread.Sleep(100);
-			Assert.Equal(LOADER_SERVER_STATE.Loaded, state);
-			Assert.Null(failed);
-			return client;
-		}
-
-		static void unload(LOADER_CLIENT loader)
-		{
-			loader.signal_server_to_unload();
-			for (int i = 0; i < 300 && loader.is_server_in_memory(); i++)
-				Thread.Sleep(100);
 		}
 
 		[Fact]
@@ -85,7 +61,7 @@ namespace TalriVia.Tests
 			Assert.Equal(new[] { "1", id.ToString(), "Echo", "say", "0", "Success" }, answer.resource_parts);
 			Assert.Equal("FAX", answer.payload_str);
 
-			unload(loader);
+			LOADER_RUN.unload(loader);
 			Assert.True(client.cancellation_token_source.Token.WaitHandle.WaitOne(10000));
 			Assert.Equal("Web Server stopped", client.close_status_description);
 			Assert.Throws<AggregateException>(() => new FB_CLIENT_WEB_SOCKET().open(null, new Uri("ws://127.0.0.1:" + port + "/")));
@@ -107,7 +83,7 @@ namespace TalriVia.Tests
 			// A request that is no web socket upgrade is refused.
 			WebException refused = Assert.Throws<WebException>(() => WebRequest.Create("http://127.0.0.1:" + port + "/").GetResponse());
 			Assert.Equal(HttpStatusCode.MethodNotAllowed, ((HttpWebResponse)refused.Response).StatusCode);
-			unload(loader);
+			LOADER_RUN.unload(loader);
 		}
 	}
 }
