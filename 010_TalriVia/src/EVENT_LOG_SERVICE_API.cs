@@ -5,7 +5,6 @@ using System.Threading;
 using System.Diagnostics;
 using System.Collections;
 using System.Windows.Forms;
-using Loader;
 using TalriVia.LogServices;  // The new Universal Log Writer
 
 namespace TalriVia

@@ -48,7 +48,7 @@ namespace TalriVia
                 // code that parses URIs treats Localhost as a special host, and translates this three-slash usage properly.
 
                 string ulLoguri = Utils.GetElementText(cfg_xml_doc.DocumentElement, "EventLogService/LogURI");
-                if (!string.IsNullOrEmpty(ulLoguri)) ulw = new UniversalLogWriter(ulLoguri, LogEventType.Debug);
+                if (!string.IsNullOrEmpty(ulLoguri)) ulw = new UniversalLogWriter(ulLoguri, LogEventType.Debug, null, null);
 
                 m_log_path = Utils.GetElementText(cfg_xml_doc.DocumentElement, "EventLogService/LogPath");
 
@@ -58,6 +58,7 @@ namespace TalriVia
                     return fb_err;
                 }
 
+                m_log_path = Path.Combine(FB_PATH.fb_utils_dir_name, m_log_path);   // a relative path from the program's folder
                 DirectoryInfo dir_info = new DirectoryInfo(m_log_path);
                 if (!dir_info.Exists)
                     dir_info.Create();

@@ -99,7 +99,7 @@ namespace TalriVia
                 // are skipped and is_valid stays false.
                 switch (fax_interface)
                 {
-                    case FAX_INTERFACE.NetSat: i = new NETSAT_CONFIG(node, out config_loaded); break;
+                    case FAX_INTERFACE.NetSat: i = new NETSAT_CONFIG(node, null, 0, out config_loaded); break;
                     case FAX_INTERFACE.FaxSDK: i = new FAXSDK_CONFIG(node, out config_loaded); break;
                 }
 

@@ -65,15 +65,15 @@ namespace TalriVia
 			xml_text_writer.WriteElementString(name, value == null ? string.Empty : value.ToString());
 		}
 
-		/// <summary>Writes XML text as it is, unescaped.</summary>
-		public void AddRaw(string xml)
-		{
-			xml_text_writer.WriteRaw(xml);
-		}
-
 		public void AddAttr(string name, string value)
 		{
 			xml_text_writer.WriteAttributeString(name, value);
+		}
+
+		/// <summary>Writes the text as it stands, as markup already made.</summary>
+		public void AddRaw(string raw)
+		{
+			xml_text_writer.WriteRaw(raw);
 		}
 
 		/// <summary>Writes what has been written so far to a stream.</summary>

@@ -1,12 +1,13 @@
 // Stand-in for the NetSat CAS fax server that the NetSat fax service provider (016 NETSAT_FAX)
 // talks to over HTTP, on 127.0.0.1. A POST to an .asp path (casxml.asp) carries one CAS TAGLIST
 // function: SEND_MESSAGE, GET_Q_ENTRIES_INFO, BUILD_FAX_IMAGE_FUNCTION, DELETE_MESSAGE,
-// ABORT_MESSAGE_FUNCTION or GET_USERS_INFO (FaxServiceConfig's account test); MIMEService.api takes the multipart upload of a fax to send and answers
-// with a redirect whose query holds the status. The server has no phone line: a fax it is sent
-// waits in <folder>/queue, is "transmitted" over the next status queries of its handle (dialing,
-// sending, completed) and then kept in <folder>/sent/<handle>.tif. A TIFF placed in
-// <folder>/received is offered to the account as a received fax until the provider deletes it.
-// Any account name and password are taken.
+// ABORT_MESSAGE_FUNCTION or GET_USERS_INFO (FaxServiceConfig's account test); MIMEService.api
+// takes the multipart upload of a fax to send and answers with a redirect whose query holds the
+// status. The server has no phone line: a fax it is sent waits in <folder>/queue, is
+// "transmitted" over the next status queries of its handle (dialing, sending, completed) and
+// then kept in <folder>/sent/<handle>.tif. A TIFF placed in <folder>/received is offered to the
+// account as a received fax until the provider deletes it. Any account name and password are
+// taken.
 using System;
 using System.Collections.Generic;
 using System.IO;

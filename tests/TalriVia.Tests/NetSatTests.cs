@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Resources;
 using System.Threading;
 using System.Xml;
 using TalriVia.NetSatHost;
@@ -11,15 +12,11 @@ using Xunit;
 
 namespace TalriVia.Tests
 {
-	[CollectionDefinition("NetSat", DisableParallelization = true)]
-	public class NetSatCollection { }
-
 	/// <summary>
 	/// The NetSat fax service provider (016) driven through the host example as the Windows fax
 	/// service drives it, against the CAS server stand-in on a free port. Its configuration and
-	/// log are in a folder of these tests (FB_PATH), so they run alone.
+	/// log are in a folder of these tests (FB_PATH).
 	/// </summary>
-	[Collection("NetSat")]
 	public class NetSatTests : IDisposable
 	{
 		static readonly string utils_dir = Path.Combine(Path.GetTempPath(), "NetSatTests-" + Guid.NewGuid().ToString("N"));
@@ -48,12 +45,16 @@ namespace TalriVia.Tests
 			FB_PATH.fb_utils_dir_name = saved_utils_dir;
 		}
 
+		static void configure(string provider_settings)
+		{
+			File.WriteAllText(Path.Combine(utils_dir, "NSDesktopService.xml"), "<NSDesktopService><FaxServiceProvider>" + provider_settings + "</FaxServiceProvider></NSDesktopService>");
+		}
+
 		/// <summary>The provider's configuration, with the CAS server at cas_port, then startup.</summary>
 		void start(int cas_port, string server_settings)
 		{
-			File.WriteAllText(Path.Combine(utils_dir, "NSDesktopService.xml"),
-				"<NSDesktopService><FaxServiceProvider><Interface>0</Interface><InboundPollSeconds>5</InboundPollSeconds><NetSat><UserName>fax</UserName><Password>pw</Password>" +
-				"<Server><CasServerUrl>http://127.0.0.1:" + cas_port + "/casxml.asp</CasServerUrl>" + server_settings + "</Server></NetSat></FaxServiceProvider></NSDesktopService>");
+			configure("<Interface>0</Interface><InboundPollSeconds>5</InboundPollSeconds><NetSat><UserName>fax</UserName><Password>pw</Password>" +
+				"<Server><CasServerUrl>http://127.0.0.1:" + cas_port + "/casxml.asp</CasServerUrl>" + server_settings + "</Server></NetSat>");
 			Assert.True(host.startup());
 			host.device_config_change(1, 1);
 		}
@@ -65,6 +66,15 @@ namespace TalriVia.Tests
 			using (FileStream fs = new FileStream(Path.Combine(utils_dir, "Logs", "NSFaxServiceProvider-0.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 				doc.LoadXml("<Log>" + new StreamReader(fs).ReadToEnd().TrimStart('\uFEFF') + "</Log>");
 			return doc.DocumentElement.ChildNodes.OfType<XmlElement>().ToList();
+		}
+
+		[Fact]
+		public void The_FaxSDK_interface_does_not_start_without_a_valid_product_key()
+		{
+			configure("<Interface>2</Interface>");
+			Assert.False(host.startup());
+			string refused = FB_MSG.read_and_deserialize_msg(new ResourceManager(typeof(FaxServiceConfig_Strings).Name, typeof(FaxServiceConfig_Strings).Assembly), "R_O_ID_INVALID_REG_KEY").brief_str;
+			Assert.Equal(refused, log_events().Last(e => e.GetAttribute("Type") == "7" && !e.GetAttribute("Message").Contains("Exception")).GetAttribute("Message"));
 		}
 
 		[Fact]
@@ -116,6 +126,21 @@ namespace TalriVia.Tests
 			Assert.Equal(FAX_DEV.FS_USER_ABORT, host.updates_of(job).Last().status_id);
 			Assert.Empty(Directory.GetFiles(cas.sent_path));
 			Assert.Empty(Directory.GetFiles(cas.queue_path));
+		}
+
+		[Fact]
+		public void Its_named_event_makes_the_running_provider_load_its_configuration_once_again()
+		{
+			start(port, "");
+			int loads = log_events().Count(e => e.GetAttribute("Message") == "Load Config");
+			IntPtr update_event = KERNEL32_IMPORTS.OpenEvent(ACCESS_TYPES.EVENT_ALL_ACCESS, false, "TALRIVIA_NSFSP_ACTION_EVENT");
+			KERNEL32_IMPORTS.SetEvent(update_event);
+			KERNEL32_IMPORTS.CloseHandle(update_event);
+
+			for (int i = 0; i < 300 && log_events().Count(e => e.GetAttribute("Message") == "Load Config") == loads; i++)
+				Thread.Sleep(100);
+			Thread.Sleep(500);
+			Assert.Equal(loads + 1, log_events().Count(e => e.GetAttribute("Message") == "Load Config"));
 		}
 
 		[Fact]

@@ -224,10 +224,10 @@ namespace TalriVia.Evvitor
             {
                 try
                 {
-                    // The bracketed suffix is passed through in the path string as options for
+                    // The suffix from "?" on is passed through in the path string as options for
                     // UniversalLogWriter.
-                    LogFile = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "Logs\\SelteTraConfiguration.log [?maxsize=5&maxcount=1]");
-                    LOG = new UniversalLogWriter("csv://" + LogFile);
+                    LogFile = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "Logs\\SelteTraConfiguration.log?maxsize=5&maxcount=1");
+                    LOG = new UniversalLogWriter("csv://" + LogFile, LogEventType.Debug, null, null);
                 }
                 catch
                 {

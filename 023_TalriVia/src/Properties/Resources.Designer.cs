@@ -1,11 +1,11 @@
 namespace TalriVia.Properties {
+    using System;
     
     
     /// <summary>
-    ///   A strongly-typed resource class, for looking up the icon and images of Resources.resx.
+    ///   A strongly-typed resource class of VoIPFaxSetupLib and FaxServiceConfig, for looking up
+    ///   the resources of Resources.resx beside it.
     /// </summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
     internal class Resources {
         
         private static global::System.Resources.ResourceManager resourceMan;
@@ -15,10 +15,6 @@ namespace TalriVia.Properties {
         internal Resources() {
         }
         
-        /// <summary>
-        ///   Returns the cached ResourceManager instance used by this class.
-        /// </summary>
-        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
@@ -29,11 +25,6 @@ namespace TalriVia.Properties {
             }
         }
         
-        /// <summary>
-        ///   Overrides the current thread's CurrentUICulture property for all
-        ///   resource lookups using this strongly typed resource class.
-        /// </summary>
-        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
         internal static global::System.Globalization.CultureInfo Culture {
             get {
                 return resourceCulture;
@@ -43,6 +34,19 @@ namespace TalriVia.Properties {
             }
         }
         
+        /// <summary>
+        ///   The one-page fax the VoIP fax connection test sends.
+        /// </summary>
+        internal static byte[] TestFax_tif {
+            get {
+                object obj = ResourceManager.GetObject("TestFax_tif", resourceCulture);
+                return ((byte[])(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   FaxServiceConfig's (006) window icon.
+        /// </summary>
         internal static global::System.Drawing.Icon FaxMachine {
             get {
                 object obj = ResourceManager.GetObject("FaxMachine", resourceCulture);
