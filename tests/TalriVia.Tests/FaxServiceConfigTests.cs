@@ -21,7 +21,7 @@ namespace TalriVia.Tests
 	/// runs the program's Main (or, behind the licence check, what Main sets up) on its main
 	/// thread and drives the forms from another.
 	/// </summary>
-	public class FaxServiceConfigTests : IDisposable
+	public partial class FaxServiceConfigTests : IDisposable
 	{
 		readonly string dir = Path.Combine(Path.GetTempPath(), "fsc-" + Guid.NewGuid().ToString("N"));
 		const string mutex_name = "FBFAX_357D4F0B3A3D424dA26D5F99C1DBEA96";
@@ -224,7 +224,7 @@ namespace TalriVia.Tests
 	}
 
 	/// <summary>What the FaxServiceConfig tests run in ChildHost, in the program's folder.</summary>
-	public static class FscInChild
+	public static partial class FscInChild
 	{
 		static string arg { get { return Environment.GetEnvironmentVariable("FSC_TEST_ARG"); } }
 		const string url_field = "ServerAddressTextBox", domain_field = "ServerDomainTextBox";
