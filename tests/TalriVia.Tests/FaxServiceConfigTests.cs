@@ -232,7 +232,12 @@ namespace TalriVia.Tests
 		public static void set_client_installed()
 		{
 			using (RegistryKey k = Registry.LocalMachine.CreateSubKey(FAXSVC_UTILS.get_HKLM_reg_root()))
+			{
 				k.SetValue("ClientInstalled", "1");
+				// The plug-in's service, as its installer records it (SelectService sets it up
+				// under this name).
+				k.SetValue("ServiceName", "FaxOverIPPlugin");
+			}
 			// A telephony location, as Windows keeps it once one is entered.
 			using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Telephony\Locations"))
 			{
@@ -258,8 +263,8 @@ namespace TalriVia.Tests
 				AboutDialog about = wait_form<AboutDialog>();
 				Assert.Equal(Program.strings[FaxServiceConfig_Strings.About_title], on(about, () => about.Text));
 				Assert.StartsWith("Version ", on(about, () => field<Label>(about, "VersionLabel").Text));
-				on(about, () => about.Close());
-				on(w, () => w.Close());
+				close(about);
+				close(w);
 			});
 		}
 
@@ -268,7 +273,7 @@ namespace TalriVia.Tests
 			run_main(new string[0], () =>
 			{
 				FaxServiceConfig w = wait_form<FaxServiceConfig>();
-				on(w, () => w.Close());
+				close(w);
 			});
 		}
 
@@ -300,7 +305,7 @@ namespace TalriVia.Tests
 				Assert.Equal("Saving Configuration", message(saving));
 				on(saving, () => field<Button>(saving, "MyOKButton").PerformClick());
 				wait(() => gone(fp), g => g);
-				on(w, () => w.Close());
+				close(w);
 			});
 		}
 
@@ -313,8 +318,8 @@ namespace TalriVia.Tests
 				Control ns = open_properties(w, out fp);
 				Assert.Equal(arg, on(fp, () => field<TextBox>(ns, url_field).Text));
 				Assert.Equal(@"\\FAXDOMAIN\FAXSERVER", on(fp, () => field<TextBox>(ns, domain_field).Text));
-				on(fp, () => fp.Close());
-				on(w, () => w.Close());
+				close(fp);
+				close(w);
 			});
 		}
 
@@ -336,8 +341,8 @@ namespace TalriVia.Tests
 				click(error, "OK");
 				Assert.True(on(fp, () => fp.Visible && field<Button>(fp, "MyOKButton").Enabled));
 				Assert.Null(open_form<UnloadReload>());
-				on(fp, () => fp.Close());
-				on(w, () => w.Close());
+				close(fp);
+				close(w);
 			});
 		}
 
@@ -380,8 +385,8 @@ namespace TalriVia.Tests
 				Assert.Equal(new[] { "http://127.0.0.1:8391/casxml.asp" }, rows(list, 0));
 				post(failover, () => field<Button>(failover, "MyOKButton").PerformClick());
 				wait(() => on(fp, () => field<TextBox>(ns, url_field).Text), t => t == "http://127.0.0.1:8391/casxml.asp");
-				on(fp, () => fp.Close());
-				on(w, () => w.Close());
+				close(fp);
+				close(w);
 			});
 		}
 
@@ -428,8 +433,8 @@ namespace TalriVia.Tests
 				Form saved = wait_message_box();
 				Assert.StartsWith("The file was saved successfully.", message_text(saved));
 				click(saved, "OK");
-				on(editor, () => editor.Close());
-				on(fp, () => fp.Close());
+				close(editor);
+				close(fp);
 			});
 		}
 
@@ -597,6 +602,13 @@ namespace TalriVia.Tests
 		static string message(ActionDialog ad)
 		{
 			return wait(() => on(ad, () => field<Label>(ad, "MessageLabel").Text), t => t != string.Empty);
+		}
+
+		/// <summary>Closes a form and waits till it is gone (a modal one ends its loop first).</summary>
+		static void close(Form f)
+		{
+			post(f, f.Close);
+			wait(() => gone(f), g => g);
 		}
 
 		static bool gone(Form f)
