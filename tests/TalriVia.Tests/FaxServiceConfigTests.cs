@@ -65,18 +65,32 @@ namespace TalriVia.Tests
 		{
 			using (Process p = Process.Start(start_info(args, arg)))
 			{
-				string err = p.StandardError.ReadToEnd();
-				Assert.True(p.WaitForExit(120000), args + " did not end");
+				end(p, 120000, args);
 				return p.ExitCode;
 			}
+		}
+
+		/// <summary>Waits for a started program, and ends it if it runs past the time given.</summary>
+		static string end(Process p, int ms, string what)
+		{
+			System.Text.StringBuilder err = new System.Text.StringBuilder();
+			p.ErrorDataReceived += (s, e) => { lock (err) err.AppendLine(e.Data); };
+			p.BeginErrorReadLine();
+			if (!p.WaitForExit(ms))
+			{
+				p.Kill();
+				p.WaitForExit();
+				Assert.True(false, what + " did not end: " + err);
+			}
+			p.WaitForExit();
+			lock (err) return err.ToString();
 		}
 
 		void run_in_child(string method, string arg = null)
 		{
 			using (Process p = Process.Start(start_info("ChildHost.exe TalriVia.Tests.dll " + typeof(FscInChild).FullName + " " + method, arg)))
 			{
-				string err = p.StandardError.ReadToEnd();
-				Assert.True(p.WaitForExit(180000), method + " did not end");
+				string err = end(p, 180000, method);
 				Assert.True(p.ExitCode == 0, method + ": " + err);
 			}
 		}
@@ -162,8 +176,9 @@ namespace TalriVia.Tests
 			Assert.Equal(@"HKLM\SOFTWARE\FscTest;Applied;yes", props.SelectSingleNode("*/RegistryValue").InnerText);
 
 			// The silent install: without a valid key it stops at the key check, logs why, and
-			// on exit runs the program for a bad setup.
-			Assert.Equal(0, run("FaxServiceConfig.exe /install \"" + path("FaxSetupProperties.xml") + "\""));
+			// on exit runs the program for a bad setup. (The file is named relative to the
+			// folder: an absolute path begins with '/', which the program reads as a switch.)
+			Assert.Equal(0, run("FaxServiceConfig.exe /install FaxSetupProperties.xml"));
 			string log = File.ReadAllText(Directory.GetFiles(path("eventlog"), "*.log", SearchOption.AllDirectories).Single());
 			Assert.Contains("Invalid product key", log);
 			Assert.Contains("Fax Service Setup", log);
@@ -594,8 +609,7 @@ namespace TalriVia.Tests
 		static void click(Form f, string button_text)
 		{
 			Button b = on(f, () => all_controls(f).OfType<Button>().First(x => x.Text == button_text));
-			post(f, () => b.PerformClick());
-			wait(() => gone(f), g => g);
+			gone_after(f, b.PerformClick);
 		}
 
 		/// <summary>The text an ActionDialog shows, once its first step has run.</summary>
@@ -604,11 +618,34 @@ namespace TalriVia.Tests
 			return wait(() => on(ad, () => field<Label>(ad, "MessageLabel").Text), t => t != string.Empty);
 		}
 
-		/// <summary>Closes a form and waits till it is gone (a modal one ends its loop first).</summary>
+		/// <summary>
+		/// Closes a form (or has it close itself) and waits till it is gone and, for a modal one,
+		/// till its message loop has ended: a form closed inside a dialog's loop would leave the program's loop running.
+		/// </summary>
 		static void close(Form f)
 		{
-			post(f, f.Close);
+			gone_after(f, f.Close);
+		}
+
+		static void gone_after(Form f, Action a)
+		{
+			bool modal = on(f, () => f.Modal);
+			int loops = run_loops();
+			Form[] before = forms();
+			post(f, a);
 			wait(() => gone(f), g => g);
+			// (or till the next form has opened: the caller waits for that)
+			if (modal)
+				wait(() => run_loops() < loops || forms().Any(n => !before.Contains(n) && n.Visible), done => done);
+		}
+
+		/// <summary>How many message loops the UI thread is in.</summary>
+		static int run_loops()
+		{
+			foreach (Form f in forms())
+				try { return on(f, () => new StackTrace().GetFrames().Count(fr => fr.GetMethod() != null && fr.GetMethod().Name == "RunLoop")); }
+				catch (Exception) { }
+			return 0;
 		}
 
 		static bool gone(Form f)
