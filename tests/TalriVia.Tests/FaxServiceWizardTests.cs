@@ -143,7 +143,7 @@ namespace TalriVia.Tests
 				Assert.True(Program.fsu.is_fsp_installed());
 				click(failed, "OK");
 				Assert.Same(sip, on(w, () => w.page));
-				on(w, () => w.Close());
+				close(w);
 			});
 		}
 
@@ -189,9 +189,9 @@ namespace TalriVia.Tests
 				Form done = wait(() => open_form<Form>(f => f.GetType().Name == "MessageBoxForm"), f => f != null);
 				Assert.Equal("The files were uploaded.", message_text(done));
 				click(done, "OK");
-				on(iw, () => iw.Close());
+				close(iw);
 				FaxServiceConfig w = wait_form<FaxServiceConfig>();
-				on(w, () => w.Close());
+				close(w);
 			});
 		}
 
@@ -227,8 +227,8 @@ namespace TalriVia.Tests
 					post(tcw, () => field<Button>(tcw, "UploadButton").PerformClick());
 					InspectionWizard iw = wait_form<InspectionWizard>();
 					Assert.Contains(Path.Combine(Program.fsu.cfg_fsp_log_path, "FaxConnectionTest.log"), on(iw, () => field<ListBox>(iw, "FilesListBox").Items.Cast<string>().ToArray()));
-					on(iw, () => iw.Close());
-					on(tcw, () => tcw.Close());
+					close(iw);
+					close(tcw);
 				});
 			}
 			finally
