@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -51,15 +50,6 @@ namespace TalriVia.NetSatHost
 			listener.Start();
 			thread = new Thread(serve) { IsBackground = true };
 			thread.Start();
-		}
-
-		public static int free_port()
-		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
 		}
 
 		public void Dispose()

@@ -47,10 +47,7 @@ namespace TalriVia.Tests
 		{
 			Directory.CreateDirectory(dir);
 			remote_port = porta_fax_remote_start("127.0.0.1", 0, dir, REMOTE_CSID);
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			engine_port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
+			engine_port = LOADER_RUN.free_port();
 		}
 
 		public void Dispose()

@@ -70,8 +70,11 @@ namespace TalriVia.Tests
 			}
 		}
 
-		/// <summary>Waits for a started program, and ends it if it runs past the time given.</summary>
-		static string end(Process p, int ms, string what)
+		/// <summary>
+		/// Waits for a started program, and ends it if it runs past the time given; its standard
+		/// error (redirected) is read as it comes, so that a program that hangs cannot block it.
+		/// </summary>
+		internal static string end(Process p, int ms, string what)
 		{
 			System.Text.StringBuilder err = new System.Text.StringBuilder();
 			p.ErrorDataReceived += (s, e) => { lock (err) err.AppendLine(e.Data); };
@@ -133,7 +136,7 @@ namespace TalriVia.Tests
 		[Fact]
 		public void Properties_saves_a_changed_CAS_server_that_the_next_start_reads_back()
 		{
-			int port = CAS_SERVER.free_port();
+			int port = LOADER_RUN.free_port();
 			string url = "http://127.0.0.1:" + port + "/casxml.asp";
 			using (new CAS_SERVER(path("CasServer"), port))
 				run_in_child(nameof(FscInChild.properties_change_server), url);
@@ -150,7 +153,7 @@ namespace TalriVia.Tests
 		{
 			string before = File.ReadAllText(path("NSDesktopService.xml"));
 			// Nothing listens on the port: the account test fails and shows why.
-			run_in_child(nameof(FscInChild.properties_test_fails), "http://127.0.0.1:" + CAS_SERVER.free_port() + "/casxml.asp");
+			run_in_child(nameof(FscInChild.properties_test_fails), "http://127.0.0.1:" + LOADER_RUN.free_port() + "/casxml.asp");
 			Assert.Equal(before, File.ReadAllText(path("NSDesktopService.xml")));
 		}
 
@@ -302,6 +305,17 @@ namespace TalriVia.Tests
 			return ns;
 		}
 
+		/// <summary>Enters the test's server and domain on the NetSat page and presses OK.</summary>
+		static void submit_server(FaxProperties fp, Control ns)
+		{
+			on(fp, () =>
+			{
+				field<TextBox>(ns, url_field).Text = arg;
+				field<TextBox>(ns, domain_field).Text = @"\\FAXDOMAIN\FAXSERVER";
+			});
+			post(fp, () => field<Button>(fp, "MyOKButton").PerformClick());
+		}
+
 		public static void properties_change_server()
 		{
 			run_main(new string[0], () =>
@@ -309,12 +323,7 @@ namespace TalriVia.Tests
 				FaxServiceConfig w = wait_form<FaxServiceConfig>();
 				FaxProperties fp;
 				Control ns = open_properties(w, out fp);
-				on(fp, () =>
-				{
-					field<TextBox>(ns, url_field).Text = arg;
-					field<TextBox>(ns, domain_field).Text = @"\\FAXDOMAIN\FAXSERVER";
-				});
-				post(fp, () => field<Button>(fp, "MyOKButton").PerformClick());
+				submit_server(fp, ns);
 				// The account test passed; saving is shown, and OK goes on.
 				UnloadReload saving = wait_form<UnloadReload>();
 				Assert.Equal("Saving Configuration", message(saving));
@@ -345,12 +354,7 @@ namespace TalriVia.Tests
 				FaxServiceConfig w = wait_form<FaxServiceConfig>();
 				FaxProperties fp;
 				Control ns = open_properties(w, out fp);
-				on(fp, () =>
-				{
-					field<TextBox>(ns, url_field).Text = arg;
-					field<TextBox>(ns, domain_field).Text = @"\\FAXDOMAIN\FAXSERVER";
-				});
-				post(fp, () => field<Button>(fp, "MyOKButton").PerformClick());
+				submit_server(fp, ns);
 				Form error = wait_message_box();
 				Assert.StartsWith("Unable to contact the fax server", message_text(error));
 				click(error, "OK");

@@ -49,7 +49,7 @@ namespace TalriVia.Tests
 		[Fact]
 		public void NetSat_setup_wizard_tests_the_server_and_completes_the_setup()
 		{
-			int port = CAS_SERVER.free_port();
+			int port = LOADER_RUN.free_port();
 			string url = "http://127.0.0.1:" + port + "/casxml.asp";
 			using (new CAS_SERVER(path("CasServer"), port))
 				run_in_child(nameof(FscInChild.wizard_netsat), url);
@@ -209,10 +209,7 @@ namespace TalriVia.Tests
 			IPFAX_CONFIG ipfc = IPFAX_CONFIG.new_IPFAX_CONFIG(Program.drivers_cfg);
 			ipfc.sip_remote_ip_address = "127.0.0.1:" + porta_fax_remote_start("127.0.0.1", 0, Directory.CreateDirectory(arg).FullName, "5550100 SUPPORT");
 			ipfc.local_ip_address = "127.0.0.1";
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			ipfc.sip_port_number = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
+			ipfc.sip_port_number = LOADER_RUN.free_port();
 
 			TestConnectionWizard tcw = null;
 			try

@@ -21,7 +21,7 @@ namespace TalriVia.Tests
 	{
 		static readonly string utils_dir = Path.Combine(Path.GetTempPath(), "NetSatTests-" + Guid.NewGuid().ToString("N"));
 		readonly string saved_utils_dir = FB_PATH.fb_utils_dir_name;
-		readonly int port = CAS_SERVER.free_port();
+		readonly int port = LOADER_RUN.free_port();
 		readonly CAS_SERVER cas;
 		readonly FSP_HOST host;
 		readonly string fax = Path.Combine(utils_dir, "Fax.tif");
@@ -146,7 +146,7 @@ namespace TalriVia.Tests
 		[Fact]
 		public void An_unreachable_server_ends_the_send_with_the_providers_error()
 		{
-			start(CAS_SERVER.free_port(), "");
+			start(LOADER_RUN.free_port(), "");
 			List<FSP_HOST.JOB_UPDATE> updates = host.send(FSP_HOST.new_job(), fax, "5551234", "Unreachable");
 
 			Assert.True(updates.Single().final);

@@ -67,8 +67,7 @@ namespace TalriVia.Tests
 			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
 			using (Process p = Process.Start(psi))
 			{
-				string err = p.StandardError.ReadToEnd();
-				Assert.True(p.WaitForExit(120000), file + " " + args + " did not end");
+				string err = FaxServiceConfigTests.end(p, 120000, file + " " + args);
 				Assert.True(p.ExitCode == 0, file + " " + args + ": " + err);
 			}
 		}

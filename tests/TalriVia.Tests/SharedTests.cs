@@ -24,18 +24,9 @@ namespace TalriVia.Tests
 		public SharedTests() { Directory.CreateDirectory(dir); }
 		public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
 
-		static int free_port()
-		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
-		}
-
 		static WebConnectionService serve(string service, ServiceDispatcher dispatch, out string url)
 		{
-			url = "http://127.0.0.1:" + free_port() + "/";
+			url = "http://127.0.0.1:" + LOADER_RUN.free_port() + "/";
 			WebConnectionService svc = new WebConnectionService(new[] { url });
 			svc.RegisterService(service, dispatch);
 			svc.Start();
@@ -478,7 +469,7 @@ namespace TalriVia.Tests
 		[Fact]
 		public void HttpClient_uploads_a_file_element_to_HttpService()
 		{
-			string url = "http://127.0.0.1:" + free_port() + "/";
+			string url = "http://127.0.0.1:" + LOADER_RUN.free_port() + "/";
 			string page = Path.Combine(dir, "page.txt");
 			File.WriteAllText(page, "page data");
 			HttpService http = new HttpService(new[] { url });

@@ -202,8 +202,7 @@ namespace TalriVia.Tests
 				psi.EnvironmentVariables["SIP_CLOSED"] = "127.0.0.2:" + free_udp_port();
 				using (Process p = Process.Start(psi))
 				{
-					string err = p.StandardError.ReadToEnd();
-					Assert.True(p.WaitForExit(60000));
+					string err = FaxServiceConfigTests.end(p, 60000, "sip_test");
 					Assert.True(p.ExitCode == 0, err);
 				}
 			}
@@ -389,11 +388,8 @@ namespace TalriVia.Tests
 		[Fact]
 		public void Connection_test_sends_its_page_and_reports_success()
 		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
 			FAX_CONNECTION_TEST.PARAMS parms = new FAX_CONNECTION_TEST.PARAMS();
-			parms.sip_port_number = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
+			parms.sip_port_number = LOADER_RUN.free_port();
 			parms.local_ip_address = "127.0.0.1";
 			parms.sip_remote_ip_address = "127.0.0.1:" + porta_fax_remote_start("127.0.0.1", 0, dir, "5550100 REMOTE");
 			parms.dial_number = "5550100";
