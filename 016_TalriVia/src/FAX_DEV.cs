@@ -1,5 +1,11 @@
 namespace TalriVia
 {
+#if UNPROC_RCV_QUEUE_REPEAT // a repeat of NSFaxServiceProvider.cs's UNPROC_RCV_QUEUE (README)
+    class UNPROC_RCV_QUEUE : FBSafeList<UNPROC_RCV_MSG>
+    {
+    }
+#endif
+
     /// <summary>
     /// Fax status codes. Each has the 0x20000000 base bit plus one distinct flag bit.
     /// </summary>
