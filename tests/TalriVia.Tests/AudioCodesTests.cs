@@ -34,12 +34,6 @@ namespace TalriVia.Tests
 			gateway.Dispose();
 		}
 
-		static int free_udp_port()
-		{
-			using (UdpClient u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
-		}
-
 		[Fact]
 		public void Update_board_info_reads_type_serial_and_custom_value()
 		{
@@ -91,7 +85,7 @@ namespace TalriVia.Tests
 			SYSLOG_FACILITY facility = SYSLOG_FACILITY.UNKNOWN;
 			SYSLOG_SEVERITY severity = SYSLOG_SEVERITY.UNKNOWN;
 			ac.do_syslog = true;
-			ac.syslog_port_number = (ushort)free_udp_port();
+			ac.syslog_port_number = (ushort)LOADER_RUN.free_udp_port();
 			ac.open(null, null, null, null, null, (text, f, s, ep) => {
 				line = text; facility = f; severity = s;
 				received.Set();
@@ -115,10 +109,10 @@ namespace TalriVia.Tests
 			byte[] firmware = new byte[1300];
 			new Random(1).NextBytes(firmware);
 			File.WriteAllBytes(Path.Combine(dir, "fw.cmp"), firmware);
-			int tftp_port = free_udp_port();
+			int tftp_port = LOADER_RUN.free_udp_port();
 			Environment.SetEnvironmentVariable("AUDIOCODES_TFTP_PORT", tftp_port.ToString());
-			BOOTP_DHCP.server_port_number = (ushort)free_udp_port();
-			BOOTP_DHCP.client_port_number = (ushort)free_udp_port();
+			BOOTP_DHCP.server_port_number = (ushort)LOADER_RUN.free_udp_port();
+			BOOTP_DHCP.client_port_number = (ushort)LOADER_RUN.free_udp_port();
 			BOOTP_DHCP.broadcast_ip_address = IPAddress.Loopback;
 
 			List<string> asked = new List<string>();
@@ -154,7 +148,7 @@ namespace TalriVia.Tests
 		[Fact]
 		public void Browse_lists_the_gateway_that_announces_itself()
 		{
-			int browse_port = free_udp_port();
+			int browse_port = LOADER_RUN.free_udp_port();
 			ManualResetEvent found = new ManualResetEvent(false);
 			AUDIOCODES_BOARD found_board = null;
 			ac.do_browse = true;

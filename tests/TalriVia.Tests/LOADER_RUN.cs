@@ -22,6 +22,12 @@ namespace TalriVia.Tests
 			return port;
 		}
 
+		public static int free_udp_port()
+		{
+			using (UdpClient u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
+		}
+
 		// Writes the config as <name>.xml beside a copy of Loader.exe named <name>.exe (the names
 		// LOADER_CLIENT pairs), starts it and waits until every module has loaded.
 		public static LOADER_CLIENT start(string name, string config)

@@ -9,6 +9,7 @@ using TalriVia.Evvitor;
 using TalriVia.SelectService;
 using TalriVia.Stubs;
 using Xunit;
+using static TalriVia.Tests.VoipFaxSetupTests;
 
 namespace TalriVia.Tests
 {
@@ -230,11 +231,6 @@ namespace TalriVia.Tests
 				if (failed != null)
 					throw failed;
 				Assert.True(driven, "SelectServiceForm did not open");
-			}
-
-			static T find<T>(Control parent, string name) where T : Control
-			{
-				return (T)parent.Controls.Find(name, true).Single();
 			}
 		}
 	}

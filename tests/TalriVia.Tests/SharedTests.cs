@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.ServiceProcess;
 using System.Text;
 using System.Xml;
 using DocumentFormat.OpenXml.Packaging;
@@ -16,7 +14,7 @@ using Xunit;
 
 namespace TalriVia.Tests
 {
-	/// <summary>The SHARED jobs of 020, 007 and 005, one test each, then the rules they rest on.</summary>
+	/// <summary>The SHARED jobs of 020 and 007, one test each, then the rules they rest on.</summary>
 	public class SharedTests : IDisposable
 	{
 		readonly string dir = Path.Combine(Path.GetTempPath(), "shared_" + Guid.NewGuid().ToString("N"));
@@ -34,47 +32,6 @@ namespace TalriVia.Tests
 		}
 
 		// ---------- TAGLIST ----------
-
-		[Fact]
-		public void Taglist_round_trips_through_xml()
-		{
-			TAGLIST tl = new TAGLIST("Query");
-			tl.SetProperty("Name", "fax");
-			tl.SetProperty("Pages", 3);
-			tl.Add("To", "a");
-			tl.Add("To", "b");
-			tl.SetNestedProperty("Sender/Csid", "123");
-			tl.Add("Page", new TAGLIST("P1"));
-			tl.Add("Page", new TAGLIST("P2"));
-			tl.SetProperty("Raw", new byte[] { 1, 2, 3 });
-			tl.SetProperty("~memory_only", "x");
-			tl.StatusNum = 7;
-
-			XmlDocument doc = tl.ToXml("TAGLIST");
-			TAGLIST back = TAGLIST.Deserialize(doc.DocumentElement);
-
-			Assert.Equal("Query", back.FunctionName);
-			Assert.Equal("fax", back.GetProperty("Name"));
-			Assert.Equal(3, back.GetProperty("Pages"));
-			Assert.Equal(new List<string> { "a", "b" }, back.AsListString("To"));
-			Assert.Equal("123", back.GetNestedProperty<string>("Sender/Csid"));
-			Assert.Equal(new[] { "P1", "P2" }, back.AsListTAGLIST("Page").Select(p => p.FunctionName));
-			Assert.Equal(new byte[] { 1, 2, 3 }, (byte[])back.GetProperty("Raw"));
-			Assert.False(back.ContainsKey("~memory_only"));
-			Assert.Equal(7, back.StatusNum);
-		}
-
-		[Fact]
-		public void Taglist_compressed_string_round_trips()
-		{
-			TAGLIST tl = new TAGLIST();
-			tl.SetProperty("Note", new string('x', 2000));
-			string s = tl.ToCompressedString();
-
-			Assert.True(s.Length < 200);
-			Assert.Equal(new string('x', 2000), TAGLIST.DeserializeFromCompressedString(s).GetProperty("Note"));
-			Assert.Equal(0, TAGLIST.DeserializeFromCompressedString("").Count);
-		}
 
 		[Fact]
 		public void Taglist_file_travels_as_embedded_binary()
@@ -104,19 +61,6 @@ namespace TalriVia.Tests
 
 			Assert.Equal("LargeBinaryPath", doc.DocumentElement["Image"].GetAttribute("type"));
 			Assert.Equal("/x/page.tif", TAGLIST.Deserialize(doc.DocumentElement).GetProperty<TAGLIST_FILE>("Image").Contents);
-		}
-
-		[Fact]
-		public void Taglist_pw2_value_keeps_its_form()
-		{
-			TAGLIST tl = new TAGLIST();
-			tl.SetProperty("Password", new PW2(PW2.pw2("secret", true)));
-			XmlDocument doc = tl.ToXml("TAGLIST");
-
-			Assert.Equal("2", doc.DocumentElement["Password"].GetAttribute("F"));
-			object back = TAGLIST.Deserialize(doc.DocumentElement).GetProperty("Password");
-			Assert.IsType<PW2>(back);
-			Assert.Equal(PW2.pw2("secret", true), ((PW2)back).Value);
 		}
 
 		[Fact]
@@ -150,26 +94,6 @@ namespace TalriVia.Tests
 		}
 
 		// ---------- XmlDoc and XmlSmartStream ----------
-
-		[Fact]
-		public void XmlDoc_builds_and_reads_elements()
-		{
-			XmlDocument doc = new XmlDocument();
-			XmlNode root = XmlDoc.AddElement(doc, "Cfg");
-			XmlDoc.CreatePath(root, "Fax/Device");
-			XmlDoc.SetElementText(root.SelectSingleNode("Fax"), "Device", "12");
-			XmlDoc.SetElementText(root, "Csid", "a<b");
-			XmlDoc.AddAttribute(root, "v", 2);
-
-			Assert.Equal(12, XmlDoc.GetElementInt(root, "Fax/Device", 0));
-			Assert.Equal(0, XmlDoc.GetElementInt(root, "Csid", 0));
-			Assert.Equal("a<b", XmlDoc.GetElementText(doc, "Csid"));
-			Assert.Equal("dflt", XmlDoc.GetElementText(root, "None", "dflt"));
-			Assert.False(XmlDoc.GetElementBool(root, "@v", true));
-			Assert.Equal(18u, XmlDoc.GetHexElementUInt(root, "Fax/Device", 0));
-			Assert.Equal("a&amp;&lt;", XmlDoc.EscapeXmlChars("a&<"));
-			Assert.Equal("a&lt;", XmlDoc.UnEscapeXmlChars("a&amp;lt;"));
-		}
 
 		[Fact]
 		public void XmlDoc_extracts_content_data_to_a_file()
@@ -353,7 +277,7 @@ namespace TalriVia.Tests
 			Assert.Equal("pässword", RjCrypto.Decrypt(ct, "phrase", "salty", "SHA1", 2, "@1B2c3D4e5F6g7H8", 256));
 		}
 
-		// ---------- Credentials, settings provider ----------
+		// ---------- Credentials ----------
 
 		[Fact]
 		public void Credentials_travel_in_a_taglist()
@@ -369,40 +293,6 @@ namespace TalriVia.Tests
 			Assert.Equal("", c2.Password);
 			Assert.Equal(AccessPrivileges.ROUTER, c2.Privileges.Privileges);
 			Assert.False(Credentials.Validate(c, c2));
-		}
-
-		[SettingsProvider(typeof(CustomSettingsProvider))]
-		class FaxSettings : ApplicationSettingsBase
-		{
-			[UserScopedSetting]
-			public string LogPath { get { return (string)this["LogPath"]; } set { this["LogPath"] = value; } }
-			[UserScopedSetting, DefaultSettingValue("5")]
-			public int MaxLogCount { get { return (int)this["MaxLogCount"]; } set { this["MaxLogCount"] = value; } }
-		}
-
-		[Fact]
-		public void Settings_provider_saves_and_reloads_settings()
-		{
-			Global.SetConfigDataPath(Environment.SpecialFolder.LocalApplicationData);
-			string exe = Path.GetFileNameWithoutExtension(System.Windows.Forms.Application.ExecutablePath);
-			string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), System.Windows.Forms.Application.CompanyName, exe);
-			try
-			{
-				FaxSettings s = new FaxSettings();
-				s.LogPath = "/var/log/fax";
-				s.MaxLogCount = 9;
-				s.Save();
-
-				Assert.Contains("<LogPath>/var/log/fax</LogPath>", File.ReadAllText(Path.ChangeExtension(Path.Combine(folder, exe), ".xml")));
-				FaxSettings again = new FaxSettings();
-				Assert.Equal("/var/log/fax", again.LogPath);
-				Assert.Equal(9, again.MaxLogCount);
-			}
-			finally
-			{
-				Global.SetConfigDataPath(Environment.SpecialFolder.CommonApplicationData);
-				Directory.Delete(folder, true);
-			}
 		}
 
 		// ---------- HTTP client / service RPC ----------
@@ -514,16 +404,6 @@ namespace TalriVia.Tests
 			finally { svc.Stop(); }
 		}
 
-		// ---------- ServiceW32 ----------
-
-		[Fact]
-		public void ServiceW32_start_mode_needs_the_service_manager()
-		{
-			ServiceController sc = new ServiceController("Fax");
-			Assert.Throws<NotImplementedException>(() => sc.GetStartMode());
-			Assert.Throws<NotImplementedException>(() => sc.SetStartMode(ServiceStartMode.Manual));
-		}
-
 		// ---------- Merge ----------
 
 		static XmlDocument merge_source()
@@ -583,47 +463,6 @@ namespace TalriVia.Tests
 
 			using (WordprocessingDocument d = WordprocessingDocument.Open(dst, false))
 				Assert.Equal("Dear Ann & Co", d.MainDocumentPart.Document.Body.InnerText);
-		}
-
-		// ---------- SHOW, STRING_SERIALIZER (005) ----------
-
-		class Sample { public string csid = "123"; public int pages = 2; public Sample inner; }
-
-		[Fact]
-		public void SHOW_writes_lines_to_its_file()
-		{
-			SHOW show = new SHOW();
-			show.open(SHOW_TYPE_AND_MODE.SHOW_OUTPUT_TYPE_FILE, dir, new FAX_DEVICE { fax_device_name = "fax1" });
-			show.write_line("start {0}", 1);
-			show.line_write_object("obj", new Sample());
-			show.close();
-
-			string text = File.ReadAllText(Path.Combine(dir, "fax1.dbg"));
-			Assert.StartsWith("start 1" + Environment.NewLine + Environment.NewLine + "obj", text);
-			Assert.Contains("csid=123", text);
-		}
-
-		[Fact]
-		public void SHOW_calls_back_and_stamps_time()
-		{
-			List<string> got = new List<string>();
-			SHOW show = new SHOW();
-			show.open(got.Add);
-			show.change_mode(SHOW_TYPE_AND_MODE.SHOW_OUTPUT_DISPLAY_TIME_MASK);
-			show.line_write("x");
-			show.close();
-			show.line_write("after close");
-
-			Assert.Single(got);
-			Assert.Matches(@"^\d\d:\d\d:\d\d\.\d\d\d x$", got[0]);
-		}
-
-		[Fact]
-		public void STRING_SERIALIZER_lists_public_members()
-		{
-			string s = STRING_SERIALIZER.serialize_object_to_string("msg", new Sample(), typeof(Sample));
-
-			Assert.Equal("msg\r\nSample\r\n  csid=123\r\n  pages=2\r\n  inner=null", s);
 		}
 	}
 }

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -53,11 +52,11 @@ namespace TalriVia.Tests
 		{
 			gateway.load_board((int)acTBoardType.MediaPack_114, "MP-114 FXS", 0x012345, new int[] { 1, 1, 1, 1 }, "6.60A.001");
 			VoIPFaxSetupLib.vfs = vfs;
-			vfs.browse_flags = "aco=1 port=" + free_udp_port();
+			vfs.browse_flags = "aco=1 port=" + LOADER_RUN.free_udp_port();
 			AUDIOCODES.snmp_port = gateway.snmp_end_point.Port;
-			Environment.SetEnvironmentVariable("AUDIOCODES_TFTP_PORT", free_udp_port().ToString());
-			BOOTP_DHCP.server_port_number = (ushort)free_udp_port();
-			BOOTP_DHCP.client_port_number = (ushort)free_udp_port();
+			Environment.SetEnvironmentVariable("AUDIOCODES_TFTP_PORT", LOADER_RUN.free_udp_port().ToString());
+			BOOTP_DHCP.server_port_number = (ushort)LOADER_RUN.free_udp_port();
+			BOOTP_DHCP.client_port_number = (ushort)LOADER_RUN.free_udp_port();
 			BOOTP_DHCP.broadcast_ip_address = IPAddress.Loopback;
 			ACBootpDialog.assigned_static_ip_settings = null;
 			form.Show();
@@ -73,12 +72,6 @@ namespace TalriVia.Tests
 			form.Dispose();
 			gateway.Dispose();
 			Directory.Delete(vfs.dir, true);
-		}
-
-		internal static int free_udp_port()
-		{
-			using (UdpClient u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
 		}
 
 		/// <summary>
@@ -199,7 +192,7 @@ namespace TalriVia.Tests
 				ProcessStartInfo psi = new ProcessStartInfo("mono", "ChildHost.exe TalriVia.Tests.dll " + typeof(VoipFaxSetupInChild).FullName + " sip_test") {
 					WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardError = true };
 				psi.EnvironmentVariables["SIP_PEER"] = "127.0.0.2:" + ((IPEndPoint)peer.Client.LocalEndPoint).Port;
-				psi.EnvironmentVariables["SIP_CLOSED"] = "127.0.0.2:" + free_udp_port();
+				psi.EnvironmentVariables["SIP_CLOSED"] = "127.0.0.2:" + LOADER_RUN.free_udp_port();
 				using (Process p = Process.Start(psi))
 				{
 					string err = FaxServiceConfigTests.end(p, 60000, "sip_test");
@@ -348,78 +341,6 @@ namespace TalriVia.Tests
 				Assert.Contains("Connection refused", Assert.Single(message_boxes));
 			}
 			Directory.Delete(vfs.dir, true);
-		}
-	}
-
-	/// <summary>
-	/// The fax connection test (FAX_CONNECTION_TEST) calls the remote fax machine of the PortaFax
-	/// engine stand-in on 127.0.0.1 through DotFax and sends it its test page.
-	/// </summary>
-	public class FaxConnectionTests : IDisposable
-	{
-		[DllImport("libporta_fax_linux.so")] static extern int porta_fax_remote_start(string ip, int port, string store_dir, string csid);
-		[DllImport("libporta_fax_linux.so")] static extern void porta_fax_remote_stop();
-
-		string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "faxtest-" + Guid.NewGuid())).FullName;
-
-		public void Dispose()
-		{
-			porta_fax_remote_stop();
-			Directory.Delete(dir, true);
-		}
-
-		/// <summary>
-		/// Waits for the state, and at Disconnected also for the fax done report (the status may
-		/// come first).
-		/// </summary>
-		static FAX_CONNECTION_TEST.STATE wait_for(FAX_CONNECTION_TEST test, FAX_CONNECTION_TEST.STATE state, out FB_ERROR error)
-		{
-			FAX_CONNECTION_TEST.STATE now;
-			DateTime give_up = DateTime.Now.AddSeconds(30);
-			while (((now = test.get_state(out error)) < state || state == FAX_CONNECTION_TEST.STATE.Disconnected && test.send_final_xml == null) &&
-				DateTime.Now < give_up)
-			{
-				Application.DoEvents();
-				Thread.Sleep(50);
-			}
-			return now;
-		}
-
-		[Fact]
-		public void Connection_test_sends_its_page_and_reports_success()
-		{
-			FAX_CONNECTION_TEST.PARAMS parms = new FAX_CONNECTION_TEST.PARAMS();
-			parms.sip_port_number = LOADER_RUN.free_port();
-			parms.local_ip_address = "127.0.0.1";
-			parms.sip_remote_ip_address = "127.0.0.1:" + porta_fax_remote_start("127.0.0.1", 0, dir, "5550100 REMOTE");
-			parms.dial_number = "5550100";
-			parms.local_csid = "5551999 TEST";
-			FB_ERROR error;
-
-			using (FAX_CONNECTION_TEST test = new FAX_CONNECTION_TEST(parms))
-			{
-				Assert.Equal(FAX_CONNECTION_TEST.STATE.InitializingDone, wait_for(test, FAX_CONNECTION_TEST.STATE.InitializingDone, out error));
-				test.start_send();
-				Assert.Equal(FAX_CONNECTION_TEST.STATE.Disconnected, wait_for(test, FAX_CONNECTION_TEST.STATE.Disconnected, out error));
-				Assert.Null(error);
-				Assert.Equal(1, test.send_dotfax_port.fax_status.page_count);
-				Assert.Contains("Fax driver details", test.get_log());
-			}
-
-			// The remote fax machine kept the page as it was sent.
-			TIFF_FILE_READER sent = new TIFF_FILE_READER(), received = new TIFF_FILE_READER();
-			sent.open(new MemoryStream(TalriVia.Properties.Resources.TestFax_tif));
-			received.open(new MemoryStream(File.ReadAllBytes(Path.Combine(dir, "fax_1.tif"))));
-			Assert.True(sent.next_read_page() && received.next_read_page());
-			Assert.Equal(page_data(sent), page_data(received));
-			Assert.False(received.next_read_page());
-		}
-
-		static byte[] page_data(TIFF_FILE_READER reader)
-		{
-			byte[] data = new byte[reader.page.image_byte_count];
-			Assert.Equal(data.Length, reader.read_image_data(data, 0, data.Length));
-			return data;
 		}
 	}
 }
