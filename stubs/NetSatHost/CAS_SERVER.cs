@@ -6,8 +6,10 @@
 // status. The server has no phone line: a fax it is sent waits in <folder>/queue, is
 // "transmitted" over the next status queries of its handle (dialing, sending, completed) and
 // then kept in <folder>/sent/<handle>.tif. A TIFF placed in <folder>/received is offered to the
-// account as a received fax until the provider deletes it. Any account name and password are
-// taken.
+// account as a received fax until the provider deletes it. Only the accounts of
+// <folder>/accounts.txt are taken, a line "account:password" each; any other login (the
+// REGISTERED_NAME and REGISTERED_PASSWORD of each function and upload) is refused with a nonzero
+// STATUS_NUM and its STATUS, as the CAS client reads a refusal.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,6 +30,8 @@ namespace TalriVia.NetSatHost
 		const int COMPLETION_ABORTED = 311;
 		const int STATUS_NOT_FOUND = 4107;
 		const int STATUS_BAD_REQUEST = 4000;
+		const int STATUS_REFUSED = 4001;
+		const string REFUSED = "Invalid account or password";
 
 		class SENT_MESSAGE
 		{
@@ -36,7 +40,7 @@ namespace TalriVia.NetSatHost
 			public bool aborted;
 		}
 
-		public readonly string queue_path, sent_path, received_path;
+		public readonly string queue_path, sent_path, received_path, accounts_path;
 		readonly HttpListener listener = new HttpListener();
 		readonly Thread thread;
 		readonly Dictionary<string, SENT_MESSAGE> messages = new Dictionary<string, SENT_MESSAGE>();
@@ -46,6 +50,7 @@ namespace TalriVia.NetSatHost
 			Directory.CreateDirectory(queue_path = Path.Combine(folder, "queue"));
 			Directory.CreateDirectory(sent_path = Path.Combine(folder, "sent"));
 			Directory.CreateDirectory(received_path = Path.Combine(folder, "received"));
+			accounts_path = Path.Combine(folder, "accounts.txt");
 			listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
 			listener.Start();
 			thread = new Thread(serve) { IsBackground = true };
@@ -99,6 +104,9 @@ namespace TalriVia.NetSatHost
 			{
 				switch (tl.SelectSingleNode("*").Name)
 				{
+					case string _ when !taken(first_text(tl, "REGISTERED_NAME"), first_text(tl, "REGISTERED_PASSWORD")):
+						status_num = STATUS_REFUSED;
+						break;
 					case "SEND_MESSAGE":
 						XmlNode data = tl.SelectSingleNode("CONTENT_PART/CONTENT_DATA");
 						if (data == null)
@@ -140,6 +148,8 @@ namespace TalriVia.NetSatHost
 			}
 			if (status_num == STATUS_NOT_FOUND)
 				status = "Message not found";
+			else if (status_num == STATUS_REFUSED)
+				status = REFUSED;
 			else if (status_num != 0)
 				status = "Request not supported";
 			rtl.PrependChild(response.CreateElement("STATUS")).InnerText = status;
@@ -182,6 +192,8 @@ namespace TalriVia.NetSatHost
 			string query;
 			if (file == null || !fields.ContainsKey("SEND_MESSAGE") || !fields.ContainsKey("RECEIVER_ADDRESS"))
 				query = "?STATUS=" + Uri.EscapeDataString("Request not supported") + "&STATUS_NUM=" + STATUS_BAD_REQUEST;
+			else if (!taken(fields["REGISTERED_NAME"], Uri.UnescapeDataString(fields["REGISTERED_PASSWORD"])))
+				query = "?STATUS=" + Uri.EscapeDataString(REFUSED) + "&STATUS_NUM=" + STATUS_REFUSED;
 			else
 			{
 				string sender_csid;
@@ -194,6 +206,18 @@ namespace TalriVia.NetSatHost
 			string url;
 			fields.TryGetValue(query.Contains("STATUS_NUM=0&") ? "SuccessUrl" : "ErrorUrl", out url);
 			ctx.Response.Redirect((url ?? "http://127.0.0.1/") + query);
+		}
+
+		/// <summary>Whether accounts.txt has the account with the password its client scrambled.</summary>
+		bool taken(string name, string scrambled_password)
+		{
+			foreach (string line in File.ReadAllLines(accounts_path))
+			{
+				int colon = line.IndexOf(':');
+				if (colon > 0 && line.Substring(0, colon) == name && NetSatisFAXtion.PasswordScramble(line.Substring(colon + 1)) == scrambled_password)
+					return true;
+			}
+			return false;
 		}
 
 		string queue(string receiver_address, string sender_csid, byte[] tiff)

@@ -1,5 +1,6 @@
 // Start of the host example (see FSP_HOST): runs the CAS server stand-in where the provider's
-// own configuration (Global.xml / NSDesktopService.xml beside this program) points, then drives
+// own configuration (Global.xml / NSDesktopService.xml beside this program) points, taking that
+// configuration's account (written to its accounts.txt), then drives
 // the provider as the Windows fax service would: startup, device config change, a line for the
 // provider's log, a send followed to its end, a send aborted while the server works on it, the
 // receive of a fax placed on the server, and shutdown. Every UpdateFaxJob call is printed.
@@ -33,6 +34,7 @@ namespace TalriVia.NetSatHost
 			using (CAS_SERVER cas = new CAS_SERVER(Path.Combine(dir, "CasServer"), cas_url.Port))
 			{
 				Console.WriteLine("CAS server stand-in at " + cas_url + ", folder " + Path.Combine(dir, "CasServer"));
+				File.WriteAllText(cas.accounts_path, provider_setting(dir, "UserName") + ":" + provider_setting(dir, "Password"));
 				File.Copy(fax, Path.Combine(cas.received_path, "Inbound-" + DateTime.Now.Ticks + ".tif"));
 
 				FSP_HOST host = new FSP_HOST();

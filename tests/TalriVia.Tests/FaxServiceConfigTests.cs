@@ -138,8 +138,11 @@ namespace TalriVia.Tests
 		{
 			int port = LOADER_RUN.free_port();
 			string url = "http://127.0.0.1:" + port + "/casxml.asp";
-			using (new CAS_SERVER(path("CasServer"), port))
+			using (CAS_SERVER cas = new CAS_SERVER(path("CasServer"), port))
+			{
+				File.WriteAllText(cas.accounts_path, "fax:");	// the shipped account, no password
 				run_in_child(nameof(FscInChild.properties_change_server), url);
+			}
 			XmlDocument fsp = new XmlDocument();
 			fsp.Load(path("NSDesktopService.xml"));
 			Assert.Equal(url, fsp.SelectSingleNode("*/FaxServiceProvider/NetSat/Server/CasServerUrl").InnerText);
@@ -152,8 +155,13 @@ namespace TalriVia.Tests
 		public void A_refused_account_keeps_Properties_open_and_saves_nothing()
 		{
 			string before = File.ReadAllText(path("NSDesktopService.xml"));
-			// Nothing listens on the port: the account test fails and shows why.
-			run_in_child(nameof(FscInChild.properties_test_fails), "http://127.0.0.1:" + LOADER_RUN.free_port() + "/casxml.asp");
+			int port = LOADER_RUN.free_port();
+			using (CAS_SERVER cas = new CAS_SERVER(path("CasServer"), port))
+			{
+				// The shipped account's password (none) is not the server's.
+				File.WriteAllText(cas.accounts_path, "fax:secret");
+				run_in_child(nameof(FscInChild.properties_test_fails), "http://127.0.0.1:" + port + "/casxml.asp");
+			}
 			Assert.Equal(before, File.ReadAllText(path("NSDesktopService.xml")));
 		}
 
@@ -356,7 +364,7 @@ namespace TalriVia.Tests
 				Control ns = open_properties(w, out fp);
 				submit_server(fp, ns);
 				Form error = wait_message_box();
-				Assert.StartsWith("Unable to contact the fax server", message_text(error));
+				Assert.StartsWith("The fax server has refused the account/password:\r\n\r\nInvalid account or password", message_text(error));
 				click(error, "OK");
 				Assert.True(on(fp, () => fp.Visible && field<Button>(fp, "MyOKButton").Enabled));
 				Assert.Null(open_form<UnloadReload>());

@@ -51,8 +51,11 @@ namespace TalriVia.Tests
 		{
 			int port = LOADER_RUN.free_port();
 			string url = "http://127.0.0.1:" + port + "/casxml.asp";
-			using (new CAS_SERVER(path("CasServer"), port))
+			using (CAS_SERVER cas = new CAS_SERVER(path("CasServer"), port))
+			{
+				File.WriteAllText(cas.accounts_path, "fax:");
 				run_in_child(nameof(FscInChild.wizard_netsat), url);
+			}
 			Assert.Equal("Complete", wizard_status());
 			Assert.Equal(url, load(path("NSDesktopService.xml")).SelectSingleNode("*/FaxServiceProvider/NetSat/Server/CasServerUrl").InnerText);
 		}

@@ -35,6 +35,7 @@ namespace TalriVia.Tests
 			using (Bitmap page = new Bitmap(64, 32))
 				page.Save(fax, ImageFormat.Tiff);
 			cas = new CAS_SERVER(Path.Combine(utils_dir, "CasServer-" + port), port);
+			File.WriteAllText(cas.accounts_path, "fax:pw");
 			host = new FSP_HOST();
 		}
 
