@@ -457,9 +457,11 @@ namespace GatewayStandIn
         }
 
         /// <summary>
-        /// GatewayStandIn.exe [snmp_port [browse_port [syslog_port]]]: a MediaPack 114 on
-        /// 127.0.0.1 that announces itself (and, once syslog is enabled, sends a syslog line) every
-        /// five seconds until it is stopped.
+        /// GatewayStandIn.exe [snmp_port [browse_port [syslog_port [bootp_server_port
+        /// [bootp_client_port [tftp_port]]]]]]: a MediaPack 114 on 127.0.0.1 that asks for BOOTP at
+        /// start and again until answered, then loads by TFTP from the server that answered the
+        /// boot files the answer names; it announces itself (and, once syslog is enabled, sends a
+        /// syslog line) every five seconds until it is stopped.
         /// </summary>
         public static void Main(string[] args)
         {
@@ -469,9 +471,21 @@ namespace GatewayStandIn
             gateway.load_board(57, "MP-114 FXS", 0x012345, new int[] { 1, 1, 1, 1 }, "6.60A.001.004");
             if (args.Length > 2)
                 gateway.syslog_port = int.Parse(args[2]);
+            int bootp_server_port = args.Length > 3 ? int.Parse(args[3]) : 67;
+            int bootp_client_port = args.Length > 4 ? int.Parse(args[4]) : 68;
+            int tftp_port = args.Length > 5 ? int.Parse(args[5]) : 69;
+            BOOTP_ANSWER answer = null;
             Console.WriteLine("Gateway stand-in: SNMP on {0}, announcing to port {1}.", gateway.snmp_end_point, browse_port);
             for (; ; )
             {
+                if (answer == null && (answer = gateway.request_bootp(new IPEndPoint(IPAddress.Loopback, bootp_server_port), bootp_client_port, 1000)) != null)
+                {
+                    Console.WriteLine("BOOTP answered by {0}: address {1}, boot files \"{2}\".", answer.server_ip_address, answer.your_ip_address, answer.file);
+                    // The files are separated by ';', a firmware to burn to flash followed by " -fb".
+                    foreach (string file in answer.file.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                        Console.WriteLine("Loaded {0} by TFTP: {1} bytes.", file.Split(' ')[0],
+                            gateway.tftp_read(new IPEndPoint(answer.server_ip_address, tftp_port), file.Split(' ')[0]).Length);
+                }
                 gateway.announce(new IPEndPoint(IPAddress.Loopback, browse_port));
                 gateway.send_syslog(16, 6, "Gateway running");
                 Thread.Sleep(5000);
