@@ -138,7 +138,6 @@ namespace TalriVia.web_sockets
   public class FB_WEB_SOCKETS_SETTINGS
   {
     public LogEventType log_level = LogEventType.Informational;
-    public string host_name = "+";  // the host the listener's prefixes name: "+" for every address
     public int port_number = 80;
     public int secure_port_number;
     public uint inactivity_seconds = 600;
@@ -361,13 +360,13 @@ namespace TalriVia.web_sockets
         // A port of zero turns that scheme off. With both at zero, the listener has no prefixes.
         if (settings.port_number != 0)
         {
-          listener.Prefixes.Add(string.Format(@"http://{0}:{1}/", settings.host_name, settings.port_number));
+          listener.Prefixes.Add(string.Format(@"http://+:{0}/", settings.port_number));
           display_addresses("http", settings.port_number);
         }
 
         if (settings.secure_port_number != 0)
         {
-          listener.Prefixes.Add(string.Format(@"https://{0}:{1}/", settings.host_name, settings.secure_port_number));
+          listener.Prefixes.Add(string.Format(@"https://+:{0}/", settings.secure_port_number));
           display_addresses("https", settings.secure_port_number);
         }
 

@@ -13,8 +13,16 @@ namespace TalriVia
     public abstract class FB_ASYNC_SOCKET : SocketAsyncEventArgs
     {
         public Socket socket;
-        public SocketError socket_error;
         public X509Certificate ssl_certificate;
+
+        // A receive that the peer's close completed (the socket readable with nothing to read) is
+        // no request: it reads as Shutdown, on which process() ends the connection without one.
+        public SocketError socket_error
+        {
+            get { return last_socket_error; }
+            set { last_socket_error = (value == SocketError.Success && socket != null && socket.Poll(0, SelectMode.SelectRead) && socket.Available == 0) ? SocketError.Shutdown : value; }
+        }
+        private SocketError last_socket_error;
 
         public abstract bool is_socket_connected { get; }
 

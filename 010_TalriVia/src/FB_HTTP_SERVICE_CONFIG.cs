@@ -45,8 +45,6 @@ namespace TalriVia
 
     public string   server_hdr_value = string.Empty;
 
-    public string   server_address = string.Empty;   // the address to listen on; empty for all
-
     public int      server_port = 88;
     public int      server_ssl_port;
 

@@ -85,8 +85,7 @@ namespace TalriVia
                 string temp_path = string.IsNullOrEmpty(config.temp_path)
                     ? Path.Combine(Path.GetTempPath(), "HttpService")
                     : Path.Combine(FB_PATH.fb_utils_dir_name, config.temp_path);
-                if (!config.temp_in_memory)
-                    Directory.CreateDirectory(temp_path);
+                Directory.CreateDirectory(temp_path);
                 tfq = new TEMP_FILE_QUEUE(temp_path, config.temp_in_memory);
 
                 user_list_provider = config.no_user_lookup
@@ -106,17 +105,15 @@ namespace TalriVia
                 _FB_ASYNC_SOCKET.init(this, config.thread_stack_size, config.max_thread_count, config.initial_thread_count, config.receive_timeout_msecs);
                 async_sockets_started = true;
 
-                IPAddress address = string.IsNullOrEmpty(config.server_address) ? IPAddress.Any : IPAddress.Parse(config.server_address);
-                config.server_port = listen(address, config.server_port, null);
+                config.server_port = listen(IPAddress.Any, config.server_port, null);
                 if (config.server_ssl_port > 0)
-                    config.server_ssl_port = listen(address, config.server_ssl_port, load_ssl_certificate());
+                    config.server_ssl_port = listen(IPAddress.Any, config.server_ssl_port, load_ssl_certificate());
 
                 ServerHostName = Dns.GetHostName();
-                ServerIp4Address = address.Equals(IPAddress.Any) ? get_host_ip4_address() : address.ToString();
-                string url_host = address.Equals(IPAddress.Any) ? ServerHostName : ServerIp4Address;
-                ServerUrl = "http://" + url_host + ":" + config.server_port + "/" + API_PATH;
+                ServerIp4Address = get_host_ip4_address();
+                ServerUrl = "http://" + ServerHostName + ":" + config.server_port + "/" + API_PATH;
                 if (config.server_ssl_port > 0)
-                    ServerSslUrl = "https://" + url_host + ":" + config.server_ssl_port + "/" + API_PATH;
+                    ServerSslUrl = "https://" + ServerHostName + ":" + config.server_ssl_port + "/" + API_PATH;
 
                 Log.WriteEvent("Start", "Listening at " + ServerUrl + (ServerSslUrl.Length > 0 ? " and " + ServerSslUrl : string.Empty), null);
                 return null;

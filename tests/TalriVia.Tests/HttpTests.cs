@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
 using System.Xml;
@@ -8,9 +9,28 @@ using Xunit;
 
 namespace TalriVia.Tests
 {
-	// The Loader program, in a process of its own, loads the HTTP overlay from a config like the
-	// one shipped with it, with the server on 127.0.0.1 and a free port (and the config's further
-	// sections, for a fixture that derives from this one).
+	// A module of the test's loader config: its "Upload" service answers a MIME post with the text
+	// of the file the server saved from it.
+	public class UPLOAD_SERVICE_OVERLAY : LOADER_INTERFACE
+	{
+		public static FB_ERROR init_overlay(object loader_callback_ptr, string cmd_line)
+		{
+			if (cmd_line.IndexOf("/U", StringComparison.OrdinalIgnoreCase) < 0)
+				register_module_interface(loader_callback_ptr, "UploadDispatch");
+			return new FB_ERROR(FB_MSG_CLASSES.FBCORE, GENERIC_MSG_CLASS.OK);
+		}
+
+		public static object UploadDispatch(object request)
+		{
+			XmlNode packet = new XmlDocument().ReadNode((XmlReader)((object[])request)[1]);
+			((XmlWriter)((object[])request)[2]).WriteElementString("Upload", File.ReadAllText(packet.SelectSingleNode("//SavedAs").InnerText));
+			return true;
+		}
+	}
+
+	// The Loader program, in a process of its own, loads the HTTP overlay and the upload module
+	// from a config like the one shipped with it, with the server on a free port (and the config's
+	// further sections, for a fixture that derives from this one).
 	public class HttpServerFixture : IDisposable
 	{
 		static readonly string dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -33,9 +53,10 @@ namespace TalriVia.Tests
 
 			int port = LOADER_RUN.free_port();
 			loader = LOADER_RUN.start(run_name,
-				"<Configuration><Loader><Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.HTTP_INIT_OVERLAY</Overlay></Module></Loader>" +
+				"<Configuration><Loader><Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.HTTP_INIT_OVERLAY</Overlay></Module>" +
+				"<Module><FileName>TalriVia.Tests.dll</FileName><Overlay>TalriVia.Tests.UPLOAD_SERVICE_OVERLAY</Overlay></Module></Loader>" +
 				"<EventLogService><LogPath>" + Path.Combine(dir, run_name + ".logs") + "</LogPath></EventLogService>" +
-				"<HttpService><server_name>TalriVia</server_name><server_address>127.0.0.1</server_address><server_port>" + port + "</server_port>" +
+				"<HttpService><server_name>TalriVia</server_name><server_port>" + port + "</server_port>" +
 				"<temp_in_memory>1</temp_in_memory><no_user_lookup>1</no_user_lookup>" +
 				"<web_site><physical_path>" + www + "</physical_path><default_documents>index.html</default_documents>" +
 				"<asp_net_extensions>.aspx</asp_net_extensions><additional_virtual_folders><FB_VIRTUAL_FOLDER>" +
@@ -112,6 +133,21 @@ namespace TalriVia.Tests
 			XmlNode info = reply.SelectSingleNode("//GetModuleInfoResponse");
 			Assert.Equal("0", info.SelectSingleNode("StatusNum").InnerText);
 			Assert.Equal("Loaded", info.SelectSingleNode("Module/State").InnerText);
+		}
+
+		[Fact]
+		public void Multipart_post_hands_the_service_its_saved_file()
+		{
+			using (HttpClient http = new HttpClient())
+			{
+				MultipartFormDataContent form = new MultipartFormDataContent();
+				form.Add(new StringContent("Upload"), "ServiceName");
+				form.Add(new StringContent("Store"), "Function");
+				form.Add(new StringContent("fax page"), "file", "page.txt");
+				XmlDocument reply = new XmlDocument();
+				reply.LoadXml(http.PostAsync(server.base_url + "MIMEService.api", form).Result.Content.ReadAsStringAsync().Result);
+				Assert.Equal("fax page", reply.SelectSingleNode("/HttpService/Upload").InnerText);
+			}
 		}
 
 		[Fact]

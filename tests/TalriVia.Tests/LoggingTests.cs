@@ -50,9 +50,9 @@ namespace TalriVia.Tests
 				"<Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.web_sockets.FB_WEB_SOCKETS_INIT_OVERLAY</Overlay></Module>" +
 				"<Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.LoggingLoader.LoggingLoader_INIT_OVERLAY</Overlay></Module>" +
 				"</Loader><EventLogService><LogPath>" + logs + "</LogPath></EventLogService>" +
-				"<HttpService><server_name>TalriVia</server_name><server_address>127.0.0.1</server_address><server_port>" + http_port + "</server_port>" +
+				"<HttpService><server_name>TalriVia</server_name><server_port>" + http_port + "</server_port>" +
 				"<temp_in_memory>1</temp_in_memory><web_site><physical_path>" + dir + "</physical_path></web_site></HttpService>" +
-				"<FB_WEB_SOCKETS><host_name>127.0.0.1</host_name><port_number>" + ws_port + "</port_number></FB_WEB_SOCKETS>" +
+				"<FB_WEB_SOCKETS><port_number>" + ws_port + "</port_number></FB_WEB_SOCKETS>" +
 				"<LoggingLoaderService><LogPath>" + logs + "</LogPath><SysLog_Capture>1</SysLog_Capture><SysLog_Port>" + syslog_port + "</SysLog_Port>" +
 				"<TCPLog_Capture>1</TCPLog_Capture><TCPLog_Port>" + tcp_port + "</TCPLog_Port></LoggingLoaderService></Configuration>");
 			url = "http://127.0.0.1:" + http_port + "/HttpService.api";

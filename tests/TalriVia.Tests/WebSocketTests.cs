@@ -36,14 +36,14 @@ namespace TalriVia.Tests
 
 		// A Loader of its own name beside the Loader (as LoaderTests makes them), started through
 		// LOADER_CLIENT. Its config loads the web socket overlay and the echo module; the server
-		// listens on 127.0.0.1 and a free port.
+		// listens on a free port.
 		static LOADER_CLIENT start_loader(string name, out int port)
 		{
 			port = LOADER_RUN.free_port();
 			return LOADER_RUN.start(name, "<Configuration><Loader>"
 				+ "<Module><FileName>TalriVia.dll</FileName><Overlay>TalriVia.web_sockets.FB_WEB_SOCKETS_INIT_OVERLAY</Overlay></Module>"
 				+ "<Module><FileName>TalriVia.Tests.dll</FileName><Overlay>TalriVia.Tests.ECHO_SERVICE_OVERLAY</Overlay></Module>"
-				+ "</Loader><FB_WEB_SOCKETS><host_name>127.0.0.1</host_name><port_number>" + port + "</port_number></FB_WEB_SOCKETS></Configuration>");
+				+ "</Loader><FB_WEB_SOCKETS><port_number>" + port + "</port_number></FB_WEB_SOCKETS></Configuration>");
 		}
 
 		[Fact]
