@@ -229,7 +229,8 @@ namespace TalriVia
             // Lets the form paint before a modal dialog opens from a PerformClick below.
             Application.DoEvents();
             // At most one command-line action runs, in this priority: properties, then
-            // diagnostics, then the fax test.
+            // diagnostics, then the fax test, whose item is hidden outside IP fax mode (.NET's
+            // PerformClick skips an item that is not Available; Mono's clicks it).
             if (cl.do_cfg_props)
             {
                 PropertiesMenuItem.PerformClick();
@@ -238,7 +239,7 @@ namespace TalriVia
             {
                 DiagnosticsMenuItem.PerformClick();
             }
-            else if (cl.do_cfg_testfax)
+            else if (cl.do_cfg_testfax && TestFaxConnectionMenuItem.Available)
             {
                 TestFaxConnectionMenuItem.Tag = true;
                 TestFaxConnectionMenuItem.PerformClick();
