@@ -54,9 +54,9 @@ namespace TalriVia
             {
                 using (WebClient wc = new WebClient())
                 {
-                    wc.QueryString["Name"] = Program.program_cfg.UploadName;
-                    wc.QueryString["Email"] = Program.program_cfg.UploadEmail;
-                    wc.QueryString["Company"] = Program.program_cfg.UploadCompany;
+                    wc.QueryString["Name"] = Uri.EscapeDataString(Program.program_cfg.UploadName);
+                    wc.QueryString["Email"] = Uri.EscapeDataString(Program.program_cfg.UploadEmail);
+                    wc.QueryString["Company"] = Uri.EscapeDataString(Program.program_cfg.UploadCompany);
                     foreach (string file in upload_files)
                         wc.UploadData(new Uri(new Uri(Program.program_cfg.UploadUrl), Path.GetFileName(file)), "PUT", File.ReadAllBytes(file));
                 }

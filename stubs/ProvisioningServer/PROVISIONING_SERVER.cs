@@ -1,6 +1,7 @@
 // Stand-in for the SelteTra provisioning server, which is not here: an HTTP server on 127.0.0.1
 // that keeps the customers' .ini files in a folder. PUT /<any path>/<name>.ini stores the body
-// as <folder>/<name>.ini; GET returns the file of that name, or 404 when there is none.
+// as <folder>/<name>.ini and keeps its query (put_query); GET returns the file of that name, or
+// 404 when there is none.
 // SelteTraAccountSettings downloads <SelteTraFaxSettingURL><customer id>.ini from it.
 //   mono ProvisioningServer.exe <folder> [port]     (port 8085 by default)
 using System;
@@ -16,6 +17,7 @@ namespace TalriVia.Stubs
 		public readonly int port;
 		private readonly string folder;
 		private readonly HttpListener listener = new HttpListener();
+		public System.Collections.Specialized.NameValueCollection put_query;
 
 		/// <summary>Serves folder on 127.0.0.1:port; port 0 takes a free one.</summary>
 		public PROVISIONING_SERVER(string folder, int port)
@@ -55,6 +57,7 @@ namespace TalriVia.Stubs
 			{
 				using (FileStream fs = File.Create(file))
 					ctx.Request.InputStream.CopyTo(fs);
+				put_query = ctx.Request.QueryString;
 				ctx.Response.StatusCode = 201;
 			}
 			else if (File.Exists(file))

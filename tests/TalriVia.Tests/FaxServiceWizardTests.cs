@@ -69,8 +69,10 @@ namespace TalriVia.Tests
 				XmlDocument cfg = load(path("ChildHost.xml"));
 				XmlDoc.SetElementText(cfg.DocumentElement, "UploadUrl", "http://127.0.0.1:" + support.port + "/support/");
 				XmlDoc.SetElementText(cfg.DocumentElement, "UploadName", "Ann");
+				XmlDoc.SetElementText(cfg.DocumentElement, "UploadCompany", "Verify & Co");
 				cfg.Save(path("ChildHost.xml"));
 				run_in_child(nameof(FscInChild.inspection));
+				Assert.Equal("Verify & Co", support.put_query["Company"]);
 			}
 			Assert.Equal(File.ReadAllBytes(path("Logs/NSFaxServiceProvider-0.log")), File.ReadAllBytes(path("Support/NSFaxServiceProvider-0.log")));
 			Assert.Equal(File.ReadAllBytes(path("NSDesktopService.log.xml")), File.ReadAllBytes(path("Support/NSDesktopService.log.xml")));
