@@ -17,8 +17,8 @@ namespace TalriVia
             return Application.StartupPath;
         }
         /// <summary>
-        /// Any failure counts as an error; only a state read without error, a loader not running
-        /// and no specific loader error give false.
+        /// Any failure counts as an error; only a state read without error, a state other than
+        /// Loaded and no specific loader error give false.
         /// </summary>
         public static bool is_with_error()
         {
@@ -40,7 +40,7 @@ namespace TalriVia
                 GLOBAL_LOAD_STATE global_state = new GLOBAL_LOAD_STATE(get_global_xml_dir());
                 {
                     // Polls twice a second, about max_seconds + 0.5 s in all, pumping UI messages,
-                    // until a read error or Completed or Running.
+                    // until a read error or PartiallyLoaded or Loaded.
                     for (int retry = max_seconds * 2; retry >= 0; retry--)
                     {
                         if (global_state.set_state() != null || global_state.load_state == GLOBAL_LOAD_STATE.LOAD_STATE.PartiallyLoaded || global_state.load_state == GLOBAL_LOAD_STATE.LOAD_STATE.Loaded)

@@ -340,13 +340,9 @@ namespace TalriVia
                         XmlNode obj_drv_node = drivers_cfg.GetDriverNode(FaxHardwareTypes.DotFaxPlugin);
 
                         if (obj_drv_node != null)
-                        {
                             DRIVERS_CONFIG.SetRegistryStr(obj_drv_node,
                                 /* value_name  */"send_and_receive_port_count",
                                 /* value_data  */ ip_fax_count.ToString());
-                            // The port server's DotFax ports are net ports, over the IPFS client.
-                            DRIVERS_CONFIG.SetRegistryStr(obj_drv_node, "use_net_client", "1");
-                        }
                     }
 
 
