@@ -553,7 +553,8 @@ namespace TalriVia
         private void ExploreLogMenuItem_Click(object sender, EventArgs e)
         {
             // The using disposes the returned Process handle. A null return is allowed there.
-            using (System.Diagnostics.Process.Start(Program.fsu.cfg_fsp_log_path)) { }
+            // Mono's shell start runs no opener, so there the folder goes to the desktop's (xdg-open).
+            using (FB_PORTABLE.Mono_Runtime != null ? System.Diagnostics.Process.Start("xdg-open", Program.fsu.cfg_fsp_log_path) : System.Diagnostics.Process.Start(Program.fsu.cfg_fsp_log_path)) { }
         }
 
         private void DiagnosticsMenuItem_Click(object sender, EventArgs e)
