@@ -229,7 +229,8 @@ namespace TalriVia
             // Lets the form paint before a modal dialog opens from a PerformClick below.
             Application.DoEvents();
             // At most one command-line action runs, in this priority: properties, then
-            // diagnostics, then the fax test.
+            // diagnostics, then the fax test, whose item is hidden outside IP fax mode (.NET's
+            // PerformClick skips an item that is not Available; Mono's clicks it).
             if (cl.do_cfg_props)
             {
                 PropertiesMenuItem.PerformClick();
@@ -238,7 +239,7 @@ namespace TalriVia
             {
                 DiagnosticsMenuItem.PerformClick();
             }
-            else if (cl.do_cfg_testfax)
+            else if (cl.do_cfg_testfax && TestFaxConnectionMenuItem.Available)
             {
                 TestFaxConnectionMenuItem.Tag = true;
                 TestFaxConnectionMenuItem.PerformClick();
@@ -552,7 +553,8 @@ namespace TalriVia
         private void ExploreLogMenuItem_Click(object sender, EventArgs e)
         {
             // The using disposes the returned Process handle. A null return is allowed there.
-            using (System.Diagnostics.Process.Start(Program.fsu.cfg_fsp_log_path)) { }
+            // Mono's shell start runs no opener, so there the folder goes to the desktop's (xdg-open).
+            using (FB_PORTABLE.Mono_Runtime != null ? System.Diagnostics.Process.Start("xdg-open", Program.fsu.cfg_fsp_log_path) : System.Diagnostics.Process.Start(Program.fsu.cfg_fsp_log_path)) { }
         }
 
         private void DiagnosticsMenuItem_Click(object sender, EventArgs e)
