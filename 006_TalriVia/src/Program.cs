@@ -667,7 +667,7 @@ namespace TalriVia
 
             foreach (string arg in args)
             {
-                if (arg[0] == '-' || arg[0] == '/')
+                if ((arg[0] == '-' || arg[0] == '/') && !File.Exists(arg))
                 {
                     string argKeyword = arg.Substring(1);
                     if (string.Compare(argKeyword, UNINSTALL_str, true) == 0)

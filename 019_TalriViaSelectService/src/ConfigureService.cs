@@ -231,8 +231,8 @@ namespace TalriVia.SelectService
 		public void PrepareForServiceChange()
 		{
 			// Order matters: the tool must finish uninstalling before the service is stopped and
-			// its files are copied back, or the files would change under it. InstalledService is
-			// only ever None here, so this switch does nothing.
+			// its files are copied back, or the files would change under it.
+			InstalledService = GetInstalledService();
 			switch (InstalledService)
 			{
 				case SETUP_MODE.IPFax:

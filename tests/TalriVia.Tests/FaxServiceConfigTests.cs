@@ -179,9 +179,8 @@ namespace TalriVia.Tests
 			Assert.Equal(@"HKLM\SOFTWARE\FscTest;Applied;yes", props.SelectSingleNode("*/RegistryValue").InnerText);
 
 			// The silent install: without a valid key it stops at the key check, logs why, and
-			// on exit runs the program for a bad setup. (The file is named relative to the
-			// folder: an absolute path begins with '/', which the program reads as a switch.)
-			Assert.Equal(0, run("FaxServiceConfig.exe /install FaxSetupProperties.xml"));
+			// on exit runs the program for a bad setup.
+			Assert.Equal(0, run("FaxServiceConfig.exe /install " + path("FaxSetupProperties.xml")));
 			string log = File.ReadAllText(Directory.GetFiles(path("eventlog"), "*.log", SearchOption.AllDirectories).Single());
 			Assert.Contains("Invalid product key", log);
 			Assert.Contains("Fax Service Setup", log);
@@ -517,6 +516,17 @@ namespace TalriVia.Tests
 				Assert.Equal("Re-installation required", message_text(error));
 				Assert.Empty(forms().Where(f => f != error));
 				click(error, "OK");
+			});
+		}
+
+		/// <summary>FaxServiceConfig /install /autonext, as SelectService starts it for IP fax (run by its tests).</summary>
+		public static void key_page()
+		{
+			run_main(new[] { "/install", "/autonext" }, () =>
+			{
+				FaxServiceWizard w = wait_form<FaxServiceWizard>();
+				Assert.Equal("Product Key", title(w));
+				close(w);
 			});
 		}
 

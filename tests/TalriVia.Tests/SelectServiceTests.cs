@@ -16,7 +16,7 @@ namespace TalriVia.Tests
 	/// SelectService started from a copy of its folder, as the README starts it; the forms are
 	/// driven by ChildHost in a process started from that folder. Each test gets a registry root
 	/// of its own through the copy's Resources/messages.xml, and FaxServiceConfig.exe there is a
-	/// script that writes down its arguments.
+	/// script that writes down its arguments, until a test puts the program itself back to run it.
 	/// </summary>
 	public class SelectServiceTests : IDisposable
 	{
@@ -65,6 +65,10 @@ namespace TalriVia.Tests
 		{
 			ProcessStartInfo psi = new ProcessStartInfo(file, args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true };
 			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+			// FaxServiceConfig's event log, fax engine configuration and named mutex, the test's own.
+			psi.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(dir, "eventlog");
+			psi.EnvironmentVariables["CASFAX_CONFIG"] = Path.Combine(dir, "casfax.xml");
+			psi.EnvironmentVariables["TMPDIR"] = dir;
 			using (Process p = Process.Start(psi))
 			{
 				string err = FaxServiceConfigTests.end(p, 120000, file + " " + args);
@@ -83,6 +87,12 @@ namespace TalriVia.Tests
 			return File.Exists(f) ? File.ReadAllLines(f) : new string[0];
 		}
 
+		/// <summary>The program itself back in place of the script.</summary>
+		void real_FaxServiceConfig()
+		{
+			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FaxServiceConfig.exe"), Path.Combine(dir, "FaxServiceConfig.exe"), true);
+		}
+
 		void assert_file_set(string sub)
 		{
 			foreach (string f in new[] { "Global.xml", "FaxOverIPPlugin.xml", "FaxServiceConfig.xml" })
@@ -90,20 +100,22 @@ namespace TalriVia.Tests
 		}
 
 		[Fact]
-		public void NetSat_then_Port_Server_switch_file_set_and_start_FaxServiceConfig_install()
+		public void Port_Server_then_NetSat_uninstalls_the_one_before_switches_file_set_and_starts_FaxServiceConfig_install()
 		{
-			set_reg("Product", NetSat);
-			run("mono", "SelectService.exe");
-			assert_file_set("NS");
-			Assert.Equal("true", reg("Configured"));
-			Assert.Null(reg("ClientInstalled"));
-			Assert.Equal(new[] { "/install" }, launches());
-
 			set_reg("Product", PortServer);
 			run("mono", "SelectService.exe");
 			assert_file_set("PS");
+			Assert.Equal("true", reg("Configured"));
 			Assert.Equal("1", reg("ClientInstalled"));
-			Assert.Equal(new[] { "/install", "/install" }, launches());
+			Assert.Equal(new[] { "/install" }, launches());
+
+			File.AppendAllText(Path.Combine(dir, "FaxOverIPPlugin.xml"), "<!-- changed since -->");
+			set_reg("Product", NetSat);
+			run("mono", "SelectService.exe");
+			// Port Server's live file, as changed, went back to its folder.
+			Assert.EndsWith("<!-- changed since -->", File.ReadAllText(Path.Combine(dir, "PS", "FaxOverIPPlugin.xml")));
+			assert_file_set("NS");
+			Assert.Equal(new[] { "/install", "/uninstall", "/install" }, launches());
 		}
 
 		[Fact]
@@ -120,18 +132,29 @@ namespace TalriVia.Tests
 		}
 
 		[Fact]
-		public void Plug_in_product_opens_SelectServiceForm_where_a_wrong_key_shows_invalid()
+		public void Plug_in_product_opens_SelectServiceForm_where_a_wrong_key_shows_invalid_and_behind_the_check_FaxServiceConfig_takes_the_IP_set()
 		{
 			set_reg("Product", PlugIn);
 			run_in_child(nameof(InChild.Wrong_key));
 			Assert.Null(reg("product key"));
 			Assert.Null(reg("Configured"));
 			Assert.Empty(launches());
+
+			run_in_child(nameof(InChild.IP_end));
+			assert_file_set("IP");
+			Assert.Equal(new[] { "/install /autonext" }, launches());
+			// FaxServiceConfig opens its key page from the IP set (under ChildHost its settings file is ChildHost.xml).
+			real_FaxServiceConfig();
+			File.Copy(Path.Combine(dir, "FaxServiceConfig.xml"), Path.Combine(dir, "ChildHost.xml"));
+			run("mono", "ChildHost.exe TalriVia.Tests.dll " + typeof(FscInChild).FullName + " " + nameof(FscInChild.key_page));
 		}
 
 		[Fact]
-		public void SelteTra_customer_id_fetches_its_settings_and_an_unknown_id_shows_the_error()
+		public void SelteTra_customer_id_fetches_its_settings_for_the_silent_install_and_an_unknown_id_shows_the_error()
 		{
+			string props_file = Path.Combine(dir, "FaxSetupProperties.xml");
+			// The file as an automated setup ships it, for the install without the wizard.
+			File.WriteAllText(props_file, "<FaxSetupProperties><ShowSetupWizard>0</ShowSetupWizard></FaxSetupProperties>");
 			using (PROVISIONING_SERVER server = new PROVISIONING_SERVER(Path.Combine(dir, "provisioning"), 0))
 			{
 				new WebClient().UploadString("http://127.0.0.1:" + server.port + "/audiocodes/mp202b/mp202-4711.ini", "PUT",
@@ -145,7 +168,7 @@ namespace TalriVia.Tests
 				run_in_child(nameof(InChild.SelteTra_pages));
 			}
 			System.Xml.XmlDocument props = new System.Xml.XmlDocument(), plugin = new System.Xml.XmlDocument();
-			props.Load(Path.Combine(dir, "FaxSetupProperties.xml"));
+			props.Load(props_file);
 			plugin.Load(Path.Combine(dir, "FaxOverIPPlugin.xml"));
 			Assert.Equal("sip.example.net", props.SelectSingleNode("*/SIPProxyHost").InnerText);
 			Assert.Equal("sip.example.net", props.SelectSingleNode("*/SIPRegistrarHost").InnerText);
@@ -154,7 +177,11 @@ namespace TalriVia.Tests
 			Assert.Equal("4711", plugin.SelectSingleNode("Configuration/IPFS/Client/ProductKey").InnerText);
 			Assert.Equal("2", plugin.SelectSingleNode("Configuration/FaxServiceProvider/Interface").InnerText);
 			Assert.Null(reg("Configured"));
-			Assert.Empty(launches());
+			Assert.Equal("/install " + props_file, launches().Last());
+			// FaxServiceConfig reads that file: the silent install stops at the key check and logs why.
+			real_FaxServiceConfig();
+			run("mono", "FaxServiceConfig.exe " + launches().Last());
+			Assert.Contains("Invalid product key", File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "eventlog"), "*.log", SearchOption.AllDirectories).Single()));
 		}
 
 		/// <summary>What the tests run in ChildHost.</summary>
@@ -175,6 +202,12 @@ namespace TalriVia.Tests
 					Assert.Equal("Invalid key", validated.Text);
 					Assert.True(key_page.Visible);
 				});
+			}
+
+			/// <summary>Behind the key check, as the form goes on with a valid key.</summary>
+			public static void IP_end()
+			{
+				new ConfigureService().ConfigureForFoIP(false, true);
 			}
 
 			public static void SelteTra_pages()
@@ -204,6 +237,8 @@ namespace TalriVia.Tests
 					typeof(EvvitorPKControl).GetMethod("LicenseTextBox_KeyUp", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(key_page, new object[] { null, null });
 					Assert.False(next.Enabled);
 				});
+				// Behind the key check, as the form goes on with a valid key.
+				new ConfigureService().ConfigureForEvvitor();
 			}
 
 			/// <summary>
