@@ -19,6 +19,7 @@ internal IntPtr             fd_ptr;
 internal IntPtr             fc_ptr = IntPtr.Zero;
 internal IntPtr             fax_status_ptr = IntPtr.Zero;
 internal Thread             thread;
+internal Thread             event_thread;
 internal DOTFAX_DIRECT_THREAD_CMDS thread_cmds;
 internal DOTFAX_START_SEND_PORT start_send_port;
 internal AutoResetEvent     wait_status_change_event;
@@ -468,13 +469,15 @@ internal void open()
 
   port.fax_comm = (FAX_COMM) Marshal.PtrToStructure(fc_ptr, typeof (FAX_COMM));
   wait_status_change_event = new AutoResetEvent(false);
-  // The event wraps the driver's own handle with ownsHandle false, so closing it here never closes
-  // the driver's handle.
-  wait_status_change_event.SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(port.fax_comm.wait_status_change_event, false);
   port.fax_status = new FAX_STATUS();
   // Thread stack size is 128 KiB.
   thread = new Thread (thread_func, 131072);
   thread.Start ();
+  // The driver's own event (under Mono a kernel32 stand-in handle, which no WaitHandle can wrap)
+  // is waited on through kernel32, and each signal passed on, until close ends the port thread.
+  IntPtr driver_event = port.fax_comm.wait_status_change_event;
+  event_thread = new Thread (() => { while (KERNEL32_IMPORTS.WaitForSingleObject(driver_event, 0xFFFFFFFF) == 0 && thread != null) wait_status_change_event.Set(); });
+  event_thread.Start ();
 }
 
 internal void close()
@@ -487,6 +490,8 @@ internal void close()
     wait_status_change_event.Set ();
     thread.Join ();
     thread = null;
+    KERNEL32_IMPORTS.SetEvent(port.fax_comm.wait_status_change_event);
+    event_thread.Join ();
   }
 
   if (fc_ptr != IntPtr.Zero)
@@ -495,7 +500,7 @@ internal void close()
     fc_ptr = IntPtr.Zero;
   }
 
-  wait_status_change_event.SafeWaitHandle = null;
+  wait_status_change_event.Close();
   INTEROP_UTIL.free_unmanaged_data(ref fax_status_ptr);
   port.fax_status = null;
   port.fax_comm = null;

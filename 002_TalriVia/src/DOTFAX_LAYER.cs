@@ -11,7 +11,8 @@ namespace TalriVia
   {
     public static DOTFAX_FILTERS filters = new DOTFAX_FILTERS(null, null, null, null);
 
-    public static List<DOTFAX_DRIVER> drivers = new List<DOTFAX_DRIVER>();
+    // Every driver DotFax knows, the ones 006 sets up.
+    public static List<DOTFAX_DRIVER> drivers = new List<DOTFAX_DRIVER> { new DOTFAX_DRIVER("IcanFax"), new DOTFAX_DRIVER("IP_FAX"), new DOTFAX_DRIVER("DOTFAX_PLUGIN") };
 
     public static volatile bool doing_uninit;
 

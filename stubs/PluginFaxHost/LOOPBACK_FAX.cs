@@ -128,9 +128,10 @@ namespace TalriVia.PluginFaxHost
                 fax_status.mode &= ( FAX_STATUS_MODE ) 0xFFFFFFFF ^ FAX_STATUS_MODE.NEW_CALL;
                 connected = remote.connected = true;
 
-                // Both ends take what both allow; each learns the other's CSID.
+                // Both ends take what both allow, the coded page as it is (ISG); each learns the
+                // other's CSID.
                 fax_status.current_image_type = remote.fax_status.current_image_type =
-                  remote.fax_comm.allowed_send_image_types & fax_comm.allowed_receive_image_types;
+                  remote.fax_comm.allowed_send_image_types & fax_comm.allowed_receive_image_types | FAX_IMAGE_TYPES.ISG;
                 fax_status.current_transfer_type = remote.fax_status.current_transfer_type =
                   remote.fax_comm.allowed_send_transfer_types & fax_comm.allowed_receive_transfer_types;
                 fax_comm.remote_csid = remote.fax_comm.local_csid;
@@ -145,14 +146,21 @@ namespace TalriVia.PluginFaxHost
             } );
         }
 
+        /// <summary>
+        /// A call held for its server (as DotFax holds one): accepted, it is answered.
+        /// </summary>
         public override void fax_comm_release_holdup( bool accept_call )
         {
+            if ( accept_call )
+            {
+                fax_comm_manual_receive();
+                return;
+            }
+
             run( () =>
             {
                 base.fax_comm_release_holdup( accept_call );
-
-                if ( !accept_call )
-                    hang_up();
+                hang_up();
             } );
         }
 

@@ -9,7 +9,7 @@ namespace TalriVia.PluginFaxHost
 {
     /// <summary>
     /// Host example: plays the native fax server that hosts PLUGIN_FAX devices through the
-    /// DOTFAX_PLUGIN driver (stubs/native/plugin_fax_w32.c), and no more. It sets up two plug-in
+    /// DOTFAX_PLUGIN driver (stubs/native/DOTFAX_PLUGIN.c), and no more. It sets up two plug-in
     /// devices from their registry keys, opens a port on each through the driver's fax comm
     /// interface, dials from one to the other and sends a TIFF's pages; the other answers and
     /// writes the pages it receives to a TIFF.
@@ -142,7 +142,7 @@ namespace TalriVia.PluginFaxHost
         /// A device as the fax server sets one up: its port settings in its registry key, read by
         /// the device, then registered with the driver.
         /// </summary>
-        static LOOPBACK_FAX add_device( string name )
+        public static LOOPBACK_FAX add_device( string name )
         {
             LOOPBACK_FAX device = new LOOPBACK_FAX( name );
 

@@ -6,14 +6,15 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using BitMiracle.LibTiff.Classic;
+using TalriVia.PluginFaxHost;
 using Xunit;
 
 namespace TalriVia.Tests
 {
 	/// <summary>
 	/// DotFax over the PortaFax engine stand-in (stubs/native/porta_fax_linux.c), set up and driven
-	/// as 023's FAX_CONNECTION_TEST does. DOTFAX_COMMUNICATOR is static, so each test inits and
-	/// uninits it.
+	/// as 023's FAX_CONNECTION_TEST does, and over the DOTFAX_PLUGIN driver's devices.
+	/// DOTFAX_COMMUNICATOR is static, so each test inits and uninits it.
 	/// </summary>
 	public class DotFaxTests : IDisposable
 	{
@@ -52,9 +53,7 @@ namespace TalriVia.Tests
 
 		public void Dispose()
 		{
-			ManualResetEvent done = new ManualResetEvent(false);
-			DOTFAX_COMMUNICATOR.uninit(s => { }, e => done.Set());
-			done.WaitOne(20000);
+			uninit();
 			porta_fax_remote_stop();
 			Directory.Delete(dir, true);
 		}
@@ -77,13 +76,23 @@ namespace TalriVia.Tests
 			pf_config.sip_remotes_array = new PORTA_FAX_SIP_REMOTE[] { sip_remote };
 			dc_settings.porta_fax_config = pf_config;
 			byte[] tone = new byte[160];
-			PORTA_FAX_INIT_PARAMS pf_init_params = new PORTA_FAX_INIT_PARAMS(tone, tone, tone, tone, tone, tone, tone, tone, tone);
+			init(dc_settings, new PORTA_FAX_INIT_PARAMS(tone, tone, tone, tone, tone, tone, tone, tone, tone));
+		}
 
+		static void init(DOTFAX_COMMUNICATOR_SETTINGS dc_settings, PORTA_FAX_INIT_PARAMS pf_init_params)
+		{
 			FB_ERROR init_error = new FB_ERROR("no answer");
 			ManualResetEvent done = new ManualResetEvent(false);
 			DOTFAX_COMMUNICATOR.init(s => { }, e => { init_error = e; done.Set(); }, dc_settings, pf_init_params, s => { }, null);
 			Assert.True(done.WaitOne(20000));
 			Assert.Null(init_error);
+		}
+
+		static void uninit()
+		{
+			ManualResetEvent done = new ManualResetEvent(false);
+			DOTFAX_COMMUNICATOR.uninit(s => { }, e => done.Set());
+			done.WaitOne(20000);
 		}
 
 		/// <summary>A fax TIFF: 1728-pel pages in T.4 1D, each page its own pattern of lines.</summary>
@@ -203,6 +212,30 @@ namespace TalriVia.Tests
 			return done_fb_error;
 		}
 
+		/// <summary>
+		/// A start_receive_callback that accepts each call as accept_receive says and hands its
+		/// pages to the page callbacks (a null buffer at each page end) and its end to fax_done.
+		/// </summary>
+		internal static DOTFAX_COMMUNICATOR_START_RECEIVE_CALLBACK receive(DOTFAX_ACCEPT_RECEIVE accept,
+			DOTFAX_COMMUNICATOR_START_RECEIVE_PAGE_CALLBACK start_page, DOTFAX_COMMUNICATOR_WRITE_RECEIVE_PAGE_IMAGE_CALLBACK write_page,
+			DOTFAX_COMMUNICATOR_FAX_DONE_CALLBACK fax_done)
+		{
+			return (DOTFAX_COMMUNICATOR_PORT port, out object app_object, out DOTFAX_ACCEPT_RECEIVE accept_receive,
+				out DOTFAX_COMMUNICATOR_STATUS_CHANGED_CALLBACK status_changed_callback, out DOTFAX_COMMUNICATOR_FAX_DONE_CALLBACK fax_done_callback,
+				out DOTFAX_COMMUNICATOR_DEBUG_CALLBACK debug_callback, out DOTFAX_COMMUNICATOR_START_RECEIVE_PAGE_CALLBACK start_receive_page_callback,
+				out DOTFAX_COMMUNICATOR_WRITE_RECEIVE_PAGE_IMAGE_CALLBACK write_receive_page_image_callback) =>
+			{
+				app_object = null;
+				accept_receive = accept;
+				status_changed_callback = (p, bits) => { };
+				fax_done_callback = fax_done;
+				debug_callback = (p, str) => { };
+				start_receive_page_callback = start_page;
+				write_receive_page_image_callback = write_page;
+				return true;
+			};
+		}
+
 		[Fact]
 		public void A_two_page_tiff_sent_comes_back_page_for_page_and_the_remote_frames_are_captured()
 		{
@@ -270,38 +303,28 @@ namespace TalriVia.Tests
 			DOTFAX_PORT done_dotfax_port = null;
 			ManualResetEvent done = new ManualResetEvent(false);
 
-			DOTFAX_COMMUNICATOR.set_send_receive_ready(
-				(DOTFAX_COMMUNICATOR_PORT port, out object app_object, out DOTFAX_ACCEPT_RECEIVE accept_receive,
-				 out DOTFAX_COMMUNICATOR_STATUS_CHANGED_CALLBACK status_changed_callback, out DOTFAX_COMMUNICATOR_FAX_DONE_CALLBACK fax_done_callback,
-				 out DOTFAX_COMMUNICATOR_DEBUG_CALLBACK debug_callback, out DOTFAX_COMMUNICATOR_START_RECEIVE_PAGE_CALLBACK start_receive_page_callback,
-				 out DOTFAX_COMMUNICATOR_WRITE_RECEIVE_PAGE_IMAGE_CALLBACK write_receive_page_image_callback) =>
+			DOTFAX_ACCEPT_RECEIVE accept_receive = new DOTFAX_ACCEPT_RECEIVE();
+			accept_receive.local_csid = "5551999 LOCAL";
+			accept_receive.allowed_transfer_types = FAX_TRANSFER_TYPES.SEND_RECEIVE;
+			accept_receive.allowed_image_types = FAX_IMAGE_TYPES.FAX_A4;
+			DOTFAX_COMMUNICATOR.set_send_receive_ready(receive(accept_receive,
+				(p, types) =>
 				{
-					app_object = null;
-					accept_receive = new DOTFAX_ACCEPT_RECEIVE();
-					accept_receive.local_csid = "5551999 LOCAL";
-					accept_receive.allowed_transfer_types = FAX_TRANSFER_TYPES.SEND_RECEIVE;
-					accept_receive.allowed_image_types = FAX_IMAGE_TYPES.FAX_A4;
-					status_changed_callback = (p, bits) => { };
-					fax_done_callback = p => { done_fb_error = p.fb_error; done_dotfax_port = p.dotfax_port; done.Set(); };
-					debug_callback = (p, str) => { };
-					start_receive_page_callback = (p, types) =>
-					{
-						page_types.Add(types);
-						writer.start_write_page(new TIFF_PAGE(TIFF_UTIL_COMPRESSION.MH, 1728, 1, 204, 98, "TalriVia", null));
-					};
-					// A null buffer ends the page, with its scan line count.
-					write_receive_page_image_callback = (p, buffer, count, lines, bad_lines) =>
-					{
-						if (buffer != null)
-							writer.write_image_data(buffer, 0, (int)count);
-						else
-						{
-							page_lines.Add(lines);
-							writer.end_write_page(lines);
-						}
-					};
-					return true;
+					page_types.Add(types);
+					writer.start_write_page(new TIFF_PAGE(TIFF_UTIL_COMPRESSION.MH, 1728, 1, 204, 98, "TalriVia", null));
 				},
+				// A null buffer ends the page, with its scan line count.
+				(p, buffer, count, lines, bad_lines) =>
+				{
+					if (buffer != null)
+						writer.write_image_data(buffer, 0, (int)count);
+					else
+					{
+						page_lines.Add(lines);
+						writer.end_write_page(lines);
+					}
+				},
+				p => { done_fb_error = p.fb_error; done_dotfax_port = p.dotfax_port; done.Set(); }),
 				null);
 
 			Assert.Equal(0, porta_fax_remote_offer("127.0.0.1:" + engine_port, offered, "5551000", "sip:5552000@127.0.0.1"));
@@ -321,6 +344,55 @@ namespace TalriVia.Tests
 			for (int i = 0; i < 100 && porta_fax_remote_offer_result() < 0; i++)
 				Thread.Sleep(50);
 			Assert.Equal(0, porta_fax_remote_offer_result());
+		}
+
+		/// <summary>
+		/// DotFax's direct ports on the DOTFAX_PLUGIN driver, the plug-in host's two LOOPBACK_FAX
+		/// devices: a fax sent from one port is received on the other.
+		/// </summary>
+		[Fact]
+		public void A_two_page_tiff_sent_from_a_direct_port_is_received_on_the_other()
+		{
+			LOOPBACK_FAX[] devices = { PLUGIN_FAX_HOST.add_device(PLUGIN_FAX_HOST.SENDER), PLUGIN_FAX_HOST.add_device(PLUGIN_FAX_HOST.RECEIVER) };
+			try
+			{
+				DOTFAX_COMMUNICATOR_SETTINGS dc_settings = new DOTFAX_COMMUNICATOR_SETTINGS();
+				dc_settings.load_and_use_direct_drivers = true;
+				dc_settings.driver_names_to_load = new string[] { "DOTFAX_PLUGIN" };
+				init(dc_settings, null);
+				string sent = make_tiff(Path.Combine(dir, "sent.tif"), 2);
+				List<byte[]> received_pages = new List<byte[]>();
+				MemoryStream page = null;
+				FB_ERROR receive_fb_error = new FB_ERROR("no fax done");
+				ManualResetEvent received = new ManualResetEvent(false);
+
+				DOTFAX_ACCEPT_RECEIVE accept_receive = new DOTFAX_ACCEPT_RECEIVE();
+				accept_receive.allowed_transfer_types = FAX_TRANSFER_TYPES.SEND_RECEIVE;
+				accept_receive.allowed_image_types = FAX_IMAGE_TYPES.AT_1D;
+
+				DOTFAX_PORT dotfax_port;
+				FB_ERROR fb_error = send(sent, PLUGIN_FAX_HOST.RECEIVER, out dotfax_port, receive(accept_receive,
+					(p, types) => page = new MemoryStream(),
+					(p, buffer, count, lines, bad_lines) =>
+					{
+						if (buffer != null)
+							page.Write(buffer, 0, (int)count);
+						else
+							received_pages.Add(page.ToArray());
+					},
+					p => { receive_fb_error = p.fb_error; received.Set(); }));
+
+				Assert.True(received.WaitOne(30000), "the receive never ended");
+				Assert.Null(fb_error);
+				Assert.Null(receive_fb_error);
+				Assert.Equal(read_pages(sent), received_pages);
+			}
+			finally
+			{
+				uninit();
+				foreach (LOOPBACK_FAX device in devices)
+					device.remove_fax_device();
+			}
 		}
 	}
 }

@@ -72,29 +72,20 @@ namespace TalriVia.Tests
 			DOTFAX_PORT received_port = null;
 			ManualResetEvent received = new ManualResetEvent(false);
 
+			DOTFAX_ACCEPT_RECEIVE accept_receive = new DOTFAX_ACCEPT_RECEIVE();
+			accept_receive.local_csid = "5551000 RECEIVER";
+
 			DOTFAX_PORT sent_port;
-			FB_ERROR send_error = DotFaxTests.send(sent, "5551234", out sent_port,
-				(DOTFAX_COMMUNICATOR_PORT port, out object app_object, out DOTFAX_ACCEPT_RECEIVE accept_receive,
-				 out DOTFAX_COMMUNICATOR_STATUS_CHANGED_CALLBACK status_changed_callback, out DOTFAX_COMMUNICATOR_FAX_DONE_CALLBACK fax_done_callback,
-				 out DOTFAX_COMMUNICATOR_DEBUG_CALLBACK debug_callback, out DOTFAX_COMMUNICATOR_START_RECEIVE_PAGE_CALLBACK start_receive_page_callback,
-				 out DOTFAX_COMMUNICATOR_WRITE_RECEIVE_PAGE_IMAGE_CALLBACK write_receive_page_image_callback) =>
+			FB_ERROR send_error = DotFaxTests.send(sent, "5551234", out sent_port, DotFaxTests.receive(accept_receive,
+				(p, types) => received_pages.Add(new MemoryStream()),
+				(p, buffer, count, lines, bad_lines) =>
 				{
-					app_object = null;
-					accept_receive = new DOTFAX_ACCEPT_RECEIVE();
-					accept_receive.local_csid = "5551000 RECEIVER";
-					status_changed_callback = (p, bits) => { };
-					fax_done_callback = p => { receive_error = p.fb_error; received_port = p.dotfax_port; received.Set(); };
-					debug_callback = (p, str) => { };
-					start_receive_page_callback = (p, types) => received_pages.Add(new MemoryStream());
-					write_receive_page_image_callback = (p, buffer, count, lines, bad_lines) =>
-					{
-						if (buffer != null)
-							received_pages[received_pages.Count - 1].Write(buffer, 0, (int)count);
-						else
-							page_lines.Add(lines);
-					};
-					return true;
-				});
+					if (buffer != null)
+						received_pages[received_pages.Count - 1].Write(buffer, 0, (int)count);
+					else
+						page_lines.Add(lines);
+				},
+				p => { receive_error = p.fb_error; received_port = p.dotfax_port; received.Set(); }));
 
 			Assert.Null(send_error);
 			Assert.Equal(2, sent_port.fax_status.page_count);

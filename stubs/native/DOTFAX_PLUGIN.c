@@ -6,6 +6,8 @@
  * functions. The driver keeps what the managed FAX_DEVICE and FAX_COMM lack: a device's open comm
  * block and audio count, and a comm block's status delta bits, device and transfer window.
  * FAX_DEVICE and FAX_COMM below mirror 005's managed classes (Marshal's sequential layout).
+ * DotFax loads the driver by its name, DOTFAX_PLUGIN.dll: the libDOTFAX_PLUGIN.so built from this
+ * file, which plugin_fax_w32.dll is mapped to as well.
  */
 #include <pthread.h>
 #include <stdint.h>
@@ -176,7 +178,10 @@ void fax_comm_memcpy(void *dst, const void *src, int count) { memcpy(dst, src, c
 
 void call_thread_func(void (*thread_func)(void *), void *thread_param) { thread_func(thread_param); }
 
-/* The fax server's side: the fax comm interface */
+/* The fax server's side: DotFax's load ("") and unload ("/u") of the driver, which has nothing to
+   set up (the plug-in registers its devices itself), and the fax comm interface */
+
+uint32_t init_overlay(void *display_proc, void *app_void_ptr, const char *cmd_line) { return 0; }
 
 /* The first device for NULL, else the one registered after fd. */
 FAX_DEVICE *get_next_fax_device_ptr(FAX_DEVICE *fd)
