@@ -292,19 +292,19 @@ namespace TalriVia
             if (page.software_ifd_entry != null)
             {
                 // Adds one byte for the NUL terminator that TIFF ASCII values need; the
-                // zero-filled array supplies it.
+                // zero-filled array supplies it. Values of up to 4 bytes sit in the entry itself.
                 page.software_ifd_entry.value_count = (uint)page.software.Length + 1;
-                byte[] data = new byte[page.software_ifd_entry.value_count];
+                byte[] data = new byte[Math.Max(page.software_ifd_entry.value_count, 4)];
                 Encoding.ASCII.GetBytes(page.software, 0, page.software.Length, data, 0);
-                page.software_ifd_entry.value_offset = write_value(data);
+                page.software_ifd_entry.value_offset = page.software_ifd_entry.value_count <= 4 ? BitConverter.ToUInt32(data, 0) : write_value(data);
             }
 
             if (page.copyright_ifd_entry != null)
             {
                 page.copyright_ifd_entry.value_count = (uint)page.copyright.Length + 1;
-                byte[] data = new byte[page.copyright_ifd_entry.value_count];
+                byte[] data = new byte[Math.Max(page.copyright_ifd_entry.value_count, 4)];
                 Encoding.ASCII.GetBytes(page.copyright, 0, page.copyright.Length, data, 0);
-                page.copyright_ifd_entry.value_offset = write_value(data);
+                page.copyright_ifd_entry.value_offset = page.copyright_ifd_entry.value_count <= 4 ? BitConverter.ToUInt32(data, 0) : write_value(data);
             }
 
             //save the location of the start of strip offset data

@@ -5,7 +5,8 @@
 // login with a wrong account or password; it judges no licence or product key.
 // Its port server is the DotFax end of a net port: the fax a DOTFAX_COMMUNICATOR sends over one
 // (DOTFAX_START_SEND_PORT as the session's pre-open XML, then page data and DOTFAX_END_SEND_PAGE,
-// answered with DOTFAX_PORT and FAX_STATUS) is stored as fax_<n>.tif in its folder, and then
+// answered with DOTFAX_PORT and FAX_STATUS) is stored as fax_<n>.tif in its folder (its pages
+// in the first coding and page type the call allows, T.4 1D and A4 if it names none), and then
 // handed to the receiving side: offered (RR) to a logged-in client whose receive state lets it,
 // with DOTFAX_PORT as the pre-open XML, its pages, and each page's end as a DOTFAX_PORT. offer()
 // hands on any fax TIFF the same way.
@@ -16,6 +17,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Xml;
 
@@ -448,12 +450,15 @@ namespace TalriVia.Stubs
 			List<MemoryStream> pages = new List<MemoryStream>();
 			MemoryStream page = new MemoryStream();
 			DOTFAX_START_SEND_PORT start;
+			FAX_IMAGE_TYPES coding, page_type;
 			try
 			{
 				if (!wait_for_connect(session))
 					return;
 				start = (DOTFAX_START_SEND_PORT)new DOTFAX_XML_DESERIALIZER(session.endpoint_pre_open_xml).read_object(new Type[] { typeof(DOTFAX_START_SEND_PORT) });
 				DOTFAX_PORT port = new_port(FAX_STATUS_MODE.SENDING, FAX_PROTOCOL_STATE.SENDING);
+				coding = first(start.allowed_image_types & (FAX_IMAGE_TYPES.AT_1D_2D | FAX_IMAGE_TYPES.T6_IMAGE_TYPE_MASK), FAX_IMAGE_TYPES.AT_1D);
+				port.fax_status.current_image_type = page_type = first(start.allowed_image_types & FAX_IMAGE_TYPES.ANY_PORTA_FAX_PAGE, FAX_IMAGE_TYPES.FAX_A4);
 				port.fax_comm.dial_number = start.dial_number;
 				port.fax_comm.local_csid = start.local_csid;
 				net.ipfs_write_object(port);
@@ -498,9 +503,13 @@ namespace TalriVia.Stubs
 			writer.create(tiff_path);
 			foreach (MemoryStream p in pages)
 			{
-				writer.start_write_page(new TIFF_PAGE(TIFF_UTIL_COMPRESSION.MH, 1728, 1, 204, 98, "TalriVia", null));
+				writer.start_write_page(new TIFF_PAGE(coding == FAX_IMAGE_TYPES.T6_IMAGE_TYPE_MASK ? TIFF_UTIL_COMPRESSION.MMR
+					: coding == FAX_IMAGE_TYPES.AT_2D ? TIFF_UTIL_COMPRESSION.MR : TIFF_UTIL_COMPRESSION.MH, 1728, 1, 204,
+					(page_type & (FAX_IMAGE_TYPES.FAX_US_LETTER_HI_VERT_RES | FAX_IMAGE_TYPES.FAX_US_LEGAL_HI_VERT_RES | FAX_IMAGE_TYPES.FAX_A4_HI_VERT_RES)) != 0 ? 391u
+					: (page_type & (FAX_IMAGE_TYPES.FAX_US_LETTER_VERT_RES | FAX_IMAGE_TYPES.FAX_US_LEGAL_VERT_RES | FAX_IMAGE_TYPES.FAX_A4_VERT_RES)) != 0 ? 196u : 98u,
+					"TalriVia", null));
 				writer.write_image_data(p.GetBuffer(), 0, (int)p.Length);
-				writer.end_write_page(count_eols(p.GetBuffer(), (int)p.Length));
+				writer.end_write_page(count_lines(p, coding));
 			}
 			writer.update_page_counts();
 			writer.close();
@@ -511,20 +520,33 @@ namespace TalriVia.Stubs
 			offer(tiff_path, session.login.account, start.local_csid);
 		}
 
-		/// <summary>Scan lines of T.4 data: its EOL codes (eleven 0 bits, then a 1), MSB first.</summary>
-		private static uint count_eols(byte[] data, int length)
+		/// <summary>The lowest of the types, or otherwise when there is none.</summary>
+		private static FAX_IMAGE_TYPES first(FAX_IMAGE_TYPES types, FAX_IMAGE_TYPES otherwise)
 		{
-			uint lines = 0, zeros = 0;
-			for (int i = 0; i < length; i++)
-				for (int bit = 7; bit >= 0; bit--)
-					if ((data[i] & (1 << bit)) == 0)
-						zeros++;
-					else
-					{
-						if (zeros >= 11)
-							lines++;
-						zeros = 0;
-					}
+			return types == 0 ? otherwise : (FAX_IMAGE_TYPES)((ulong)types & (~(ulong)types + 1));
+		}
+
+		/// <summary>Scan lines of a coded page, as DotFax's page converter (DOTFAX_W32) decodes it.</summary>
+		private static uint count_lines(MemoryStream page, FAX_IMAGE_TYPES coding)
+		{
+			IntPtr input = IntPtr.Zero, progress = IntPtr.Zero;
+			page.Position = 0;
+			READ_IMAGE_DELEGATE read = (buffer, size) =>
+			{
+				byte[] data = new byte[size];
+				int count = page.Read(data, 0, size);
+				Marshal.Copy(data, 0, buffer, count);
+				return count;
+			};
+			WRITE_IMAGE_DELEGATE write = (buffer, count) => count;
+			INTEROP_UTIL.alloc_unmanaged_data_and_copy_structure(ref input, new CVT_CONVERT_INPUT(coding, read, false, 0));
+			INTEROP_UTIL.alloc_unmanaged_data(ref progress, Marshal.SizeOf(typeof(CVT_CONVERT_PROGRESS)));
+			DOTFAX_W32.convert(progress, 1728, coding, write, IntPtr.Zero, input);
+			uint lines = ((CVT_CONVERT_PROGRESS)Marshal.PtrToStructure(progress, typeof(CVT_CONVERT_PROGRESS))).output_line_count;
+			INTEROP_UTIL.free_unmanaged_data(ref progress);
+			INTEROP_UTIL.free_unmanaged_data_structure(ref input, typeof(CVT_CONVERT_INPUT));
+			GC.KeepAlive(read);
+			GC.KeepAlive(write);
 			return lines;
 		}
 

@@ -1,3 +1,5 @@
+// Stand-in for a plug-in fax device and its line: LOOPBACK_FAX, a PLUGIN_FAX (017) whose line is
+// another such device, which the host example opens (see below).
 using System;
 using System.Runtime.InteropServices;
 
@@ -80,9 +82,24 @@ namespace TalriVia.PluginFaxHost
             _fax_comm_close();
         }
 
+        /// <summary>
+        /// A call still ringing here rings on (the caller, not this device, ends it), as it
+        /// does when the server resets its port before it answers.
+        /// </summary>
         public override void fax_comm_reset()
         {
-            run( () => { hang_up(); _fax_comm_reset(); } );
+            run( () =>
+            {
+                bool ringing = remote != null && !connected && ( fax_status.mode & FAX_STATUS_MODE.NEW_CALL ) != 0;
+
+                if ( !ringing )
+                    hang_up();
+
+                _fax_comm_reset();
+
+                if ( ringing )
+                    fax_status.mode |= FAX_STATUS_MODE.RECEIVE | FAX_STATUS_MODE.NEW_CALL;
+            } );
         }
 
         public override void fax_comm_set_auto_answer_mode()
@@ -128,10 +145,9 @@ namespace TalriVia.PluginFaxHost
                 fax_status.mode &= ( FAX_STATUS_MODE ) 0xFFFFFFFF ^ FAX_STATUS_MODE.NEW_CALL;
                 connected = remote.connected = true;
 
-                // Both ends take what both allow, the coded page as it is (ISG); each learns the
-                // other's CSID.
+                // Both ends take what both allow; each learns the other's CSID.
                 fax_status.current_image_type = remote.fax_status.current_image_type =
-                  remote.fax_comm.allowed_send_image_types & fax_comm.allowed_receive_image_types | FAX_IMAGE_TYPES.ISG;
+                  remote.fax_comm.allowed_send_image_types & fax_comm.allowed_receive_image_types;
                 fax_status.current_transfer_type = remote.fax_status.current_transfer_type =
                   remote.fax_comm.allowed_send_transfer_types & fax_comm.allowed_receive_transfer_types;
                 fax_comm.remote_csid = remote.fax_comm.local_csid;

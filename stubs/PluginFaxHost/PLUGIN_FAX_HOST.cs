@@ -1,3 +1,5 @@
+// Host example for the fax plug-in (017): a stand-in for the native fax server that hosts
+// PLUGIN_FAX devices through the DOTFAX_PLUGIN driver, doing its part and no more (see below).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -156,6 +158,11 @@ namespace TalriVia.PluginFaxHost
                 key.SetValue( "allowed_receive_transfer_types", "tcf, eccon" );
                 device.read_device_registry( key );
             }
+
+            // The line also moves the coded page as a fax TIFF stores it (ISG), which no registry
+            // name says.
+            device.fax_device.allowed_send_image_types |= FAX_IMAGE_TYPES.ISG;
+            device.fax_device.allowed_receive_image_types |= FAX_IMAGE_TYPES.ISG;
 
             device.add_fax_device();
 
@@ -328,7 +335,7 @@ namespace TalriVia.PluginFaxHost
 
         /// <summary>
         /// Waits for a call if asked to, answers, and takes each page the device offers until the
-        /// call is done; the whole pages go into received_tiff. Returns their number.
+        /// call is done; the whole pages, if any, go into received_tiff. Returns their number.
         /// </summary>
         public int receive( bool wait_for_call, string received_tiff )
         {
@@ -369,7 +376,7 @@ namespace TalriVia.PluginFaxHost
                     wait();
             }
 
-            if ( received_tiff != null )
+            if ( received_tiff != null && pages.Count > 0 )
                 write_tiff( received_tiff, pages, page_lengths );
 
             return pages.Count;

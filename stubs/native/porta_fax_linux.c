@@ -14,11 +14,14 @@
  * offered call is held up (NEED_RELEASE_HOLDUP) until the host answers or rejects it.
  *
  * The remote fax machine (porta_fax_remote_*): it answers calls on its own port and keeps each
- * fax it is sent as a TIFF (one T.4 strip a page) in its folder, treats a dialled number starting
- * "486" as busy and "603" as declining, and offers the pages of a TIFF to the engine on request.
+ * fax it is sent as a TIFF (one strip a page, in the coding and resolution of the call's DCS) in
+ * its folder, treats a dialled number starting "486" as busy and "603" as declining, and offers
+ * the pages of a TIFF to the engine on request.
  * Its T.30 frames, which the tests check: CSI from its station id, NSF and DIS below.
- * Its DCS is a sketch: the first FIF byte names the coding (1 T.4 1D, 2 T.4 2D, 4 T.6).
+ * Its DCS is a sketch: the first FIF byte names the coding (1 T.4 1D, 2 T.4 2D, 4 T.6), the
+ * second the vertical resolution (0 standard, 1 fine, 2 400 lines), from the host image type.
  */
+#define _GNU_SOURCE /* memfd_create */
 #include <arpa/inet.h>
 #include <netinet/in.h>
 #include <pthread.h>
@@ -27,7 +30,9 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/mman.h>
 #include <sys/socket.h>
+#include <tiffio.h>
 #include <time.h>
 #include <unistd.h>
 
@@ -64,6 +69,8 @@
 #define IT_T6 0x4
 #define IT_CODINGS (IT_HUFFMAN | IT_TWO_D | IT_T6)
 #define IT_A4 0x40000
+#define IT_VERT_RES 0x380000
+#define IT_HI_VERT_RES 0x1C00000
 #define IT_PAGES 0x1FFF0000
 #define TT_T38 0x1
 /* T30_FRAME_ID */
@@ -429,6 +436,7 @@ static void *send_thread(void *arg)
 				unsigned char dcs[3] = { 0 };
 				negotiate(s, 0);
 				dcs[0] = s->status.current_image_type & IT_CODINGS;
+				dcs[1] = s->params.host_image_type & IT_HI_VERT_RES ? 2 : s->params.host_image_type & IT_VERT_RES ? 1 : 0;
 				send_frame(s->fd, FCF_DCS, dcs, sizeof dcs);
 				session_signal(s, STATUS_CHANGED | NEED_SEND_IMAGE_DATA);
 			}
@@ -887,8 +895,39 @@ static void tag(FILE *f, uint16_t id, uint16_t type, uint32_t count, uint32_t va
 	if (type == 3 && count == 1) { put16(f, value); put16(f, 0); } else put32(f, value);
 }
 
-/* A little-endian TIFF, one T.4 (compression 3) strip a page, 1728 pels wide. */
-static int write_tiff(const char *path, PAGE *pages, int count, int two_d)
+static int t6_warning(TIFF *tif, void *ended, const char *module, const char *fmt, va_list ap)
+{
+	*(int *) ended = 1;
+	return 1;
+}
+
+/* Scan lines of T.6 data, which has no EOLs: libtiff's decoder run over it (a TIFF in a memfd)
+   until it warns that the data has ended. */
+static uint32_t count_t6_lines(const unsigned char *data, uint32_t len)
+{
+	int fd = memfd_create("page", 0), ended = 0;
+	uint32_t lines = 0;
+	unsigned char line[1728 / 8];
+	TIFF *tif = TIFFFdOpen(dup(fd), "page", "w");
+	TIFFSetField(tif, TIFFTAG_IMAGEWIDTH, 1728);
+	TIFFSetField(tif, TIFFTAG_IMAGELENGTH, 65535);
+	TIFFSetField(tif, TIFFTAG_COMPRESSION, COMPRESSION_CCITTFAX4);
+	TIFFWriteRawStrip(tif, 0, (void *) data, len);
+	TIFFClose(tif);
+	TIFFOpenOptions *options = TIFFOpenOptionsAlloc();
+	TIFFOpenOptionsSetWarningHandlerExtR(options, t6_warning, &ended);
+	lseek(fd, 0, SEEK_SET);
+	tif = TIFFFdOpenExt(fd, "page", "r", options);
+	TIFFOpenOptionsFree(options);
+	while (lines < 65535 && TIFFReadScanline(tif, line, lines, 0) == 1 && !ended)
+		lines++;
+	TIFFClose(tif);
+	return lines;
+}
+
+/* A little-endian TIFF, one strip a page, 1728 pels wide: T.6 (compression 4) or T.4
+   (compression 3, 1D or 2D) as the coding says, 98, 196 or 391 lines an inch as the resolution. */
+static int write_tiff(const char *path, PAGE *pages, int count, int coding, int resolution)
 {
 	FILE *f = fopen(path, "wb");
 	uint32_t offset = 8;
@@ -903,7 +942,7 @@ static int write_tiff(const char *path, PAGE *pages, int count, int two_d)
 		tag(f, 256, 4, 1, 1728);
 		tag(f, 257, 4, 1, pages[p].lines);
 		tag(f, 258, 3, 1, 1);
-		tag(f, 259, 3, 1, 3);
+		tag(f, 259, 3, 1, coding == IT_T6 ? 4 : 3);
 		tag(f, 262, 3, 1, 0);
 		tag(f, 266, 3, 1, 1);
 		tag(f, 273, 4, 1, data);
@@ -912,11 +951,11 @@ static int write_tiff(const char *path, PAGE *pages, int count, int two_d)
 		tag(f, 279, 4, 1, pages[p].len);
 		tag(f, 282, 5, 1, res);
 		tag(f, 283, 5, 1, res + 8);
-		tag(f, 292, 4, 1, two_d ? 1 : 0);
+		tag(f, coding == IT_T6 ? 293 : 292, 4, 1, coding == IT_TWO_D);
 		tag(f, 296, 3, 1, 2);
 		put16(f, 297); put16(f, 3); put32(f, 2); put16(f, p); put16(f, count);
 		put32(f, next);
-		put32(f, 204); put32(f, 1); put32(f, 98); put32(f, 1);
+		put32(f, 204); put32(f, 1); put32(f, resolution == 2 ? 391 : resolution == 1 ? 196 : 98); put32(f, 1);
 		fwrite(pages[p].data, 1, pages[p].len, f);
 		if (pages[p].len & 1) fputc(0, f);
 		offset = next;
@@ -974,7 +1013,7 @@ static int read_tiff(const char *path, PAGE *pages, int max, int *coding)
 
 static void *remote_answer_thread(void *arg)
 {
-	int fd = (int) (intptr_t) arg, two_d = 0, count = 0;
+	int fd = (int) (intptr_t) arg, coding = IT_HUFFMAN, resolution = 0, count = 0;
 	PAGE pages[64];
 	unsigned char *data, csid[20];
 	uint32_t len;
@@ -999,21 +1038,23 @@ static void *remote_answer_thread(void *arg)
 	send_frame(fd, FCF_DIS, remote_dis, sizeof remote_dis);
 	pages[0].data = NULL; pages[0].len = 0;
 	while (count < 64 && recv_msg(fd, &type, &data, &len) == 0) {
-		if (type == 'F' && len >= 4 && (data[2] & ~1) == FCF_DCS)
-			two_d = data[3] == IT_TWO_D;
-		else if (type == 'D') {
+		if (type == 'F' && len >= 5 && (data[2] & ~1) == FCF_DCS) {
+			coding = data[3];
+			resolution = data[4];
+		} else if (type == 'D') {
 			pages[count].data = realloc(pages[count].data, pages[count].len + len);
 			memcpy(pages[count].data + pages[count].len, data, len);
 			pages[count].len += len;
 		} else if (type == 'E') {
 			int more = len > 0 && data[0];
 			uint32_t zeros = 0;
-			pages[count].lines = count_eols(pages[count].data, pages[count].len, &zeros);
+			pages[count].lines = coding == IT_T6 ? count_t6_lines(pages[count].data, pages[count].len)
+			  : count_eols(pages[count].data, pages[count].len, &zeros);
 			count++;
 			if (!more) {
 				char path[1200];
 				snprintf(path, sizeof path, "%s/fax_%d.tif", remote.dir, __sync_add_and_fetch(&remote.calls, 1));
-				write_tiff(path, pages, count, two_d);
+				write_tiff(path, pages, count, coding, resolution);
 			} else if (count < 64) {
 				pages[count].data = NULL; pages[count].len = 0;
 			}

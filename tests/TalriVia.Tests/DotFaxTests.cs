@@ -42,6 +42,7 @@ namespace TalriVia.Tests
 		static readonly byte[] REMOTE_DIS = { 0x00, 0xCE, 0xF4, 0x80, 0x80, 0x81, 0x80, 0x80 };
 
 		string dir = Path.Combine(Path.GetTempPath(), "dotfax_" + Guid.NewGuid().ToString("N"));
+		LOOPBACK_FAX[] devices = new LOOPBACK_FAX[0];
 		int remote_port, engine_port;
 
 		public DotFaxTests()
@@ -54,6 +55,8 @@ namespace TalriVia.Tests
 		public void Dispose()
 		{
 			uninit();
+			foreach (LOOPBACK_FAX device in devices)
+				device.remove_fax_device();
 			porta_fax_remote_stop();
 			Directory.Delete(dir, true);
 		}
@@ -96,13 +99,12 @@ namespace TalriVia.Tests
 		}
 
 		/// <summary>A fax TIFF: 1728-pel pages in T.4 1D, each page its own pattern of lines.</summary>
-		internal static string make_tiff(string path, int page_count, Compression compression = Compression.CCITTFAX3)
+		internal static string make_tiff(string path, int page_count, Compression compression = Compression.CCITTFAX3, int rows = 120)
 		{
 			using (Tiff tiff = Tiff.Open(path, "w"))
 			{
 				for (int page = 0; page < page_count; page++)
 				{
-					const int rows = 120;
 					tiff.SetField(TiffTag.IMAGEWIDTH, 1728);
 					tiff.SetField(TiffTag.IMAGELENGTH, rows);
 					tiff.SetField(TiffTag.BITSPERSAMPLE, 1);
@@ -155,13 +157,15 @@ namespace TalriVia.Tests
 		/// <summary>
 		/// Sends a TIFF through DOTFAX_COMMUNICATOR as FAX_CONNECTION_TEST's SEND_FAX does: start
 		/// on the available-send-ports callback, pages read with TIFF_FILE_READER, page types from
-		/// the page's compression with ISG. Returns the port's error and DOTFAX_PORT as the fax
-		/// done callback finds them. Calls that the ports are offered go to start_receive_callback.
+		/// the page's compression with ISG; with a header TIFF, its first page is each page's
+		/// header and the page is not sent as it is (no ISG). Returns the port's error and
+		/// DOTFAX_PORT as the fax done callback finds them. Calls that the ports are offered go to
+		/// start_receive_callback.
 		/// </summary>
 		internal static FB_ERROR send(string tiff_path, string dial_number, out DOTFAX_PORT dotfax_port,
-			DOTFAX_COMMUNICATOR_START_RECEIVE_CALLBACK start_receive_callback = null)
+			DOTFAX_COMMUNICATOR_START_RECEIVE_CALLBACK start_receive_callback = null, string header_path = null)
 		{
-			TIFF_FILE_READER tiff_file_reader = null;
+			TIFF_FILE_READER tiff_file_reader = null, header_reader = null;
 			DOTFAX_COMMUNICATOR_PORT send_port_used = null;
 			DOTFAX_PORT done_dotfax_port = null;
 			FB_ERROR done_fb_error = null;
@@ -196,14 +200,22 @@ namespace TalriVia.Tests
 								case TIFF_UTIL_COMPRESSION.MensorCCITT2D: page_image_types = FAX_IMAGE_TYPES.AT_2D; break;
 								case TIFF_UTIL_COMPRESSION.MensorUncompressed: page_image_types = FAX_IMAGE_TYPES.AT_RAW_200_100; break;
 							}
-							page_image_types |= FAX_IMAGE_TYPES.ISG;
+							if (header_path == null)
+								page_image_types |= FAX_IMAGE_TYPES.ISG;
+							else
+							{
+								header_image_types = FAX_IMAGE_TYPES.AT_1D;
+								header_reader = new TIFF_FILE_READER();
+								header_reader.open(new MemoryStream(File.ReadAllBytes(header_path)));
+								header_reader.next_read_page();
+							}
 							return true;
 						}
 						tiff_file_reader.close();
 						tiff_file_reader = null;
 						return false;
 					},
-					null,
+					(port, buffer) => unchecked((uint)header_reader.read_image_data(buffer, 0, buffer.Length)),
 					(port, buffer) => unchecked((uint)tiff_file_reader.read_image_data(buffer, 0, buffer.Length)),
 					out send_port_used);
 			});
@@ -347,52 +359,98 @@ namespace TalriVia.Tests
 		}
 
 		/// <summary>
-		/// DotFax's direct ports on the DOTFAX_PLUGIN driver, the plug-in host's two LOOPBACK_FAX
-		/// devices: a fax sent from one port is received on the other.
+		/// Sends a TIFF on DotFax's direct ports over the DOTFAX_PLUGIN driver, from the plug-in
+		/// host's LOOPBACK_FAX device LOOP0 to LOOP1, which accepts the image types given; the
+		/// pages LOOP1 receives.
+		/// </summary>
+		List<byte[]> send_on_direct_ports(string tiff_path, FAX_IMAGE_TYPES accept_image_types, string header_path = null)
+		{
+			devices = new LOOPBACK_FAX[] { PLUGIN_FAX_HOST.add_device(PLUGIN_FAX_HOST.SENDER), PLUGIN_FAX_HOST.add_device(PLUGIN_FAX_HOST.RECEIVER) };
+			DOTFAX_COMMUNICATOR_SETTINGS dc_settings = new DOTFAX_COMMUNICATOR_SETTINGS();
+			dc_settings.load_and_use_direct_drivers = true;
+			dc_settings.driver_names_to_load = new string[] { "DOTFAX_PLUGIN" };
+			init(dc_settings, null);
+			List<byte[]> received_pages = new List<byte[]>();
+			MemoryStream page = null;
+			FB_ERROR receive_fb_error = new FB_ERROR("no fax done");
+			ManualResetEvent received = new ManualResetEvent(false);
+
+			DOTFAX_ACCEPT_RECEIVE accept_receive = new DOTFAX_ACCEPT_RECEIVE();
+			accept_receive.allowed_transfer_types = FAX_TRANSFER_TYPES.SEND_RECEIVE;
+			accept_receive.allowed_image_types = accept_image_types;
+
+			DOTFAX_PORT dotfax_port;
+			FB_ERROR fb_error = send(tiff_path, PLUGIN_FAX_HOST.RECEIVER, out dotfax_port, receive(accept_receive,
+				(p, types) => page = new MemoryStream(),
+				(p, buffer, count, lines, bad_lines) =>
+				{
+					if (buffer != null)
+						page.Write(buffer, 0, (int)count);
+					else
+						received_pages.Add(page.ToArray());
+				},
+				p => { receive_fb_error = p.fb_error; received.Set(); }), header_path);
+
+			Assert.True(received.WaitOne(30000), "the receive never ended");
+			Assert.Null(fb_error);
+			Assert.Null(receive_fb_error);
+			return received_pages;
+		}
+
+		/// <summary>A TIFF page's decoded lines.</summary>
+		static List<byte[]> rows(string path, short page)
+		{
+			List<byte[]> rows = new List<byte[]>();
+			using (Tiff tiff = Tiff.Open(path, "r"))
+			{
+				tiff.SetDirectory(page);
+				for (int row = 0; row < tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt(); row++)
+				{
+					byte[] line = new byte[tiff.ScanlineSize()];
+					tiff.ReadScanline(line, row);
+					rows.Add(line);
+				}
+			}
+			return rows;
+		}
+
+		/// <summary>
+		/// DotFax's direct ports on the DOTFAX_PLUGIN driver: a fax sent from one port is received
+		/// on the other, its pages as they are stored (ISG).
 		/// </summary>
 		[Fact]
 		public void A_two_page_tiff_sent_from_a_direct_port_is_received_on_the_other()
 		{
-			LOOPBACK_FAX[] devices = { PLUGIN_FAX_HOST.add_device(PLUGIN_FAX_HOST.SENDER), PLUGIN_FAX_HOST.add_device(PLUGIN_FAX_HOST.RECEIVER) };
-			try
+			string sent = make_tiff(Path.Combine(dir, "sent.tif"), 2);
+
+			Assert.Equal(read_pages(sent), send_on_direct_ports(sent, FAX_IMAGE_TYPES.AT_1D | FAX_IMAGE_TYPES.ISG));
+		}
+
+		/// <summary>
+		/// Pages sent with a header where the line takes T.4 1-D pages but not as they are stored:
+		/// DotFax's converter (dotfax_w32 convert) lays the header's lines over each page's top and
+		/// codes the page anew.
+		/// </summary>
+		[Fact]
+		public void Pages_sent_with_a_header_arrive_with_the_header_lines_over_their_tops()
+		{
+			string sent = make_tiff(Path.Combine(dir, "sent.tif"), 2), header = make_tiff(Path.Combine(dir, "header.tif"), 1, rows: 20);
+			string received = Path.Combine(dir, "received.tif");
+			TIFF_FILE_WRITER writer = new TIFF_FILE_WRITER();
+			writer.create(received);
+			foreach (byte[] page in send_on_direct_ports(sent, FAX_IMAGE_TYPES.AT_1D, header))
 			{
-				DOTFAX_COMMUNICATOR_SETTINGS dc_settings = new DOTFAX_COMMUNICATOR_SETTINGS();
-				dc_settings.load_and_use_direct_drivers = true;
-				dc_settings.driver_names_to_load = new string[] { "DOTFAX_PLUGIN" };
-				init(dc_settings, null);
-				string sent = make_tiff(Path.Combine(dir, "sent.tif"), 2);
-				List<byte[]> received_pages = new List<byte[]>();
-				MemoryStream page = null;
-				FB_ERROR receive_fb_error = new FB_ERROR("no fax done");
-				ManualResetEvent received = new ManualResetEvent(false);
-
-				DOTFAX_ACCEPT_RECEIVE accept_receive = new DOTFAX_ACCEPT_RECEIVE();
-				accept_receive.allowed_transfer_types = FAX_TRANSFER_TYPES.SEND_RECEIVE;
-				accept_receive.allowed_image_types = FAX_IMAGE_TYPES.AT_1D;
-
-				DOTFAX_PORT dotfax_port;
-				FB_ERROR fb_error = send(sent, PLUGIN_FAX_HOST.RECEIVER, out dotfax_port, receive(accept_receive,
-					(p, types) => page = new MemoryStream(),
-					(p, buffer, count, lines, bad_lines) =>
-					{
-						if (buffer != null)
-							page.Write(buffer, 0, (int)count);
-						else
-							received_pages.Add(page.ToArray());
-					},
-					p => { receive_fb_error = p.fb_error; received.Set(); }));
-
-				Assert.True(received.WaitOne(30000), "the receive never ended");
-				Assert.Null(fb_error);
-				Assert.Null(receive_fb_error);
-				Assert.Equal(read_pages(sent), received_pages);
+				writer.start_write_page(new TIFF_PAGE(TIFF_UTIL_COMPRESSION.MH, 1728, 1, 204, 98, "TalriVia", null));
+				writer.write_image_data(page, 0, page.Length);
+				writer.end_write_page(120);
 			}
-			finally
-			{
-				uninit();
-				foreach (LOOPBACK_FAX device in devices)
-					device.remove_fax_device();
-			}
+			writer.close();
+
+			List<byte[]> expected = rows(sent, 1), header_rows = rows(header, 0);
+			for (int row = 0; row < header_rows.Count; row++)
+				for (int i = 0; i < expected[row].Length; i++)
+					expected[row][i] |= header_rows[row][i];
+			Assert.Equal(expected, rows(received, 1));
 		}
 	}
 }
