@@ -1,3 +1,5 @@
+// Stand-in for a plug-in fax device and its line: LOOPBACK_FAX, a PLUGIN_FAX (017) whose line is
+// another such device, which the host example opens (see below).
 using System;
 using System.Runtime.InteropServices;
 
@@ -80,9 +82,24 @@ namespace TalriVia.PluginFaxHost
             _fax_comm_close();
         }
 
+        /// <summary>
+        /// A call still ringing here rings on (the caller, not this device, ends it), as it
+        /// does when the server resets its port before it answers.
+        /// </summary>
         public override void fax_comm_reset()
         {
-            run( () => { hang_up(); _fax_comm_reset(); } );
+            run( () =>
+            {
+                bool ringing = remote != null && !connected && ( fax_status.mode & FAX_STATUS_MODE.NEW_CALL ) != 0;
+
+                if ( !ringing )
+                    hang_up();
+
+                _fax_comm_reset();
+
+                if ( ringing )
+                    fax_status.mode |= FAX_STATUS_MODE.RECEIVE | FAX_STATUS_MODE.NEW_CALL;
+            } );
         }
 
         public override void fax_comm_set_auto_answer_mode()
@@ -145,14 +162,21 @@ namespace TalriVia.PluginFaxHost
             } );
         }
 
+        /// <summary>
+        /// A call held for its server (as DotFax holds one): accepted, it is answered.
+        /// </summary>
         public override void fax_comm_release_holdup( bool accept_call )
         {
+            if ( accept_call )
+            {
+                fax_comm_manual_receive();
+                return;
+            }
+
             run( () =>
             {
                 base.fax_comm_release_holdup( accept_call );
-
-                if ( !accept_call )
-                    hang_up();
+                hang_up();
             } );
         }
 
