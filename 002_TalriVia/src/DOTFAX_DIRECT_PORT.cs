@@ -469,15 +469,22 @@ internal void open()
 
   port.fax_comm = (FAX_COMM) Marshal.PtrToStructure(fc_ptr, typeof (FAX_COMM));
   wait_status_change_event = new AutoResetEvent(false);
+  // The event wraps the driver's own handle with ownsHandle false, so closing it here never closes
+  // the driver's handle.
+  if (FB_PORTABLE.Mono_Runtime == null)
+    wait_status_change_event.SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(port.fax_comm.wait_status_change_event, false);
   port.fax_status = new FAX_STATUS();
   // Thread stack size is 128 KiB.
   thread = new Thread (thread_func, 131072);
   thread.Start ();
-  // The driver's own event (under Mono a kernel32 stand-in handle, which no WaitHandle can wrap)
-  // is waited on through kernel32, and each signal passed on, until close ends the port thread.
-  IntPtr driver_event = port.fax_comm.wait_status_change_event;
-  event_thread = new Thread (() => { while (KERNEL32_IMPORTS.WaitForSingleObject(driver_event, 0xFFFFFFFF) == 0 && thread != null) wait_status_change_event.Set(); });
-  event_thread.Start ();
+  // Under Mono the driver's event (a kernel32 stand-in handle, which no WaitHandle can wrap) is
+  // waited on through kernel32, and each signal passed on, until close ends the port thread.
+  if (FB_PORTABLE.Mono_Runtime != null)
+  {
+    IntPtr driver_event = port.fax_comm.wait_status_change_event;
+    event_thread = new Thread (() => { while (KERNEL32_IMPORTS.WaitForSingleObject(driver_event, KERNEL32_IMPORTS.INFINITE) == KERNEL32_IMPORTS.WAIT_OBJECT_0 && thread != null) wait_status_change_event.Set(); });
+    event_thread.Start ();
+  }
 }
 
 internal void close()
@@ -490,8 +497,11 @@ internal void close()
     wait_status_change_event.Set ();
     thread.Join ();
     thread = null;
-    KERNEL32_IMPORTS.SetEvent(port.fax_comm.wait_status_change_event);
-    event_thread.Join ();
+    if (FB_PORTABLE.Mono_Runtime != null)
+    {
+      KERNEL32_IMPORTS.SetEvent(port.fax_comm.wait_status_change_event);
+      event_thread.Join ();
+    }
   }
 
   if (fc_ptr != IntPtr.Zero)
@@ -500,7 +510,7 @@ internal void close()
     fc_ptr = IntPtr.Zero;
   }
 
-  wait_status_change_event.Close();
+  wait_status_change_event.SafeWaitHandle = null;
   INTEROP_UTIL.free_unmanaged_data(ref fax_status_ptr);
   port.fax_status = null;
   port.fax_comm = null;

@@ -17,15 +17,15 @@ namespace TalriVia
             return Application.StartupPath;
         }
         /// <summary>
-        /// Any failure counts as an error; only a state read without error, a state other than
-        /// Loaded and no specific loader error give false.
+        /// Any failure counts as an error; only a state read without error, Loaded, and no
+        /// specific loader error give false.
         /// </summary>
         public static bool is_with_error()
         {
             try
             {
                 GLOBAL_LOAD_STATE global_state = new GLOBAL_LOAD_STATE(get_global_xml_dir());
-                if (global_state.set_state() == null && global_state.load_state != GLOBAL_LOAD_STATE.LOAD_STATE.Loaded)
+                if (global_state.set_state() == null && global_state.load_state == GLOBAL_LOAD_STATE.LOAD_STATE.Loaded)
                     return get_specific_loader_error(Program.fsu.cfg_fsp_xml_filename) != null;
             }
             catch

@@ -14,6 +14,7 @@ namespace TalriVia.SelectService
 	{
 		private ConfigureService cfg = new ConfigureService();
 		private int page_index;
+		private bool evvitor_files_prepared;
 
 		public SelectServiceForm()
 		{
@@ -80,9 +81,12 @@ namespace TalriVia.SelectService
 			}
 			else if (page == EvvitorIdPage)
 			{
-				// The settings are written into the IP fax files, so those are put in place first.
-				// A failed download shows its error on the page, which stays.
-				cfg.PrepareEvvitorFiles();
+				// The settings are written into the IP fax files, so those are put in place first,
+				// once a run. A failed download shows its error on the page, which stays; a retry
+				// only downloads again.
+				if (!evvitor_files_prepared)
+					cfg.PrepareEvvitorFiles();
+				evvitor_files_prepared = true;
 				if (!EvvitorIdPage.GetServiceConfig())
 					return;
 			}

@@ -509,7 +509,7 @@ namespace TalriVia.Stubs
 					: (page_type & (FAX_IMAGE_TYPES.FAX_US_LETTER_VERT_RES | FAX_IMAGE_TYPES.FAX_US_LEGAL_VERT_RES | FAX_IMAGE_TYPES.FAX_A4_VERT_RES)) != 0 ? 196u : 98u,
 					"TalriVia", null));
 				writer.write_image_data(p.GetBuffer(), 0, (int)p.Length);
-				writer.end_write_page(count_lines(p, coding));
+				writer.end_write_page(PAGE_LINES.count(p, coding));
 			}
 			writer.update_page_counts();
 			writer.close();
@@ -524,30 +524,6 @@ namespace TalriVia.Stubs
 		private static FAX_IMAGE_TYPES first(FAX_IMAGE_TYPES types, FAX_IMAGE_TYPES otherwise)
 		{
 			return types == 0 ? otherwise : (FAX_IMAGE_TYPES)((ulong)types & (~(ulong)types + 1));
-		}
-
-		/// <summary>Scan lines of a coded page, as DotFax's page converter (DOTFAX_W32) decodes it.</summary>
-		private static uint count_lines(MemoryStream page, FAX_IMAGE_TYPES coding)
-		{
-			IntPtr input = IntPtr.Zero, progress = IntPtr.Zero;
-			page.Position = 0;
-			READ_IMAGE_DELEGATE read = (buffer, size) =>
-			{
-				byte[] data = new byte[size];
-				int count = page.Read(data, 0, size);
-				Marshal.Copy(data, 0, buffer, count);
-				return count;
-			};
-			WRITE_IMAGE_DELEGATE write = (buffer, count) => count;
-			INTEROP_UTIL.alloc_unmanaged_data_and_copy_structure(ref input, new CVT_CONVERT_INPUT(coding, read, false, 0));
-			INTEROP_UTIL.alloc_unmanaged_data(ref progress, Marshal.SizeOf(typeof(CVT_CONVERT_PROGRESS)));
-			DOTFAX_W32.convert(progress, 1728, coding, write, IntPtr.Zero, input);
-			uint lines = ((CVT_CONVERT_PROGRESS)Marshal.PtrToStructure(progress, typeof(CVT_CONVERT_PROGRESS))).output_line_count;
-			INTEROP_UTIL.free_unmanaged_data(ref progress);
-			INTEROP_UTIL.free_unmanaged_data_structure(ref input, typeof(CVT_CONVERT_INPUT));
-			GC.KeepAlive(read);
-			GC.KeepAlive(write);
-			return lines;
 		}
 
 		private static DOTFAX_PORT new_port(FAX_STATUS_MODE mode, FAX_PROTOCOL_STATE protocol_state)

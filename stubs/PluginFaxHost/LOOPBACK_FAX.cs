@@ -1,7 +1,9 @@
 // Stand-in for a plug-in fax device and its line: LOOPBACK_FAX, a PLUGIN_FAX (017) whose line is
 // another such device, which the host example opens (see below).
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
+using TalriVia.Stubs;
 
 namespace TalriVia.PluginFaxHost
 {
@@ -10,8 +12,9 @@ namespace TalriVia.PluginFaxHost
     /// another such device. A dial rings the device the dial number names; when that device is
     /// answered (manual receive), the page data the server writes into the caller's image ring is
     /// moved into the answerer's, a page at a time: the next page's data waits until the
-    /// answering server has taken the page before it. The call ends when the caller's last page
-    /// is over, or when either side hangs up (reset or close).
+    /// answering server has taken the page before it, and each page's end gives the lines the
+    /// answerer counted in the data it got. The call ends when the caller's last page is over, or
+    /// when either side hangs up (reset or close).
     /// </summary>
     public class LOOPBACK_FAX : PLUGIN_FAX
     {
@@ -26,6 +29,7 @@ namespace TalriVia.PluginFaxHost
 
         LOOPBACK_FAX remote;
         bool connected;
+        MemoryStream received_page = new MemoryStream();
 
         public LOOPBACK_FAX( string fax_device_name )
         {
@@ -144,6 +148,7 @@ namespace TalriVia.PluginFaxHost
 
                 fax_status.mode &= ( FAX_STATUS_MODE ) 0xFFFFFFFF ^ FAX_STATUS_MODE.NEW_CALL;
                 connected = remote.connected = true;
+                received_page = new MemoryStream();
 
                 // Both ends take what both allow; each learns the other's CSID.
                 fax_status.current_image_type = remote.fax_status.current_image_type =
@@ -266,6 +271,7 @@ namespace TalriVia.PluginFaxHost
 
                 Marshal.Copy( image_buffer_out_ptr, data, 0, data.Length );
                 Marshal.Copy( data, 0, receiver.image_buffer_in_ptr, data.Length );
+                receiver.received_page.Write( data, 0, data.Length );
 
                 _fax_comm_put_read_image_ptr( ( uint ) count );
                 receiver._fax_comm_put_write_image_ptr( ( uint ) count );
@@ -281,7 +287,9 @@ namespace TalriVia.PluginFaxHost
             set_status_delta_bits( FAX_STATUS_DELTA_BITS.PAGE_COUNT_DELTA_MASK );
 
             receiver.fax_status.page_count++;
-            receiver.fax_status.end_of_page_scan_line_count = page_line_count;
+            // The receiving end counts the lines it got, in the coding the call uses.
+            receiver.fax_status.end_of_page_scan_line_count = PAGE_LINES.count( receiver.received_page, receiver.fax_status.current_image_type );
+            receiver.received_page = new MemoryStream();
             receiver.fax_status.mode |= FAX_STATUS_MODE.ERROR;
             receiver.set_status_delta_bits( FAX_STATUS_DELTA_BITS.PAGE_COUNT_DELTA_MASK | FAX_STATUS_DELTA_BITS.RECEIVE_PAGE_HANDSHAKE_BITS );
 

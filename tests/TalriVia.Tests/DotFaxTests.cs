@@ -361,19 +361,21 @@ namespace TalriVia.Tests
 		/// <summary>
 		/// Sends a TIFF on DotFax's direct ports over the DOTFAX_PLUGIN driver, from the plug-in
 		/// host's LOOPBACK_FAX device LOOP0 to LOOP1, which accepts the image types given; the
-		/// pages LOOP1 receives.
+		/// TIFF LOOP1's pages are written into (T.4 1-D), each with the line count DotFax hands at
+		/// its end.
 		/// </summary>
-		List<byte[]> send_on_direct_ports(string tiff_path, FAX_IMAGE_TYPES accept_image_types, string header_path = null)
+		string send_on_direct_ports(string tiff_path, FAX_IMAGE_TYPES accept_image_types, string header_path = null)
 		{
 			devices = new LOOPBACK_FAX[] { PLUGIN_FAX_HOST.add_device(PLUGIN_FAX_HOST.SENDER), PLUGIN_FAX_HOST.add_device(PLUGIN_FAX_HOST.RECEIVER) };
 			DOTFAX_COMMUNICATOR_SETTINGS dc_settings = new DOTFAX_COMMUNICATOR_SETTINGS();
 			dc_settings.load_and_use_direct_drivers = true;
 			dc_settings.driver_names_to_load = new string[] { "DOTFAX_PLUGIN" };
 			init(dc_settings, null);
-			List<byte[]> received_pages = new List<byte[]>();
-			MemoryStream page = null;
+			string received = Path.Combine(dir, "received.tif");
+			TIFF_FILE_WRITER writer = new TIFF_FILE_WRITER();
+			writer.create(received);
 			FB_ERROR receive_fb_error = new FB_ERROR("no fax done");
-			ManualResetEvent received = new ManualResetEvent(false);
+			ManualResetEvent received_all = new ManualResetEvent(false);
 
 			DOTFAX_ACCEPT_RECEIVE accept_receive = new DOTFAX_ACCEPT_RECEIVE();
 			accept_receive.allowed_transfer_types = FAX_TRANSFER_TYPES.SEND_RECEIVE;
@@ -381,20 +383,21 @@ namespace TalriVia.Tests
 
 			DOTFAX_PORT dotfax_port;
 			FB_ERROR fb_error = send(tiff_path, PLUGIN_FAX_HOST.RECEIVER, out dotfax_port, receive(accept_receive,
-				(p, types) => page = new MemoryStream(),
+				(p, types) => writer.start_write_page(new TIFF_PAGE(TIFF_UTIL_COMPRESSION.MH, 1728, 1, 204, 98, "TalriVia", null)),
 				(p, buffer, count, lines, bad_lines) =>
 				{
 					if (buffer != null)
-						page.Write(buffer, 0, (int)count);
+						writer.write_image_data(buffer, 0, (int)count);
 					else
-						received_pages.Add(page.ToArray());
+						writer.end_write_page(lines);
 				},
-				p => { receive_fb_error = p.fb_error; received.Set(); }), header_path);
+				p => { receive_fb_error = p.fb_error; received_all.Set(); }), header_path);
 
-			Assert.True(received.WaitOne(30000), "the receive never ended");
+			Assert.True(received_all.WaitOne(30000), "the receive never ended");
+			writer.close();
 			Assert.Null(fb_error);
 			Assert.Null(receive_fb_error);
-			return received_pages;
+			return received;
 		}
 
 		/// <summary>A TIFF page's decoded lines.</summary>
@@ -422,8 +425,11 @@ namespace TalriVia.Tests
 		public void A_two_page_tiff_sent_from_a_direct_port_is_received_on_the_other()
 		{
 			string sent = make_tiff(Path.Combine(dir, "sent.tif"), 2);
+			string received = send_on_direct_ports(sent, FAX_IMAGE_TYPES.AT_1D | FAX_IMAGE_TYPES.ISG);
 
-			Assert.Equal(read_pages(sent), send_on_direct_ports(sent, FAX_IMAGE_TYPES.AT_1D | FAX_IMAGE_TYPES.ISG));
+			Assert.Equal(read_pages(sent), read_pages(received));
+			Assert.Equal(rows(sent, 0), rows(received, 0));
+			Assert.Equal(rows(sent, 1), rows(received, 1));
 		}
 
 		/// <summary>
@@ -435,16 +441,7 @@ namespace TalriVia.Tests
 		public void Pages_sent_with_a_header_arrive_with_the_header_lines_over_their_tops()
 		{
 			string sent = make_tiff(Path.Combine(dir, "sent.tif"), 2), header = make_tiff(Path.Combine(dir, "header.tif"), 1, rows: 20);
-			string received = Path.Combine(dir, "received.tif");
-			TIFF_FILE_WRITER writer = new TIFF_FILE_WRITER();
-			writer.create(received);
-			foreach (byte[] page in send_on_direct_ports(sent, FAX_IMAGE_TYPES.AT_1D, header))
-			{
-				writer.start_write_page(new TIFF_PAGE(TIFF_UTIL_COMPRESSION.MH, 1728, 1, 204, 98, "TalriVia", null));
-				writer.write_image_data(page, 0, page.Length);
-				writer.end_write_page(120);
-			}
-			writer.close();
+			string received = send_on_direct_ports(sent, FAX_IMAGE_TYPES.AT_1D, header);
 
 			List<byte[]> expected = rows(sent, 1), header_rows = rows(header, 0);
 			for (int row = 0; row < header_rows.Count; row++)

@@ -65,8 +65,9 @@ namespace TalriVia.Tests
 		{
 			write_log();
 			// The loader's log, as it stands after a module failed to load.
-			File.WriteAllText(path("NSDesktopService.log.xml"), "<ModuleInfo><State>NotLoaded</State><LoadFailed>1</LoadFailed><Module><FileName>NSFaxServiceProvider.dll</FileName>" +
-				"<Description>NetSat provider</Description><Version>1.0</Version><State>NotLoaded</State><Output>No CAS server</Output><LoadFailed>1</LoadFailed></Module></ModuleInfo>");
+			string failed_log = "<ModuleInfo><State>NotLoaded</State><LoadFailed>1</LoadFailed><Module><FileName>NSFaxServiceProvider.dll</FileName>" +
+				"<Description>NetSat provider</Description><Version>1.0</Version><State>NotLoaded</State><Output>No CAS server</Output><LoadFailed>1</LoadFailed></Module></ModuleInfo>";
+			File.WriteAllText(path("NSDesktopService.log.xml"), failed_log);
 			using (PROVISIONING_SERVER support = new PROVISIONING_SERVER(path("Support"), 0))
 			{
 				XmlDocument cfg = load(path("ChildHost.xml"));
@@ -78,7 +79,7 @@ namespace TalriVia.Tests
 				Assert.Equal("Verify & Co", support.put_query["Company"]);
 			}
 			Assert.Equal(File.ReadAllBytes(path("Logs/NSFaxServiceProvider-0.log")), File.ReadAllBytes(path("Support/NSFaxServiceProvider-0.log")));
-			Assert.Equal(File.ReadAllBytes(path("NSDesktopService.log.xml")), File.ReadAllBytes(path("Support/NSDesktopService.log.xml")));
+			Assert.Equal(failed_log, File.ReadAllText(path("Support/NSDesktopService.log.xml")));
 			Assert.Equal("ann@example.com", XmlDoc.GetElementText(load(path("ChildHost.xml")).DocumentElement, "UploadEmail"));
 		}
 
@@ -196,6 +197,10 @@ namespace TalriVia.Tests
 				click(done, "OK");
 				close(iw);
 				FaxServiceConfig w = wait_form<FaxServiceConfig>();
+				// A loader in memory (its unload event held) whose log reads Loaded.
+				File.WriteAllText(Path.Combine(Application.StartupPath, "NSDesktopService.log.xml"), "<ModuleInfo><State>Loaded</State><Module><FileName>NSFaxServiceProvider.dll</FileName><State>Loaded</State></Module></ModuleInfo>");
+				KERNEL32_IMPORTS.CreateEvent(IntPtr.Zero, true, false, new LOADER_OBJ_NAMES(Program.fsu.cfg_fsp_xml_filename).unload_event_name);
+				Assert.Equal("The plug-in service reports no load error.", on(w, () => field<TextBox>(new InspectionWizard(null), "LoaderStateTextBox").Text));
 				close(w);
 			});
 		}

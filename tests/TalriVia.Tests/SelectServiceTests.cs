@@ -168,6 +168,8 @@ namespace TalriVia.Tests
 				set_reg("Product", SelteTra);
 				run_in_child(nameof(InChild.SelteTra_pages));
 			}
+			// The retry only downloads again: the IP set its first try put in place is not uninstalled.
+			Assert.DoesNotContain("/uninstall", launches());
 			System.Xml.XmlDocument props = new System.Xml.XmlDocument(), plugin = new System.Xml.XmlDocument();
 			props.Load(props_file);
 			plugin.Load(Path.Combine(dir, "FaxOverIPPlugin.xml"));
