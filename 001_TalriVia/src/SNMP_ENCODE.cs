@@ -206,14 +206,15 @@ namespace TalriVia
         }
 
         /// <summary>
-        /// Values 0–255 use one content byte. Otherwise leading 00 bytes are dropped, and for
-        /// signed values leading FF bytes are dropped while the next byte keeps the sign: -200
+        /// Values 0–127 use one content byte. Otherwise leading 00 bytes are dropped, and one 00 is
+        /// put back when the next byte has its top bit set (200 gives 02 02 00 C8); for negative
+        /// values leading FF bytes are dropped while the next byte keeps the sign: -200
         /// gives 02 02 FF 38, and 1000 gives 02 02 03 E8.
         /// </summary>
         private void add_num(byte type, int the_num, bool unsigned)
         {
             pdu[pdu_size++] = type;
-            if ((the_num & ~255) == 0)
+            if ((the_num & ~127) == 0)
             {
                 add_len(1);
                 pdu[pdu_size++] = (byte)the_num;
@@ -226,10 +227,13 @@ namespace TalriVia
                 {
                     byte b = bytes[index];
                     if (b != 0)
-                        if (unsigned || b != 255 || (bytes[index - 1] & 128) == 0)
+                        if (unsigned || the_num >= 0 || b != 255 || (bytes[index - 1] & 128) == 0)
                             break;
                 }
-                add_len(index + 1);
+                bool pad = (unsigned || the_num >= 0) && (bytes[index] & 128) != 0;
+                add_len(index + (pad ? 2 : 1));
+                if (pad)
+                    pdu[pdu_size++] = 0;
                 do { pdu[pdu_size++] = bytes[index--]; } while (index >= 0);
             }
         }
