@@ -157,6 +157,7 @@ public void init_dotfax_direct (INIT_OUTPUT_CALLBACK init_output_callback, strin
     {
       this.ports = (DOTFAX_DIRECT_PORT []) port_list.ToArray (typeof (DOTFAX_DIRECT_PORT));
     }
+    throw;
   }
 }
 
