@@ -444,6 +444,10 @@ void thread_func()
     }
     catch 
     {
+      if (!Monitor.IsEntered(this))
+      {
+        Monitor.Enter(this);
+      }
       continue;
     }
     finally
