@@ -1117,9 +1117,11 @@ public class DOTFAX_PORTA_FAX_SESSION : DOTFAX_SESSION
 
         mode |= DOTFAX_PORTA_FAX_SESSION_MODE.HOLDUP_MODE_VALID_MASK;
 
+        check_and_release_holdup();
+
         // Polls every 10 ms rather than waiting on the event, and ignores errors, until the host
-        // reports that the session has ended. The rejection is sent only after the host's holdup
-        // signal is processed here.
+        // reports that the session has ended. The rejection is sent once the host's holdup
+        // signal has been processed.
         do
         {
             try
