@@ -521,6 +521,41 @@ namespace TalriVia
 			global_debug_callback(debug_str);
 		}
 
+		private unsafe static void release_after_failed_load()
+		{
+			DOTFAX_COMMUNICATOR_INTEROP.INIT_OVERLAY_DISPLAY_PROC_UNMANAGED_CALLBACK init_overlay_display_proc_unmanaged_callback = init_overlay_display_proc_unmanaged;
+
+			// The direct port threads end only once they see doing_uninit; the next init clears it.
+			DOTFAX.doing_uninit = true;
+			foreach(DOTFAX_COMMUNICATOR_PORT port in port_list)
+			{
+				try { port.close(); } catch { }
+			}
+			if(net_client != null)
+			{
+				try { net_client.close(); } catch { }
+				net_client = null;
+			}
+			if(direct != null)
+			{
+				try { direct.uninit_dotfax_direct(); } catch { }
+				direct = null;
+			}
+			if(driver_list != null)
+			{
+				foreach(DOTFAX_COMMUNICATOR_DRIVER driver in driver_list)
+				{
+					try { driver.uninit(init_overlay_display_proc_unmanaged_callback); } catch { }
+				}
+				driver_list = null;
+			}
+			if(dotfax_porta_fax != null)
+			{
+				try { dotfax_porta_fax.uninit(); } catch { }
+				dotfax_porta_fax = null;
+			}
+		}
+
 		private unsafe static void load_client_thread_proc()
 		{
 			try
@@ -594,6 +629,7 @@ namespace TalriVia
 			catch(Exception e)
 			{
 				FB_ERROR err = DOTFAX.get_fb_error_from_exception(e);
+				release_after_failed_load();
 				running = false;
 				init_done_callback(err);
 			}
