@@ -241,10 +241,11 @@ namespace TalriVia
               }
               else if   ( read_object is FAX_STATUS )
               {
-                fax_status = (FAX_STATUS) read_object;
+                FAX_STATUS read_status = (FAX_STATUS) read_object;
 
-                if    ( fax_status.status_delta_bits != 0 )
+                if    ( read_status.status_delta_bits != 0 )
                 {
+                  fax_status = read_status;
                   update_receive_next_page( fax_status );
 
                   // The delta bits are replaced, not OR-ed, so after this message they list only
