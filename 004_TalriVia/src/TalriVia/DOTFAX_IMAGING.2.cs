@@ -565,12 +565,16 @@ namespace TalriVia
                 if (output.scramble)
                 {
                     // The DIB is rebuilt from a 32-pixel mosaic of the image. dib_ptr is replaced
-                    // with the LEADTOOLS copy, and the earlier buffer is not freed here.
+                    // with the LEADTOOLS copy, and the earlier buffer is freed here.
                     RasterImage leadtools_image = RasterImage.FromDib(dib_ptr);
                     MosaicCommand mosaic_command = new MosaicCommand();
                     mosaic_command.Dimension = 32;
                     mosaic_command.Run(leadtools_image);
-                    dib_ptr = leadtools_image.ToDib(RasterConvertToDibType.BitmapInfoHeader);
+                    new_dib_ptr = leadtools_image.ToDib(RasterConvertToDibType.BitmapInfoHeader);
+                    leadtools_image.Dispose();
+                    XANI.image_dib_free(dib_ptr);
+                    dib_ptr = new_dib_ptr;
+                    new_dib_ptr = IntPtr.Zero;
                 }
             }
             finally
@@ -1168,6 +1172,12 @@ namespace TalriVia
                         if (output.bits_per_pixel == 0)
                             output.bits_per_pixel = 1;
 
+                        if (dib_ptr != IntPtr.Zero)
+                        {
+                            XANI.image_dib_free(dib_ptr);
+                            dib_ptr = IntPtr.Zero;
+                        }
+
                         // The header page replaces the shared page, so compress_page describes
                         // this header page.
                         dib_ptr = page_header.create_page_header(
@@ -1419,7 +1429,7 @@ namespace TalriVia
             else if ((image_types & FAX_IMAGE_TYPES.SND_IF_MR_ENC) != 0)
                 compression_type = DOTFAX_IMAGING_COMPRESSION_TYPE.MR;
             else if ((image_types & FAX_IMAGE_TYPES.SND_IF_T4_1D_ENC) != 0)
-                compression_type = DOTFAX_IMAGING_COMPRESSION_TYPE.MR;
+                compression_type = DOTFAX_IMAGING_COMPRESSION_TYPE.MH;
             else
                 compression_type = DOTFAX_IMAGING_COMPRESSION_TYPE.UNKNOWN;
 
