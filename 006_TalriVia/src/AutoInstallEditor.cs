@@ -302,8 +302,10 @@ namespace TalriVia
 						if ( xn.InnerText != string.Empty )
 						{
 							// Each value found asks the same Yes/No question as the Add button.
+							int count_before = EDIT_TAG_list.Count;
 							add_dynamic_value( names_index );
-							EDIT_TAG_list[EDIT_TAG_list.Count-1].text_control.Text = xn.InnerText;
+							if ( EDIT_TAG_list.Count > count_before )
+								EDIT_TAG_list[EDIT_TAG_list.Count-1].text_control.Text = xn.InnerText;
 						}
 			}
 
