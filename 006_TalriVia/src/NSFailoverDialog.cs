@@ -99,6 +99,7 @@ namespace TalriVia
     partial class NSFailoverDialog : Form
     {
         readonly List<DRIVERS_CONFIG.NS_CLIENT_XML.CAS_SERVER> servers;
+        readonly List<Action> modify_undo = new List<Action>();
 
         public NSFailoverDialog(List<DRIVERS_CONFIG.NS_CLIENT_XML.CAS_SERVER> servers)
         {
@@ -162,6 +163,16 @@ namespace TalriVia
             this.DialogResult = DialogResult.Cancel;
         }
 
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            // Modify edits the caller's server in place; any way out but OK puts the old values back.
+            if (this.DialogResult != DialogResult.OK)
+                for (int i = modify_undo.Count - 1; i >= 0; i--)
+                    modify_undo[i]();
+            modify_undo.Clear();
+            base.OnFormClosed(e);
+        }
+
         void MyOKButton_Click(object sender, EventArgs e)
         {
             // The caller's list is rewritten in displayed order only on OK.
@@ -196,11 +207,15 @@ namespace TalriVia
             {
                 var item = selectedItems[0];
                 var server = (DRIVERS_CONFIG.NS_CLIENT_XML.CAS_SERVER)item.Tag!;
+                var old_url = server.server_url;
+                var old_cas_server = server.cas_server;
+                var old_domain = server.cas_domain;
 
                 using var dlg = new NSAddRemoveDialog(listed_servers(), server, create: false);
                 if (dlg.ShowDialog(this) == DialogResult.OK)
                 {
                     // The server was edited in place, so the row text is refreshed from it.
+                    modify_undo.Add(() => { server.server_url = old_url; server.cas_server = old_cas_server; server.cas_domain = old_domain; });
                     item.SubItems[0].Text = server.server_url;
                     item.SubItems[1].Text = server.cas_domain;
                 }
