@@ -190,11 +190,11 @@ namespace TalriVia {
             if (dotnet != null) {
                 dotnet.DeleteSubKeyTree(subkey_path);
             } else {
-                // The raw path needs a parent\child form. A path with no backslash, or one
-                // starting with a backslash, deletes nothing.
+                // The raw path uses a parent\child form. A path with no backslash names a direct
+                // child of this key. One starting with a backslash deletes nothing.
                 int lastIndex = subkey_path.LastIndexOf('\\');
-                if (lastIndex > 0) {
-                    UNIREGKEY parent = OpenSubKey(subkey_path.Substring(0, lastIndex), true);
+                if (lastIndex != 0) {
+                    UNIREGKEY parent = OpenSubKey(lastIndex < 0 ? String.Empty : subkey_path.Substring(0, lastIndex), true);
                     if (parent != null) {
                         string subkey_name = subkey_path.Substring(lastIndex + 1);
                         UNIREGKEY subkey = parent.OpenSubKey(subkey_name, true);
@@ -249,9 +249,9 @@ namespace TalriVia {
                     // Status codes from the raw set calls are ignored, so failures are silent.
                     RegSetValueExW(win32_key, name, 0, REG_TYPE.Binary, v, (uint)v.Length);
                 } else if (value is Int32 || value is UInt32) {
-                    // An Int32 or UInt32 is stored as a 4-byte REG_DWORD. A negative Int32 makes
-                    // Convert.ToUInt32 throw OverflowException.
-                    uint v = Convert.ToUInt32(value);
+                    // An Int32 or UInt32 is stored as a 4-byte REG_DWORD. A negative Int32 keeps
+                    // its bit pattern.
+                    uint v = value is Int32 ? unchecked((uint)(Int32)value) : (UInt32)value;
                     RegSetValueExW(win32_key, name, 0, REG_TYPE.DWord, ref v, 4);
                 } else {
                     string v = value.ToString( );
