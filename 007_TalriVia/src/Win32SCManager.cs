@@ -55,11 +55,11 @@ namespace TalriVia {
                         if (!ChangeServiceConfig(hSVC, SERVICE_NO_CHANGE, st == START_TYPE.Demand ? ServiceStartType.DemandStart : ServiceStartType.AutoStart, SERVICE_NO_CHANGE, null, null, UIntPtr.Zero, null, null, null, null)) {
                             m_last_error_num = GetLastError();
                         } else {
-                            // fDelayedAutostart is only ever set to true here. Switching back to
-                            // plain Automatic or to Demand does not clear a delay set earlier.
-                            if (st == START_TYPE.AutomaticDelayed) {
+                            // fDelayedAutostart is written for both automatic types, so switching
+                            // back to plain Automatic clears a delay set earlier.
+                            if (st != START_TYPE.Demand) {
                                 SERVICE_DELAYED_AUTO_START_INFO i;
-                                i.fDelayedAutostart = true;
+                                i.fDelayedAutostart = st == START_TYPE.AutomaticDelayed;
                                 if (!ChangeServiceConfig2(hSVC, SERVICE_CONFIG_DELAYED_AUTO_START_INFO, ref i)) {
                                     m_last_error_num = GetLastError();
                                 }
