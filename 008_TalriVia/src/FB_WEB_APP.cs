@@ -57,22 +57,28 @@ namespace TalriVia
             if (stopping) return;                       // stop() can be called here or in doing unload on the AppDomain
             stopping = true;
 
-            // Stop AppHost for this Web App
-            if (asp_net_host != null)
+            Timer timer;
+            lock (this)
             {
-                FB_WEB_UTILS.write_brief_log(web_server, "Web App", "Stopping Web App: {0}", name);
+                // Stop AppHost for this Web App
+                if (asp_net_host != null)
+                {
+                    FB_WEB_UTILS.write_brief_log(web_server, "Web App", "Stopping Web App: {0}", name);
 
-                asp_net_host.stop();
-                AppDomain.Unload(asp_net_host.app_domain);
+                    asp_net_host.stop();
+                    AppDomain.Unload(asp_net_host.app_domain);
 
-                asp_net_host = null;
-                asp_net_host_events = null;
+                    asp_net_host = null;
+                    asp_net_host_events = null;
+                }
+
+                timer = idle_timer;
+                idle_timer = null;
             }
 
-            if (idle_timer != null)
+            if (timer != null)
             {
-                idle_timer.Dispose();           // sometimes dispose() does not return so call dispose() outside the lock
-                idle_timer = null;
+                timer.Dispose();           // sometimes dispose() does not return so call dispose() outside the lock
             }
 
             stopping = false;
@@ -115,7 +121,7 @@ namespace TalriVia
         }
 
 
-        // Called back in a different AppDomain so no locks
+        // Called back in a different AppDomain; stop() takes the lock
         void host_app_domain_unload_proc(Object sender, EventArgs e)
         {
             asp_net_host = null;
