@@ -66,6 +66,7 @@ namespace TalriVia.web_sockets
 
 				if (client_instance.received_pkt_queue.Count > 0)
 				{
+					if (client_instance.received_pkt_queue.Count == 1) client_instance.received_event.Reset();
 					return client_instance.received_pkt_queue.Dequeue();
 				}
 			}
@@ -297,6 +298,7 @@ namespace TalriVia.web_sockets
 
 			if (!success)
 			{
+				client.client_web_socket = null;
 				if (String.IsNullOrEmpty(http_url)) http_url = HTTP_SERVICE_API.http_service.server_url;
 
 				client.http_url = http_url;
