@@ -599,7 +599,7 @@ namespace TalriVia.web_sockets
             {
               logging.write_log(LogEventType.Debug, "Send Binary: " + resource_payload_query.ToString(), "Payload data len: " + payload_data.Length, id);
             }
-            web_socket.SendAsync(new ArraySegment<byte>(buffer), WebSocketMessageType.Binary, true, CancellationToken.None).GetAwaiter();
+            web_socket.SendAsync(new ArraySegment<byte>(buffer), WebSocketMessageType.Binary, true, CancellationToken.None).GetAwaiter().GetResult();
           }
           else
           {
@@ -621,7 +621,7 @@ namespace TalriVia.web_sockets
             {
               resource_payload_query.Append(payload_str);
             }
-            web_socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(resource_payload_query.ToString())), WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter();
+            web_socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(resource_payload_query.ToString())), WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter().GetResult();
           }
         }
       }
