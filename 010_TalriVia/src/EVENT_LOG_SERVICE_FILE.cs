@@ -513,7 +513,10 @@ namespace TalriVia
 
                             case "Debug":
                                 if (log_base_name == null)
+                                {
+                                    xml_input.Skip();
                                     break;
+                                }
                                 write_event(log_base_name, process_str, message_str, xml_input);
                                 log_base_name = null;
                                 break;
