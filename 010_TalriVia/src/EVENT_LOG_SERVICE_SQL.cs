@@ -618,6 +618,8 @@ namespace TalriVia
                            write_event(log_fn, process, message, xml_input.ReadInnerXml());
                            log_fn = null;
                            }
+                        else
+                           xml_input.Skip();
                         break;
                      
                      default:
@@ -1002,18 +1004,18 @@ namespace TalriVia
                   byte[] bytes = new byte[4096];
                   int num_read;
                   
-                  // Only the first 50 bytes are decoded, just enough to see whether the data
-                  // starts with an XML declaration. If "?>" falls after byte 50, IndexOf returns
-                  // -1 and the seek goes to offset 1.
-                  num_read = xml_stream.Read(bytes, 0, 50);
+                  // The first buffer of bytes is decoded to see whether the data starts with an
+                  // XML declaration, and where that declaration ends.
+                  num_read = xml_stream.Read(bytes, 0, bytes.Length);
                   
                   if (num_read > 0)
                      {
                      string header = new string(Encoding.UTF8.GetChars(bytes, 0, num_read));
                      
                      // Skip any xml declaration so the debug data can be nested
-                     if (header.StartsWith("<?xml"))
-                        xml_stream.Seek(header.IndexOf("?>") + 2, SeekOrigin.Begin);
+                     int decl_end = header.IndexOf("?>");
+                     if (header.StartsWith("<?xml") && decl_end >= 0)
+                        xml_stream.Seek(decl_end + 2, SeekOrigin.Begin);
                      else
                         xml_stream.Seek(0, SeekOrigin.Begin);
                      }
