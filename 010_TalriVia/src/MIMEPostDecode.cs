@@ -104,7 +104,7 @@ namespace TalriVia {
                                 }
                                 done_with_headers = true;
                             } else {
-                                string hs = header_line_sb.ToString();
+                                string hs = Encoding.UTF8.GetString(Encoding.GetEncoding(28591).GetBytes(header_line_sb.ToString()));
                                 header_strs.Add(hs);
                                 int ci = hs.IndexOf(":");
                                 if (ci != -1) {
