@@ -198,6 +198,7 @@ namespace TalriVia
                     // reincarnate this instance.
                     if (web_server.log_level >= FB_WEB_SERVER_INTERFACE.FB_WEB_LOG_LEVEL.verbose)
                         FB_WEB_UTILS.write_log(web_server, "TCP Connection", "Session #{0} Reusing keep-alive session", null, id);
+                    output_stream.Flush();
                     fb_as.start_async_session(null);
                     return;
                 }
