@@ -92,7 +92,11 @@ namespace TalriVia.LogServices
                     // the logger holds it in its local file.
                     return 0;
                 }
-                catch { }
+                catch
+                {
+                    Opened = false;
+                    client.Close();
+                }
 
             return -1;
         }
