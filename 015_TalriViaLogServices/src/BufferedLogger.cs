@@ -45,7 +45,7 @@ namespace TalriVia.LogServices
             int CurrentlyBusy;
         //according to http://msdn.microsoft.com/en-us/library/1c9txz50(v=vs.80).aspx timer threads are themselves always reentrant
         //but better safe than sorry
-            CurrentlyBusy = SendingLogBusy++;
+            CurrentlyBusy = Interlocked.Increment(ref SendingLogBusy) - 1;
             // Only the caller that moved the counter from zero does any work; an overlapping timer
             // callback sees a non-zero value, skips, and just undoes its increment.
             if (CurrentlyBusy == 0)
@@ -55,7 +55,7 @@ namespace TalriVia.LogServices
                 else
                     UnloadEvent.Set();
             }
-            SendingLogBusy--;
+            Interlocked.Decrement(ref SendingLogBusy);
         }
         public void Stop()
         {
