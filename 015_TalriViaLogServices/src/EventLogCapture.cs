@@ -68,7 +68,8 @@ namespace TalriVia.LogServices
 
                 if (index != -1)
                 {
-                    if ((evnt = ParseFriendlyEventLogEntry(e.Entry, this.log.Log)) != null)
+                    if (this.OnWriteToLogShort != null &&
+                        (evnt = ParseFriendlyEventLogEntry(e.Entry, this.log.Log)) != null)
                     {
                         evnt.EventType = evntType;
                         OnWriteToLogShort(evnt);
