@@ -400,18 +400,22 @@ namespace TalriVia.LogServices
 
             
             // The check looks for the key "ILog", but the ID is then read from "LogID". The ID is
-            // matched against the hash code rather than the dictionary key, and only the ID map is
-            // changed.
+            // matched against the hash code rather than the dictionary key, and the log is removed
+            // from both maps.
             if (err.Data.Contains("ILog") == true)
             {
                 int id = (int)err.Data["LogID"];
-                foreach (KeyValuePair<int,ILog> kvp in openLogsById)
+                lock (openLogsByName)
                 {
-                    if (id == kvp.Value.GetHashCode())
+                    foreach (KeyValuePair<int,ILog> kvp in openLogsById)
                     {
-                        kvp.Value.Dispose();
-                        openLogsById.Remove(kvp.Key);
-                        break;
+                        if (id == kvp.Value.GetHashCode())
+                        {
+                            kvp.Value.Dispose();
+                            openLogsById.Remove(kvp.Key);
+                            openLogsByName.Remove(Path.GetFileName(kvp.Value.Name));
+                            break;
+                        }
                     }
                 }
             }
@@ -584,11 +588,14 @@ namespace TalriVia.LogServices
                 {
                     // This overload disposes only logs opened over HTTP, while Close(int) disposes
                     // any log whose count reaches zero.
-                    if (--log.UsageCount <= 0 && log.OpenedByHttp == true)
+                    lock (openLogsByName)
                     {
-                        this.openLogsById.Remove(id);
-                        this.openLogsByName.Remove(Path.GetFileName(log.Name));
-                        log.Dispose();
+                        if (--log.UsageCount <= 0 && log.OpenedByHttp == true)
+                        {
+                            this.openLogsById.Remove(id);
+                            this.openLogsByName.Remove(Path.GetFileName(log.Name));
+                            log.Dispose();
+                        }
                     }
                 }
             }
@@ -610,11 +617,14 @@ namespace TalriVia.LogServices
                 }
                 else
                 {
-                    if (--log.UsageCount <= 0)
+                    lock (openLogsByName)
                     {
-                        this.openLogsById.Remove(logId);
-                        this.openLogsByName.Remove(Path.GetFileName(log.Name));
-                        log.Dispose();
+                        if (--log.UsageCount <= 0)
+                        {
+                            this.openLogsById.Remove(logId);
+                            this.openLogsByName.Remove(Path.GetFileName(log.Name));
+                            log.Dispose();
+                        }
                     }
                 }
             }
@@ -638,9 +648,9 @@ namespace TalriVia.LogServices
         {
             ILog log;
             string logname = request.GetProperty<string>("LogName", null);
-            // Delete compares the name exactly with the upper-case keys and does not add an
-            // extension. A lower-case name of an open log therefore passes this check.
-            if (openLogsByName.TryGetValue(logname, out log) == true)
+            // Delete upper-cases the name to compare with the keys and does not add an
+            // extension.
+            if (openLogsByName.TryGetValue(logname.ToUpper(), out log) == true)
             {
                 throw new Exception(string.Format("Can't delete an open log. Name={0} ID={1}", logname, log.ID));
             }
