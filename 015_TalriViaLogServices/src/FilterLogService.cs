@@ -100,10 +100,13 @@ namespace TalriVia.LogServices
         {
             FilteredLog iLog;
             int id = request.GetProperty<int>("LogId");
-            if (!openFilters.TryGetValue(id, out iLog))
-                throw new Exception("FilteredView LogId " + id.ToString() + " not found.");
+            lock (openFilters)
+            {
+                if (!openFilters.TryGetValue(id, out iLog))
+                    throw new Exception("FilteredView LogId " + id.ToString() + " not found.");
 
-            iLog.LastAccess = DateTime.Now;
+                iLog.LastAccess = DateTime.Now;
+            }
 
             int StartIndex = request.GetProperty<int>("StartIndex");
             // StartIndex equal to RecordCount is allowed and returns no entries; only a start past
@@ -157,9 +160,12 @@ namespace TalriVia.LogServices
         {
             FilteredLog iLog;
             int id = request.GetProperty<int>("LogId");
-            if (!openFilters.TryGetValue(id, out iLog))
-                throw new Exception("FilteredView LogId " + id.ToString() + " was not found.");
-            iLog.LastAccess = DateTime.Now;
+            lock (openFilters)
+            {
+                if (!openFilters.TryGetValue(id, out iLog))
+                    throw new Exception("FilteredView LogId " + id.ToString() + " was not found.");
+                iLog.LastAccess = DateTime.Now;
+            }
 
             TAGLIST rVal = iLog.GetLogInfo();
             rVal.FunctionName = "FilteredViewInfoResponse";
@@ -201,14 +207,17 @@ namespace TalriVia.LogServices
             int id = request.GetProperty<int>("LogId", -1);
 
             FilteredLog log;
-            if (openFilters.TryGetValue(id, out log))
+            lock (openFilters)
             {
-                // The view stays open and keeps its ID; only its contents are removed.
-                log.Empty();
-                log.LastAccess = DateTime.Now;
+                if (openFilters.TryGetValue(id, out log))
+                {
+                    // The view stays open and keeps its ID; only its contents are removed.
+                    log.Empty();
+                    log.LastAccess = DateTime.Now;
+                }
+                else
+                    throw new Exception("FilteredView LogId " + id.ToString() + " was not found.");
             }
-            else
-                throw new Exception("FilteredView LogId " + id.ToString() + " was not found.");
 
             return new TAGLIST("ClearFilteredViewResponse");
         }
