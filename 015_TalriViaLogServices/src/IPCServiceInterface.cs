@@ -63,9 +63,17 @@ namespace TalriVia.LogServices
             try
                 {
                 NamedPipeServerStream npss = (NamedPipeServerStream)result.AsyncState;
-                npss.EndWaitForConnection(result);
                 if(!bUnloading)
                     captureThread();
+                try
+                    {
+                    npss.EndWaitForConnection(result);
+                    }
+                catch
+                    {
+                    npss.Close();
+                    throw;
+                    }
 
                 StreamReader sr = new StreamReader(npss);
                 StreamWriter sw = new StreamWriter(npss);
