@@ -47,7 +47,7 @@ namespace TalriVia.LogServices
 					if (next.backendWriter != null)
 						retVal = next.backendWriter;
 					else if (next.UseInProcessLogService)
-						return new InProcessLogWriter(InProcessTargetLog, LogLevel, sourceName, className);
+						return new InProcessLogWriter(next.InProcessTargetLog, next.LogLevel, next.sourceName, next.className);
 					else if (next.nestedWriter != null)
 						next = next.nestedWriter;
 					else
@@ -64,10 +64,12 @@ namespace TalriVia.LogServices
 
 		public UniversalLogWriter(UniversalLogWriter logDest, LogEventType logLevel, string logSource, string logClass)
 		{
-			// Frame 1 is the caller of this constructor. Its module and type supply the default
-			// source and class names when none are given.
-			var st = new StackFrame(1);
-			var method = st.GetMethod();
+			// The first frame outside this class's constructors is the caller. Its module and type
+			// supply the default source and class names when none are given.
+			var frame = 1;
+			var method = new StackFrame(frame).GetMethod();
+			while (method.IsConstructor && method.DeclaringType == typeof(UniversalLogWriter))
+				method = new StackFrame(++frame).GetMethod();
 			if (string.IsNullOrEmpty(logSource))
 				logSource = method.Module.Name;
 			if (string.IsNullOrEmpty(logClass))
@@ -89,8 +91,10 @@ namespace TalriVia.LogServices
 		public UniversalLogWriter(string logDest,
 			LogEventType logLevel, string logSource, string logClass)
 		{
-			var st = new StackFrame(1);
-			var method = st.GetMethod();
+			var frame = 1;
+			var method = new StackFrame(frame).GetMethod();
+			while (method.IsConstructor && method.DeclaringType == typeof(UniversalLogWriter))
+				method = new StackFrame(++frame).GetMethod();
 			if (string.IsNullOrEmpty(logSource))
 				logSource = method.Module.Name;
 			if (string.IsNullOrEmpty(logClass))
