@@ -274,6 +274,7 @@ namespace TalriVia.LogServices
         //--------------------
         {
             int logId = request.GetProperty<int>("LogId", -1);
+            lock (this.openLogs)
             if (this.openLogs.ContainsKey(logId) == true)
             {
                 ILog log = this.openLogs[logId];
@@ -303,6 +304,7 @@ namespace TalriVia.LogServices
         public void Close(int logId)
         //------------------
         {
+            lock (this.openLogs)
             if (this.openLogs.ContainsKey(logId))
             {
                 ILog log = this.openLogs[logId];
@@ -361,7 +363,7 @@ namespace TalriVia.LogServices
         public void CloseUnusedLogs(double minutesUnused)
         //---------------------------------------------
         {
-            lock (this)
+            lock (this.openLogs)
             {
                 List<int> removeKeys = new List<int>();
 
