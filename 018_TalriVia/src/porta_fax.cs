@@ -320,7 +320,7 @@ namespace TalriVia {
             // The managed entry is found by serial number, and only the first match is replaced.
             // Entries should therefore carry distinct serial numbers. If nothing matches, only the
             // native node changes.
-            for (int index = 0; index < config.sip_remotes_array.Length; index++) {
+            for (int index = 0; (config.sip_remotes_array != null) && (index < config.sip_remotes_array.Length); index++) {
                 if (sip_remote.serial_number_str == config.sip_remotes_array[index].serial_number_str) {
                     config.sip_remotes_array[index] = sip_remote;
                     break;
@@ -412,6 +412,7 @@ namespace TalriVia {
                 // The engine is closed first, while the config, tone buffers and SIP list it may
                 // reference are still allocated.
                 close_porta_fax_unmanaged();
+                porta_fax_unmanaged_init_called = false;
             }
             if (this.firewall_name_unmanaged != IntPtr.Zero) {
                 Marshal.FreeHGlobal(this.firewall_name_unmanaged);
