@@ -331,10 +331,10 @@ namespace TalriVia.SelectService
 							// get last error
 							m_last_error_num = GetLastError();
 						}
-						else if (st == Win32SCManager.START_TYPE.AutomaticDelayed)
+						else if (st != Win32SCManager.START_TYPE.Demand)
 						{
 							SERVICE_DELAYED_AUTO_START_INFO info;
-							info.fDelayedAutostart = true;
+							info.fDelayedAutostart = (st == Win32SCManager.START_TYPE.AutomaticDelayed);
 							if ( ChangeServiceConfig2(service_handle, SERVICE_CONFIG_DELAYED_AUTO_START_INFO, ref info ) == false)
 							{
 								// get last error
