@@ -742,7 +742,7 @@ namespace TalriVia.SharedUtility
                 Dictionary<long, DataRecord> newDataStore = new Dictionary<long, DataRecord>(dataStore.Count);
 
                 //Create temporary file
-                FileStream newFile = new FileStream(Path.ChangeExtension(FileName,".new"), FileMode.OpenOrCreate);
+                FileStream newFile = new FileStream(Path.ChangeExtension(FileName,".new"), FileMode.Create);
 
                 //Load up the full index.
                 newOffset = writeHeaderLine(newFile, dbSchema);
