@@ -54,6 +54,31 @@ namespace TalriVia.SharedUtility {
 	public class Elevation {
 		[DllImport("user32", EntryPoint = "SetForegroundWindow")]
 		internal static extern bool SetForegroundWindow(IntPtr hWnd);
+		private static string quote_arg(string arg) {
+			if (String.IsNullOrEmpty(arg)) {
+				return "\"\"";
+			}
+			if (arg.IndexOfAny(new char[] { ' ', '\t', '"' }) < 0) {
+				return arg;
+			}
+			System.Text.StringBuilder sb = new System.Text.StringBuilder("\"");
+			int backslashes = 0;
+			foreach (char c in arg) {
+				if (c == '\\') {
+					backslashes++;
+					continue;
+				}
+				if (c == '"') {
+					sb.Append('\\', backslashes * 2 + 1);
+				} else {
+					sb.Append('\\', backslashes);
+				}
+				sb.Append(c);
+				backslashes = 0;
+			}
+			sb.Append('\\', backslashes * 2);
+			return sb.Append('"').ToString();
+		}
 		/// <summary>
 		/// Returns true when already elevated; otherwise starts an elevated copy with the same
 		/// arguments and returns false, and the caller decides whether to exit.
@@ -65,9 +90,9 @@ namespace TalriVia.SharedUtility {
 			// Relaunch Parent with elevated permissions
 			try {
 				if (args != null) {
-					// The arguments are joined with single spaces, so an argument that contains
-					// spaces is split in the new process.
-					Application.Run(new RUNAS_FORM(Application.ExecutablePath, " " + String.Join(" ", args)));
+					// Each argument is quoted as needed and joined with single spaces, so the new
+					// process receives the same arguments.
+					Application.Run(new RUNAS_FORM(Application.ExecutablePath, " " + String.Join(" ", Array.ConvertAll(args, quote_arg))));
 				} else {
 					Application.Run(new RUNAS_FORM(Application.ExecutablePath, String.Empty));
 				}
