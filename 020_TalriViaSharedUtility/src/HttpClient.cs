@@ -132,7 +132,7 @@ namespace TalriVia.SharedUtility {
 		/// has been read.
 		/// </summary>
 		private static void XmlWriteFile(XmlTextWriter tw, string fileName) {
-			using(FileStream fs = new FileStream(fileName, FileMode.Open)) {
+			using(FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read)) {
 				long fileLength = fs.Length;
 				byte[] buffer = new byte[1024];
 				int readResult = 0;
@@ -156,19 +156,25 @@ namespace TalriVia.SharedUtility {
 				switch(nr.NodeType) {
 				case XmlNodeType.Element:
 					if(nr.IsEmptyElement) {
-						xw.WriteElementString(nr.Name, "");
+						xw.WriteStartElement(nr.Name);
+						xw.WriteAttributes(nr, false);
+						xw.WriteString("");
+						xw.WriteEndElement();
 					} else if(FileElements.Contains(nr.Name)) {
 						// An element with a skipEncode attribute is opened, and its text is copied
 						// as is on later reads.
 						if(nr.AttributeCount > 0 && nr.GetAttribute("skipEncode") != null) {
 							xw.WriteStartElement(nr.Name);
+							xw.WriteAttributes(nr, false);
 						} else if(!nr.IsEmptyElement) {
 							xw.WriteStartElement(nr.Name);
+							xw.WriteAttributes(nr, false);
 							nr.Read();
 							XmlWriteFile(xw, nr.Value);
 						}
 					} else {
 						xw.WriteStartElement(nr.Name);
+						xw.WriteAttributes(nr, false);
 						int d = nr.Depth;
 						// Recursion returns at the matching end element of the same depth, and the
 						// caller writes the end tag.
