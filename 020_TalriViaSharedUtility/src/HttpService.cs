@@ -56,9 +56,9 @@ namespace TalriVia.SharedUtility {
 		/// </summary>
 		public void Close(string error) {
 			ms.Flush();
-			// The length is set from the buffer even when an error text is sent instead of the
-			// buffer.
-			httpContext.Response.ContentLength64 = ms.Length;
+			// The length is set from the buffer, or from the error text when that is sent instead
+			// of the buffer.
+			httpContext.Response.ContentLength64 = String.IsNullOrEmpty(error) ? ms.Length : new UTF8Encoding(false).GetByteCount("<error>" + error + "</error>");
 			ms.Seek(0, System.IO.SeekOrigin.Begin);
 			Stream stream = httpContext.Response.OutputStream;
 			try {
@@ -73,7 +73,7 @@ namespace TalriVia.SharedUtility {
 					}
 				} else {
 					// Error
-					using(StreamWriter sw = new StreamWriter(stream)) {
+					using(StreamWriter sw = new StreamWriter(stream, new UTF8Encoding(false))) {
 						sw.Write("<error>" + error + "</error>");
 					}
 				}
@@ -203,6 +203,7 @@ namespace TalriVia.SharedUtility {
 				// 2 bytes, then written again to the response.
 				using(StreamWriter sw = new StreamWriter(new MemoryStream(), new UTF8Encoding(false))) {
 					sw.Write(rspString);
+					sw.Flush();
 					context.Response.ContentLength64 = sw.BaseStream.Length;
 				}
 				#endregion
