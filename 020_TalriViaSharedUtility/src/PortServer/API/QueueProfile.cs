@@ -601,8 +601,8 @@ namespace PortServer.API
                         TalriVia.SharedUtility.XmlDoc.AddAttribute(qpXml, tag_fax_image_types, ((int)this.fax_image_types).ToString("X"));
                         break;
                     case tag_timezone_id:
-                        // This throws if the timezone entry was set to null.
-                        TalriVia.SharedUtility.XmlDoc.AddAttribute(qpXml, tag_timezone_id, this.timezone_id.Replace(" Standard Time", "*"));
+                        // A null timezone entry is written the same way as other null settings.
+                        TalriVia.SharedUtility.XmlDoc.AddAttribute(qpXml, tag_timezone_id, this.timezone_id == null ? null : this.timezone_id.Replace(" Standard Time", "*"));
                         break;
                     default:
                         TalriVia.SharedUtility.XmlDoc.AddAttribute(qpXml, kvp.Key, this.GetString(kvp.Key));

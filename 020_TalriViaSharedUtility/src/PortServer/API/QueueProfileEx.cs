@@ -734,7 +734,7 @@ namespace PortServer.API
                     case tag_timezone_id:
                         // This reverses the expansion done when parsing, so "Pacific Standard
                         // Time" is written as "Pacific*".
-                        XmlDoc.AddAttribute(node, tag_timezone_id, this.timezone_id.Replace(" Standard Time", "*"));
+                        XmlDoc.AddAttribute(node, tag_timezone_id, this.timezone_id == null ? null : this.timezone_id.Replace(" Standard Time", "*"));
                         break;
 
                     default:
