@@ -393,10 +393,10 @@ namespace TalriVia.SharedUtility
                 switch (c)
                 {
                     default:
-                        if (c > 0xFF)
+                        if (c > 0x7F)
                         {
                             //This is a unicode character
-                            rtfString += "\\u" + ((int)c) + "?";
+                            rtfString += "\\u" + ((short)c) + "?";
                         }
                         else
                         {
@@ -572,7 +572,7 @@ namespace TalriVia.SharedUtility
                                     {
                                         //if value parses to a long treat as
                                         //UNIX timestamp
-                                        dt = DateTime.Parse(unix_to_datetime(val));
+                                        dt = DateTime.SpecifyKind(DateTime.Parse(unix_to_datetime(val)), DateTimeKind.Local);
                                     }
                                     else
                                     {
@@ -582,10 +582,11 @@ namespace TalriVia.SharedUtility
                                     
                                     // By default the output zone is server local and the source
                                     // zone is UTC. timesAreLocal marks the source values as
-                                    // already local.
+                                    // already local, as is a value parsed as Local (a Unix
+                                    // timestamp, or text with a zone).
                                     TimeZoneInfo destTimeZone = TimeZoneInfo.Local;
                                     TimeZoneInfo originalTimeZone = TimeZoneInfo.Utc;
-                                    if (timesAreLocal)
+                                    if (timesAreLocal || dt.Kind == DateTimeKind.Local)
                                     {
                                         originalTimeZone = TimeZoneInfo.Local;
                                     }
@@ -613,7 +614,7 @@ namespace TalriVia.SharedUtility
                                     }
                                     // ConvertTime throws if dt's Kind disagrees with
                                     // originalTimeZone. A timestamp parsed from its local string
-                                    // is Unspecified, which is accepted.
+                                    // is marked Local, so it is converted from the local zone.
                                     dt = TimeZoneInfo.ConvertTime(dt, originalTimeZone, destTimeZone);
 
                                     if(!string.IsNullOrEmpty(tagFields[1]))
@@ -739,8 +740,7 @@ namespace TalriVia.SharedUtility
                 // "1000" gives 10,000,000 + 621355968000000000 ticks, one second past the epoch.
                 DateTime dt = new DateTime(Convert.ToInt64(unix_time_str) * 10000 + 621355968000000000);
                 // The tick value is built with an unspecified Kind, so ToLocalTime treats it as
-                // UTC. The returned string is therefore already in server local time, even when
-                // the caller later converts from UTC.
+                // UTC. The returned string is therefore already in server local time.
                 DateTime lt = dt.ToLocalTime();
                 rc = lt.ToString();
             }
