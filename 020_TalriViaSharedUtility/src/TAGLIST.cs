@@ -357,14 +357,14 @@ namespace TalriVia.SharedUtility
 				else
 				{
 					Type t = kvp.Value.GetType();
-					if (t == typeof(TAGLIST))
-						data.Add(kvp.Key, ((TAGLIST)kvp.Value).Clone());
-					else if (t == typeof(List<TAGLIST>))
+					if (kvp.Value is TAGLIST)
+						data.Add(kvp.Key, cloneNested((TAGLIST)kvp.Value));
+					else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && typeof(TAGLIST).IsAssignableFrom(t.GetGenericArguments()[0]))
 					{
-						List<TAGLIST> tl = new List<TAGLIST>();
-						foreach (TAGLIST item in (List<TAGLIST>)kvp.Value)
+						IList tl = GetGenericList(t.GetGenericArguments()[0]);
+						foreach (TAGLIST item in (IList)kvp.Value)
 						{
-							tl.Add(item.Clone());
+							tl.Add(cloneNested(item));
 						}
 						data.Add(kvp.Key, tl);
 					}
@@ -374,6 +374,15 @@ namespace TalriVia.SharedUtility
 			}
 
 			return new TAGLIST(data);
+		}
+
+		private static TAGLIST cloneNested(TAGLIST source)
+		{
+			if (source.GetType() == typeof(TAGLIST))
+				return source.Clone();
+			TAGLIST copy = (TAGLIST)source.MemberwiseClone();
+			copy.Data = source.Clone().Data;
+			return copy;
 		}
 
 		public Dictionary<string, TAGLIST_FILE> GetFileList()
@@ -1243,7 +1252,9 @@ namespace TalriVia.SharedUtility
 
 			string[] keyValue = typeName.Split(new char[] { ':' });
 
-			Type type = TypeDictionary[keyValue[0]];
+			Type type;
+			if (TypeDictionary == null || !TypeDictionary.TryGetValue(keyValue[0], out type) || !typeof(TAGLIST).IsAssignableFrom(type))
+				return new List<TAGLIST>();
 			string listTypeName = String.Format("System.Collections.Generic.List`1[[{0}]]", type.AssemblyQualifiedName);
 
 			object realTypeListObject = Activator.CreateInstance(Type.GetType(listTypeName));
