@@ -187,6 +187,7 @@ namespace TalriVia.SharedUtility {
 						xw.WriteAttributes(at, false);
 					}
 					break;
+				case XmlNodeType.CDATA:
 				case XmlNodeType.Text:
 					xw.WriteString(nr.Value);
 					break;

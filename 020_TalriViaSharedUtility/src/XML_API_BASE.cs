@@ -54,6 +54,8 @@ namespace TalriVia.SharedUtility
                 nodes[stack_level++] = current_node = xml_doc.AppendChild(xml_doc.CreateElement(xml_input.Name));
                 if (xml_input.HasAttributes)
                     copy_attributes(current_node, xml_input);
+                if (xml_input.IsEmptyElement)
+                    return done;
 
                 bool reprocess_node = false;
                 // reprocess_node skips one Read, because extract_element leaves the reader on the
@@ -105,6 +107,7 @@ namespace TalriVia.SharedUtility
                                 break;
 
                             case XmlNodeType.Text:
+                            case XmlNodeType.CDATA:
                                 if (done)
                                     current_node.AppendChild(xml_doc.CreateTextNode(xml_input.Value));
                                 break;

@@ -454,6 +454,7 @@ namespace TalriVia.SharedUtility
 						// does not end the copy early.
 						if (XmlIn.Name == RootName && XmlIn.Depth == RootLevel) Finished = true;
 						break;
+					case XmlNodeType.CDATA:
 					case XmlNodeType.Text:
 						XmlOut.WriteString(XmlIn.Value);
 						break;

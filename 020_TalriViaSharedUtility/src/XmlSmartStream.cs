@@ -289,6 +289,7 @@ namespace TalriVia.SharedUtility
                     case System.Xml.XmlNodeType.EndElement:
                         XmlOut.WriteEndElement();
                         break;
+                    case System.Xml.XmlNodeType.CDATA:
                     case System.Xml.XmlNodeType.Text:
                         XmlOut.WriteString(XmlIn.Value);
                         break;
