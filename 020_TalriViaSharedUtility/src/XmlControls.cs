@@ -318,6 +318,7 @@ namespace TalriVia.SharedUtility
 
 			// see if we need to do anything
 			if(this.Visible==false) return;
+			if(xpath == null) return;
 
 			// see if we need to perform initialization
 			if(doc == null)
@@ -449,6 +450,7 @@ namespace TalriVia.SharedUtility
 
 			// see if we need to do anything
 			if(this.Visible==false) return;
+			if(xpath == null) return;
 
 			// see if we need to perform initialization
 			if(doc == null)
@@ -581,6 +583,7 @@ namespace TalriVia.SharedUtility
 
 			// see if we need to do anything
 			if(this.Visible==false) return;
+			if(xpath == null) return;
 
 			// see if we need to perform initialization
 			if(doc == null)
@@ -792,7 +795,7 @@ namespace TalriVia.SharedUtility
 					if(nodes[0].FirstChild==null)
 					{
 						nodes[0].AppendChild(
-							nodes[0].OwnerDocument.CreateTextNode(this.Text));
+							nodes[0].OwnerDocument.CreateTextNode((invert ? !this.Checked : this.Checked).ToString()));
 					}
 					else
 					{
