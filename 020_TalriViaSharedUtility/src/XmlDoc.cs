@@ -400,6 +400,7 @@ namespace TalriVia.SharedUtility
 			int RootLevel = XmlIn.Depth;
 			string RootName = XmlIn.Name;
 			XmlOut.WriteStartElement(RootName);
+			XmlOut.WriteAttributes(XmlIn, true);
 			bool Finished = false;
 			bool More = XmlIn.Read();
 			while (More && !Finished)
