@@ -32,12 +32,13 @@ namespace TalriVia.SharedUtility
         }
 
         /// <summary>
-        /// FileName stays "MEMORY" and IsFileStorage stays false, so this file is never deleted on
-        /// Close. A write past the limit still swaps to a new temp file.
+        /// FileName stays "MEMORY", so this file is never deleted on Close. IsFileStorage is set, so
+        /// writes past the limit stay in this file.
         /// </summary>
         public XmlSmartStream(string FileName)
         {
             Storage = new System.IO.FileStream(FileName, FileMode.Create);
+            IsFileStorage = true;
         }
 
         public XmlSmartStream(string FileName, bool DeleteOnClose)
@@ -243,6 +244,7 @@ namespace TalriVia.SharedUtility
             System.Xml.XmlTextWriter XmlOut = new System.Xml.XmlTextWriter(new XmlSmartStream(), System.Text.Encoding.UTF8);
             XmlIn.MoveToContent();
             XmlOut.WriteStartElement(XmlIn.Name);
+            XmlOut.WriteAttributes(XmlIn, true);
             bool More = XmlIn.Read();
             // Unlike ReadAndExtractOuterXml, this runs to the end of the stream rather than
             // stopping at the root's end tag.
