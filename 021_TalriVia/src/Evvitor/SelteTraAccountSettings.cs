@@ -144,8 +144,8 @@ namespace TalriVia.Evvitor
         }
 
         /// <summary>
-        /// Splits on every '=', so config[1] holds only the text before a second '='; a password
-        /// containing '=' is cut short there. A line with no '=' throws on config[1] and is logged.
+        /// Splits on the first '=' only, so config[1] holds the rest of the line, including any
+        /// further '='. A line with no '=' throws on config[1] and is logged.
         /// </summary>
         private static bool AddConfigurationSetting(string ConfigLine)
         {
@@ -154,7 +154,7 @@ namespace TalriVia.Evvitor
             {
                 string[] config;
                 Uri target;
-                config = ConfigLine.Split("=".ToCharArray());
+                config = ConfigLine.Split("=".ToCharArray(), 2);
                 switch (config[0])
                 {
                     case "MSFaxPlugin/SIPTarget":
