@@ -57,8 +57,8 @@ namespace TalriVia.Evvitor
 
         /// <summary>
         /// A path such as "Sending/OutBufferBytes" finds or creates each level, then sets the last
-        /// one. Intermediate nodes get InnerText "", which would erase children of an existing node
-        /// if their text were reset; only the last level keeps its value.
+        /// one. Intermediate nodes are found or created without resetting their text, so existing
+        /// children are kept; only the last level gets its value.
         /// </summary>
         protected XmlNode UpdateSetting(XmlNode Parent, string Setting, string Value)
         {
@@ -71,7 +71,13 @@ namespace TalriVia.Evvitor
                 for (i = 0; i < Path.Length - 1; i++)
                 {
                     // Find or create each intermediate node
-                    Parent = UpdateSetting(Parent, Path[i], "");
+                    XmlNode N = Parent.SelectSingleNode(Path[i]);
+                    if (N == null)
+                    {
+                        N = ConfigurationDocument.CreateElement(Path[i]);
+                        Parent.InsertAfter(N, Parent.LastChild);
+                    }
+                    Parent = N;
                 }
                 Setting = Path[Path.Length - 1];
             }
