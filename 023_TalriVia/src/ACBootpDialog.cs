@@ -247,6 +247,8 @@ namespace TalriVia {
                }
             }
          }
+         if (lvi == null)
+            return;
          assigned_ip_address                 = lvi.SubItems [1].Text;
          // The static address lives only in the gateway's active memory, so the user is told it
          // must still be saved permanently.
