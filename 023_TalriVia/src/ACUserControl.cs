@@ -230,14 +230,14 @@ namespace TalriVia {
 
                                         // Upgrade is offered only if the gateway is not
                                         // pre-configured and a firmware file exists. It also needs
-                                        // the current version to sort below the file's version in
-                                        // a case-insensitive string compare. That compare is
-                                        // textual, so "7.20" sorts below "7.4". At the soft
+                                        // the current version to sort below the file's version.
+                                        // The compare is numeric per dotted part, so "7.4" sorts
+                                        // below "7.20". At the soft
                                         // upgrade address the version check is skipped and upgrade
                                         // is always offered.
                                         if (is_gateway_pre_configured() || firmware_file == null ||
                                             (tmp_ip_addr_str != ACBootpDialog.soft_fw_upgrade_ip_addr &&
-                                            string.Compare(contacted_gateway.ac_board.firmware_version_str, firmware_file.version, true) >= 0))
+                                            compare_versions(contacted_gateway.ac_board.firmware_version_str, firmware_file.version) >= 0))
                                             UpgradeFirmwareCheckBox.Checked = UpgradeFirmwareCheckBox.Visible = CurrentFirmwareLabel.Visible = false;
                                         else
                                             CurrentFirmwareLabel.Visible = UpgradeFirmwareCheckBox.Visible = UpgradeFirmwareCheckBox.Checked = true;
@@ -317,6 +317,28 @@ namespace TalriVia {
         //####################################################################
         private void ConfigGatewayCheckBox_CheckedChanged(object sender, EventArgs e) {
             RouteToIPTextBox.Enabled = NameTextBox.Enabled = ConfigGatewayCheckBox.Checked;
+        }
+        /// <summary>
+        /// Compares dotted versions part by part; leading digits compare as numbers, the rest
+        /// case-insensitively as text.
+        /// </summary>
+        internal static int compare_versions(string a, string b) {
+            if (a == null || b == null) return string.Compare(a, b, true);
+            string[] pa = a.Split('.'), pb = b.Split('.');
+            for (int i = 0; i < pa.Length || i < pb.Length; ++i) {
+                string sa = i < pa.Length ? pa[i] : "0", sb = i < pb.Length ? pb[i] : "0";
+                string ta = new string(sa.TakeWhile(ch => ch >= '0' && ch <= '9').ToArray());
+                string tb = new string(sb.TakeWhile(ch => ch >= '0' && ch <= '9').ToArray());
+                int c;
+                if (ta.Length > 0 && tb.Length > 0) {
+                    c = decimal.Parse(ta).CompareTo(decimal.Parse(tb));
+                    if (c == 0) c = string.Compare(sa.Substring(ta.Length), sb.Substring(tb.Length), true);
+                }
+                else
+                    c = string.Compare(sa, sb, true);
+                if (c != 0) return c;
+            }
+            return 0;
         }
         /// <summary>
         /// Copies the template beside itself as "&lt;name&gt;-modified.ini", e.g. "basic.ini" gives

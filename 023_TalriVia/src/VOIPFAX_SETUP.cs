@@ -347,7 +347,7 @@ namespace TalriVia
 					foreach (string path in Directory.GetFiles(firmware_and_config_dir, prefix + "*" + FIRMWARE_EXTENSION))
 					{
 						string version = Path.GetFileNameWithoutExtension(path).Substring(prefix.Length);
-						if (firmware_file == null || String.Compare(version, firmware_file.version, true) > 0)
+						if (firmware_file == null || ACUserControl.compare_versions(version, firmware_file.version) > 0)
 						{
 							firmware_file = new FIRMWARE_FILE();
 							firmware_file.version = version;
