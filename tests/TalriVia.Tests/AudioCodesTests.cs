@@ -78,6 +78,21 @@ namespace TalriVia.Tests
 		}
 
 		[Fact]
+		public void A_set_of_200_with_request_id_65535_is_answered_and_stored_as_200()
+		{
+			SNMP_MESSAGE msg = new SNMP_MESSAGE(SNMP_MESSAGE.SET, gateway.rw_community, 65535);
+			msg.add_set_oid(GATEWAY_STAND_IN.acSysActionSetResetControl, (byte)SNMP_ENCODE.ValueTypeDataType.TYPE_INTEGER, 200);
+
+			using (SNMP_COM com = new SNMP_COM())
+			{
+				SNMP_DECODE decode = com.send(new SNMP_ENCODE(msg), gateway.snmp_end_point, 2);
+				Assert.Equal(SocketError.Success, com.socket_error);
+				Assert.Equal(65535, decode.RequestID);
+			}
+			Assert.Equal(new[] { GATEWAY_STAND_IN.acSysActionSetResetControl + "=200" }, gateway.sets);
+		}
+
+		[Fact]
 		public void Syslog_receiver_delivers_a_line_the_gateway_sends()
 		{
 			ManualResetEvent received = new ManualResetEvent(false);

@@ -119,11 +119,17 @@ namespace TalriVia.Tests
 				"<HttpService><EventLogService><WriteEvent><LogFile>TestLog</LogFile><Process>Tests</Process>" +
 				"<Message>first event</Message></WriteEvent></EventLogService></HttpService>");
 			Assert.Equal("0", written.SelectSingleNode("/HttpService/StatusNum").InnerText);
+			// A Debug element ahead of LogFile is passed over; the event is still written.
+			written = post("HttpService.api",
+				"<HttpService><EventLogService><WriteEvent><Debug><Step>dial</Step></Debug><LogFile>TestLog</LogFile>" +
+				"<Process>Tests</Process><Message>second event</Message></WriteEvent></EventLogService></HttpService>");
+			Assert.Equal("0", written.SelectSingleNode("/HttpService/StatusNum").InnerText);
 
 			XmlDocument queried = post("?_t=HttpService",
 				"<HttpService><EventLogService><QueryEvents><LogFile>TestLog</LogFile><Count>10</Count>" +
 				"</QueryEvents></EventLogService></HttpService>");
 			Assert.Contains("first event", queried.SelectSingleNode("//QueryEventsResponse").InnerXml);
+			Assert.Contains("second event", queried.SelectSingleNode("//QueryEventsResponse").InnerXml);
 		}
 
 		[Fact]

@@ -282,6 +282,23 @@ namespace TalriVia.Tests
 		}
 
 		[Fact]
+		public void DeleteLog_refuses_the_open_log_named_in_lower_case()
+		{
+			LoggingServer server = start_server("delete");
+			try
+			{
+				server.Dispatch(request("WriteLog", "LogEntry", new LogEvent(LogEventType.Brief, "Fax", "Port1", "kept").ToString()));
+				Exception err = Assert.ThrowsAny<Exception>(() => server.Dispatch(request("DeleteLog", "LogName", "main.log")));
+				Assert.Contains("open log", err.Message);
+				Assert.True(File.Exists(Path.Combine(dir, "delete", "MAIN.LOG")));
+			}
+			finally
+			{
+				server.Stop();
+			}
+		}
+
+		[Fact]
 		public void Filtered_view_holds_the_matching_rows_and_follows_the_log()
 		{
 			LoggingServer server = start_server("filter");

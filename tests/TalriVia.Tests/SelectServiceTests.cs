@@ -159,7 +159,7 @@ namespace TalriVia.Tests
 			using (PROVISIONING_SERVER server = new PROVISIONING_SERVER(Path.Combine(dir, "provisioning"), 0))
 			{
 				new WebClient().UploadString("http://127.0.0.1:" + server.port + "/audiocodes/mp202b/mp202-4711.ini", "PUT",
-					"[MSFaxPlugin]\nMSFaxPlugin/SIPTarget=sip://sip.example.net:5060\nMSFaxPlugin/Account=acct4711\nMSFaxPlugin/Password=pw4711\nOther/Value=1\n");
+					"[MSFaxPlugin]\nMSFaxPlugin/SIPTarget=sip://sip.example.net:5060\nMSFaxPlugin/Account=acct4711\nMSFaxPlugin/Password=pw=4711\nOther/Value=1\n");
 				// The program's setting, pointed at the stand-in, in the .config of the exe that runs it.
 				System.Xml.XmlDocument config = new System.Xml.XmlDocument();
 				config.Load(Path.Combine(dir, "ChildHost.exe.config"));
@@ -176,7 +176,7 @@ namespace TalriVia.Tests
 			Assert.Equal("sip.example.net", props.SelectSingleNode("*/SIPProxyHost").InnerText);
 			Assert.Equal("sip.example.net", props.SelectSingleNode("*/SIPRegistrarHost").InnerText);
 			Assert.Equal("acct4711", props.SelectSingleNode("*/SIPProxyUserName").InnerText);
-			Assert.Equal("pw4711", props.SelectSingleNode("*/SIPProxyUserPassword").InnerText);
+			Assert.Equal("pw=4711", props.SelectSingleNode("*/SIPProxyUserPassword").InnerText);
 			Assert.Equal("4711", plugin.SelectSingleNode("Configuration/IPFS/Client/ProductKey").InnerText);
 			Assert.Equal("2", plugin.SelectSingleNode("Configuration/FaxServiceProvider/Interface").InnerText);
 			Assert.Null(reg("Configured"));

@@ -64,6 +64,17 @@ namespace TalriVia.Tests
 		}
 
 		[Fact]
+		public void Taglist_reads_repeated_elements_of_an_unknown_type()
+		{
+			XmlDocument x = new XmlDocument();
+			x.LoadXml("<TAGLIST><P type=\"No.Such.Type:TAGLIST\"><A>1</A></P><P type=\"No.Such.Type:TAGLIST\"><A>2</A></P></TAGLIST>");
+			TAGLIST tl = TAGLIST.Deserialize(x.DocumentElement);
+			System.Collections.IList list = Assert.IsAssignableFrom<System.Collections.IList>(tl.GetProperty("P"));
+			Assert.Equal(2, list.Count);
+			Assert.Equal("2", ((TAGLIST)list[1]).GetProperty("A"));
+		}
+
+		[Fact]
 		public void Taglist_reads_port_server_status_names()
 		{
 			XmlDocument doc = new XmlDocument();
@@ -382,6 +393,22 @@ namespace TalriVia.Tests
 
 				Assert.Equal("page data", rsp.SelectSingleNode("/R/Got").InnerText);
 				Assert.Equal("555", rsp.SelectSingleNode("/R/To").InnerText);
+			}
+			finally { http.Stop(); }
+		}
+
+		[Fact]
+		public void HttpService_sends_the_length_of_a_plain_response()
+		{
+			string url = "http://127.0.0.1:" + LOADER_RUN.free_port() + "/";
+			HttpService http = new HttpService(new[] { url });
+			http.RequestReceived += (o, e) => HttpService.SendResponse(e.Context, "<R>\u00e9</R>", false);
+			http.Start();
+			http.StartWaitRequest();
+			try
+			{
+				using (HttpWebResponse rsp = (HttpWebResponse)WebRequest.Create(url).GetResponse())
+					Assert.Equal(Encoding.UTF8.GetByteCount("<R>\u00e9</R>"), rsp.ContentLength);
 			}
 			finally { http.Stop(); }
 		}
