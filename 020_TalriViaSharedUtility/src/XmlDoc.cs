@@ -400,6 +400,7 @@ namespace TalriVia.SharedUtility
 			int RootLevel = XmlIn.Depth;
 			string RootName = XmlIn.Name;
 			XmlOut.WriteStartElement(RootName);
+			XmlOut.WriteAttributes(XmlIn, true);
 			bool Finished = false;
 			bool More = XmlIn.Read();
 			while (More && !Finished)
@@ -454,6 +455,7 @@ namespace TalriVia.SharedUtility
 						// does not end the copy early.
 						if (XmlIn.Name == RootName && XmlIn.Depth == RootLevel) Finished = true;
 						break;
+					case XmlNodeType.CDATA:
 					case XmlNodeType.Text:
 						XmlOut.WriteString(XmlIn.Value);
 						break;
