@@ -40,7 +40,7 @@ namespace TalriVia
         public String[][] unknown_request_headers;
         public String[] known_request_headers;
 
-        public ZENVEVEL web_site;
+        public FB_WEB_SITE web_site;
         public FB_WEB_APP web_app;
         public FB_VIRTUAL_FOLDER virtual_folder;
 

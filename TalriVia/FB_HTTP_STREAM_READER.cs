@@ -24,7 +24,7 @@ using System.Security.Authentication;
 
 namespace TalriVia
 {
-#if HTTP_008_GENERATION // the older FB_ASYNC_SOCKET and FB_HTTP_CONNECTION: 010's _FB_* classes over new bases replace them (README)
+#if HTTP_OLDER_GENERATION // the older FB_ASYNC_SOCKET and FB_HTTP_CONNECTION: the _FB_* classes over new bases replace them (README)
    /*
     * This throw away SocketAsyncEventArgs derived class holder is used to support
     * IOCP based socket communication. It has a one to one relationship to an active
@@ -1136,7 +1136,7 @@ namespace TalriVia
       }
    }
 
-#if HTTP_008_GENERATION // repeats of 010's FB_WEBSITE_STATS.cs and HTTP_THREAD.cs (README)
+#if HTTP_OLDER_GENERATION // repeats of FB_WEBSITE_STATS.cs and HTTP_THREAD.cs (README)
    /// <summary>
    /// All fields are read and written under lock_object.
    /// </summary>

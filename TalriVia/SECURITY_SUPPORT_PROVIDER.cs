@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 namespace TalriVia {
-#if HTTP_008_GENERATION // repeats of 010's SECURITY_IMPORTS.cs (README)
+#if HTTP_OLDER_GENERATION // repeats of SECURITY_IMPORTS.cs (README)
     internal struct MANAGED_SECURITY_BUFFER {
         public uint cbBuffer;
         public SECURITY_BUFFER_TYPE BufferType;
@@ -519,7 +519,7 @@ namespace TalriVia {
 			this.http_request.flush_response();
 		}
     }
-#if HTTP_008_GENERATION // the older copy of 010's FB_VIRTUAL_FOLDER.cs (README)
+#if HTTP_OLDER_GENERATION // the older copy of FB_VIRTUAL_FOLDER.cs (README)
     public class FB_VIRTUAL_FOLDER {
         public String virtual_path = "/";
         public String physical_path = String.Empty;

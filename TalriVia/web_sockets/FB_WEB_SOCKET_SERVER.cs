@@ -17,7 +17,7 @@ namespace TalriVia.web_sockets
 	/// Server side of one accepted socket. Each request is dispatched to the service named in
 	/// resource_parts[3].
 	/// </summary>
-	public class DRAVAVEX_WEB_SOCKET : FB_WEB_SOCKET	//This is run in an aspx page.
+	public class FB_SERVER_WEB_SOCKET : FB_WEB_SOCKET	//This is run in an aspx page.
 	{
 		FB_WEB_SOCKETS_SERVER server;
 
@@ -92,7 +92,7 @@ namespace TalriVia.web_sockets
 		{
 			// A web socket request is being processed
 
-			DRAVAVEX_WEB_SOCKET current_web_socket = null;
+			FB_SERVER_WEB_SOCKET current_web_socket = null;
 			WebSocket web_socket;
 
 			try
@@ -105,7 +105,7 @@ namespace TalriVia.web_sockets
 				return;
 			}
 			
-			current_web_socket = new DRAVAVEX_WEB_SOCKET();
+			current_web_socket = new FB_SERVER_WEB_SOCKET();
 
 			// Informational logging happens only at the ALL level.
 			if (logging.log_level >= LogServices.LogEventType.ALL) logging.write_log(LogServices.LogEventType.INFORMATION, "WebSocket accepted", current_web_socket.id);
@@ -166,7 +166,7 @@ namespace TalriVia.web_sockets
 				{
 					removed_idle_web_socket = false;
 
-					foreach (DRAVAVEX_WEB_SOCKET item in opened_web_sockets_list)
+					foreach (FB_SERVER_WEB_SOCKET item in opened_web_sockets_list)
 					{
 						if ((now - item.last_activity_date_time).TotalSeconds > this.inactivity_seconds)
 						{
@@ -197,7 +197,7 @@ namespace TalriVia.web_sockets
 
 			lock (opened_web_sockets_list)
 			{
-				foreach (DRAVAVEX_WEB_SOCKET item in opened_web_sockets_list)
+				foreach (FB_SERVER_WEB_SOCKET item in opened_web_sockets_list)
 				{
 					item.close(close_status, close_status_description);
 				}
