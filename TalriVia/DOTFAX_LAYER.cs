@@ -11,7 +11,7 @@ namespace TalriVia
   {
     public static DOTFAX_FILTERS filters = new DOTFAX_FILTERS(null, null, null, null);
 
-    // Every driver DotFax knows, the ones 006 sets up.
+    // Every driver DotFax knows, the ones FaxServiceConfig sets up.
     public static List<DOTFAX_DRIVER> drivers = new List<DOTFAX_DRIVER> { new DOTFAX_DRIVER("IcanFax"), new DOTFAX_DRIVER("IP_FAX"), new DOTFAX_DRIVER("DOTFAX_PLUGIN") };
 
     public static volatile bool doing_uninit;

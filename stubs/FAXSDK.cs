@@ -1,4 +1,4 @@
-// Stand-in for the FaxSDK interface of the NetSat fax service provider (016, Interface=2 in
+// Stand-in for the FaxSDK interface of the NetSat fax service provider (Interface=2 in
 // NSDesktopService.xml): the fax SDK engine, and the provider's classes that drive it
 // (FAXSDK_CONFIG, FAXSDK_FAX), are not in the repository. Only the members the provider calls are
 // here. The provider reaches FAXSDK_FAX only once its licence check at STARTUP has passed; the

@@ -1,5 +1,5 @@
 // Stand-in for the zip archive internal to .NET's WindowsBase (MS.Internal.IO.Zip), which Mono's
-// WindowsBase does not have. 020's ZIP class reaches that archive by reflection, by these names;
+// WindowsBase does not have. SharedUtility's ZIP class reaches that archive by reflection, by these names;
 // only the members it calls are here, done over System.IO.Compression.ZipArchive.
 using System.Collections.Generic;
 using System.IO;

@@ -45,7 +45,7 @@ namespace TalriVia.Properties {
         }
         
         /// <summary>
-        ///   FaxServiceConfig's (006) window icon.
+        ///   FaxServiceConfig's window icon.
         /// </summary>
         internal static global::System.Drawing.Icon FaxMachine {
             get {

@@ -58,7 +58,7 @@ namespace TalriVia.web_sockets
     EMPTY,
     JSON_TO_JSON,
 
-    // The names the callers use: BINARY for BIN, and JSON_TO_XML for a JSON payload the service reads as XML (014).
+    // The names the callers use: BINARY for BIN, and JSON_TO_XML for a JSON payload the service reads as XML (the logging loader).
     BINARY = BIN,
     JSON_TO_XML = JSON
   }

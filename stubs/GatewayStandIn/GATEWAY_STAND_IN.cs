@@ -1,4 +1,4 @@
-// Stand-in for an AudioCodes media gateway, the device that 001 (AUDIOCODES, AUDIOCODES_BOARD)
+// Stand-in for an AudioCodes media gateway, the device that the gateway tools (AUDIOCODES, AUDIOCODES_BOARD)
 // talks to. On 127.0.0.1 it answers SNMP v2c get and set from a table of typed values it keeps
 // (a set is stored, so the next get reads it back), sends syslog lines once a set has enabled
 // syslog, asks for BOOTP and loads its boot files by TFTP, and announces itself to the device

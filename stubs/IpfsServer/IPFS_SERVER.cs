@@ -1,6 +1,6 @@
 // Stand-in for the IPFS fax service, which is not here: its connection server (login, send and
 // receive requests) and its port server (the sessions' data), one HTTP server on 127.0.0.1 that
-// answers the exchanges of the library's IPFS_CLIENT in the x-XmlBin framing, with 012's session
+// answers the exchanges of the library's IPFS_CLIENT in the x-XmlBin framing, with the IPFS core's session
 // packets over the project's own IPFS_SESSION. It knows the accounts it is given and refuses a
 // login with a wrong account or password; it judges no licence or product key.
 // Its port server is the DotFax end of a net port: the fax a DOTFAX_COMMUNICATOR sends over one

@@ -1,4 +1,4 @@
-// Stand-in for the NetSat CAS fax server that the NetSat fax service provider (016 NETSAT_FAX)
+// Stand-in for the NetSat CAS fax server that the NetSat fax service provider (NETSAT_FAX)
 // talks to over HTTP, on 127.0.0.1. A POST to an .asp path (casxml.asp) carries one CAS TAGLIST
 // function: SEND_MESSAGE, GET_Q_ENTRIES_INFO, BUILD_FAX_IMAGE_FUNCTION, DELETE_MESSAGE,
 // ABORT_MESSAGE_FUNCTION or GET_USERS_INFO (FaxServiceConfig's account test); MIMEService.api

@@ -1,4 +1,4 @@
-// Host example for the NetSat fax service provider (016): plays the Windows fax service and the
+// Host example for the NetSat fax service provider: plays the Windows fax service and the
 // native NSFaxServiceProvider DLL it loads. It creates the provider (NSFaxServiceProvider, which
 // makes NETSAT_FAX at startup), drives do_command with the buffers the native DLL passes (startup,
 // device config change, send, abort, receive map, receive, log write, shutdown), and takes the

@@ -1,4 +1,4 @@
-// Stand-in for a plug-in fax device and its line: LOOPBACK_FAX, a PLUGIN_FAX (017) whose line is
+// Stand-in for a plug-in fax device and its line: LOOPBACK_FAX, a PLUGIN_FAX whose line is
 // another such device, which the host example opens (see below).
 using System;
 using System.IO;

@@ -1,4 +1,4 @@
-// Host example for the fax plug-in (017): a stand-in for the native fax server that hosts
+// Host example for the fax plug-in: a stand-in for the native fax server that hosts
 // PLUGIN_FAX devices through the DOTFAX_PLUGIN driver, doing its part and no more (see below).
 using System;
 using System.Collections.Generic;

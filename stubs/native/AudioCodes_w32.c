@@ -1,5 +1,5 @@
 /* Stand-in for AudioCodes_w32.dll, the gateway vendor's TFTP server and address helpers that
- * 001's INTEROP_IMPORTS calls. Built into libAudioCodes_w32.so.
+ * the gateway tools' INTEROP_IMPORTS calls. Built into libAudioCodes_w32.so.
  * - ip_to_str / str_to_ip: a host-order address (first octet in the high byte) to and from
  *   dotted text; text that is no IPv4 address gives 0.
  * - start_tftp_server / stop_tftp_server: a read-only TFTP server (RFC 1350, octet mode) serving

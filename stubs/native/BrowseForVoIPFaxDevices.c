@@ -1,5 +1,5 @@
 /* Stand-in for BrowseForVoIPFaxDevices.dll, the browse for VoIP fax devices on the network that
- * 001's AUDIOCODES_BROWSE runs. Built into libBrowseForVoIPFaxDevices.so.
+ * the gateway tools' AUDIOCODES_BROWSE runs. Built into libBrowseForVoIPFaxDevices.so.
  * Devices announce themselves with a UDP datagram of "key=value" lines (DeviceID, Capabilities,
  * IPAddress, Platform, Version, SerialNumber; IPAddress defaults to the sender's address), as
  * the gateway stand-in in stubs/GatewayStandIn does. start_browse listens for them on the port

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the CASFax fax engine (CASFax.dll, CASFax64.dll), which is not here. It has the
- * entry points 007's CASFAX calls and no more:
+ * entry points CASFAX calls and no more:
  *   sdkOpen / sdkClose         open and close an engine instance;
  *   sdkProcessXML              WRITE_CONFIG_SETTINGS keeps the configuration it is sent, and
  *                              READ_CONFIG_SETTINGS returns what was kept (an empty TAGLIST at

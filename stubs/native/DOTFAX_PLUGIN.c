@@ -1,11 +1,11 @@
 /*
- * Stand-in for the DOTFAX_PLUGIN fax driver (plugin_fax_w32.dll), the native side of 017's
+ * Stand-in for the DOTFAX_PLUGIN fax driver (plugin_fax_w32.dll), the native side of the fax plug-in's
  * PLUGIN_FAX. Managed plug-in devices register here with add_fax_device, handing over the fax
  * comm calls as function pointers; the native fax server then drives a device through the fax comm
  * interface below (fax_comm_open ... fax_comm_release_holdup), which calls the device's registered
  * functions. The driver keeps what the managed FAX_DEVICE and FAX_COMM lack: a device's open comm
  * block and audio count, and a comm block's status delta bits, device and transfer window.
- * FAX_DEVICE and FAX_COMM below mirror 005's managed classes (Marshal's sequential layout).
+ * FAX_DEVICE and FAX_COMM below mirror the managed classes (Marshal's sequential layout).
  * DotFax loads the driver by its name, DOTFAX_PLUGIN.dll: the libDOTFAX_PLUGIN.so built from this
  * file, which plugin_fax_w32.dll is mapped to as well.
  */

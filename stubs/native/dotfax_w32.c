@@ -1,5 +1,5 @@
 /*
- * Stand-in for dotfax_w32.dll, DotFax's fax comm client (002's DOTFAX_W32_IMPORTS), through which
+ * Stand-in for dotfax_w32.dll, DotFax's fax comm client (DOTFAX_W32_IMPORTS), through which
  * the fax server drives the fax drivers. fax_comm_link_interface links a driver by its name: its
  * library, the lib<name>.so beside this one (where DOTFAX_COMMUNICATOR has loaded it with the
  * kernel32 LoadLibrary stand-in), whose fax comm functions (get_next_fax_device_ptr,
@@ -7,7 +7,7 @@
  * make the interface, and hands back its first device. Each call below goes to the function of
  * the interface it is given, or of the driver the device or comm block is from.
  *
- * convert is DotFax's page converter (003's DOTFAX_W32.convert): it reads a page, and a header to
+ * convert is DotFax's page converter (DOTFAX_W32.convert): it reads a page, and a header to
  * lay over the page's top, through their read_image callbacks, decodes them (T.4 1-D MH, T.4 2-D
  * MR, T.6 MMR, or raw lines) with libtiff's fax codecs over an in-memory TIFF (a memfd), takes
  * each line to the output's width (cut or padded with white), doubles the lines of an input whose
@@ -30,7 +30,7 @@
 #define MAX_FAX_COMMS 1024
 #define ERROR_MOD_NOT_FOUND 126
 #define ERROR_PROC_NOT_FOUND 127
-/* FAX_IMAGE_TYPES (005) */
+/* FAX_IMAGE_TYPES */
 #define TWO_D_HUFFMAN 0x2ull
 #define T6 0x4ull
 #define DPI_300H_300V 0x400ull
@@ -210,7 +210,7 @@ typedef struct {
 	uint32_t lines, bad_lines;
 } LINES;
 
-/* As FAX_COMM_UTIL.get_image_width_pixels_and_dpi_from_image_types (003). */
+/* As FAX_COMM_UTIL.get_image_width_pixels_and_dpi_from_image_types. */
 static int width_of(uint64_t image_types)
 {
 	int width = image_types & WIDTH_303_MM ? 2432 : image_types & WIDTH_255_MM ? 2048 : image_types & WIDTH_86_MM ? 688 : 1728;

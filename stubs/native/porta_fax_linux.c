@@ -1,5 +1,5 @@
 /*
- * Stand-in for the PortaFax engine (porta_fax_linux.so, loaded by 018's PORTA_FAX through
+ * Stand-in for the PortaFax engine (porta_fax_linux.so, loaded by PORTA_FAX through
  * LINUX_INTEROP) and for a remote fax machine, both on 127.0.0.1. Built as libporta_fax_linux.so.
  *
  * There is no SIP, T.38 or modem here. Engine and remote talk over TCP in framed messages
@@ -7,7 +7,7 @@
  *   'I' invite (request URI, from, to, call id: four NUL-ended strings)   'A' answer
  *   'B' refused (2 bytes SIP code, then the reason)   'F' a T.30 frame [0xFF, 0x13, FCF, FIF...]
  *   'D' page data   'E' end of page (1 byte: 1 more pages follow, 0 last page)   'M' MCF   'X' DCN
- * The engine side follows the order the host (002's DOTFAX_PORTA_FAX_SESSION) expects: the send
+ * The engine side follows the order the host (DOTFAX_PORTA_FAX_SESSION) expects: the send
  * callback before any signal, status through read_session_status, the remote's NSF/CSI/DIS
  * through read_received_t30_frame, NEED_SEND_IMAGE_DATA for page data and -1/-2 page ends, and at
  * the end NEED_START_SESSION_END then, once the host starts the end, NEED_SESSION_CLOSE. An
@@ -36,7 +36,7 @@
 #include <time.h>
 #include <unistd.h>
 
-/* ACTIONS (018) */
+/* ACTIONS */
 #define STATUS_CHANGED 0x1
 #define NEED_SEND_IMAGE_DATA 0x2
 #define HAVE_RECEIVE_IMAGE_DATA 0x4

@@ -10,7 +10,7 @@ using Xunit;
 namespace TalriVia.Tests
 {
 	/// <summary>
-	/// The AudioCodes gateway tools (001) against the gateway stand-in on 127.0.0.1. One class:
+	/// The AudioCodes gateway tools against the gateway stand-in on 127.0.0.1. One class:
 	/// AUDIOCODES is a process-wide singleton.
 	/// </summary>
 	public class AudioCodesTests : IDisposable

@@ -13,7 +13,7 @@ namespace TalriVia.Tests
 {
 	/// <summary>
 	/// DotFax over the PortaFax engine stand-in (stubs/native/porta_fax_linux.c), set up and driven
-	/// as 023's FAX_CONNECTION_TEST does, and over the DOTFAX_PLUGIN driver's devices.
+	/// as FAX_CONNECTION_TEST does, and over the DOTFAX_PLUGIN driver's devices.
 	/// DOTFAX_COMMUNICATOR is static, so each test inits and uninits it.
 	/// </summary>
 	public class DotFaxTests : IDisposable

@@ -9,7 +9,7 @@ using Xunit;
 namespace TalriVia.Tests
 {
 	/// <summary>
-	/// The IPFS client (011, 012) against the IPFS service stand-in (stubs/IpfsServer), and
+	/// The IPFS client against the IPFS service stand-in (stubs/IpfsServer), and
 	/// DotFax's net ports over it.
 	/// </summary>
 	public class IpfsTests : IDisposable

@@ -13,7 +13,7 @@ using Xunit;
 namespace TalriVia.Tests
 {
 	/// <summary>
-	/// The NetSat fax service provider (016) driven through the host example as the Windows fax
+	/// The NetSat fax service provider driven through the host example as the Windows fax
 	/// service drives it, against the CAS server stand-in on a free port. Its configuration and
 	/// log are in a folder of these tests (FB_PATH).
 	/// </summary>

@@ -9,7 +9,7 @@ using Xunit;
 namespace TalriVia.Tests
 {
 	/// <summary>
-	/// The fax plug-in (017) as its host example (stubs/PluginFaxHost) drives it: two PLUGIN_FAX
+	/// The fax plug-in as its host example (stubs/PluginFaxHost) drives it: two PLUGIN_FAX
 	/// devices on the DOTFAX_PLUGIN driver stand-in, a call passed from one to the other.
 	/// </summary>
 	public class PluginFaxTests : IDisposable

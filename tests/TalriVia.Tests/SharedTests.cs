@@ -14,7 +14,7 @@ using Xunit;
 
 namespace TalriVia.Tests
 {
-	/// <summary>The SHARED jobs of 020 and 007, one test each, then the rules they rest on.</summary>
+	/// <summary>The shared utilities' jobs, one test each, then the rules they rest on.</summary>
 	public class SharedTests : IDisposable
 	{
 		readonly string dir = Path.Combine(Path.GetTempPath(), "shared_" + Guid.NewGuid().ToString("N"));

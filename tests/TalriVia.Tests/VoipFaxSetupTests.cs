@@ -36,7 +36,7 @@ namespace TalriVia.Tests
 	}
 
 	/// <summary>
-	/// The VoIP fax setup pages (023) under Xvfb, against the gateway stand-in, the SIPTester
+	/// The VoIP fax setup pages under Xvfb, against the gateway stand-in, the SIPTester
 	/// stand-in and a SIP peer on loopback. Modal dialogs and message boxes are answered from a
 	/// timer on the UI thread.
 	/// </summary>
