@@ -181,13 +181,13 @@ namespace TalriVia
 							{
 								// The job is still registered with the host with a failure status,
 								// and the final update below always runs.
-								sj.StatusId = 0x20000020;
+								sj.StatusId = FAX_DEV.FS_LINE_UNAVAILABLE;
 							}
 							else if (this.reg_info.can_send_fax == false)
 							{
 								// invalid or expired registration key
 								this.display_talrivia_html();
-								sj.StatusId = 0x20200000;
+								sj.StatusId = FAX_DEV.FS_USER_ABORT;
 							}
 							else
 							{
@@ -286,7 +286,7 @@ namespace TalriVia
 							MAIN_CONFIG config = this.get_latest_config();
 							if (config == null)
 							{
-								rj.StatusId = 0x20000020;
+								rj.StatusId = FAX_DEV.FS_LINE_UNAVAILABLE;
 							}
 							else
 							{
@@ -634,7 +634,7 @@ namespace TalriVia
 		/// Status values are passed to the host as they are; derived jobs overwrite this default
 		/// before the final update.
 		/// </summary>
-		public int StatusId = 0x20000800;
+		public int StatusId = FAX_DEV.FS_FATAL_ERROR;
 		public int PageCount = 0;
 		public string message_handle;
 		public string remote_CSID;
@@ -721,7 +721,7 @@ namespace TalriVia
 			int sid = this.StatusId;
 			// The temporary status is sent as a non-final update, and then the status is restored,
 			// so the final update still carries the real outcome.
-			this.StatusId = 0x20000008;
+			this.StatusId = FAX_DEV.FS_COMPLETED;
 			this.send_fax_job_update(false);
 			this.StatusId = sid;
 		}

@@ -65,7 +65,7 @@ namespace TalriVia
         comm_types |= FAX_TRANSFER_TYPES.FAX_TRANSFER_T38;
       if ((transfer_types & TRANSFER_TYPES.TRANSFER_TIFF) != 0)
         comm_types |= FAX_TRANSFER_TYPES.FAX_TRANSFER_TIFF;
-      if ((transfer_types & (TRANSFER_TYPES)TRANSFER_TYPES.TRANSFER_PLAINTIFF) != 0)
+      if ((transfer_types & TRANSFER_TYPES.TRANSFER_PLAINTIFF) != 0)
         comm_types |= FAX_TRANSFER_TYPES.FAX_TRANSFER_PLAINTIFF;
 
       return comm_types;
@@ -134,11 +134,11 @@ namespace TalriVia
       if ((image_types & IMAGE_TYPES.IMAGE_A4_HI_VERT_RES) != 0)
         comm_types |= FAX_IMAGE_TYPES.FAX_A4_HI_VERT_RES;
       if ((image_types & IMAGE_TYPES.IMAGE_US_LETTER_MONO) != 0)
-        comm_types |= (FAX_IMAGE_TYPES)FAX_IMAGE_TYPES.FAX_US_LETTER_MONO;
+        comm_types |= FAX_IMAGE_TYPES.FAX_US_LETTER_MONO;
       if ((image_types & IMAGE_TYPES.IMAGE_US_LEGAL_MONO) != 0)
-        comm_types |= (FAX_IMAGE_TYPES)FAX_IMAGE_TYPES.FAX_US_LEGAL_MONO;
+        comm_types |= FAX_IMAGE_TYPES.FAX_US_LEGAL_MONO;
       if ((image_types & IMAGE_TYPES.IMAGE_A4_MONO) != 0)
-        comm_types |= (FAX_IMAGE_TYPES)FAX_IMAGE_TYPES.FAX_A4_MONO;
+        comm_types |= FAX_IMAGE_TYPES.FAX_A4_MONO;
       if ((image_types & IMAGE_TYPES.IMAGE_COLOR) != 0)
         comm_types |= FAX_IMAGE_TYPES.FAX_COLOR;
 
@@ -265,7 +265,7 @@ namespace TalriVia
           // Sniffer mode rides as an extra bit on the engine transfer types; the application-side
           // copy at 226 does not carry it.
           if (start_send_port.sniffer_mode)
-            session_params.allowed_transfer_types |= (TRANSFER_TYPES)TRANSFER_TYPES.TRANSFER_SNIFFER_MODE;
+            session_params.allowed_transfer_types |= TRANSFER_TYPES.TRANSFER_SNIFFER_MODE;
           session.port.fax_comm.allowed_send_image_types = start_send_port.allowed_image_types;
           session.port.fax_comm.dial_number = start_send_port.dial_number;
 

@@ -123,7 +123,7 @@ namespace TalriVia.SharedUtility
 						if(ex.Message == "Invalid password")
 						{
 							outputStream.WriteElementString("Status", "Invalid Password");
-							outputStream.WriteElementString("StatusNum", "17694762");
+							outputStream.WriteElementString("StatusNum", new FB_ERROR(USER_SERVICE_MSG_CLASS.INVALID_PASSWORD).error_number.ToString());
 						}
 						else
 						{

@@ -236,7 +236,7 @@ namespace TalriVia.PluginFaxHost
 
         void wait()
         {
-            if ( KERNEL32_IMPORTS.WaitForSingleObject( fax_comm.wait_status_change_event, WAIT_MSECS ) != 0 )
+            if ( KERNEL32_IMPORTS.WaitForSingleObject( fax_comm.wait_status_change_event, WAIT_MSECS ) != KERNEL32_IMPORTS.WAIT_OBJECT_0 )
                 throw new TimeoutException( "No status change from " + fax_comm.local_csid );
         }
 

@@ -75,7 +75,7 @@ namespace TalriVia.Tests
 			configure("<Interface>2</Interface>");
 			Assert.False(host.startup());
 			string refused = FB_MSG.read_and_deserialize_msg(new ResourceManager(typeof(FaxServiceConfig_Strings).Name, typeof(FaxServiceConfig_Strings).Assembly), "R_O_ID_INVALID_REG_KEY").brief_str;
-			Assert.Equal(refused, log_events().Last(e => e.GetAttribute("Type") == "7" && !e.GetAttribute("Message").Contains("Exception")).GetAttribute("Message"));
+			Assert.Equal(refused, log_events().Last(e => e.GetAttribute("Type") == ((int)LOG_TYPE.Error).ToString() && !e.GetAttribute("Message").Contains("Exception")).GetAttribute("Message"));
 		}
 
 		[Fact]
@@ -91,7 +91,7 @@ namespace TalriVia.Tests
 			Assert.Equal(FAX_DEV.FS_COMPLETED, updates.Last().status_id);
 			string sent = Directory.GetFiles(cas.sent_path).Single();
 			Assert.Equal(File.ReadAllBytes(fax), File.ReadAllBytes(sent));
-			Assert.Contains(log_events(), e => e.GetAttribute("Type") == "3" && e.GetAttribute("Message") == "Sent successfully"
+			Assert.Contains(log_events(), e => e.GetAttribute("Type") == ((int)LOG_TYPE.SendCompleted).ToString() && e.GetAttribute("Message") == "Sent successfully"
 				&& e.GetAttribute("MsgHandle") == Path.GetFileNameWithoutExtension(sent) && e.GetAttribute("Number") == "5551234");
 		}
 
@@ -108,7 +108,7 @@ namespace TalriVia.Tests
 			Assert.True(host.updates_of(job).Last().final);
 			Assert.Equal(FAX_DEV.FS_COMPLETED, host.updates_of(job).Last().status_id);
 			Assert.Empty(Directory.GetFiles(cas.received_path));
-			Assert.Contains(log_events(), e => e.GetAttribute("Type") == "6" && e.GetAttribute("Message") == "Received successfully" && e.GetAttribute("MsgHandle") == "Inbound");
+			Assert.Contains(log_events(), e => e.GetAttribute("Type") == ((int)LOG_TYPE.ReceiveCompleted).ToString() && e.GetAttribute("Message") == "Received successfully" && e.GetAttribute("MsgHandle") == "Inbound");
 		}
 
 		[Fact]
@@ -152,7 +152,7 @@ namespace TalriVia.Tests
 
 			Assert.True(updates.Single().final);
 			Assert.Equal(FAX_DEV.FS_FATAL_ERROR, updates.Single().status_id);
-			Assert.Contains(log_events(), e => e.GetAttribute("Type") == "3" && e.GetAttribute("Message") == "Send error"
+			Assert.Contains(log_events(), e => e.GetAttribute("Type") == ((int)LOG_TYPE.SendCompleted).ToString() && e.GetAttribute("Message") == "Send error"
 				&& e.GetAttribute("Name") == "Unreachable" && e.GetAttribute("StatusNum") == "-1");
 		}
 	}

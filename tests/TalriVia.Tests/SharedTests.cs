@@ -349,7 +349,7 @@ namespace TalriVia.Tests
 
 				req.SetProperty("Password", "wrong");
 				rsp = new HttpClient(url + "Log").Send("HttpService", req);
-				Assert.Equal(17694762, rsp.StatusNum);
+				Assert.Equal((int)new FB_ERROR(USER_SERVICE_MSG_CLASS.INVALID_PASSWORD).error_number, rsp.StatusNum);
 			}
 			finally { svc.Stop(); }
 		}
