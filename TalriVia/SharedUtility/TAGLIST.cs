@@ -1664,18 +1664,18 @@ namespace TalriVia.SharedUtility
 		public T GetNestedProperty<T>(string propertyName)
 		{
 			string[] pieces = propertyName.Split(new char[] { '/' });
-			TAGLIST currentKdlc = this;
+			TAGLIST currentTaglist = this;
 			for (int i = 0; i < pieces.Length - 1; i++)
 			{
-				currentKdlc = currentKdlc.GetProperty<TAGLIST>(pieces[i]);
-				if (currentKdlc == null)
+				currentTaglist = currentTaglist.GetProperty<TAGLIST>(pieces[i]);
+				if (currentTaglist == null)
 					throw new Exception("Could not locate or cast " + pieces[i] + " to TAGLIST.");
 			}
-			if (currentKdlc.ContainsKey(pieces[pieces.Length - 1]))
+			if (currentTaglist.ContainsKey(pieces[pieces.Length - 1]))
 			{
 				try
 				{
-					return currentKdlc.GetProperty<T>(pieces[pieces.Length - 1]);
+					return currentTaglist.GetProperty<T>(pieces[pieces.Length - 1]);
 				}
 				catch
 				{
