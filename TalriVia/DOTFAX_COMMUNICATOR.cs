@@ -463,45 +463,56 @@ namespace TalriVia
 			init_done_callback(null);
 		}
 
-		private unsafe static void unload_client_thread_proc()
+		/// <summary>
+		/// Releases what a load opened, also when the load failed part way (no direct layer yet).
+		/// </summary>
+		private unsafe static void release_loaded()
 		{
 			// The delegate is held in a local so it stays reachable while unmanaged code may call
 			// it during uninit.
 			DOTFAX_COMMUNICATOR_INTEROP.INIT_OVERLAY_DISPLAY_PROC_UNMANAGED_CALLBACK init_overlay_display_proc_unmanaged_callback = init_overlay_display_proc_unmanaged;
 
-			try
+			// Teardown order: close ports, close the network client, uninit the direct layer
+			// before its driver DLLs are unloaded, then uninit PortaFax. Errors from the
+			// network client close are ignored, so the remaining teardown still runs.
+			foreach(DOTFAX_COMMUNICATOR_PORT port in port_list)
+				port.close();
+			if(net_client != null)
 			{
-				// Teardown order: close ports, close the network client, uninit the direct layer
-				// before its driver DLLs are unloaded, then uninit PortaFax. Errors from the
-				// network client close are ignored, so the remaining teardown still runs.
-				foreach(DOTFAX_COMMUNICATOR_PORT port in port_list)
-					port.close();
-				if(net_client != null)
+				try
 				{
-					try
-					{
-						net_client.close();
-					}
-					catch
-					{
-					}
-					net_client = null;
+					net_client.close();
 				}
+				catch
+				{
+				}
+				net_client = null;
+			}
 
-				if((driver_list != null) && (driver_list.Count > 0))
+			if((driver_list != null) && (driver_list.Count > 0))
+			{
+				if(direct != null)
 				{
 					direct.uninit_dotfax_direct();
 					direct = null;
+				}
 
-					foreach(DOTFAX_COMMUNICATOR_DRIVER driver in driver_list)
-						driver.uninit(init_overlay_display_proc_unmanaged_callback);
-				}
-				driver_list = null;
-				if(dotfax_porta_fax != null)
-				{
-					dotfax_porta_fax.uninit();
-					dotfax_porta_fax = null;
-				}
+				foreach(DOTFAX_COMMUNICATOR_DRIVER driver in driver_list)
+					driver.uninit(init_overlay_display_proc_unmanaged_callback);
+			}
+			driver_list = null;
+			if(dotfax_porta_fax != null)
+			{
+				dotfax_porta_fax.uninit();
+				dotfax_porta_fax = null;
+			}
+		}
+
+		private unsafe static void unload_client_thread_proc()
+		{
+			try
+			{
+				release_loaded();
 				// running is cleared before the done callback, so the host may call init again
 				// from inside it.
 				running = false;
@@ -519,41 +530,6 @@ namespace TalriVia
 		private static void global_debug_callback_func(DOTFAX_SESSION session, String debug_str)
 		{
 			global_debug_callback(debug_str);
-		}
-
-		private unsafe static void release_after_failed_load()
-		{
-			DOTFAX_COMMUNICATOR_INTEROP.INIT_OVERLAY_DISPLAY_PROC_UNMANAGED_CALLBACK init_overlay_display_proc_unmanaged_callback = init_overlay_display_proc_unmanaged;
-
-			// The direct port threads end only once they see doing_uninit; the next init clears it.
-			DOTFAX.doing_uninit = true;
-			foreach(DOTFAX_COMMUNICATOR_PORT port in port_list)
-			{
-				try { port.close(); } catch { }
-			}
-			if(net_client != null)
-			{
-				try { net_client.close(); } catch { }
-				net_client = null;
-			}
-			if(direct != null)
-			{
-				try { direct.uninit_dotfax_direct(); } catch { }
-				direct = null;
-			}
-			if(driver_list != null)
-			{
-				foreach(DOTFAX_COMMUNICATOR_DRIVER driver in driver_list)
-				{
-					try { driver.uninit(init_overlay_display_proc_unmanaged_callback); } catch { }
-				}
-				driver_list = null;
-			}
-			if(dotfax_porta_fax != null)
-			{
-				try { dotfax_porta_fax.uninit(); } catch { }
-				dotfax_porta_fax = null;
-			}
 		}
 
 		private unsafe static void load_client_thread_proc()
@@ -629,7 +605,15 @@ namespace TalriVia
 			catch(Exception e)
 			{
 				FB_ERROR err = DOTFAX.get_fb_error_from_exception(e);
-				release_after_failed_load();
+				// The direct port threads end only once they see doing_uninit; the next init clears it.
+				DOTFAX.doing_uninit = true;
+				try
+				{
+					release_loaded();
+				}
+				catch
+				{
+				}
 				running = false;
 				init_done_callback(err);
 			}
