@@ -335,7 +335,8 @@ namespace TalriVia.Tests
 				UnloadReload saving = wait_form<UnloadReload>();
 				Assert.Equal("Saving Configuration", message(saving));
 				on(saving, () => field<Button>(saving, "MyOKButton").PerformClick());
-				wait(() => gone(fp), g => g);
+				// Properties closes itself; the main window is closed once its dialog loop has ended.
+				wait(() => gone(fp) && run_loops() == 1, done => done);
 				close(w);
 			});
 		}
