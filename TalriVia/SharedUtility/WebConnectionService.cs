@@ -62,8 +62,9 @@ namespace TalriVia.SharedUtility
 				// Deserialize from XML to get taglist #, and TAGLIST data
 				TAGLIST request = TAGLIST.Deserialize(root);
 
-				// Check for loader secondary protocol and password
-				if(!string.IsNullOrEmpty(LoaderEnvironmentDispatchElement) && request.ContainsKey(LoaderEnvironmentDispatchElement))
+				// Check for loader secondary protocol and password; with a password set, a request
+				// without the dispatch element is checked too
+				if(!string.IsNullOrEmpty(LoaderEnvironmentDispatchElement) && (request.ContainsKey(LoaderEnvironmentDispatchElement) || !string.IsNullOrEmpty(LoaderEnvironmentAccessPassword)))
 				{
 					if(!string.IsNullOrEmpty(LoaderEnvironmentAccessPassword))
 					{
@@ -86,7 +87,7 @@ namespace TalriVia.SharedUtility
 					}
 
 					// dispatch into taglist of this element
-					request = request.GetProperty<TAGLIST>(LoaderEnvironmentDispatchElement);
+					request = request.GetProperty<TAGLIST>(LoaderEnvironmentDispatchElement, request);
 				}
 
 				// Now we've got a dispatch request, go handle it!

@@ -350,6 +350,10 @@ namespace TalriVia.Tests
 				req.SetProperty("Password", "wrong");
 				rsp = new HttpClient(url + "Log").Send("HttpService", req);
 				Assert.Equal((int)new FB_ERROR(USER_SERVICE_MSG_CLASS.INVALID_PASSWORD).error_number, rsp.StatusNum);
+
+				// without the dispatch element the password is still asked for
+				rsp = new HttpClient(url + "Log").Send("HttpService", inner);
+				Assert.Equal((int)new FB_ERROR(USER_SERVICE_MSG_CLASS.INVALID_PASSWORD).error_number, rsp.StatusNum);
 			}
 			finally { svc.Stop(); }
 		}
