@@ -333,10 +333,9 @@ namespace TalriVia.SharedUtility
                     docText = sr.ReadToEnd();
                 }
 
-                // The document XML is merged as HTML, so values are XML-escaped, which keeps the
-                // WordprocessingML well-formed. A line break in a value gets "<br>" inserted into
-                // the XML, though.
-                docText = Merge.MergeString(mergeXml.DocumentElement, docText, times_are_local, timezoneId, MergeEscapeFormat.Html, warnings, replacementsPerformed);
+                // Every value is XML-escaped, with no HTML line breaks or raw "html" tags, which
+                // keeps the WordprocessingML well-formed.
+                docText = Merge.MergeString(mergeXml.DocumentElement, docText, times_are_local, timezoneId, MergeEscapeFormat.Xml, warnings, replacementsPerformed);
 
                 // FileMode.Create truncates the part before the merged text is written back.
                 using (StreamWriter sw = new StreamWriter(myDoc.MainDocumentPart.GetStream(FileMode.Create)))
@@ -478,7 +477,8 @@ namespace TalriVia.SharedUtility
             None,
             Html,
             Javascript,
-            RTF
+            RTF,
+            Xml
         };
 
         public static String MergeString(XmlNode xmlSource, String inputString, bool timesAreLocal, String TimeZoneId, bool inHtml)
@@ -668,6 +668,10 @@ namespace TalriVia.SharedUtility
                                 //Doing the line feed replace manually as we can't use
                                 //the Environment.NewLine to save into an HTML file.
                                 val = val.Replace("\r\n", "<br>\r\n");
+                            }
+                            else if (escapeFormat == MergeEscapeFormat.Xml)
+                            {
+                                val = XmlDoc.EscapeXmlChars(val);
                             }
                             else if (escapeFormat == MergeEscapeFormat.Javascript)
                             {

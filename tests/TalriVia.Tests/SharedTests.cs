@@ -486,14 +486,16 @@ namespace TalriVia.Tests
 			{
 				d.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(
 					new Run(new Text("Dear $(")), new ProofError { Type = ProofingErrorValues.SpellStart },
-					new Run(new Text("Name")), new ProofError { Type = ProofingErrorValues.SpellEnd }, new Run(new Text(")")))));
+					new Run(new Text("Name")), new ProofError { Type = ProofingErrorValues.SpellEnd }, new Run(new Text(")")), new Run(new Text(", $(Note)")))));
 			}
 			string dst = Path.Combine(dir, "o.docx");
+			XmlDocument source = merge_source();
+			source.DocumentElement.AppendChild(source.CreateElement("Note")).InnerText = "1 < 2\r\nnext";
 
-			Merge.MergeWordDoc(merge_source(), src, dst, true, null, new List<string>(), null);
+			Merge.MergeWordDoc(source, src, dst, true, null, new List<string>(), null);
 
 			using (WordprocessingDocument d = WordprocessingDocument.Open(dst, false))
-				Assert.Equal("Dear Ann & Co", d.MainDocumentPart.Document.Body.InnerText);
+				Assert.Equal("Dear Ann & Co, 1 < 2\nnext", d.MainDocumentPart.Document.Body.InnerText);
 		}
 	}
 }
