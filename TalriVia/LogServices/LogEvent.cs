@@ -86,6 +86,9 @@ namespace TalriVia.LogServices
 			switch (dt)
 			{
 				case LogEventDataType.Binary:
+					// A TAGLIST_FILE is sent as the bytes of the file it names.
+					if (data is SharedUtility.TAGLIST_FILE)
+						return Convert.ToBase64String(System.IO.File.ReadAllBytes(data.ToString()));
 					return Convert.ToBase64String((byte[])data);
 				case LogEventDataType.Text:
 				case LogEventDataType.Json:

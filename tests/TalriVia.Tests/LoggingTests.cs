@@ -299,6 +299,17 @@ namespace TalriVia.Tests
 		}
 
 		[Fact]
+		public void A_file_given_as_data_travels_in_the_row_as_its_bytes()
+		{
+			string file = Path.Combine(dir, "attached.bin");
+			File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+			LogEvent le = new LogEvent(LogEventType.Brief, "Fax", "Port1", "page image");
+			le.Data = new TAGLIST_FILE(file);
+
+			Assert.Equal(new byte[] { 1, 2, 3 }, new LogEvent(le.ToString()).Data);
+		}
+
+		[Fact]
 		public void Filtered_view_holds_the_matching_rows_and_follows_the_log()
 		{
 			LoggingServer server = start_server("filter");
