@@ -305,7 +305,14 @@ namespace TalriVia.LoggingLoader
                             response_tl = handle_exception(e);
                         }
 
-                        send_response_for_pkt(pending_pkt, function, response_tl);
+                        // The writer thread must outlive a client that is gone or a resource it
+                        // cannot answer.
+                        try
+                        {
+                            send_response_for_pkt(pending_pkt, function, response_tl);
+                        }
+                        catch (Exception)
+                        { }
                     }
                 }
 

@@ -132,6 +132,8 @@ namespace TalriVia.Tests
 				FB_CLIENT_WEB_SOCKET client = new FB_CLIENT_WEB_SOCKET();
 				client.open(null, new Uri("ws://127.0.0.1:" + server.ws_port + "/"));
 				int id = client.open_instance();
+				// a response payload type that is no number gets no answer, and the next request still does
+				client.send("3/x/" + id + "/LoggingService/WriteLog", "{\"root\":{}}");
 				client.send(FB_WEB_SOCKET.build_request_resource(FB_WEB_SOCKET_PAYLOAD_TYPE.JSON_TO_XML, FB_WEB_SOCKET_PAYLOAD_TYPE.JSON_TO_XML, id.ToString(), "LoggingService", "WriteLog", null),
 					"{\"root\":{\"LogEntry\":\"" + new LogEvent(LogEventType.Brief, "Tests", "WebSocket", "written over the web socket") + "\"}}");
 				Assert.Equal("0", client.read(id, 10000).resource_parts[4]);
