@@ -136,7 +136,7 @@ namespace TalriVia
         }
 
         // the SHORT or LONG values of an entry, held in the entry or at its offset
-        uint[] read_values(TIFF_IFD_ENTRY ifd_entry)
+        internal uint[] read_values(TIFF_IFD_ENTRY ifd_entry)
         {
             int size = ifd_entry.type == TIFF_TAG_TYPE.SHORT ? 2 : 4;
             uint[] values = new uint[ifd_entry.value_count];

@@ -170,9 +170,25 @@ namespace TalriVia
                             {
                                 if (strip_offset_entry == null)
                                     throw new InvalidDataException("StripByteCounts without StripOffsets");
-                                strip_offset_entry.value_offset = dst_tiff_file.write_bytes_from(src_tiff_file,
+                                if (strip_offset_entry.value_count == 1)
+                                    strip_offset_entry.value_offset = dst_tiff_file.write_bytes_from(src_tiff_file,
                                                                         strip_offset_entry.value_offset,
                                                                         ifd_entry.value_offset);
+                                else
+                                {
+                                    // Several strips: both entries point to arrays. Each strip is
+                                    // copied, then the new offsets and the byte counts are written.
+                                    uint[] strip_offsets = src_tiff_file.read_values(strip_offset_entry);
+                                    uint[] strip_byte_counts = src_tiff_file.read_values(ifd_entry);
+                                    for (int s = 0; s < strip_offsets.Length; s++)
+                                        strip_offsets[s] = dst_tiff_file.write_bytes_from(src_tiff_file, strip_offsets[s], strip_byte_counts[s]);
+                                    strip_offset_entry.type = TIFF_TAG_TYPE.LONG;
+                                    strip_offset_entry.value_offset = (uint)dst_tiff_file.stream.Position;
+                                    foreach (uint strip_offset in strip_offsets)
+                                        dst_tiff_file.bw.Write(strip_offset);
+                                    if (value_length > 4)
+                                        ifd_entry.value_offset = dst_tiff_file.write_bytes_from(src_tiff_file, ifd_entry.value_offset, value_length);
+                                }
                             }
                             else if (value_length > 4)
                             {

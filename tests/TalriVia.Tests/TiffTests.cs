@@ -23,8 +23,8 @@ namespace TalriVia.Tests
 			return Enumerable.Range(0, WIDTH / 8).Select(c => (byte)(r * 16 + c * 3)).ToArray();
 		}
 
-		// one page compressed by LibTiff.NET, taken out as its raw strip
-		byte[] compress(Compression compression)
+		// one page compressed by LibTiff.NET into libtiff.tif, taken out as its first raw strip
+		byte[] compress(Compression compression, int rows_per_strip = HEIGHT)
 		{
 			string path = Path.Combine(dir, "libtiff.tif");
 			using (Tiff tiff = Tiff.Open(path, "w"))
@@ -35,7 +35,7 @@ namespace TalriVia.Tests
 				tiff.SetField(TiffTag.SAMPLESPERPIXEL, 1);
 				tiff.SetField(TiffTag.COMPRESSION, compression);
 				tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISWHITE);
-				tiff.SetField(TiffTag.ROWSPERSTRIP, HEIGHT);
+				tiff.SetField(TiffTag.ROWSPERSTRIP, rows_per_strip);
 				for (int r = 0; r < HEIGHT; r++)
 					tiff.WriteScanline(row(r), r);
 			}
@@ -105,6 +105,26 @@ namespace TalriVia.Tests
 						Assert.True(tiff.ReadScanline(scanline, r));
 						Assert.Equal(row(r), scanline);
 					}
+				}
+			}
+		}
+
+		[Fact]
+		public void Tag_copy_keeps_a_page_stored_in_several_strips()
+		{
+			compress(Compression.CCITTFAX4, 4);
+			string dst = Path.Combine(dir, "tagged.tif");
+
+			TIFF_UTIL.copy_and_add_tags(Path.Combine(dir, "libtiff.tif"), dst, new[] { new TIFF_TAG_ENTRY(270, TIFF_TAG_TYPE.ASCII, "Received fax") });
+
+			using (Tiff tiff = Tiff.Open(dst, "r"))
+			{
+				Assert.Equal(4, tiff.NumberOfStrips());
+				byte[] scanline = new byte[WIDTH / 8];
+				for (int r = 0; r < HEIGHT; r++)
+				{
+					Assert.True(tiff.ReadScanline(scanline, r));
+					Assert.Equal(row(r), scanline);
 				}
 			}
 		}
