@@ -866,7 +866,7 @@ namespace TalriVia
 
                 // When the buffer empties, both pointers go back to the start, so later writes
                 // begin contiguous.
-                if ( ( audio_buffer_count -= ( ushort ) count_to_put ) == 0 )
+                if ( ( audio_buffer_count -= count_to_put ) == 0 )
                 {
                     audio_buffer_out_ptr = audio_buffer_in_ptr = audio_buffer_start_ptr;
 
