@@ -137,7 +137,7 @@ namespace TalriVia
 
             try
             {
-                // Scans interfaces in order, skipping loopback, and takes the first gateway, the
+                // Scans interfaces in order, skipping loopback, and takes the first IPv4 gateway, the
                 // first non-zero IPv4 mask and the first non-zero IPv4 DNS. It stops once all
                 // three are found. Later interfaces overwrite the gateway only until then, and any
                 // failure leaves the values as found so far.
@@ -159,7 +159,14 @@ namespace TalriVia
                         if (i != NetworkInterface.LoopbackInterfaceIndex)
                         {
                             if (ip_properties.GatewayAddresses.Count > 0)
-                                gateway_addr = IPAddress_to_ip_uint(ip_properties.GatewayAddresses[0].Address);
+                            {
+                                foreach (GatewayIPAddressInformation gateway_address in ip_properties.GatewayAddresses)
+                                    if (gateway_address.Address.AddressFamily == AddressFamily.InterNetwork)
+                                    {
+                                        gateway_addr = IPAddress_to_ip_uint(gateway_address.Address);
+                                        break;
+                                    }
+                            }
 
                             if (ip_properties.UnicastAddresses.Count > 0)
                             {
