@@ -74,14 +74,14 @@ namespace TalriVia.SharedUtility {
             System.IntPtr scm = ServiceConfigurator.OpenSCManager(".", null, (int)ServiceConfigurator.SCManagerAccess.GENERIC_ALL);
 
             // Open the service control manager
-            if (scm.ToInt32() <= 0) {
+            if (scm == System.IntPtr.Zero) {
                 throw new Win32Exception();
             }
 
             // Open the configured service
             System.IntPtr service = ServiceConfigurator.OpenService(scm, ServiceName, (int)ServiceConfigurator.ServiceAccess.QUERY_CONFIG);
 
-            if (service.ToInt32() <= 0) {
+            if (service == System.IntPtr.Zero) {
                 throw new System.NullReferenceException();
             }
             int bytesNeeded = 5;
@@ -140,7 +140,7 @@ namespace TalriVia.SharedUtility {
 
             System.IntPtr scm = ServiceConfigurator.OpenSCManager(".", null, (int)ServiceConfigurator.SCManagerAccess.GENERIC_ALL);
             // Open SCM
-            if (scm.ToInt32() <= 0) {
+            if (scm == System.IntPtr.Zero) {
                 throw new Win32Exception();
             }
 
@@ -148,14 +148,15 @@ namespace TalriVia.SharedUtility {
             // GetServiceInfo.
             System.IntPtr service = ServiceConfigurator.OpenService(scm, ServiceName, (int)ServiceConfigurator.ServiceAccess.CHANGE_CONFIG);
             // Open Service
-            if (service.ToInt32() <= 0) {
+            if (service == System.IntPtr.Zero) {
                 throw new Win32Exception();
             }
             
             // Passing IntPtr.Zero for the tag means no tag value is returned. The current binary
-            // path, group, dependencies and display name are written back as read.
+            // path, group and display name are written back as read; null leaves the dependencies,
+            // a list that svcInfo holds only the first of, unchanged.
             int retval = ServiceConfigurator.ChangeServiceConfig(service, svcInfo.serviceType, svcInfo.startType, svcInfo.errorControl, svcInfo.binaryPathName,
-                                                                 svcInfo.loadOrderGroup, System.IntPtr.Zero, svcInfo.dependencies, Username, Password, svcInfo.displayName);
+                                                                 svcInfo.loadOrderGroup, System.IntPtr.Zero, null, Username, Password, svcInfo.displayName);
             if (retval == 0) {
                 throw new Win32Exception();
             }
