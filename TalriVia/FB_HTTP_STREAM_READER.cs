@@ -652,7 +652,8 @@ namespace TalriVia
                return;
          }
 
-         if (web_server.log_level >= ENUM_SERVER_LOG_LEVEL.SERVER_LOG_LEVEL_EXTENDED)
+         // web_server is still unset when the constructor failed early (e.g. on a timed-out socket)
+         if (web_server != null && web_server.log_level >= ENUM_SERVER_LOG_LEVEL.SERVER_LOG_LEVEL_EXTENDED)
             FB_WEB_UTILS.write_log(web_server, "TCP Connection", "Session #{0} Closed", null, id);
 
          if (ssp != null)
