@@ -47,6 +47,17 @@ namespace TalriVia.Tests
 			}
 		}
 
+		// the current page of a LibTiff.NET reader holds the rows compress() wrote
+		static void assert_rows(Tiff tiff)
+		{
+			byte[] scanline = new byte[WIDTH / 8];
+			for (int r = 0; r < HEIGHT; r++)
+			{
+				Assert.True(tiff.ReadScanline(scanline, r));
+				Assert.Equal(row(r), scanline);
+			}
+		}
+
 		static void write_page(TIFF_FILE_WRITER writer, TIFF_UTIL_COMPRESSION compression, byte[] data, uint length)
 		{
 			writer.start_write_page(new TIFF_PAGE(compression, WIDTH, 1, 204, 196, "TalriVia", "Copyright"));
@@ -99,12 +110,7 @@ namespace TalriVia.Tests
 					Assert.True(tiff.SetDirectory(page));
 					FieldValue[] page_number = tiff.GetField(TiffTag.PAGENUMBER);
 					Assert.Equal(new[] { page, 3 }, new[] { page_number[0].ToInt(), page_number[1].ToInt() });
-					byte[] scanline = new byte[WIDTH / 8];
-					for (int r = 0; r < HEIGHT; r++)
-					{
-						Assert.True(tiff.ReadScanline(scanline, r));
-						Assert.Equal(row(r), scanline);
-					}
+					assert_rows(tiff);
 				}
 			}
 		}
@@ -120,12 +126,7 @@ namespace TalriVia.Tests
 			using (Tiff tiff = Tiff.Open(dst, "r"))
 			{
 				Assert.Equal(4, tiff.NumberOfStrips());
-				byte[] scanline = new byte[WIDTH / 8];
-				for (int r = 0; r < HEIGHT; r++)
-				{
-					Assert.True(tiff.ReadScanline(scanline, r));
-					Assert.Equal(row(r), scanline);
-				}
+				assert_rows(tiff);
 			}
 		}
 
